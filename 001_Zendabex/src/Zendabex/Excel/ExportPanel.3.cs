@@ -1,0 +1,863 @@
+using App.Dialogs;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+
+using ExcelInterop = Microsoft.Office.Interop.Excel;
+
+namespace ZendaBex.Excel
+{
+    internal sealed partial class ExportPanel : System.Windows.Forms.UserControl
+    {
+        /// <summary>
+        /// Carries one cell together with the snip and document to write into it.
+        /// </summary>
+        sealed class PendingSnip
+        {
+            string cellText;
+            ExcelInterop.Range cellRange;
+            Zendabex.Core.Models.SnipRecord cellSnip;
+            Zendabex.Core.Models.DocumentRecord cellDocument;
+            public string CellText
+            {
+                get { return cellText; }
+                set { cellText = value; }
+            }
+            public ExcelInterop.Range CellRange
+            {
+                get { return cellRange; }
+                set { cellRange = value; }
+            }
+            public Zendabex.Core.Models.SnipRecord CellSnip
+            {
+                get { return cellSnip; }
+                set { cellSnip = value; }
+            }
+            public Zendabex.Core.Models.DocumentRecord CellDocument
+            {
+                get { return cellDocument; }
+                set { cellDocument = value; }
+            }
+        }
+        sealed class CandidateRow
+        {
+            Zendabex.Core.Models.MatchCandidate match;
+            Zendabex.Core.Models.DocumentRecord document;
+            public Zendabex.Core.Models.MatchCandidate Match
+            {
+                get { return match; }
+                set { match = value; }
+            }
+            public Zendabex.Core.Models.DocumentRecord Document
+            {
+                get { return document; }
+                set { document = value; }
+            }
+            /// <summary>
+            /// Throws if either Document or Match is unset.
+            /// </summary>
+            public string Summary
+            {
+                get
+                {
+                    return document.DisplayName + " " + match.PageNumber + ", " + match.Evidence;
+                }
+            }
+        }
+        [System.Serializable]
+        sealed class DelegateCache
+        {
+            public static Func<Zendabex.Core.Models.DocumentRecord, bool> IsIndexComplete;
+            public static Func<Zendabex.Core.Models.PageTextRecord, bool> HasPageText;
+            public static Func<string, VaultItem> ToDatabase;
+            public static Func<Zendabex.Core.Models.CellLinkRecord, IEnumerable<string>> SnipIdsOfLink;
+            public static Func<Zendabex.Core.Models.SnipRecord, KeyPair<string, string>> CellKeyOfSnip;
+            public static Func<Zendabex.Core.Models.SnipRecord, string> SnipIdOf;
+            public static Func<IGrouping<KeyPair<string, string>, Zendabex.Core.Models.SnipRecord>, Zendabex.Core.Models.CellLinkRecord> ToCellLink;
+            public static Func<Zendabex.Core.Models.DocumentRecord, ExportPanel.DocumentRow> ToDocumentRow;
+            public static Func<Zendabex.Core.Models.DocumentRecord, ExportPanel.DocumentRow> ToDocumentRowAlt;
+            public static Func<Zendabex.Core.Models.SnipRecord, string> DocumentIdOfSnip;
+            public static Func<IGrouping<string, Zendabex.Core.Models.SnipRecord>, string> CellKeyName;
+            public static Func<IGrouping<string, Zendabex.Core.Models.SnipRecord>, Zendabex.Core.Models.SnipRecord[]> SnipsOfGroup;
+            public static Func<ExportPanel.DocumentRow, string> RowDocumentName;
+            public static Func<string, bool> IsNotBlankName;
+            public static Func<string, bool> IsNotBlankSheet;
+            public static Func<string, bool> IsNotBlankAddress;
+            public static Func<Zendabex.Core.Models.SnipRecord, bool> IsSnipPresent;
+            public static Func<Zendabex.Core.Models.SnipRecord, bool> IsNotTypeThree;
+            public static Func<Zendabex.Core.Models.SnipRecord, bool> IsSnipTypeThree;
+            public static Func<Zendabex.Core.Models.SnipRecord, bool> IsNotNullSnip;
+            public static Func<Zendabex.Core.Models.SnipRecord, decimal> ExtractedDecimal;
+            public static Func<Zendabex.Core.Models.DocumentRecord, string> DocumentDisplayName;
+            public static Func<string, string> QuoteName;
+            public static Func<Zendabex.Core.Models.SnipRecord, bool> IsNotNullOrEmptySnip;
+            public static Func<Zendabex.Core.Models.SnipRecord, decimal> ExtractedDecimalAlt;
+            public static Func<PendingSnip, int> RowOfCell;
+            public static Func<PendingSnip, int> RowOfCellAlt;
+            public static Func<Zendabex.Core.Models.DocumentRecord, bool> IsIndexedDocument;
+            public static Func<Zendabex.Core.Models.DocumentRecord, DateTime> AddedAtOfDocument;
+            public static Func<Zendabex.Core.Models.DocumentRecord, string> DocumentTitle;
+            public static Func<string[], IReadOnlyList<string>> ToReadOnlyList;
+            public static Func<IReadOnlyList<Zendabex.Core.Models.MatchCandidate>, bool> IsSingleCandidate;
+            public static Func<Zendabex.Core.Models.DocumentRecord, string> DocumentIdName;
+            public static Func<string, bool> IsNotBlankKey;
+            public static Func<Zendabex.Core.Models.MatchCandidate, bool> IsNoCandidate;
+            public static Func<PendingSnip, bool> IsRowWithSnip;
+            public static Func<Zendabex.Core.Models.DocumentRecord, DateTime> AddedAtOfDocumentAlt;
+            public static Func<Zendabex.Core.Models.DocumentRecord, string> DocumentIdAlt;
+            public static Func<string[], IReadOnlyList<string>> ToReadOnlyListAlt;
+            public static Func<IReadOnlyList<Zendabex.Core.Models.MatchCandidate>, bool> IsSingleCandidateAlt;
+            public static Func<Zendabex.Core.Models.DocumentRecord, string> DocumentTitleAlt;
+            public static Func<PendingSnip, bool> IsRowWithSnipAlt;
+            public static Func<Zendabex.Core.Models.DocumentRecord, DateTime> ImportedOrAddedAt;
+            public static Func<Zendabex.Core.Models.DocumentRecord, bool> IsIndexedFlag;
+            public static Func<ExcelInterop.Range, int> ColumnOfRange;
+            public static Func<Zendabex.Core.Models.DocumentRecord, bool> IsPendingIndex;
+            public static Func<PendingSnip, ExcelInterop.Range> RangeOfRow;
+            public static Func<PendingSnip, ExcelInterop.Range> RangeOfRowAlt;
+            public static Func<PendingSnip, Zendabex.Core.Models.SnipRecord> SnipOfRow;
+            public static Func<Zendabex.Core.Models.WordRecord, int> LineOfWord;
+            public static Func<Zendabex.Core.Models.WordRecord, string> TextOfWord;
+            public static Func<IGrouping<int, Zendabex.Core.Models.WordRecord>, string> JoinedLineText;
+            public static Func<Zendabex.Core.Models.SnipRecord, bool> HasSnip;
+            public static readonly DelegateCache DelegateSource = new DelegateCache();
+
+            internal bool IsIndexedDocument2(Zendabex.Core.Models.DocumentRecord e)
+            {
+                // A document counts as indexed only when indexing finished with no error recorded.
+                return e.IndexComplete && string.IsNullOrEmpty(e.IndexError);
+            }
+            internal bool HasText(Zendabex.Core.Models.PageTextRecord e)
+            {
+                return !string.IsNullOrWhiteSpace(e.Text);
+            }
+            internal VaultItem ToDatabase2(string e)
+            {
+                var item = new VaultItem();
+                item.SetKey(e);
+                item.SetLabel(e);
+                return item;
+            }
+            internal IEnumerable<string> SnipIdsOfCell(Zendabex.Core.Models.CellLinkRecord e)
+            {
+                return e.SnipIds;
+            }
+            internal KeyPair<string, string> CellKeyOfSnip2(Zendabex.Core.Models.SnipRecord e)
+            {
+                return new KeyPair<string, string>(e.WorksheetName, e.CellAddress);
+            }
+            internal Zendabex.Core.Models.CellLinkRecord CellLinkFromGroup(IGrouping<KeyPair<string, string>, Zendabex.Core.Models.SnipRecord> e)
+            {
+                // One link per worksheet and cell pair, keeping the ids of every snip grouped
+                // under that pair in group order.
+                return new Zendabex.Core.Models.CellLinkRecord
+                {
+                    WorksheetName = e.Key.GetFirst(),
+                    CellAddress = e.Key.GetSecond(),
+                    SnipIds = e.Select(snip => snip.Id).ToList()
+                };
+            }
+            internal string SnipId(Zendabex.Core.Models.SnipRecord e)
+            {
+                return e.Id;
+            }
+            internal ExportPanel.DocumentRow DocumentRow(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return new ExportPanel.DocumentRow { Document = e };
+            }
+            internal ExportPanel.DocumentRow DocumentRowAlt(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return new ExportPanel.DocumentRow { Document = e };
+            }
+            internal string SnipDocumentId(Zendabex.Core.Models.SnipRecord e)
+            {
+                return e.DocumentId;
+            }
+            internal string CellLinkFromGroup(IGrouping<string, Zendabex.Core.Models.SnipRecord> e)
+            {
+                return e.Key;
+            }
+            internal Zendabex.Core.Models.SnipRecord[] GroupSnips(IGrouping<string, Zendabex.Core.Models.SnipRecord> e)
+            {
+                return e.ToArray();
+            }
+            internal string DocumentIdOfRow(ExportPanel.DocumentRow e)
+            {
+                return e.Document.Id;
+            }
+            internal bool HasNonBlankText(string e)
+            {
+                return !string.IsNullOrWhiteSpace(e);
+            }
+            internal bool HasNonBlankTextAlt(string e)
+            {
+                return !string.IsNullOrWhiteSpace(e);
+            }
+            internal bool HasNonEmptyText(string e)
+            {
+                // Unlike the whitespace checks above, this counts a string of spaces as text and
+                // throws on null.
+                return e.Length > 0;
+            }
+            internal bool HasSnipValue(Zendabex.Core.Models.SnipRecord e)
+            {
+                return e != null;
+            }
+            internal bool IsSnipTypeThreeCheck(Zendabex.Core.Models.SnipRecord e)
+            {
+                return e.Type == Zendabex.Core.Models.SnipType.Diff;
+            }
+            internal bool IsNotSnipTypeThree(Zendabex.Core.Models.SnipRecord e)
+            {
+                // A null snip counts as not Diff here, while IsSnipTypeThreeCheck throws on null.
+                return e == null || e.Type != Zendabex.Core.Models.SnipType.Diff;
+            }
+            internal bool IsNotSnipTypeThreeAlt(Zendabex.Core.Models.SnipRecord e)
+            {
+                return e == null || e.Type != Zendabex.Core.Models.SnipType.Diff;
+            }
+            internal decimal ParseExtractedValue(Zendabex.Core.Models.SnipRecord e)
+            {
+                // Parsing uses the invariant culture, so the stored value must use '.' as its
+                // decimal point whatever the user's locale. A null or non-numeric value throws.
+                return decimal.Parse(e.ExtractedValue, CultureInfo.InvariantCulture);
+            }
+            internal string DocumentIdCheck(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.Id;
+            }
+            internal string PrefixedName(string e)
+            {
+                return
+                    "\n" + e;
+            }
+            internal bool IsSnipTypeThreeNonNull(Zendabex.Core.Models.SnipRecord e)
+            {
+                return e != null && e.Type == Zendabex.Core.Models.SnipType.Diff;
+            }
+            internal decimal ParseExtractedValueAlt(Zendabex.Core.Models.SnipRecord e)
+            {
+                return decimal.Parse(e.ExtractedValue, CultureInfo.InvariantCulture);
+            }
+            internal int RowOfExportRow(PendingSnip e)
+            {
+                return e.CellRange.Row;
+            }
+            internal int RowOfExportRowAlt(PendingSnip e)
+            {
+                return e.CellRange.Row;
+            }
+            internal bool IsIndexCompleteNoError(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.IndexComplete && string.IsNullOrEmpty(e.IndexError);
+            }
+            internal DateTime AddedAtOfRecord(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.AddedAtUtc;
+            }
+            internal string DocumentIdOfRecord(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.Id;
+            }
+            internal IReadOnlyList<string> AsReadOnlyList(string[] e)
+            {
+                return e;
+            }
+            internal bool IsSingleMatch(IReadOnlyList<Zendabex.Core.Models.MatchCandidate> e)
+            {
+                return e.Count == 1;
+            }
+            internal string DocumentIdOfRecordAlt(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.Id;
+            }
+            internal bool HasNonBlankTextThird(string e)
+            {
+                return !string.IsNullOrWhiteSpace(e);
+            }
+            internal bool IsNullMatch(Zendabex.Core.Models.MatchCandidate e)
+            {
+                return e == null;
+            }
+            internal bool IsCellInExport(PendingSnip e)
+            {
+                return SnipCellWriter.HasSnipContent(e.CellRange);
+            }
+            internal DateTime AddedAtOfRecordAlt(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.AddedAtUtc;
+            }
+            internal string DocumentIdOfRecordThird(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.Id;
+            }
+            internal IReadOnlyList<string> AsReadOnlyListAlt(string[] e)
+            {
+                return e;
+            }
+            internal bool IsSingleMatchAlt(IReadOnlyList<Zendabex.Core.Models.MatchCandidate> e)
+            {
+                return e.Count == 1;
+            }
+            internal string DocumentIdOfRecordFourth(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.Id;
+            }
+            internal bool IsCellInExportAlt(PendingSnip e)
+            {
+                return SnipCellWriter.HasSnipContent(e.CellRange);
+            }
+            internal DateTime LastImportedOrAdded(Zendabex.Core.Models.DocumentRecord e)
+            {
+                // A LastImportedAtUtc left at its default is treated as never imported, and
+                // AddedAtUtc is used instead.
+                return e.LastImportedAtUtc == default
+                    ? e.AddedAtUtc
+                    : e.LastImportedAtUtc;
+            }
+            internal bool IsIndexComplete2(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.IndexComplete;
+            }
+            internal int ColumnOfRange2(ExcelInterop.Range e)
+            {
+                return e.Column;
+            }
+            internal bool IsPendingIndexNoError(Zendabex.Core.Models.DocumentRecord e)
+            {
+                // Pending means not finished and no error; documents that failed are left out, so
+                // they are not picked up again as pending.
+                return !e.IndexComplete && string.IsNullOrEmpty(e.IndexError);
+            }
+            internal ExcelInterop.Range RangeOfExportRow(PendingSnip e)
+            {
+                return e.CellRange;
+            }
+            internal ExcelInterop.Range RangeOfExportRowAlt(PendingSnip e)
+            {
+                return e.CellRange;
+            }
+            internal Zendabex.Core.Models.SnipRecord SnipOfExportRow(PendingSnip e)
+            {
+                return e.CellSnip;
+            }
+            internal string ValueOfGeneratedItem(GridSupport.CellInfo e)
+            {
+                return e.GetValue();
+            }
+            internal int LineOfWordRecord(Zendabex.Core.Models.WordRecord e)
+            {
+                return e.Line;
+            }
+            internal string CellLinkFromGroup(IGrouping<int, Zendabex.Core.Models.WordRecord> e)
+            {
+                // Joins the words of one line with single spaces, in the order the group yields
+                // them.
+                return string.Join(
+                    " ",
+                    e.Select(w => w.Text)
+                );
+            }
+            internal string TextOfWordRecord(Zendabex.Core.Models.WordRecord e)
+            {
+                return e.Text;
+            }
+            internal bool HasSnipNonNull(Zendabex.Core.Models.SnipRecord e)
+            {
+                return e != null;
+            }
+        }
+        sealed class DocumentTitleFilter
+        {
+            public string title;
+            public List<Zendabex.Core.Models.DocumentRecord> documents;
+            internal bool MatchesTitle(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.Id == title;
+            }
+            internal bool IsOtherDocument(Zendabex.Core.Models.DocumentRecord e, int @as)
+            {
+                // Compares by reference, so an equal but separate record at that index still
+                // counts as another document.
+                return !ReferenceEquals(e, documents[@as]);
+            }
+        }
+        sealed class DocumentIdFilter2
+        {
+            public string documentId;
+            internal bool MatchesDocumentId(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.Id == documentId;
+            }
+            internal bool MatchesDocumentIdAlt(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.Id == documentId;
+            }
+        }
+        sealed class DatabaseNameFilter
+        {
+            public string databaseName;
+            internal bool MatchesDatabaseName(VaultItem e)
+            {
+                return e.GetKey() == databaseName;
+            }
+        }
+        sealed class ExtractionJob
+        {
+            public bool useAllDocuments;
+            public List<Zendabex.Core.Models.DocumentRecord> documents;
+            public ExportPanel panel;
+            public bool isSnippetRun;
+            public PageIndexer extractor;
+            public CancellationToken cancellation;
+            public bool forceRefresh;
+            public Func<Zendabex.Core.Models.DocumentRecord, bool> documentFilter;
+            public Action<string, int, int> progressReporter;
+            internal List<string> Run()
+            {
+                var stopwatch = Stopwatch.StartNew();
+                // When not every document is included, the filter keeps only documents the store
+                // reports as out of date. The filter delegate is created on first use and cached
+                // in the field.
+                var pending =
+                    useAllDocuments
+                    ? documents
+                    : documents.Where(documentFilter ?? (documentFilter = IsIndexedForJob))
+                        .ToList();
+                ErrorLogger.Log(
+                    "\n"
+                    + documents.Count
+                    + "\n"
+                    + isSnippetRun,
+                    null);
+                // The finally block logs the elapsed time even when indexing throws or is
+                // cancelled.
+                try
+                {
+                    return extractor.IndexProjectDocuments(
+                        panel.documentSession.GetProject(),
+                        progressReporter ?? (progressReporter = ReportProgress),
+                        cancellation,
+                        pending,
+                        forceRefresh,
+                        useAllDocuments,
+                        isSnippetRun);
+                }
+                finally
+                {
+                    ErrorLogger.Log(
+                        "\n"
+                        + stopwatch.ElapsedMilliseconds,
+                        null);
+                }
+            }
+            internal bool IsIndexedForJob(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return !panel.documentSession.GetStore().IsUpToDate(e);
+            }
+            internal void ReportProgress(string e, int @as, int by)
+            {
+                panel.PostStatus(
+                    (isSnippetRun == true ? "" : "Fehler bei ")
+                    + "" + e
+                    + "" + @as + "/" + by
+                    + "" + extractor.GetMaxDegree() + "");
+            }
+        }
+        sealed class PageFinder
+        {
+            public int pageNumber;
+            internal bool MatchesPageNumber(Zendabex.Core.Models.PageTextRecord e)
+            {
+                return e.PageNumber == pageNumber;
+            }
+        }
+        sealed class RectFilter
+        {
+            public RectangleF bounds;
+            internal bool IsWordInBounds(Zendabex.Core.Models.WordRecord e)
+            {
+                // A word belongs to the area when its centre point lies inside the bounds, edges
+                // included; a word half outside still counts if its middle is inside.
+                return e.X + (e.Width / 2d) >= bounds.Left
+                    && e.X + (e.Width / 2d) <= bounds.Right
+                    && e.Y + (e.Height / 2d) >= bounds.Top
+                    && e.Y + (e.Height / 2d) <= bounds.Bottom;
+            }
+            internal Zendabex.Core.Models.WordRecord ToRelativeWord(Zendabex.Core.Models.WordRecord e)
+            {
+                // Maps a word into coordinates relative to the bounds, as fractions of the bounds'
+                // width and height. The word's extent is clipped to the bounds before scaling, so
+                // a word sticking out past an edge keeps only its inside part. Example: bounds
+                // X=100, Width=200 and a word at X=250, Width=100 give relative X 0.75 and
+                // relative width (300/200 - 250/200) = 0.25, since its right edge is clipped from
+                // 350 down to 300.
+                return new Zendabex.Core.Models.WordRecord
+                {
+                    Text = e.Text,
+                    Line = e.Line,
+                    X = Math.Max(0d, (e.X - bounds.X) / bounds.Width),
+                    Y = Math.Max(0d, (e.Y - bounds.Y) / bounds.Height),
+                    Width = (Math.Min(e.X + e.Width, bounds.Right) / bounds.Width) - (Math.Max(e.X, bounds.Left) / bounds.Width),
+                    Height = (Math.Min(e.Y + e.Height, bounds.Bottom) / bounds.Height) - (Math.Max(e.Y, bounds.Top) / bounds.Height),
+                    Confidence = e.Confidence
+                };
+            }
+        }
+        sealed class SnipIdFilter
+        {
+            public string snipId;
+            internal bool MatchesSnipId(Zendabex.Core.Models.SnipRecord e)
+            {
+                return e.Id == snipId;
+            }
+        }
+        sealed class SnipDocumentFilter
+        {
+            public Zendabex.Core.Models.SnipRecord snip;
+            internal bool MatchesSnipDocument(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.Id == snip.DocumentId;
+            }
+        }
+        sealed class DbKeyFilter
+        {
+            public DocumentIdPicker options;
+            internal bool MatchesDbKey(VaultItem e)
+            {
+                return e.GetKey() == options.GetCurrentNodeKey();
+            }
+        }
+        sealed class FolderImportContext
+        {
+            public string rootFolder;
+            public string outputFolder;
+            internal string ToOutputFolder(string e)
+            {
+                // Takes the part of the file's folder below the root folder. This assumes the file
+                // lies under rootFolder; a path shorter than the trimmed root makes Substring
+                // throw.
+                var nu = Path.GetDirectoryName(e)
+                    .Substring(rootFolder.TrimEnd(Path.DirectorySeparatorChar).Length)
+                    .Trim(Path.DirectorySeparatorChar);
+                // A file directly in the root goes to outputFolder. For a deeper file the same
+                // marker text is put in front of the relative path and replaces each separator, so
+                // the nested levels end up in a single folder name instead of subfolders.
+                return
+                    string.IsNullOrWhiteSpace(nu) == false
+                    ? outputFolder + "Anhang: Quelldateien" + nu.Replace(Path.DirectorySeparatorChar.ToString(), "Anhang: Quelldateien")
+                    : outputFolder;
+            }
+        }
+        sealed class ReportSaveRunner
+        {
+            public ExportPanel panel;
+            public SaveFileDialog saveDialog;
+            internal void Save()
+            {
+                GridSupport.VaultImporter.Import(panel.documentSession.GetStore(), panel.documentSession.GetProject(), saveDialog.FileName, panel.cancellationSource.Token);
+            }
+        }
+        sealed class LinkCollector
+        {
+            public System.Collections.Generic.HashSet<string> excludedIds;
+            public System.Collections.Generic.HashSet<string> excludedKeys;
+            public System.Func<string, bool> keyFilter;
+            internal bool IsNotExcludedSnip(Zendabex.Core.Models.SnipRecord e)
+            {
+                return !excludedIds.Contains(e.Id);
+            }
+            internal bool IsNotExcludedKey(string e)
+            {
+                return !excludedKeys.Contains(e);
+            }
+        }
+        sealed class CellLinkState
+        {
+            public System.Collections.Generic.List<string> snipIds;
+            public System.Func<Zendabex.Core.Models.SnipRecord, bool> snipPredicate;
+            internal bool IsListedSnip(Zendabex.Core.Models.SnipRecord e)
+            {
+                return snipIds.Contains(e.Id);
+            }
+        }
+        sealed class SnipLinkState
+        {
+            public Zendabex.Core.Models.SnipRecord snip;
+            internal bool IsSnipOwner(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.Id == snip.DocumentId;
+            }
+        }
+        sealed class ExportFolderWriter
+        {
+            public ExportPanel panel;
+            public System.Collections.Generic.List<DocumentRow> rows;
+            public System.Threading.CancellationToken cancellation;
+            public string baseFolder;
+            public System.Collections.Generic.Dictionary<string, Zendabex.Core.Models.SnipRecord[]> snipsByDocument;
+            internal System.Collections.Generic.List<string> WriteFolders()
+            {
+                var errors = new System.Collections.Generic.List<string>();
+                // Documents are written one at a time. A failure in one document is recorded and
+                // the loop moves on, so one bad file never stops the rest of the export.
+                foreach (var item in rows)
+                {
+                    // Cancellation is checked before each document, so a cancel request stops the
+                    // loop between files.
+                    cancellation.ThrowIfCancellationRequested();
+                    var document = item.Document;
+                    // A row's Note, when present, names the subfolder under baseFolder; an empty
+                    // Note writes into baseFolder itself.
+                    var outputFolder = string.IsNullOrEmpty(item.Note)
+                        ? baseFolder
+                        : Path.Combine(baseFolder, item.Note);
+                    try
+                    {
+                        Directory.CreateDirectory(outputFolder);
+                        // A unique path keeps documents with the same display name from
+                        // overwriting each other in the same folder.
+                        var outputPath = UniqueFilePath(outputFolder, document.DisplayName);
+                        // A document with no snips is still exported, with an empty snip array.
+                        if (!snipsByDocument.TryGetValue(document.Id, out var documentSnips))
+                        {
+                            documentSnips = new Zendabex.Core.Models.SnipRecord[0];
+                        }
+
+                        SnipWriter.Export(
+                            panel.documentSession.GetStore().GetFilePath(document),
+                            document,
+                            documentSnips,
+                            outputPath,
+                            cancellation);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        throw;
+                    }
+                    catch (Exception ex)
+                    {
+                        // The error names the document by the same relative path it would have had
+                        // in the output, so the message matches the folder layout.
+                        var relativePath = string.IsNullOrEmpty(item.Note)
+                            ? document.DisplayName
+                            : item.Note + Path.DirectorySeparatorChar + document.DisplayName;
+                        errors.Add(relativePath + ": " + ex.Message);
+                    }
+
+                    // Status is posted after every document, whether it succeeded or failed.
+                    panel.PostStatus("Anhang: " + document.DisplayName);
+                }
+                return errors;
+            }
+        }
+        sealed class CategoryMatch
+        {
+            public string worksheetName;
+            internal bool MatchesWorksheet(string e)
+            {
+                return e.Length > 0
+                    && GridSupport.CategoryLookup.IsMatch(worksheetName, e);
+            }
+        }
+        sealed class ExportContext
+        {
+            public ExportPanel panel;
+            public string fileName;
+            internal void SaveWorkbook()
+            {
+                GridSupport.WorkbookExporter.Export(panel.documentSession.GetStore(), panel.documentSession.GetProject(), fileName, panel.cancellationSource.Token);
+            }
+        }
+        sealed class SnipIdMatcher
+        {
+            public string snipId;
+            internal bool MatchesSnipIdValue(Zendabex.Core.Models.SnipRecord e)
+            {
+                return e.Id == snipId;
+            }
+        }
+        sealed class RangeSnipMatcher
+        {
+            public ExportPanel panel;
+            public Zendabex.Core.Models.SnipRecord snip;
+            internal bool RangeHasSnip(ExcelInterop.Range e)
+            {
+                // The snip is matched against the cell's tag list by id.
+                return panel.cellLinker.GetTags(e).Contains(snip.Id);
+            }
+            internal bool RangeDocumentMatches(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.Id == snip.DocumentId;
+            }
+        }
+        sealed class CommentEditorContext
+        {
+            public ExportPanel panel;
+            public Zendabex.Core.Models.DocumentComment comment;
+            public BorderlessDialog dialog;
+            public System.Drawing.Font previewFont;
+            public System.Windows.Forms.NumericUpDown sizeInput;
+            public System.Windows.Forms.TextBox textBox;
+            public System.Action onApply;
+            public System.Windows.Forms.NumericUpDown widthInput;
+            public System.Windows.Forms.NumericUpDown heightInput;
+            internal void UpdatePreviewFont()
+            {
+                System.Drawing.Font e = previewFont;
+                // A new preview font is made before the old one is disposed, so the text box never
+                // points at a disposed font. On the first call there is no old font to dispose.
+                previewFont =
+                    new System.Drawing.Font(
+                        "Segoe UI",
+                        (float)sizeInput.Value);
+                textBox.Font = previewFont;
+                if (e == null)
+                {
+                    return;
+                }
+                e.Dispose();
+            }
+            internal void ApplyClicked(object e, System.EventArgs @as)
+            {
+                onApply();
+            }
+            internal void DialogShown(object e, System.EventArgs @as)
+            {
+                textBox.Focus();
+            }
+            internal void ValidateOnClose(object e, System.Windows.Forms.FormClosingEventArgs @as)
+            {
+                // Checks run only when the dialog is closing with OK; cancelling closes with no
+                // checks.
+                if (dialog.DialogResult != System.Windows.Forms.DialogResult.OK)
+                {
+                    return;
+                }
+                try
+                {
+                    if (string.IsNullOrWhiteSpace(textBox.Text))
+                    {
+                        // Blank text is rejected by throwing, so it is handled by the same catch
+                        // that cancels the close and shows the message.
+                        throw new System.InvalidOperationException(
+                            "");
+                    }
+                    // Width and height are entered as percentages and passed as fractions; 50
+                    // becomes 0.5.
+                    var suggestedBounds =
+                        panel.candidateList.FitCommentBounds(
+                            new System.Drawing.RectangleF(
+                                (float)comment.X,
+                                (float)comment.Y,
+                                (float)widthInput.Value / 100f,
+                                (float)heightInput.Value / 100f),
+                            textBox.Text,
+                            (double)sizeInput.Value);
+                    // The height suggested for the text is written back into the input, clamped to
+                    // the input's range, because setting a value outside Minimum..Maximum would
+                    // throw.
+                    heightInput.Value = Math.Min(
+                        heightInput.Maximum,
+                        Math.Max(heightInput.Minimum, (decimal)suggestedBounds.Height * 100m));
+                }
+                catch (System.Exception ex)
+                {
+                    // Setting Cancel keeps the dialog open so the user can correct the input after
+                    // seeing the message.
+                    @as.Cancel = true;
+                    MessageBoxHelper.ShowMessage(
+                        dialog,
+                        ex.Message,
+                        "Hinweis",
+                        System.Windows.Forms.MessageBoxButtons.OK,
+                        System.Windows.Forms.MessageBoxIcon.Information
+                    );
+                }
+            }
+        }
+        sealed class CommentIdFilter
+        {
+            public string commentId;
+            internal bool MatchesCommentId(Zendabex.Core.Models.DocumentComment e)
+            {
+                return e.Id == commentId;
+            }
+        }
+        sealed class CommentIdLookup
+        {
+            public string commentId;
+            internal bool IsLookedUpComment(Zendabex.Core.Models.DocumentComment e)
+            {
+                return e.Id == commentId;
+            }
+        }
+        sealed class SnipRangeResolver
+        {
+            public string snipId;
+            public Zendabex.Core.Models.SnipRecord snip;
+            public ExportPanel panel;
+            public RectangleF bounds;
+            public Zendabex.Core.Models.DocumentRecord document;
+            public Func<string, Zendabex.Core.Models.SnipRecord> snipLookup;
+            internal bool MatchesSnipId(Zendabex.Core.Models.SnipRecord e)
+            {
+                return e.Id == snipId;
+            }
+            internal bool MatchesSnipDocument(Zendabex.Core.Models.DocumentRecord e)
+            {
+                return e.Id == snip.DocumentId;
+            }
+            internal bool RangeHasSnipId(ExcelInterop.Range e)
+            {
+                return panel.cellLinker.GetTags(e).Contains(snipId);
+            }
+            internal bool RangeMatchesSnip(ExcelInterop.Range e)
+            {
+                return panel.MatchesSnip(e, snip);
+            }
+            internal Zendabex.Core.Models.SnipRecord FindSnipById(string e)
+            {
+                return panel.documentSession.GetProject().Snips.FirstOrDefault(s => s.Id == e);
+            }
+        }
+        sealed class PageContext
+        {
+            public System.Collections.Generic.List<ExcelInterop.Range> ranges;
+            public SnipRangeResolver resolver;
+            internal void WriteSnipToCells(Zendabex.Core.Models.SnipRecord e)
+            {
+                foreach (var range in ranges)
+                {
+                    var oldSnips =
+                        resolver.panel.cellLinker.GetTags(range)
+                            .Select(resolver.snipLookup ?? (resolver.snipLookup = resolver.FindSnipById))
+                            .Where(snip => snip != null)
+                            .ToList();
+                    resolver.panel.cellLinker.WriteSnipCell(range, e, resolver.document, true);
+                    // Only a Diff snip can turn a cell into a formula; every other type keeps the
+                    // value the writer put there.
+                    if (e.Type != Zendabex.Core.Models.SnipType.Diff)
+                    {
+                        continue;
+                    }
+
+                    // The formula is rebuilt only when every earlier snip on the cell is also a
+                    // Diff; a mix leaves the written value as it is. An empty old list passes All,
+                    // so a first Diff snip on a bare cell also gets a formula, built from no
+                    // snips.
+                    if (oldSnips.All(snip => snip.Type == Zendabex.Core.Models.SnipType.Diff))
+                    {
+                        range.Formula = GridSupport.CellAggregator.BuildFormula(oldSnips);
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,309 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using App.Dialogs;
+using App.Strings;
+using Zendabex.Core.Models;
+using Range = Microsoft.Office.Interop.Excel.Range;
+
+namespace ZendaBex.Excel
+{
+  internal sealed partial class ExportPanel : UserControl
+  {
+    /// <summary>
+    /// A null sheetNames opens the selection dialog; otherwise documents are chosen from the named
+    /// sheets. Nothing happens while the session is busy or when the selection is empty.
+    /// </summary>
+    private async void SyncLinksAsync(string[] sheetNames)
+    {
+      if (documentSession.IsBusy())
+        return;
+      try
+      {
+        PrepareContext(true);
+        List<DocumentRecord> selectedDocuments = sheetNames == null ? null : GridSupport.DocumentQuery.FindDocuments(documentSession.GetProjectState(), (string) null, (IEnumerable<string>) sheetNames);
+        if (selectedDocuments == null)
+        {
+          using (DocumentSelectionDialog documentSelectionDialog = new DocumentSelectionDialog(documentSession.GetProjectState(), (documentPicker.DatabaseCombo.SelectedItem as VaultItem)?.GetKey(), null))
+          {
+            if (documentSelectionDialog.ShowDialog((IWin32Window) this) != DialogResult.OK)
+              return;
+            selectedDocuments = documentSelectionDialog.GetCheckedDocuments();
+          }
+        }
+        // Returning here, before StartOperation, still runs EndOperation in the finally block.
+        if (selectedDocuments.Count == 0)
+          return;
+        StartOperation();
+        string text = AppSettings.Load().GetIndexFolder();
+        if (text == null)
+          text = StringTable.DefaultIndexFolder();
+        string targetFolder = text.Trim();
+        // A custom index folder without the OCR runtime is reported in the status bar, and the
+        // method then waits on cancellation work before scanning goes ahead.
+        if (!targetFolder.Equals(StringTable.DefaultIndexFolder(), StringComparison.OrdinalIgnoreCase) && !OcrRuntime.IsInstalled())
+        {
+          SetStatus(StringTable.LookupString793() + targetFolder + StringTable.LookupString794());
+          await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(ObserveCancellation)), (Control) this);
+        }
+        SetStatus(StringTable.LookupString795() + targetFolder + StringTable.LookupString796());
+        List<string> result = await ControlAwaitExtensions.AwaitOnForm<List<string>>(ScanDocumentsAsync((IEnumerable<DocumentRecord>) selectedDocuments, true, false, true), (Control) this);
+        RefreshDocuments((string) null);
+        // The status line shows how many of the selected documents are now indexed out of the
+        // total selected.
+        SetStatus(StringTable.LookupString797() + selectedDocuments.Count(DelegateCache.DelegateSource.IsIndexedDocument2).ToString() + StringTable.CountSeparator() + selectedDocuments.Count.ToString() + StringTable.LookupString798());
+        // Warnings from the scan are listed one per line in a single message, and only when at
+        // least one warning was returned.
+        if (result.Count > 0)
+          MessageBoxHelper.ShowMessage((IWin32Window) this, string.Join(StringTable.LineBreak(), (IEnumerable<string>) result), StringTable.LookupString799(), MessageBoxButtons.OK, MessageBoxIcon.None);
+      }
+      catch (OperationCanceledException)
+      {
+        SetStatus(StringTable.LookupString800());
+      }
+      catch (Exception ex)
+      {
+        ShowError(ex);
+      }
+      finally
+      {
+        EndOperation();
+      }
+    }
+
+    private async void IndexConfiguredFolderAsync()
+    {
+      if (documentSession.IsBusy())
+        return;
+      try
+      {
+        PrepareContext(true);
+        StartOperation();
+        List<string> result = await ControlAwaitExtensions.AwaitOnForm<List<string>>(ScanDocumentsAsync((IEnumerable<DocumentRecord>) GetDocumentsForSelection().ToList<DocumentRecord>(), true, false, true), (Control) this);
+        RefreshDocuments((string) null);
+        SetStatus(result.Count == 0 ? StringTable.LookupString802() : result.Count.ToString() + StringTable.LookupString801());
+        if (result.Count > 0)
+          MessageBoxHelper.ShowMessage((IWin32Window) this, string.Join(StringTable.LineBreak(), (IEnumerable<string>) result), StringTable.LookupString803(), MessageBoxButtons.OK, MessageBoxIcon.None);
+      }
+      catch (OperationCanceledException)
+      {
+        SetStatus(StringTable.LookupString804());
+      }
+      catch (Exception ex)
+      {
+        ShowError(ex);
+      }
+      finally
+      {
+        EndOperation();
+      }
+    }
+
+    private async void RenewAndReindexCurrentSnipAsync()
+    {
+      // EndOperation is called only after StartOperation has run; the early returns for a missing
+      // or already indexed document skip both.
+      bool indexStarted = false;
+      try
+      {
+        DocumentScanRunner scanRunner = new DocumentScanRunner();
+        scanRunner.Owner = this;
+        PrepareContext(true);
+        scanRunner.Document = SelectedDocument();
+        if (scanRunner.Document == null)
+          return;
+        string indexMode = AppSettings.Load().GetIndexMode() ?? StringTable.DefaultIndexMode();
+        bool isIndexed = documentSession.GetIndexStore().IsIndexed(scanRunner.Document);
+        // In the skip mode, any indexed document is left alone. In the default mode, an indexed
+        // document is left alone only when at least one page has text.
+        if (indexMode == StringTable.SkipIndexedMode() && isIndexed)
+        {
+          SetStatus(StringTable.LookupString805());
+          return;
+        }
+        if (indexMode == StringTable.DefaultIndexMode() && isIndexed)
+        {
+          bool hasText = false;
+          try
+          {
+            hasText = ((IEnumerable<PageTextRecord>) scanRunner.Document.IndexedPages).Any<PageTextRecord>(DelegateCache.DelegateSource.HasText);
+          }
+          finally
+          {
+            // The index is released even if reading the pages throws.
+            scanRunner.Document.ReleaseIndex();
+          }
+          if (hasText)
+          {
+            SetStatus(StringTable.LookupString806());
+            return;
+          }
+        }
+        StartOperation();
+        indexStarted = true;
+        string text = AppSettings.Load().GetIndexFolder();
+        if (text == null)
+          text = StringTable.DefaultIndexFolder();
+        string sourceName = text.Trim();
+        if (!sourceName.Equals(StringTable.DefaultIndexFolder(), StringComparison.OrdinalIgnoreCase) && !OcrRuntime.IsInstalled())
+        {
+          SetStatus(StringTable.LookupString793() + sourceName + StringTable.LookupString794());
+          await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(ObserveCancellationToken)), (Control) this);
+        }
+        SetStatus(StringTable.LookupString795() + sourceName + StringTable.LookupString807());
+        await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(scanRunner.RunScan)), (Control) this);
+        RefreshDocuments((string) null);
+        documentSession.SaveState();
+        SetStatus(StringTable.LookupString808());
+      }
+      catch (OperationCanceledException)
+      {
+        SetStatus(StringTable.LookupString809());
+      }
+      catch (Exception ex)
+      {
+        ShowError(ex);
+      }
+      finally
+      {
+        if (indexStarted)
+          EndOperation();
+      }
+    }
+
+    /// <summary>
+    /// Text is re-read for the snip's region and written to every cell range tagged with the snip
+    /// id; if anything fails after the cells have been captured, the captured snapshots are
+    /// restored.
+    /// </summary>
+    private async void MoveCommentAsync(string snipId, RectangleF bounds)
+    {
+      SnipRangeResolver resolver = new SnipRangeResolver();
+      resolver.snipId = snipId;
+      resolver.panel = this;
+      resolver.bounds = bounds;
+      if (documentSession.IsBusy())
+        return;
+      List<SnipCellWriter.RangeSnapshot> exports = new List<SnipCellWriter.RangeSnapshot>();
+      bool priorEventsEnabled = true;
+      resolver.snip = null;
+      resolver.document = null;
+      try
+      {
+        PageContext exportContext = new PageContext();
+        exportContext.resolver = resolver;
+        ErrorLogger.Log(StringTable.LookupString810(), (Exception) null);
+        // The earlier event setting is read before anything else can fail, so the finally block
+        // restores the same value it found.
+        priorEventsEnabled = excelApp.EnableEvents;
+        PrepareContext(true);
+        exportContext.resolver.snip = ((IEnumerable<SnipRecord>) documentSession.GetProjectState().Snips).FirstOrDefault<SnipRecord>(exportContext.resolver.MatchesSnipId);
+        exportContext.resolver.document = exportContext.resolver.snip == null ? null : ((IEnumerable<DocumentRecord>) documentSession.GetProjectState().Documents).FirstOrDefault<DocumentRecord>(exportContext.resolver.MatchesSnipDocument);
+        if (exportContext.resolver.document == null)
+          return;
+        exportContext.ranges = ((IEnumerable<Range>) cellLinker.GetTaggedRanges(workbook)).Where<Range>(exportContext.resolver.RangeHasSnipId).ToList<Range>();
+        // Each range is checked before any text is loaded or any cell is changed, so a range that
+        // cannot be written stops the update early.
+        foreach (Range range in exportContext.ranges)
+          SnipCellWriter.ValidateWritable(range);
+        // When a tagged range already matches this snip, nothing is overwritten unless the user
+        // answers Yes.
+        if (exportContext.ranges.Any<Range>(exportContext.resolver.RangeMatchesSnip) && MessageBoxHelper.ShowMessage((IWin32Window) this, StringTable.LookupString811(), StringTable.LookupString812(), MessageBoxButtons.YesNo, MessageBoxIcon.None) != DialogResult.Yes)
+          return;
+        StartOperation();
+        SetStatus(StringTable.LookupString813());
+        PageTextRecord pageText = FindPageText(exportContext.resolver.document, exportContext.resolver.snip.PageNumber, exportContext.resolver.bounds);
+        // When no text is held for the page, the page text is loaded and cropped to the bounds; if
+        // that still yields nothing, the page is loaded in batch mode as a last attempt.
+        if (pageText == null)
+        {
+          PageTextLookup pageTextLookup = new PageTextLookup();
+          pageTextLookup.Context = exportContext;
+          pageTextLookup.DocumentId = candidateList.GetSelectedDocumentId();
+          PageTextRecord loadedText = await ControlAwaitExtensions.AwaitOnForm<PageTextRecord>(Task.Run<PageTextRecord>(new Func<PageTextRecord>(pageTextLookup.LoadPageText)), (Control) this);
+          // Checked after the background load, because that load receives no token and cannot stop
+          // itself.
+          cancellationSource.Token.ThrowIfCancellationRequested();
+          pageText = CropPageText(loadedText, pageTextLookup.Context.resolver.bounds);
+        }
+        if (pageText == null)
+        {
+          PageTextLoader pageTextLoader = new PageTextLoader() { Context = exportContext };
+          SetStatus(StringTable.LookupString814());
+          pageTextLoader.DocumentId = candidateList.GetSelectedDocumentId();
+          pageTextLoader.Token = cancellationSource.Token;
+          pageTextLoader.PageNumber = pageTextLoader.Context.resolver.snip.PageNumber;
+          pageText = await ControlAwaitExtensions.AwaitOnForm<PageTextRecord>(Task.Run<PageTextRecord>(new Func<PageTextRecord>(pageTextLoader.LoadPageTextBatch)), (Control) this);
+        }
+        // Table snips take their text from GetPageText; all other types use the record's Text as
+        // it is.
+        string snipText = exportContext.resolver.snip.Type == SnipType.Table ? GetPageText(pageText) : pageText.Text;
+        cancellationSource.Token.ThrowIfCancellationRequested();
+        EnsureActiveWorkbook();
+        // Snapshots are taken immediately before the write, after every await, so a restore puts
+        // back what the cells held at that moment.
+        foreach (Range range in exportContext.ranges)
+          exports.Add(cellLinker.CaptureSnapshot(range));
+        // Workbook events are switched off for the write and put back to the earlier value in the
+        // finally block, even when the update throws.
+        excelApp.EnableEvents = false;
+        documentSession.GetSnipEditor().UpdateSnip(documentSession.GetProjectState(), exportContext.resolver.snipId, new GridSupport.RectangleSpec((double) exportContext.resolver.bounds.X, (double) exportContext.resolver.bounds.Y, (double) exportContext.resolver.bounds.Width, (double) exportContext.resolver.bounds.Height), snipText, Environment.UserName, new Action<SnipRecord>(exportContext.WriteSnipToCells));
+        ErrorLogger.Log(StringTable.LookupString815(), (Exception) null);
+        // The snapshots are cleared once the update succeeds, so a later exception cannot roll
+        // back cells that were written correctly.
+        exports.Clear();
+        SetStatus(StringTable.LookupString816() + exportContext.ranges.Count.ToString() + StringTable.LookupString817());
+      }
+      catch (OperationCanceledException)
+      {
+        SetStatus(StringTable.LookupString818());
+      }
+      catch (Exception ex)
+      {
+        List<string> restoreErrors = new List<string>();
+        foreach (SnipCellWriter.RangeSnapshot snapshot in exports)
+        {
+          try
+          {
+            snapshot.Restore();
+          }
+          catch (Exception restoreError)
+          {
+            restoreErrors.Add(restoreError.Message);
+          }
+        }
+        // Restore failures are added to the original message rather than replacing it, so the
+        // first cause stays visible.
+        ShowError(restoreErrors.Count == 0 ? ex : new InvalidOperationException(ex.Message + StringTable.ErrorDetailSeparator() + string.Join(StringTable.ErrorListSeparator(), (IEnumerable<string>) restoreErrors)));
+      }
+      finally
+      {
+        try
+        {
+          excelApp.EnableEvents = priorEventsEnabled;
+          // The panel may have been disposed during an await, so its controls are refreshed only
+          // while it still exists.
+          if (!IsDisposed)
+          {
+            RefreshSnipFilter();
+            // The resolver itself is used here because its fields stay null when the method
+            // returns before the lookups run.
+            if (resolver.snip != null && resolver.document != null && candidateList.GetSelectedDocumentId() != null)
+              candidateList.SelectSnip(candidateList.GetSelectedDocumentId(), resolver.snip);
+          }
+        }
+        catch (Exception ex)
+        {
+          ShowError(ex);
+        }
+        finally
+        {
+          EndOperation();
+        }
+      }
+    }
+  }
+}

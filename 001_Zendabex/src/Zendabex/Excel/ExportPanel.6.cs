@@ -1,0 +1,395 @@
+namespace ZendaBex.Excel
+{
+	using System;
+	using System.Collections.Generic;
+	using System.Drawing;
+	using System.Linq;
+	using System.Threading;
+	using System.Threading.Tasks;
+	using System.Windows.Forms;
+	using App.Dialogs;
+	using App.Strings;
+	using Zendabex.Core.Models;
+	using Microsoft.Office.Interop.Excel;
+
+	internal sealed partial class ExportPanel : UserControl
+	{
+		/// <summary>
+		/// Reads identifiers from one column, matches them against indexed documents and writes
+		/// snippet links into a second column of equal height. All failures and cancellations end
+		/// in the status line or an error box, since an async void handler cannot pass exceptions
+		/// to its caller.
+		/// </summary>
+		private async void HandleFormPickedAsync(SelectionEventArgs selection)
+		{
+			// Tracks whether StartOperation ran, so EndOperation in the finally block is only
+			// called for a started operation; early returns and validation errors before that
+			// point skip it.
+			bool started = false;
+			try
+			{
+				ImportPlan plan = new ImportPlan();
+				plan.Owner = this;
+				if (selection == null)
+				{
+					return;
+				}
+				this.PrepareContext(true);
+				if (this.documentSession.IsLocked())
+				{
+					throw new InvalidOperationException(StringTable.LookupString156());
+				}
+				Range range = this.GetCell(selection.FirstSheet(), selection.FirstRange());
+				Range range2 = this.GetCell(selection.SecondSheet(), selection.SecondRange());
+				ExportPanel.ValidateRange(range, StringTable.LookupString819());
+				ExportPanel.ValidateRange(range2, StringTable.LookupString820());
+				bool flag = range.Rows.Count != range2.Rows.Count;
+				if (flag)
+				{
+					throw new InvalidOperationException(StringTable.LookupString821());
+				}
+				int rowOffset = selection.IncludeHeaders() ? 1 : 0;
+				int value = (int)range.Rows.Count - rowOffset;
+				bool flag2 = value <= 0;
+				if (flag2)
+				{
+					throw new InvalidOperationException(StringTable.LookupString823());
+				}
+				// With headers, the first row is skipped and the range shrunk to the data rows;
+				// e.g. 11 rows with a header become 10 rows starting one row down. Both ranges get
+				// the same shape, so row i in one lines up with row i in the other.
+				plan.FirstRange = rowOffset == 0 ? range : range.get_Offset(1, 0).get_Resize(value, 1);
+				Range range4 = rowOffset == 0 ? range2 : range2.get_Offset(1, 0).get_Resize(value, 1);
+				SnipCellWriter.ValidateWritable(range4);
+				// Writing links into cells that are also being read as identifiers would overwrite
+				// the input, so overlapping ranges on the same sheet are rejected. The sheet-name
+				// check comes first so Intersect is only asked about ranges on one sheet.
+				bool flag3 = plan.FirstRange.Worksheet.Name == range4.Worksheet.Name && this.excelApp.Intersect(plan.FirstRange, range4, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing) != null;
+				if (flag3)
+				{
+					throw new InvalidOperationException(StringTable.LookupString824());
+				}
+				plan.Rows = new List<string[]>();
+				// Excel cell indexes start at 1, so rows 1..value are read, while plan.Rows itself
+				// is indexed from 0.
+				for (int i = 1; i <= value; i = checked(i + 1))
+				{
+					plan.Rows.Add(new string[]
+					{
+						SnipCellWriter.GetDisplayText((Range)plan.FirstRange.Cells[i, 1])
+					});
+				}
+				this.StartOperation();
+				started = true;
+				plan.Documents = this.GetDocumentsForSelection().OrderBy(delegate(DocumentRecord record)
+				{
+					DateTime uploadedUtc = record.UploadedUtc;
+					return uploadedUtc;
+				}).ThenBy((DocumentRecord record) => record.FilePath, StringComparer.Ordinal).ToList<DocumentRecord>();
+				plan.Ids = plan.Rows.Select((string[] row) => (IReadOnlyList<string>)row).ToList<IReadOnlyList<string>>();
+				List<DocumentRecord> filteredEntries = await ControlAwaitExtensions.AwaitOnForm(Task.Run<List<DocumentRecord>>(plan.GetPendingDocuments), this);
+				this.SetStatus(string.Concat(new string[]
+				{
+					StringTable.LookupString846(),
+					filteredEntries.Count.ToString(),
+					StringTable.LookupString826()
+				}));
+				plan.State = new ProjectState
+				{
+					Documents = filteredEntries
+				};
+				plan.Candidates = await ControlAwaitExtensions.AwaitOnForm(Task.Run<IReadOnlyList<MatchCandidate>[]>(plan.GetCandidateRows), this);
+				// Cancellation is checked after each background step so a cancel during the await
+				// stops before any dialog or write.
+				CancellationToken token = this.cancellationSource.Token;
+				token.ThrowIfCancellationRequested();
+				// Documents in the plan but not returned as pending are the ones offered for
+				// scanning; this relies on Except comparing the same record instances.
+				List<DocumentRecord> bridgedRecords = plan.Documents.Except(filteredEntries).ToList<DocumentRecord>();
+				bool flag4 = bridgedRecords.Count > 0;
+				if (flag4)
+				{
+					int selectedCount = plan.Candidates.Count((IReadOnlyList<MatchCandidate> candidates) => candidates.Count > 0);
+					DialogResult bridgeResult = MessageBoxHelper.ShowMessage(this, string.Concat(new string[]
+					{
+						selectedCount.ToString(),
+						StringTable.LookupString827(),
+						filteredEntries.Count.ToString(),
+						StringTable.LookupString828(),
+						bridgedRecords.Count.ToString(),
+						StringTable.LookupString829()
+					}), StringTable.LookupString847(), MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+					// Cancel aborts the whole import; No continues with the current matches
+					// without scanning.
+					bool flag5 = bridgeResult == DialogResult.Cancel;
+					if (flag5)
+					{
+						throw new OperationCanceledException();
+					}
+					bool flag6 = bridgeResult == DialogResult.Yes;
+					if (flag6)
+					{
+						using (DocumentSelectionDialog dk = new DocumentSelectionDialog(new ProjectState
+						{
+							Documents = bridgedRecords
+						}, null, from record in bridgedRecords
+						select record.FilePath))
+						{
+							bool flag7 = dk.ShowDialog(this) != DialogResult.OK;
+							if (flag7)
+							{
+								throw new OperationCanceledException();
+							}
+							List<string> bridgeValidationErrors = await ControlAwaitExtensions.AwaitOnForm(this.ScanDocumentsAsync(dk.GetCheckedDocuments(), true, false, true), this);
+							// The token is read again because the scan may run long and
+							// cancellation has to be seen before matching restarts.
+							token = this.cancellationSource.Token;
+							token.ThrowIfCancellationRequested();
+							bool flag8 = bridgeValidationErrors.Count > 0;
+							if (flag8)
+							{
+								MessageBoxHelper.ShowMessage(this, string.Concat(
+									StringTable.LookupString831(),
+									string.Join(StringTable.LookupString184(), bridgeValidationErrors)
+								), StringTable.LookupString832(), MessageBoxButtons.OK, MessageBoxIcon.None);
+							}
+						}
+						// After scanning, documents and candidates are recomputed so rows can
+						// match the newly scanned documents.
+						filteredEntries = await ControlAwaitExtensions.AwaitOnForm(Task.Run<List<DocumentRecord>>(plan.GetSkippedDocuments), this);
+						plan.State = new ProjectState
+						{
+							Documents = filteredEntries
+						};
+						this.SetStatus(StringTable.LookupString846() + filteredEntries.Count.ToString() + StringTable.LookupString792());
+						plan.Candidates = await ControlAwaitExtensions.AwaitOnForm(Task.Run<IReadOnlyList<MatchCandidate>[]>(plan.GetSkippedCandidates), this);
+					}
+				}
+				// Counts documents still left out after the optional scan; e.g. 12 documents with
+				// 9 pending gives 3, reported in the final status only when above zero.
+				int bridgedCount = plan.Documents.Count - filteredEntries.Count;
+				token = this.cancellationSource.Token;
+				token.ThrowIfCancellationRequested();
+				this.EnsureActiveWorkbook();
+				Range range5 = (Range)range4.Cells[1, 1];
+				List<PendingSnip> table34Placements = new List<PendingSnip>();
+				int num = 0;
+				for (int i = 0; i < value; i = checked(i + 1))
+				{
+					// Blank identifier rows are skipped and not counted as unmatched.
+					bool flag9 = string.IsNullOrWhiteSpace(plan.Rows[i][0]);
+					if (!flag9)
+					{
+						IReadOnlyList<MatchCandidate> candidates2 = plan.Candidates[i];
+						bool flag10 = candidates2.Count == 0;
+						if (flag10)
+						{
+							num++;
+						}
+						else
+						{
+							// Only the first candidate and its first field are used; a null field
+							// is counted as unmatched like an empty candidate list.
+							MatchCandidate match = candidates2[0];
+							MatchCandidate candidate = match.Fields[0];
+							bool flag11 = candidate == null;
+							if (flag11)
+							{
+								num++;
+							}
+							else
+							{
+								// First throws if the session no longer holds a document with that
+								// path, which ends in the error box.
+								DocumentRecord record2 = this.documentSession.GetState().Documents.First((DocumentRecord x) => StringComparer.OrdinalIgnoreCase.Equals(x.FilePath, match.FilePath));
+								Range range6 = range5.get_Offset(i, 0);
+								RectangleF crop = new RectangleF((float)candidate.X, (float)candidate.Y, (float)candidate.Width, (float)candidate.Height);
+								PendingSnip snip = this.CreateSnip(range6, record2, match.PageNumber, crop, default(SnipType), candidate.Evidence);
+								snip.CellSnip().Comment = StringTable.LookupString848() + (candidate.HasLocation ? StringTable.LookupString74() : StringTable.LookupString835());
+								table34Placements.Add(snip);
+							}
+						}
+					}
+				}
+				List<Range> rowsNeedingConfirmation = new List<Range>();
+				for (int i = 0; i < value; i = checked(i + 1))
+				{
+					// Rows with no match, several matches or a blank identifier are passed on
+					// separately so their target cells are handled apart from the placed snips.
+					bool flag15 = plan.Candidates[i].Count != 1 || string.IsNullOrWhiteSpace(plan.Rows[i][0]);
+					if (flag15)
+					{
+						rowsNeedingConfirmation.Add(range5.get_Offset(i, 0));
+					}
+				}
+				// Existing content in target cells needs consent before it is overwritten;
+				// answering No leaves the sheet untouched.
+				bool flag16 = table34Placements.Any(DelegateCache.DelegateSource.IsCellInExportAlt) || rowsNeedingConfirmation.Any(SnipCellWriter.HasSnipContent);
+				if (flag16 && MessageBoxHelper.ShowMessage(this, StringTable.LookupString849(), StringTable.LookupString202(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+				{
+					return;
+				}
+				this.WriteSnips(table34Placements, false, rowsNeedingConfirmation);
+				this.SetStatus(string.Concat(new string[]
+				{
+					table34Placements.Count.ToString(),
+					StringTable.LookupString850(),
+					num.ToString(),
+					StringTable.LookupString851(),
+					selection.IncludeHeaders() ? StringTable.LookupString839() : StringTable.LookupString74(),
+					((bridgedCount > 0) ? (StringTable.LookupString840() + bridgedCount.ToString() + StringTable.LookupString841()) : StringTable.LookupString74())
+				}));
+				bool flag17 = num > 0;
+				if (flag17)
+				{
+					// Row numbers shown are 1-based positions within the data rows, not worksheet
+					// row numbers.
+					MessageBoxHelper.ShowMessage(this, StringTable.LookupString852() + string.Join<int>(StringTable.LookupString96(), from x in Enumerable.Range(0, value)
+					where plan.Candidates[x].Count == 0
+					select x + 1), StringTable.LookupString853(), MessageBoxButtons.OK, MessageBoxIcon.None);
+				}
+			}
+			catch (OperationCanceledException)
+			{
+				this.SetStatus(StringTable.LookupString854());
+			}
+			catch (Exception error)
+			{
+				this.ShowError(error);
+			}
+			finally
+			{
+				if (started)
+				{
+					this.EndOperation();
+				}
+			}
+		}
+
+		/// <summary>
+		/// Searches all documents by a typed name and fills the result list. The version counter is
+		/// read before the work starts; if it changed by the time results arrive, the results are
+		/// dropped as outdated.
+		/// </summary>
+		private async Task OnNameChangedAsync(string searchText)
+		{
+			CandidateMapper mapping = new CandidateMapper();
+			mapping.Key = searchText;
+			mapping.Owner = this;
+			// A locked session only sets the status and returns before StartOperation, so
+			// EndOperation is not called for this path.
+			if (this.documentSession.IsLocked())
+			{
+				this.SetStatus(StringTable.LookupString156());
+				return;
+			}
+			try
+			{
+				CandidateListBuilder builder = new CandidateListBuilder();
+				builder.Mapping = mapping;
+				this.PrepareContext(true);
+				bool flag = string.IsNullOrWhiteSpace(builder.Mapping.Key);
+				if (flag)
+				{
+					throw new InvalidOperationException(StringTable.LookupString855());
+				}
+				long token = this.versionCounter.Current();
+				this.StartOperation();
+				this.messageListBox.DataSource = null;
+				this.documentPicker.ResetCount();
+				builder.State = this.BuildProjectState();
+				List<string> list = await ControlAwaitExtensions.AwaitOnForm(this.CollectDocumentTextAsync(builder.State.Documents), this);
+				List<string> preselectionErrors = list;
+				// Only documents marked complete take part in matching, after their text has been
+				// collected.
+				builder.State.Documents = builder.State.Documents.Where((DocumentRecord record) => record.IsComplete).ToList<DocumentRecord>();
+				List<CandidateRow> list2 = await ControlAwaitExtensions.AwaitOnForm(Task.Run<List<CandidateRow>>(builder.BuildCandidates), this);
+				List<CandidateRow> rows = list2;
+				this.cancellationSource.Token.ThrowIfCancellationRequested();
+				this.ReadActiveSelection();
+				bool flag2 = this.versionCounter.Current() != token;
+				if (flag2)
+				{
+					this.SetStatus(StringTable.LookupString856());
+				}
+				else
+				{
+					// The list shows at most 200 rows, and the status notes when results were cut
+					// off.
+					bool flag3 = rows.Count > 200;
+					if (flag3)
+					{
+						rows = rows.Take(200).ToList<CandidateRow>();
+					}
+					this.messageListBox.DataSource = rows;
+					this.documentPicker.SetCount(rows.Count);
+					this.SetStatus(string.Concat(new string[]
+					{
+						(rows.Count == 0) ? StringTable.LookupString859() : string.Concat(new string[]
+						{
+							rows.Count.ToString(),
+							StringTable.LookupString857(),
+							flag3 ? StringTable.LookupString858() : StringTable.LookupString74()
+						}),
+						(preselectionErrors.Count > 0) ? string.Concat(new string[]
+						{
+							StringTable.LookupString860(),
+							preselectionErrors.Count.ToString(),
+							StringTable.LookupString861()
+						}) : StringTable.LookupString74()
+					}));
+				}
+			}
+			catch (OperationCanceledException)
+			{
+				this.SetStatus(StringTable.LookupString862());
+			}
+			catch (Exception error)
+			{
+				this.ShowError(error);
+			}
+			finally
+			{
+				this.EndOperation();
+			}
+		}
+
+		private async void OnRefreshClicked(object Sender, EventArgs E)
+		{
+			this.ReadActiveSelection();
+			bool flag2 = string.IsNullOrWhiteSpace(this.searchTextBox.Text);
+			if (flag2)
+			{
+				this.ClearResults();
+			}
+			else
+			{
+				// OnNameChangedAsync handles its own errors, so this handler needs no try block.
+				await ControlAwaitExtensions.AwaitOnForm(this.OnNameChangedAsync(this.searchTextBox.Text), this);
+			}
+		}
+
+		private async void OnSearchFromSelectionClicked(object Sender, EventArgs E)
+		{
+			try
+			{
+				Range range = this.cellLinker.GetSelectedRange();
+				this.OnRangeSelected(range);
+				// An empty selected cell throws and is reported through the error box rather than
+				// starting a search.
+				string value = SnipCellWriter.GetCellText(range, true);
+				bool flag = string.IsNullOrWhiteSpace(value);
+				if (flag)
+				{
+					throw new InvalidOperationException(StringTable.LookupString863());
+				}
+				this.searchTextBox.Text = value;
+				await ControlAwaitExtensions.AwaitOnForm(this.OnNameChangedAsync(value), this);
+			}
+			catch (Exception error)
+			{
+				this.ShowError(error);
+			}
+		}
+	}
+}
