@@ -6,7 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Zendabex.Core.Models;
-using Support;
+using App.Strings;
 
 namespace Licensing
 {
@@ -44,7 +44,7 @@ namespace Licensing
             // Whitespace-only input returns no variants at all, not even a normalised one.
             var variants = (includeDates ? ExpandDateVariants(text) : new[] { Normalize3(text) }).Where(variant => !string.IsNullOrWhiteSpace(variant)).ToList(); string trimmed = (text ?? string.Empty).Trim(); if (trimmed.Length == 0) return Array.Empty<string>(); if (Regex.IsMatch(trimmed, StringTable.GetString44())) return variants.Distinct().ToArray(); var parser = new DateParser(); decimal value;
 
-            if (!parser.TryParseDecimal(trimmed, out value)) return variants.Distinct().ToArray(); string sign = value < decimal.Zero ? StringTable.GetString20() : StringTable.GetString4(); decimal magnitude = Math.Abs(value);
+            if (!parser.TryParseNumber(trimmed, out value)) return variants.Distinct().ToArray(); string sign = value < decimal.Zero ? StringTable.GetString20() : StringTable.GetString4(); decimal magnitude = Math.Abs(value);
 
             foreach (var format in new[] { StringTable.GetString45(), StringTable.GetString46(), StringTable.GetString47(), StringTable.GetString48(), StringTable.GetString49(), StringTable.GetString50() })
             {

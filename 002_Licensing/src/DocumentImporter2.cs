@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using Zendabex.Core.Models;
-using Support;
+using App.Strings;
 
 namespace Licensing {
     public sealed class DocumentImporter2 {

@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Zendabex.Core.Models;
-using Support;
+using App.Strings;
 
 namespace Licensing
 {

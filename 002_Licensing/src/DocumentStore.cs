@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Zendabex.Core.Models;
-using Support;
+using App.Strings;
 
 namespace Licensing;
 

@@ -1,5 +1,5 @@
 using System;
-using Support;
+using App.Strings;
 
 namespace Licensing
 {

@@ -15,7 +15,12 @@ namespace Licensing
         Suspended,
         Closed,
         Archived,
-        Deleted
+        Deleted,
+        Missing,
+        Invalid,
+        ClockAnomaly,
+        Expired,
+        OfflineGrace
     }
     public interface ITokenVerifier
     {

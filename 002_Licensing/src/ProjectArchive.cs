@@ -3,8 +3,9 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using Zendabex.Core.Models;
-using Support;
+using App.Strings;
 using System.Threading;
+using Zendabex.Core.Services;
 
 namespace Licensing;
 
@@ -62,7 +63,7 @@ public static class ProjectArchive
     {
         // Import refuses a workspace holding any file or folder, so extracted entries never mix
         // with or overwrite existing content.
-        if (Directory.Exists(paths.RootDirectory()) && Directory.EnumerateFileSystemEntries(paths.RootDirectory()).Any())
+        if (Directory.Exists(paths.RootDirectory) && Directory.EnumerateFileSystemEntries(paths.RootDirectory).Any())
             throw new IOException("Import package requires an empty project workspace.");
 
         const int MaxPackageEntries = 100000;
@@ -80,7 +81,7 @@ public static class ProjectArchive
                 cancellationToken.ThrowIfCancellationRequested();
                 // The path is resolved before the directory-entry check, so even directory entries
                 // with unsafe names are rejected.
-                var absolutePath = PortableProjectStore.CombineSafePath(paths.RootDirectory(), entry.FullName);
+                var absolutePath = PortableProjectStore.CombineSafePath(paths.RootDirectory, entry.FullName);
                 // Entries with an empty name are directory entries and carry no data.
                 if (string.IsNullOrEmpty(entry.Name)) continue;
 
@@ -108,7 +109,7 @@ public static class ProjectArchive
             }
         }
 
-        if (!File.Exists(paths.StateFilePath()))
+        if (!File.Exists(paths.StateFilePath))
             throw new InvalidDataException("Project JSON file was not found in the package.");
 
         var imported = paths.LoadProject(null);

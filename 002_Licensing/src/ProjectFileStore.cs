@@ -7,7 +7,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.IO.Compression;
 using Zendabex.Core.Models;
-using Support;
+using App.Strings;
 using Path = System.IO.Path;
 
 namespace Licensing

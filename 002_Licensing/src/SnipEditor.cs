@@ -61,6 +61,7 @@ public sealed class SnipEditor
 
         SnipRecord snip = new()
         {
+            Id = Guid.NewGuid().ToString("N"),
             DocumentId = documentId,
             PageNumber = pageNumber,
             X = rect.Left,
@@ -234,7 +235,9 @@ public sealed class SnipEditor
         // snips keep their current type.
         SnipType type = snip.SourceType == SnipType.Text ? DateParser.InferType(rawText) : snip.Type;
         string extractedValue = _extractionService.NormalizeForWorkbook(type, rawText);
-        NormalizedRect previousRect = new(snip.X, snip.Y, snip.Width, snip.Height);
+        // Plain values, so a stored rectangle that the validating constructor would refuse can
+        // still be edited.
+        (double Left, double Top, double Width, double Height) previousRect = (snip.X, snip.Y, snip.Width, snip.Height);
         string previousRawText = snip.RawText;
         string previousExtractedValue = snip.ExtractedValue;
         ReviewStatus previousReviewStatus = snip.Status;
@@ -256,9 +259,10 @@ public sealed class SnipEditor
         snip.Type = type;
         snip.RawText = rawText;
         snip.ExtractedValue = extractedValue;
-        // Any edit resets the review. The snip goes back to Prepared with no review time.
+        // Any edit resets the review. The snip goes back to Prepared with no reviewer and no
+        // review time.
         snip.Status = ReviewStatus.Prepared;
-        snip.ReviewedBy = "System";
+        snip.ReviewedBy = string.Empty;
         snip.ReviewedAtUtc = null;
         project.AuditTrail.Add(auditEvent);
 

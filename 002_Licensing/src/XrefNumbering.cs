@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Zendabex.Core.Models;
-using Support;
+using App.Strings;
 
 namespace Licensing;
 

@@ -150,8 +150,8 @@ namespace Licensing {
 
       var comment = new DocumentComment {
         Id = commentId ?? Guid.NewGuid().ToString("N"),
-        PageNumber = pageNumber, X = anchor.Left(), Y = anchor.Top(),
-        Width = anchor.Width(), Height = anchor.Height(),
+        PageNumber = pageNumber, X = anchor.Left, Y = anchor.Top,
+        Width = anchor.Width, Height = anchor.Height,
         Text = text.Trim(), FontSize = fontSize
       };
       // An update keeps the comment at its old position so ordering stays stable. A new comment is
@@ -265,7 +265,7 @@ namespace Licensing {
           }
           // Saves in batches of 25 imports. A read-only store is never saved mid-run, so the
           // pending count keeps growing until the final save.
-          if (pending >= 25 && !store.IsReadOnly()) {
+          if (pending >= 25 && !store.IsReadOnly) {
             save();
           }
         }

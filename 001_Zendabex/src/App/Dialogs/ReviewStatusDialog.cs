@@ -28,7 +28,7 @@ namespace App.Dialogs
             statusBox = new ComboBox { Location = new Point(18, 42), Width = 390, DropDownStyle = ComboBoxStyle.DropDownList };
             // Only these three statuses can be picked. Any other value in snip.Status leaves the
             // box with no selection.
-            statusBox.Items.AddRange(new object[] { ReviewStatus.Pending, ReviewStatus.Reviewed, ReviewStatus.Rejected });
+            statusBox.Items.AddRange(new object[] { ReviewStatus.Prepared, ReviewStatus.Reviewed, ReviewStatus.Rejected });
             statusBox.SelectedItem = snip.Status;
 
             Label commentLabel = new Label { Text = StringTable.LookupString980(), Location = new Point(18, 78), AutoSize = true };

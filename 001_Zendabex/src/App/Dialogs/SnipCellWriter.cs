@@ -75,7 +75,7 @@ namespace App.Dialogs
 
         public void WriteSnipCell(Microsoft.Office.Interop.Excel.Range cell, Zendabex.Core.Models.SnipRecord snip, DocumentRecord document, bool editAttribution = false)
         {
-            if (snip.Type == SnipType.Boolean)
+            if (snip.Type == SnipType.Sum)
             {
                 cell.NumberFormat = StringTable.StandardNumberFormat();
                 cell.Formula = GridSupport.CellAggregator.BuildFormula(new[] { snip });
@@ -84,11 +84,11 @@ namespace App.Dialogs
             {
                 switch (snip.Type)
                 {
-                    case SnipType.Estimation:
-                        // Integer-sourced estimates keep the cell's existing format, except that a
+                    case SnipType.Number:
+                        // Numbers inferred from a Text snip keep the cell's existing format, except that a
                         // text format is swapped for whole numbers so the number is not held as
                         // text. Values from any other source get the standard format.
-                        if (snip.SourceType != SnipType.Integer)
+                        if (snip.SourceType != SnipType.Text)
                         {
                             cell.NumberFormat = StringTable.StandardNumberFormat();
                         }
@@ -109,10 +109,10 @@ namespace App.Dialogs
                             // 1 Jan 2000 is 36526 under 1900 and 35064 under 1904.
                             cell.Value2 = dateTime.ToOADate() - (double)(workbook.Date1904 ? 1462 : 0);
                             string numberFormat = Convert.ToString(cell.NumberFormat);
-                            // Integer-sourced dates keep a custom format the user set. A
+                            // Dates inferred from a Text snip keep a custom format the user set. A
                             // whole-number or text format is replaced so the serial number shows
                             // as a date.
-                            if (snip.SourceType != SnipType.Integer || numberFormat == StringTable.WholeNumberFormat() || numberFormat == StringTable.TextNumberFormat())
+                            if (snip.SourceType != SnipType.Text || numberFormat == StringTable.WholeNumberFormat() || numberFormat == StringTable.TextNumberFormat())
                             {
                                 cell.NumberFormat = StringTable.DateNumberFormat();
                             }

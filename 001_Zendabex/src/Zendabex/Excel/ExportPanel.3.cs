@@ -211,16 +211,16 @@ namespace ZendaBex.Excel
             }
             internal bool IsSnipTypeThreeCheck(Zendabex.Core.Models.SnipRecord e)
             {
-                return e.Type == Zendabex.Core.Models.SnipType.Diff;
+                return e.Type == Zendabex.Core.Models.SnipType.Sum;
             }
             internal bool IsNotSnipTypeThree(Zendabex.Core.Models.SnipRecord e)
             {
-                // A null snip counts as not Diff here, while IsSnipTypeThreeCheck throws on null.
-                return e == null || e.Type != Zendabex.Core.Models.SnipType.Diff;
+                // A null snip counts as not Sum here, while IsSnipTypeThreeCheck throws on null.
+                return e == null || e.Type != Zendabex.Core.Models.SnipType.Sum;
             }
             internal bool IsNotSnipTypeThreeAlt(Zendabex.Core.Models.SnipRecord e)
             {
-                return e == null || e.Type != Zendabex.Core.Models.SnipType.Diff;
+                return e == null || e.Type != Zendabex.Core.Models.SnipType.Sum;
             }
             internal decimal ParseExtractedValue(Zendabex.Core.Models.SnipRecord e)
             {
@@ -239,7 +239,7 @@ namespace ZendaBex.Excel
             }
             internal bool IsSnipTypeThreeNonNull(Zendabex.Core.Models.SnipRecord e)
             {
-                return e != null && e.Type == Zendabex.Core.Models.SnipType.Diff;
+                return e != null && e.Type == Zendabex.Core.Models.SnipType.Sum;
             }
             internal decimal ParseExtractedValueAlt(Zendabex.Core.Models.SnipRecord e)
             {
@@ -841,18 +841,18 @@ namespace ZendaBex.Excel
                             .Where(snip => snip != null)
                             .ToList();
                     resolver.panel.cellLinker.WriteSnipCell(range, e, resolver.document, true);
-                    // Only a Diff snip can turn a cell into a formula; every other type keeps the
+                    // Only a Sum snip can turn a cell into a formula; every other type keeps the
                     // value the writer put there.
-                    if (e.Type != Zendabex.Core.Models.SnipType.Diff)
+                    if (e.Type != Zendabex.Core.Models.SnipType.Sum)
                     {
                         continue;
                     }
 
                     // The formula is rebuilt only when every earlier snip on the cell is also a
-                    // Diff; a mix leaves the written value as it is. An empty old list passes All,
-                    // so a first Diff snip on a bare cell also gets a formula, built from no
+                    // Sum; a mix leaves the written value as it is. An empty old list passes All,
+                    // so a first Sum snip on a bare cell also gets a formula, built from no
                     // snips.
-                    if (oldSnips.All(snip => snip.Type == Zendabex.Core.Models.SnipType.Diff))
+                    if (oldSnips.All(snip => snip.Type == Zendabex.Core.Models.SnipType.Sum))
                     {
                         range.Formula = GridSupport.CellAggregator.BuildFormula(oldSnips);
                     }

@@ -110,25 +110,25 @@ namespace ZendaBex.Excel
 
         /// <summary>
         /// Returns the accent colour for a snip type. Most colours come from the settings palette,
-        /// so they can change at run time. Questionnaire and Release always use the fixed brand
-        /// colours. Unlisted types, TextOnly included, get the palette's default colour.
+        /// so they can change at run time. Validation and Exception always use the fixed brand
+        /// colours. Unlisted types, Text included, get the palette's default colour.
         /// </summary>
         public static Color SnipTypeColor(SnipType type)
         {
             var p = AppSettings.bsc();
             switch (type)
             {
-                case SnipType.TextWithContext:
+                case SnipType.Number:
                     return p.bsf();
-                case SnipType.Screenshot:
+                case SnipType.Date:
                     return p.bsg();
-                case SnipType.Stamp:
+                case SnipType.Sum:
                     return p.bsh();
-                case SnipType.StampWithFormSubmission:
+                case SnipType.Table:
                     return p.bsi();
-                case SnipType.Questionnaire:
+                case SnipType.Validation:
                     return SuccessGreen;
-                case SnipType.Release:
+                case SnipType.Exception:
                     return DangerRed;
                 default:
                     return p.bse();
@@ -151,25 +151,25 @@ namespace ZendaBex.Excel
         }
 
         /// <summary>
-        /// TextOnly and any unlisted type share the same label.
+        /// Text and any unlisted type share the same label.
         /// </summary>
         public static string SnipTypeLabel(SnipType type)
         {
             switch (type)
             {
-                case SnipType.TextOnly:
+                case SnipType.Text:
                     return StringTable.cpp();
-                case SnipType.TextWithContext:
+                case SnipType.Number:
                     return StringTable.cpq();
-                case SnipType.Screenshot:
+                case SnipType.Date:
                     return StringTable.cpr();
-                case SnipType.Stamp:
+                case SnipType.Sum:
                     return StringTable.cps();
-                case SnipType.StampWithFormSubmission:
+                case SnipType.Table:
                     return StringTable.cpt();
-                case SnipType.Questionnaire:
+                case SnipType.Validation:
                     return StringTable.cpu();
-                case SnipType.Release:
+                case SnipType.Exception:
                     return StringTable.cpv();
                 default:
                     return StringTable.cpp();
