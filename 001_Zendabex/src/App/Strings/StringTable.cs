@@ -6,7 +6,7 @@ namespace App.Strings
     /// The add-in's texts, file names, formats and patterns, one member for each use. Both parts
     /// of the add-in read them from here.
     /// </summary>
-    internal static class StringTable
+    internal static partial class StringTable
     {
         // Formats, separators and patterns.
         public static string GetString4() => string.Empty;
@@ -41,6 +41,9 @@ namespace App.Strings
         public static string GetString191() => "==";
 
         private const string DatePattern = @"^(?:\d{1,4}[./-]\d{1,2}[./-]\d{2,4}|\d{1,2}\.? [A-Za-z]+\.? \d{4})$";
+
+        // The add-in's folder under the local application data.
+        public static string cis() => "Zendabex";
 
         // Parameter names.
         public static string GetString13() => "store";
