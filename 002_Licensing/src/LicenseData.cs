@@ -111,5 +111,22 @@ namespace Licensing
             get { return features; }
             set { features = value; }
         }
+
+        /// <summary>The plan named by PlanCode, compared ignoring case; an unknown or blank code is None.</summary>
+        public PlanTier Plan
+        {
+            get { return Enum.TryParse(planCode, true, out PlanTier plan) && Enum.IsDefined(typeof(PlanTier), plan) ? plan : PlanTier.None; }
+        }
+    }
+
+    /// <summary>The plans a licence token can name in its PlanCode.</summary>
+    public enum PlanTier
+    {
+        None,
+        Trial,
+        Basic,
+        Standard,
+        Professional,
+        Enterprise
     }
 }

@@ -43,7 +43,7 @@ namespace App.Dialogs
                 // Both this assembly and the one holding TokenValidator must pass. One failure
                 // makes the cached result false for the next 30 seconds.
                 lastResult = IsFileSignedByExpectedCertificate(Assembly.GetExecutingAssembly().Location) &&
-                              IsFileSignedByExpectedCertificate(typeof(GridSupport.TokenValidator).Assembly.Location);
+                              IsFileSignedByExpectedCertificate(typeof(Licensing.LicenseValidator).Assembly.Location);
                 lastCheckUtc = now;
                 return lastResult;
             }
@@ -264,7 +264,7 @@ namespace App.Dialogs
             }
             catch (Exception ex)
             {
-                ErrorLogger.bsz(StringTable.dfk(), ex);
+                ErrorLogger.Log(StringTable.dfk(), ex);
                 // Every failure here, including a failed Load, surfaces as an IOException.
                 throw new IOException(StringTable.dfl(), ex);
             }
@@ -291,7 +291,7 @@ namespace App.Dialogs
             }
             catch (Exception ex)
             {
-                ErrorLogger.bsz(StringTable.dfm(), ex);
+                ErrorLogger.Log(StringTable.dfm(), ex);
                 // A file that exists but cannot be decrypted throws. IsOutdated and Save therefore
                 // fail instead of treating the store as empty.
                 throw new InvalidDataException(StringTable.dfn(), ex);
@@ -328,7 +328,7 @@ namespace App.Dialogs
             }
             catch (Exception ex)
             {
-                ErrorLogger.bsz(StringTable.dfr(), ex);
+                ErrorLogger.Log(StringTable.dfr(), ex);
                 return StringTable.dfs();
             }
         }
@@ -373,7 +373,7 @@ namespace App.Dialogs
                 {
                 }
 
-                ErrorLogger.bsz(StringTable.dfv(), ex);
+                ErrorLogger.Log(StringTable.dfv(), ex);
                 throw new IOException(StringTable.dfw(), ex);
             }
         }
@@ -389,7 +389,7 @@ namespace App.Dialogs
             }
             catch (Exception ex)
             {
-                ErrorLogger.bsz(StringTable.dfy(), ex);
+                ErrorLogger.Log(StringTable.dfy(), ex);
                 throw new IOException(StringTable.dfz(), ex);
             }
         }
@@ -523,7 +523,7 @@ namespace App.Dialogs
             }
             catch (Exception ex)
             {
-                ErrorLogger.bsz(StringTable.dgq(), ex);
+                ErrorLogger.Log(StringTable.dgq(), ex);
                 return null;
             }
         }
@@ -559,7 +559,7 @@ namespace App.Dialogs
                 {
                 }
 
-                ErrorLogger.bsz(StringTable.dgr(), ex);
+                ErrorLogger.Log(StringTable.dgr(), ex);
                 // The original exception is rethrown unchanged, unlike the other stores, which
                 // wrap it in an IOException.
                 throw;
@@ -575,7 +575,7 @@ namespace App.Dialogs
             }
             catch (Exception ex)
             {
-                ErrorLogger.bsz(StringTable.dgt(), ex);
+                ErrorLogger.Log(StringTable.dgt(), ex);
                 throw new IOException(StringTable.dgu(), ex);
             }
         }

@@ -14,7 +14,7 @@ internal sealed class TokenManager
     private readonly ProtectedValueStore keyStore;
     private readonly TimestampStore timestampStore;
     private readonly ProtectedTextStore statusStore;
-    private readonly GridSupport.TokenParser tokenParser;
+    private readonly Licensing.LicenseTokenParser tokenParser;
     private readonly AuthApi api;
     /// <summary>
     /// Guards blockReason only, which background refreshes and form code may read and write from
@@ -94,7 +94,7 @@ internal sealed class TokenManager
         if (!string.IsNullOrWhiteSpace(stored))
         {
             Account storedResult = new Account();
-            storedResult.Profile = new GridSupport.ProfileInfo(GridSupport.PlanTier.Invalid, stored);
+            storedResult.Profile = new Licensing.LicenseCheckResult(Licensing.StateKind.Invalid, stored);
             storedResult.Detail = null;
             storedResult.HasKey = hasKey;
             return storedResult;
@@ -103,7 +103,7 @@ internal sealed class TokenManager
         if (!string.IsNullOrWhiteSpace(reason))
         {
             Account blockedResult = new Account();
-            blockedResult.Profile = new GridSupport.ProfileInfo(GridSupport.PlanTier.Invalid, reason);
+            blockedResult.Profile = new Licensing.LicenseCheckResult(Licensing.StateKind.Invalid, reason);
             blockedResult.Detail = null;
             blockedResult.HasKey = hasKey;
             return blockedResult;
@@ -111,7 +111,7 @@ internal sealed class TokenManager
         if (!IntegrityGuard.IsSignatureValid())
         {
             Account tamperedResult = new Account();
-            tamperedResult.Profile = new GridSupport.ProfileInfo(GridSupport.PlanTier.Invalid, StringTable.LookupString660());
+            tamperedResult.Profile = new Licensing.LicenseCheckResult(Licensing.StateKind.Invalid, StringTable.LookupString660());
             tamperedResult.Detail = null;
             tamperedResult.HasKey = hasKey;
             return tamperedResult;
@@ -123,16 +123,16 @@ internal sealed class TokenManager
         if (string.IsNullOrWhiteSpace(token))
         {
             Account emptyResult = new Account();
-            emptyResult.Profile = new GridSupport.ProfileInfo(GridSupport.PlanTier.None, StringTable.LookupString661());
+            emptyResult.Profile = new Licensing.LicenseCheckResult(Licensing.StateKind.Missing, StringTable.LookupString661());
             emptyResult.Detail = null;
             emptyResult.HasKey = hasKey;
             return emptyResult;
         }
-        GridSupport.DetailInfo detail;
-        GridSupport.ProfileInfo profile;
-        if (!tokenParser.TryParse(token, out detail))
+        Licensing.LicenseData detail;
+        Licensing.LicenseCheckResult profile;
+        if (!tokenParser.TryValidate(token, out detail))
         {
-            profile = new GridSupport.ProfileInfo(GridSupport.PlanTier.Invalid, StringTable.LookupString662());
+            profile = new Licensing.LicenseCheckResult(Licensing.StateKind.Invalid, StringTable.LookupString662());
         }
         else
         {
@@ -141,12 +141,12 @@ internal sealed class TokenManager
             {
                 // Any failure in the timestamp check or validation becomes an Invalid profile
                 // instead of escaping. A snapshot can then always be built.
-                profile = timestampStore.IsOutdated(now, detail.IssuedAt, true) ? new GridSupport.ProfileInfo(GridSupport.PlanTier.Invalid, StringTable.LookupString663()) : GridSupport.TokenValidator.Validate(detail, true, machineId, now, false);
+                profile = timestampStore.IsOutdated(now, detail.IssuedAt, true) ? new Licensing.LicenseCheckResult(Licensing.StateKind.Invalid, StringTable.LookupString663()) : Licensing.LicenseValidator.Evaluate(detail, true, machineId, now, false);
             }
             catch (Exception exception)
             {
                 ErrorLogger.Log(StringTable.LookupString664(), exception);
-                profile = new GridSupport.ProfileInfo(GridSupport.PlanTier.Invalid, StringTable.LookupString665());
+                profile = new Licensing.LicenseCheckResult(Licensing.StateKind.Invalid, StringTable.LookupString665());
             }
         }
         Account result = new Account();
@@ -230,9 +230,9 @@ internal sealed class TokenManager
     /// h. A 1 h lifetime gives 12 min. A 10 day lifetime gives 48 h, capped to 6 h. A zero or
     /// negative lifetime gives 1 minute.
     /// </summary>
-    private static TimeSpan GetValidityMargin(GridSupport.DetailInfo detail)
+    private static TimeSpan GetValidityMargin(Licensing.LicenseData detail)
     {
-        TimeSpan lifetime = detail.ValidUntil - detail.IssuedAt;
+        TimeSpan lifetime = detail.OfflineGraceUntil - detail.IssuedAt;
         if (lifetime <= TimeSpan.Zero)
         {
             return TimeSpan.FromMinutes(1.0);
@@ -253,7 +253,7 @@ internal sealed class TokenManager
     /// Same fifth of the ExpiresAt lifetime, clamped to 1..30 minutes. A 1 h lifetime gives 12 min.
     /// A 2 min lifetime gives 24 s, raised to 1 min. A 4 h lifetime gives 48 min, capped to 30 min.
     /// </summary>
-    private static TimeSpan GetExpiryMargin(GridSupport.DetailInfo detail)
+    private static TimeSpan GetExpiryMargin(Licensing.LicenseData detail)
     {
         TimeSpan lifetime = detail.ExpiresAt - detail.IssuedAt;
         if (lifetime <= TimeSpan.Zero)
@@ -272,7 +272,7 @@ internal sealed class TokenManager
         return margin;
     }
 
-    internal static bool IsStillValid(GridSupport.DetailInfo detail, DateTimeOffset now)
+    internal static bool IsStillValid(Licensing.LicenseData detail, DateTimeOffset now)
     {
         if (detail == null)
         {
@@ -285,13 +285,13 @@ internal sealed class TokenManager
     /// Takes the earlier of the two margin-adjusted limits. A null detail gives MinValue, which
     /// reads as already due.
     /// </summary>
-    internal static DateTimeOffset GetEarliestExpiry(GridSupport.DetailInfo detail)
+    internal static DateTimeOffset GetEarliestExpiry(Licensing.LicenseData detail)
     {
         if (detail == null)
         {
             return DateTimeOffset.MinValue;
         }
-        DateTimeOffset validityLimit = detail.ValidUntil - GetValidityMargin(detail);
+        DateTimeOffset validityLimit = detail.OfflineGraceUntil - GetValidityMargin(detail);
         DateTimeOffset expiryLimit = detail.ExpiresAt - GetExpiryMargin(detail);
         return (validityLimit <= expiryLimit) ? validityLimit : expiryLimit;
     }
@@ -306,7 +306,7 @@ internal sealed class TokenManager
         {
             return true;
         }
-        if (session.Profile.Tier != GridSupport.PlanTier.Expired && session.Profile.Tier != GridSupport.PlanTier.Suspended && session.Profile.Tier != GridSupport.PlanTier.Invalid)
+        if (session.Profile.Status != Licensing.StateKind.Expired && session.Profile.Status != Licensing.StateKind.Suspended && session.Profile.Status != Licensing.StateKind.Invalid)
         {
             if (!string.IsNullOrWhiteSpace(session.Detail?.UserId))
             {
@@ -338,7 +338,7 @@ internal sealed class TokenManager
     public async Task<Account> GetValidSessionAsync(bool force = false)
     {
         Account session = BuildSessionResult();
-        GridSupport.DetailInfo detail = session.Detail;
+        Licensing.LicenseData detail = session.Detail;
         // Without a key or a parsed token a refresh cannot succeed, so the current state is
         // returned unchanged.
         if (!session.HasKey || detail == null)
@@ -469,8 +469,8 @@ internal sealed class TokenManager
         }
         // Every check runs before anything is written, so a rejected token leaves the stored token
         // untouched.
-        GridSupport.DetailInfo detail;
-        if (!tokenParser.TryParse(response.Token, out detail))
+        Licensing.LicenseData detail;
+        if (!tokenParser.TryValidate(response.Token, out detail))
         {
             throw new InvalidOperationException(StringTable.LookupString671());
         }
@@ -487,8 +487,8 @@ internal sealed class TokenManager
             SetBlockReason(StringTable.LookupString665());
             throw new InvalidOperationException(StringTable.LookupString665(), exception);
         }
-        GridSupport.ProfileInfo profile = GridSupport.TokenValidator.Validate(detail, true, machineId, now, false);
-        if (!profile.IsValid)
+        Licensing.LicenseCheckResult profile = Licensing.LicenseValidator.Evaluate(detail, true, machineId, now, false);
+        if (!profile.IsGranted)
         {
             throw new InvalidOperationException(profile.Message);
         }
@@ -515,7 +515,7 @@ internal sealed class TokenManager
         keyStore = new ProtectedValueStore();
         timestampStore = new TimestampStore(null);
         statusStore = new ProtectedTextStore(null);
-        tokenParser = new GridSupport.TokenParser(null, null);
+        tokenParser = new Licensing.LicenseTokenParser(null, null);
         api = new AuthApi();
         sync = new object();
     }

@@ -117,12 +117,11 @@ namespace Zendabex.AddIn
             TimeSpan delay = LicenseWatchdogInterval;
             try
             {
-                Account current = TokenManager.Current().BuildSessionResult();
-                if (current.Configuration != null &&
-                    current.Configuration.HasApiKey() &&
-                    current.CachedLicense != null)
+                Account current = TokenManager.Current.BuildSessionResult();
+                if (current.HasKey &&
+                    current.Detail != null)
                 {
-                    TimeSpan revalidationDelay = current.CachedLicense.ExpiresAtUtc - DateTimeOffset.UtcNow;
+                    TimeSpan revalidationDelay = current.Detail.ExpiresAt - DateTimeOffset.UtcNow;
                     // The extra second makes the check run just after expiry rather than just
                     // before it, so the expired licence is seen as unusable on that tick.
                     // Already-expired licences keep the watchdog interval.
@@ -153,7 +152,7 @@ namespace Zendabex.AddIn
             try
             {
                 DateTimeOffset now = DateTimeOffset.UtcNow;
-                DateTimeOffset? dueAt = TokenManager.Current().GetNextAllowedTime(now);
+                DateTimeOffset? dueAt = TokenManager.Current.GetNextAllowedTime(now);
                 // No next allowed time means no refresh is scheduled; the timer is parked until a
                 // network change or window activation queues one.
                 if (!dueAt.HasValue)
@@ -184,12 +183,11 @@ namespace Zendabex.AddIn
         {
             try
             {
-                Account state = TokenManager.Current().BuildSessionResult();
-                bool usable = state.Configuration != null &&
-                    state.Configuration.HasApiKey() &&
-                    GridSupport.TokenValidator.IsValid(
-                        state.Configuration,
-                        state.CachedLicense,
+                Account state = TokenManager.Current.BuildSessionResult();
+                bool usable = state.HasKey &&
+                    Licensing.LicenseValidator.HasFeature(
+                        state.Profile,
+                        state.Detail,
                         StringTable.LicenseScope());
 
                 if (Controller != null)
@@ -253,7 +251,7 @@ namespace Zendabex.AddIn
             {
                 try
                 {
-                    await TokenManager.Current().GetValidSessionAsync(false).ConfigureAwait(false);
+                    await TokenManager.Current.GetValidSessionAsync(false).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {

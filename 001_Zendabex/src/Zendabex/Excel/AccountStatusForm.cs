@@ -75,35 +75,37 @@ internal sealed class AccountStatusForm : Form
     private void UpdateState()
     {
         Account account = TokenManager.Current.BuildSessionResult();
-        GridSupport.ProfileInfo profile = account.Profile;
-        GridSupport.DetailInfo detail = account.Detail;
+        Licensing.LicenseCheckResult profile = account.Profile;
+        Licensing.LicenseData detail = account.Detail;
         if (detail == null || !account.IsValid)
         {
             statusText.Text = StringTable.NoSignInAvailable();
-            // Profile may be null here, so the tier falls back to None and its text comes from the
+            // Detail may be null here, so the plan falls back to None and its text comes from the
             // default branch of TierText.
-            accountText.Text = TierText(profile == null ? GridSupport.PlanTier.None : profile.Tier);
+            accountText.Text = TierText(detail == null ? Licensing.PlanTier.None : detail.Plan);
             accountText.ForeColor = Color.Firebrick;
             sessionText.Text = profile == null ? StringTable.NoAccountDetails() : profile.Message;
             refresh.Text = StringTable.SignInAction();
             refresh.Visible = true;
+            // A sign-out disables every button first, so the sign-in action is enabled again here.
+            refresh.Enabled = true;
             signOut.Visible = false;
             resetSession.Visible = false;
             return;
         }
 
-        string name = string.IsNullOrWhiteSpace(detail.DisplayName) ? StringTable.DefaultUserName() : detail.DisplayName;
+        string name = string.IsNullOrWhiteSpace(detail.UserEmail) ? StringTable.DefaultUserName() : detail.UserEmail;
         // Without a username, the identity falls back to a prefix plus at most the first 8
         // characters of the user id.
-        string identity = string.IsNullOrWhiteSpace(detail.Username) ? string.Concat(StringTable.IdentityPrefix(), ShortId(detail.UserId)) : detail.Username;
+        string identity = string.IsNullOrWhiteSpace(detail.UserEmail) ? string.Concat(StringTable.IdentityPrefix(), ShortId(detail.UserId)) : detail.UserEmail;
         string organization = string.IsNullOrWhiteSpace(detail.OrganizationName) ? StringTable.DefaultOrganizationName() : detail.OrganizationName;
         statusText.Text = string.Concat(name, Environment.NewLine, identity, StringTable.Separator(), organization);
-        accountText.Text = TierText(profile.Tier);
-        accountText.ForeColor = profile.IsActive ? Color.FromArgb(16, 124, 65) : Color.Firebrick;
-        sessionText.Text = string.Concat(StringTable.StationLabel(), string.IsNullOrWhiteSpace(detail.DeviceName) ? StringTable.UnknownValue() : detail.DeviceName, Environment.NewLine,
+        accountText.Text = TierText(detail.Plan);
+        accountText.ForeColor = profile.IsGranted ? Color.FromArgb(16, 124, 65) : Color.Firebrick;
+        sessionText.Text = string.Concat(StringTable.StationLabel(), string.IsNullOrWhiteSpace(detail.DeviceId) ? StringTable.UnknownValue() : detail.DeviceId, Environment.NewLine,
             StringTable.ComputerLabel(), Environment.MachineName, Environment.NewLine,
-            StringTable.LastRefreshLabel(), detail.LastRefreshedAt.LocalDateTime.ToString(StringTable.DateTimeFormat()), Environment.NewLine,
-            StringTable.AccessLabel(), detail.AccessExpiresAt.LocalDateTime.ToString(StringTable.DateTimeFormat()), Environment.NewLine,
+            StringTable.LastRefreshLabel(), detail.IssuedAt.LocalDateTime.ToString(StringTable.DateTimeFormat()), Environment.NewLine,
+            StringTable.AccessLabel(), detail.ExpiresAt.LocalDateTime.ToString(StringTable.DateTimeFormat()), Environment.NewLine,
             StringTable.LocalContentLabel());
         refresh.Text = StringTable.Refresh();
         refresh.Visible = true;
@@ -178,12 +180,22 @@ internal sealed class AccountStatusForm : Form
     }
 
     /// <summary>
-    /// Synchronous and unconfirmed, unlike sign out; the view is redrawn right after.
+    /// Synchronous and unconfirmed, unlike sign out; the view is redrawn right after, and a store
+    /// that could not be cleared is reported like the other actions' failures.
     /// </summary>
     private void ResetStoredSession(object? sender, EventArgs e)
     {
-        TokenManager.Current.ResetSession();
-        UpdateState();
+        try
+        {
+            TokenManager.Current.ResetSession();
+            UpdateState();
+        }
+        catch (Exception exception)
+        {
+            ErrorLogger.Log("Clearing the station session failed.", exception);
+            UpdateState();
+            sessionText.Text = exception.Message;
+        }
     }
 
     private void SetActionsEnabled(bool value)
@@ -215,19 +227,19 @@ internal sealed class AccountStatusForm : Form
     /// <summary>
     /// Tiers not listed here, None included, get the unknown-tier text.
     /// </summary>
-    private static string TierText(GridSupport.PlanTier tier)
+    private static string TierText(Licensing.PlanTier tier)
     {
         switch (tier)
         {
-            case GridSupport.PlanTier.Trial:
+            case Licensing.PlanTier.Trial:
                 return StringTable.TierTrial();
-            case GridSupport.PlanTier.Basic:
+            case Licensing.PlanTier.Basic:
                 return StringTable.TierBasic();
-            case GridSupport.PlanTier.Standard:
+            case Licensing.PlanTier.Standard:
                 return StringTable.TierStandard();
-            case GridSupport.PlanTier.Professional:
+            case Licensing.PlanTier.Professional:
                 return StringTable.TierProfessional();
-            case GridSupport.PlanTier.Enterprise:
+            case Licensing.PlanTier.Enterprise:
                 return StringTable.TierEnterprise();
             default:
                 return StringTable.TierUnknown();

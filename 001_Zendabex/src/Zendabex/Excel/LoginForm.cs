@@ -79,7 +79,7 @@ internal sealed class LoginForm : Form
             error.ForeColor = Color.FromArgb(16, 124, 65);
             // Trial accounts get a fixed string; other tiers show the message from the returned
             // profile.
-            error.Text = account.Profile.Tier == GridSupport.PlanTier.Trial ? StringTable.LookupString932() : account.Profile.Message;
+            error.Text = account.Detail?.Plan == Licensing.PlanTier.Trial ? StringTable.LookupString932() : account.Profile.Message;
             // Short pause so the success text stays visible before the form closes.
             await System.Threading.Tasks.Task.Delay(400);
             DialogResult = DialogResult.OK;

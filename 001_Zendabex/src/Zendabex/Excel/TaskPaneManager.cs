@@ -60,7 +60,7 @@ namespace ZendaBex.Excel
             try
             {
                 Account account = TokenManager.Current.BuildSessionResult();
-                return account.Token != null && account.Token.IsValid && TokenValidator.Validate(account.Token, account.Signature, StringTable.TokenAudience());
+                return account.Profile != null && account.IsValid && Licensing.LicenseValidator.HasFeature(account.Profile, account.Detail, StringTable.TokenAudience());
             }
             catch
             {
