@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -83,6 +84,12 @@ namespace Licensing
                 default:
                     return (text ?? string.Empty).Trim();
             }
+        }
+
+        /// <summary>The cell formula of sum snips: their invariant values added up, "=SUM(1234.5,-12)".</summary>
+        public static string BuildFormula(IEnumerable<SnipRecord> snips)
+        {
+            return "=SUM(" + string.Join(",", snips.Select(snip => snip.ExtractedValue)) + ")";
         }
 
         private static bool TryParseDate(string text, out DateTime date)

@@ -30,6 +30,33 @@ namespace App.Dialogs
             return IsSupportedExtension(filePath) || DocumentFormatDetector.IsPdf(filePath);
         }
 
+        /// <summary>
+        /// Imports one file into the tracker's project. A file that is not a PDF is converted
+        /// through Word first; the record then names the PDF and keeps the source's name and hash.
+        /// </summary>
+        public static Zendabex.Core.Models.DocumentRecord SubmitDocument(ZendaBex.Excel.WorkbookTracker session, string filePath, string category, bool save, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var importer = new Licensing.DocumentImporter2(session.Archive());
+            if (DocumentFormatDetector.IsPdf(filePath))
+            {
+                return importer.ImportDocument(session.State(), filePath, Environment.UserName, category, save);
+            }
+
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(StringTable.LookupString485()));
+            string pdfPath = Path.Combine(folder, Path.GetFileNameWithoutExtension(filePath) + StringTable.LookupString691());
+            Directory.CreateDirectory(folder);
+            try
+            {
+                ConvertToPdf(filePath, pdfPath, cancellationToken);
+                return importer.ImportDocument(session.State(), pdfPath, Environment.UserName, category, save, Path.GetFileName(filePath), Licensing.DocumentImporter2.ComputeSha256(filePath));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
         public static void ConvertToPdf(string sourceFilePath, string destinationPdfPath, CancellationToken cancellationToken)
         {
             Exception conversionException = null;

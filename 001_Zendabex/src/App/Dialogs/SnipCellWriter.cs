@@ -78,7 +78,7 @@ namespace App.Dialogs
             if (snip.Type == SnipType.Sum)
             {
                 cell.NumberFormat = StringTable.StandardNumberFormat();
-                cell.Formula = GridSupport.CellAggregator.BuildFormula(new[] { snip });
+                cell.Formula = Licensing.DateParser.BuildFormula(new[] { snip });
             }
             else
             {

@@ -13,7 +13,7 @@ namespace App.Strings
         public static string GetString11() => "N";
         public static string GetString20() => "-";
         public static string GetString30() => "'";
-        public static string GetString32() => DatePattern;
+        public static string GetString32() => DateTextPattern;
         public static string GetString37() => "dd.MM.yyyy";
         public static string GetString38() => "d.M.yyyy";
         public static string GetString39() => "dd.MM.yy";
@@ -40,7 +40,7 @@ namespace App.Strings
         public static string GetString183() => "\\/:*?\"<>|";
         public static string GetString191() => "==";
 
-        private const string DatePattern = @"^(?:\d{1,4}[./-]\d{1,2}[./-]\d{2,4}|\d{1,2}\.? [A-Za-z]+\.? \d{4})$";
+        private const string DateTextPattern = @"^(?:\d{1,4}[./-]\d{1,2}[./-]\d{2,4}|\d{1,2}\.? [A-Za-z]+\.? \d{4})$";
 
         // The add-in's folder under the local application data.
         public static string cis() => "Zendabex";

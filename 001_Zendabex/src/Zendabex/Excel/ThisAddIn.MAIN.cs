@@ -7,7 +7,7 @@ namespace ZendaBex.Excel {
     using App.Dialogs;
     using App.Strings;
     using Zendabex.Core.Models;
-    using GridSupport;
+    using Licensing;
     using Excel = Microsoft.Office.Interop.Excel;
 
     internal sealed partial class WorkbookTracker : IDisposable {
@@ -34,9 +34,9 @@ namespace ZendaBex.Excel {
 
         public string WorkbookFullName() { return workbookFullName; }
 
-        public IProjectStore Archive() => archive;
+        public ProjectFileStore Archive() => archive;
 
-        private void SetArchive(IProjectStore value) => archive = value;
+        private void SetArchive(ProjectFileStore value) => archive = value;
 
         public ProjectState State() => state;
 
@@ -46,13 +46,13 @@ namespace ZendaBex.Excel {
 
         private void SetMapper(SnipMapper value) => mapper = value;
 
-        public ArchiveWriter Writer() => writer;
+        public SnipEditor Writer() => writer;
 
-        private void SetWriter(ArchiveWriter value) => writer = value;
+        private void SetWriter(SnipEditor value) => writer = value;
 
-        public ArchiveIndex Index() => index;
+        public DocumentMatcher Index() => index;
 
-        private void SetIndex(ArchiveIndex value) => index = value;
+        private void SetIndex(DocumentMatcher value) => index = value;
 
         public static string WorkingDirectory() => Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData),
@@ -77,7 +77,7 @@ namespace ZendaBex.Excel {
             workbook = book;
             partStore = new CustomXmlPartStore(book);
             projectSource = new ProjectSource(partStore);
-            var store = new IProjectStore(Path.Combine(WorkingDirectory(), Guid.NewGuid().ToString(StringTable.dak())));
+            var store = new ProjectFileStore(Path.Combine(WorkingDirectory(), Guid.NewGuid().ToString(StringTable.dak())));
             ProjectState loadedState;
 
             // Load order: project embedded in the workbook first, then a legacy folder beside the
@@ -89,8 +89,8 @@ namespace ZendaBex.Excel {
                     StringTable.clq() + Path.GetFileNameWithoutExtension(book.Name) + StringTable.dal());
 
                 if (Directory.Exists(legacyDirectory)) {
-                    CopyDirectory(legacyDirectory, store.ReferenceFilesDirectory());
-                    loadedState = store.CreateState(book.FullName);
+                    CopyDirectory(legacyDirectory, store.RootDirectory);
+                    loadedState = store.LoadProject(book.FullName);
                 } else
                     loadedState = new ProjectState { WorkbookPath = book.FullName };
                 hasPendingChanges = true;
@@ -101,18 +101,18 @@ namespace ZendaBex.Excel {
             // Writes the migrated or new state into the fresh store so it exists on disk before
             // first save.
             if (hasPendingChanges)
-                Archive().Update(State(), true);
+                Archive().SaveProject(State(), true);
 
             if (State().Snips.Count > 0) new SnipCellWriter(book.Application).RefreshWorkbookTags(book);
             MarkUnsaved();
         }
 
-        private void Attach(IProjectStore store, ProjectState projectState) {
+        private void Attach(ProjectFileStore store, ProjectState projectState) {
             SetArchive(store);
             SetState(projectState);
-            Archive().SetSharedVaultPath(projectState.SharedVaultPath);
-            Archive().SetTracking(true);
-            var referenceDirectory = store.ReferenceFilesDirectory();
+            Archive().SharedVaultPath = projectState.SharedVaultPath;
+            Archive().IsReadOnly = false;
+            var referenceDirectory = store.RootDirectory;
             var workingDirectory = WorkingDirectory();
 
             // Only stores under the working directory are queued for deletion on Dispose; the
@@ -120,14 +120,14 @@ namespace ZendaBex.Excel {
             if (referenceDirectory.StartsWith(
                     workingDirectory + Path.DirectorySeparatorChar,
                     StringComparison.OrdinalIgnoreCase)) {
-                if (!temporaryDirectories.Contains(store.ReferenceFilesDirectory()))
-                    temporaryDirectories.Add((store.ReferenceFilesDirectory()));
+                if (!temporaryDirectories.Contains(store.RootDirectory))
+                    temporaryDirectories.Add((store.RootDirectory));
             }
 
-            Archive().SetChangedCallback(OnArchiveChanged);
+            Archive().Saved += OnArchiveChanged;
             SetMapper(new SnipMapper(store));
-            SetWriter(new ArchiveWriter(store, new CellAggregator()));
-            SetIndex(new ArchiveIndex());
+            SetWriter(new SnipEditor(store, new DateParser()));
+            SetIndex(new DocumentMatcher());
         }
 
         /// <summary>
@@ -146,12 +146,12 @@ namespace ZendaBex.Excel {
             // hasPendingChanges through the archive callback.
             SyncCellLinks();
             if (!hasPendingChanges) return;
-            Archive().SaveState(State());
+            Archive().ForceSaveProject(State());
 
             // The vault push comes before the workbook part is written; if it throws, the pending
             // flag stays set and the next save retries.
             if (!string.IsNullOrEmpty(State().SharedVaultPath))
-                VaultSync.Push(State().SharedVaultPath, Archive(), State(), default);
+                DocumentStore.CopyDocumentsToStore(State().SharedVaultPath, Archive(), State(), default);
 
             projectSource.Save(Archive(), State()
             ); hasPendingChanges = false;
@@ -221,7 +221,7 @@ namespace ZendaBex.Excel {
             }
 
             try {
-                Archive().Update(State(), true);
+                Archive().SaveProject(State(), true);
             } catch {
                 State().CellLinks = previousLinks;
                 foreach (var snip in State().Snips) {
@@ -236,7 +236,7 @@ namespace ZendaBex.Excel {
         public void LoadArchive(string path) {
             ProjectState loadedState;
             using (Stream stream = File.OpenRead(path)) {
-                loadedState = IProjectStore.ReadState(stream);
+                loadedState = ProjectFileStore.ReadProjectState(stream);
             }
 
             var sourceDirectory = Path.GetDirectoryName(path);
@@ -244,30 +244,30 @@ namespace ZendaBex.Excel {
             // An archive opened from inside its own subfolder is treated as living in that
             // folder's parent, so the sibling folders below are found.
             if (Path.GetFileName(sourceDirectory) == StringTable.dao()) sourceDirectory = Path.GetDirectoryName(sourceDirectory);
-            var store = new IProjectStore(Path.Combine(WorkingDirectory(), Guid.NewGuid().ToString(StringTable.dak())));
+            var store = new ProjectFileStore(Path.Combine(WorkingDirectory(), Guid.NewGuid().ToString(StringTable.dak())));
             foreach (var folder in new[] { StringTable.dap(), StringTable.daq() }) {
-                if (Directory.Exists(Path.Combine(sourceDirectory, folder))) CopyDirectory(Path.Combine(sourceDirectory, folder), Path.Combine(store.ReferenceFilesDirectory(), folder));
+                if (Directory.Exists(Path.Combine(sourceDirectory, folder))) CopyDirectory(Path.Combine(sourceDirectory, folder), Path.Combine(store.RootDirectory, folder));
             }
 
             // The state is reserialized into the new store, then re-created from it so paths are
             // rebased onto the working copy and the current workbook.
-            IProjectStore.WriteFile(store.ShareFilePath(), IProjectStore.Serialize(loadedState));
-            Attach(store, store.CreateState(workbook.FullName));
-            Archive().Update(State(), true);
+            ProjectFileStore.WriteFileAtomically(store.StateFilePath, ProjectFileStore.SerializeProjectState(loadedState));
+            Attach(store, store.LoadProject(workbook.FullName));
+            Archive().SaveProject(State(), true);
             MarkUnsaved();
         }
 
         public void MarkPending(bool saved) { if (!saved) hasPendingChanges = true; }
 
         public void ImportFromVault(string vaultPath) {
-            var store = new IProjectStore(Path.Combine(WorkingDirectory(), Guid.NewGuid().ToString(StringTable.dak())));
-            var importedState = VaultImporter.Import(vaultPath, store, CancellationToken.None);
+            var store = new ProjectFileStore(Path.Combine(WorkingDirectory(), Guid.NewGuid().ToString(StringTable.dak())));
+            var importedState = ProjectArchive.LoadArchive(vaultPath, store, CancellationToken.None);
             // An import starts detached from the vault path it came from; the imported project is
             // stored under the current workbook's path.
             importedState.SharedVaultPath = StringTable.ckp();
             importedState.WorkbookPath = workbook.FullName;
             Attach(store, importedState);
-            Archive().Update(importedState, true);
+            Archive().SaveProject(importedState, true);
             MarkUnsaved();
         }
 
