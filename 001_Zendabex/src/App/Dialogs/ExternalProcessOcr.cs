@@ -32,7 +32,7 @@ namespace App.Dialogs
             orientation = string.IsNullOrWhiteSpace(orientationValue) ? "Horizontal" : orientationValue;
         }
 
-        public PageTextRecord Recognize(Bitmap bitmap, bool vertical = false)
+        public override PageTextRecord RunOcrOnBitmap(Bitmap bitmap, bool vertical = false)
         {
             if (bitmap == null)
             {
@@ -152,7 +152,7 @@ namespace App.Dialogs
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = python;
             startInfo.Arguments = "\"" + Escape_Argument(worker) + "\" \"" + Escape_Argument(engine) + "\" \"" +
-                Escape_Argument(orientation.ToLowerInvariant());
+                Escape_Argument(orientation.ToLowerInvariant()) + "\"";
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardInput = true;
             startInfo.RedirectStandardOutput = true;
@@ -245,7 +245,7 @@ namespace App.Dialogs
             }
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             lock (gate)
             {

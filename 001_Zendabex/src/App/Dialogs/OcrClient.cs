@@ -88,7 +88,7 @@ namespace App.Dialogs
         /// <summary>Recognizes an already-acquired page image.</summary>
         /// <param name="image">The page image (owned by the caller).</param>
         /// <param name="table">True to request table recognition.</param>
-        public PageTextRecord RunOcrOnBitmap(Bitmap image, bool table = false)
+        public override PageTextRecord RunOcrOnBitmap(Bitmap image, bool table = false)
         {
             if (image == null) throw new ArgumentNullException(StringTable.LookupString991());
             string directory = CreateWorkDirectory();
@@ -184,7 +184,7 @@ namespace App.Dialogs
             operationGate.Wait(cancellationToken);
             try
             {
-                string engine = (AppSettings.Current().GetOcrEngine() ?? StringTable.BuiltInOcrEngineName()).Trim();
+                string engine = (AppSettings.Current.GetOcrEngine() ?? StringTable.BuiltInOcrEngineName()).Trim();
                 // Only non-built-in engines need the installed runtime; the install may run while
                 // the operation gate is held.
                 if (!engine.Equals(StringTable.BuiltInOcrEngineName(), StringComparison.OrdinalIgnoreCase))
@@ -234,11 +234,11 @@ namespace App.Dialogs
 
                     process.OutputDataReceived += (sender, arguments) =>
                     {
-                        // The number is read from a fixed offset, and only pages in the request
+                        // The number follows the marker prefix, and only pages in the request
                         // count; a marker for a page that was not requested does not reset the
                         // inactivity clock.
                         if (arguments.Data != null && arguments.Data.StartsWith(StringTable.PageDonePrefix())
-                            && int.TryParse(arguments.Data.Substring(16), out int completedPage)
+                            && int.TryParse(arguments.Data.Substring(StringTable.PageDonePrefix().Length), out int completedPage)
                             && request.Pages.Contains(completedPage))
                         {
                             // Written from the output-reader thread and read by the polling loop,
@@ -454,7 +454,7 @@ namespace App.Dialogs
             }
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             lock (processGate)
             {

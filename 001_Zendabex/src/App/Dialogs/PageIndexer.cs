@@ -12,7 +12,7 @@ using System.Xml;
 using App.Strings;
 using ZendaBex.Excel;
 using Zendabex.Core.Models;
-using GridSupport;
+using Licensing;
 using PdfiumViewer;
 
 namespace App.Dialogs
@@ -23,7 +23,7 @@ namespace App.Dialogs
     /// </summary>
     internal sealed class PageIndexer
     {
-        private readonly IProjectStore projectStore;
+        private readonly ProjectFileStore projectStore;
         private readonly OcrEngineBase ocrEngine;
         private int maxDegree;
 
@@ -37,7 +37,7 @@ namespace App.Dialogs
             maxDegree = value;
         }
 
-        public PageIndexer(IProjectStore projectStore, OcrEngineBase ocrEngine)
+        public PageIndexer(ProjectFileStore projectStore, OcrEngineBase ocrEngine)
         {
             maxDegree = AppLimits.DefaultOcrThreads();
             this.projectStore = projectStore;
@@ -46,7 +46,7 @@ namespace App.Dialogs
 
         private IndexJob PrepareJob(DocumentRecord document, Action<int, int> progress, CancellationToken cancellationToken, bool forceOcr, bool allowOcr)
         {
-            string path = projectStore.ResolveDocumentPath(document);
+            string path = projectStore.EnsureDocumentFile(document);
             List<PageTextRecord> previousPages;
             try
             {
@@ -192,7 +192,7 @@ namespace App.Dialogs
             int configured = Math.Max(1, Math.Min(16, GetMaxDegree()));
             // The configured setting is clamped to between 1 and 16. When the OCR language matches
             // the single-thread language, the degree is forced to 1.
-            int degree = string.Equals(AppSettings.Current().OcrLanguage(), StringTable.SingleThreadOcrLanguage(), StringComparison.OrdinalIgnoreCase) ? 1 : configured;
+            int degree = string.Equals(AppSettings.Current.OcrLanguage(), StringTable.SingleThreadOcrLanguage(), StringComparison.OrdinalIgnoreCase) ? 1 : configured;
             List<PageBatch> batches = new List<PageBatch>();
             foreach (IndexJob job in jobs)
             {
@@ -321,7 +321,7 @@ namespace App.Dialogs
             Stopwatch stopwatch = Stopwatch.StartNew();
             try
             {
-                projectStore.Save(state, false);
+                projectStore.SaveProject(state, false);
                 // The index is released only after a successful save. On failure the catch below
                 // puts the previous pages back instead.
                 document.ReleaseIndex();
@@ -359,7 +359,7 @@ namespace App.Dialogs
             List<string> failures = new List<string>();
             bool needsSave = false;
             List<DocumentRecord> queue = (documents ?? state.Documents).ToList();
-            int degree = string.Equals(AppSettings.Current().OcrLanguage(), StringTable.SingleThreadOcrLanguage(), StringComparison.OrdinalIgnoreCase) ? 1 : Math.Max(1, Math.Min(16, GetMaxDegree()));
+            int degree = string.Equals(AppSettings.Current.OcrLanguage(), StringTable.SingleThreadOcrLanguage(), StringComparison.OrdinalIgnoreCase) ? 1 : Math.Max(1, Math.Min(16, GetMaxDegree()));
             int groupSize = allowOcr && ocrEngine is OcrClient ? degree : 1;
             try
             {
@@ -381,7 +381,7 @@ namespace App.Dialogs
                             {
                                 failures.Add(string.Concat(document.OriginalName, StringTable.FailureSeparator(), document.IndexError));
                             }
-                            else if (reindexAll || !projectStore.IsIndexCurrent(document))
+                            else if (reindexAll || !projectStore.IsIndexValid(document))
                             {
                                 try
                                 {
@@ -451,7 +451,7 @@ namespace App.Dialogs
                 // exception or cancellation.
                 if (needsSave)
                 {
-                    projectStore.Save(state, false);
+                    projectStore.SaveProject(state, false);
                 }
             }
             return failures;

@@ -24,7 +24,7 @@ namespace App.Dialogs
         private string languagePacks;
         private bool closed;
 
-        public PageTextRecord Recognize(Bitmap bitmap, bool vertical = false)
+        public override PageTextRecord RunOcrOnBitmap(Bitmap bitmap, bool vertical = false)
         {
             if (bitmap == null)
             {
@@ -316,14 +316,16 @@ namespace App.Dialogs
             }
             catch
             {
-                // The image is disposed only on failure; on success ownership passes to the
-                // caller.
+                // The image is unlocked and disposed only on failure; on success ownership passes
+                // to the caller.
+                bitmap.UnlockBits(data);
                 bitmap.Dispose();
+                bitmap = null;
                 throw;
             }
             finally
             {
-                // UnlockBits still runs after a dispose on failure.
+                // On failure the catch has already unlocked and disposed the image.
                 if (bitmap != null)
                 {
                     bitmap.UnlockBits(data);
@@ -532,7 +534,7 @@ namespace App.Dialogs
             return new InvalidOperationException(Application_Strings.Ocr_LoadFailed, exception);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             lock (gate)
             {

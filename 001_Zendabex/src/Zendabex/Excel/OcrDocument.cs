@@ -5,8 +5,8 @@ using System.Xml.Serialization;
 namespace ZendaBex.Excel
 {
     /// <summary>
-    /// The result file format written by the external worker; XmlSerializer maps only the Words
-    /// property, so text and confidence stay at their defaults after deserialization.
+    /// The result file format written by the external worker; XmlSerializer maps its public
+    /// properties: Text, Confidence and Words, each word with its text, line, box and confidence.
     /// </summary>
     [Serializable]
     public sealed class OcrDocument
@@ -17,6 +17,18 @@ namespace ZendaBex.Excel
         /// </summary>
         private float confidence = -1f;
         private List<OcrWord> words = new List<OcrWord>();
+
+        public string Text
+        {
+            get { return text; }
+            set { text = value; }
+        }
+
+        public float Confidence
+        {
+            get { return confidence; }
+            set { confidence = value; }
+        }
 
         public string GetText()
         {
@@ -47,8 +59,7 @@ namespace ZendaBex.Excel
     }
 
     /// <summary>
-    /// One recognized word from the worker; its fields are exposed only through get and set
-    /// methods.
+    /// One recognized word from the worker; position and size are fractions 0..1 of the image.
     /// </summary>
     [Serializable]
     public sealed class OcrWord
@@ -60,6 +71,14 @@ namespace ZendaBex.Excel
         private double width;
         private double height;
         private float confidence = -1f;
+
+        public string Text { get { return text; } set { text = value; } }
+        public int Line { get { return line; } set { line = value; } }
+        public double X { get { return x; } set { x = value; } }
+        public double Y { get { return y; } set { y = value; } }
+        public double Width { get { return width; } set { width = value; } }
+        public double Height { get { return height; } set { height = value; } }
+        public float Confidence { get { return confidence; } set { confidence = value; } }
 
         public string GetText()
         {

@@ -49,7 +49,7 @@ namespace Zendabex.AddIn.Infrastructure
                 {
                     Console.Out.WriteLine("PROGRESS|Preparing OCR");
                     Console.Out.WriteLine("PROGRESS|Running OCR");
-                    var page = engine.RecognizePage(bitmap, request.Table);
+                    var page = engine.RunOcrOnBitmap(bitmap, request.Table);
                     page.PageNumber = request.PageNumber;
                     Console.Out.WriteLine("PROGRESS|Saving OCR result");
                     // Recognized text can contain control codes that would make the response XML
@@ -140,7 +140,7 @@ namespace Zendabex.AddIn.Infrastructure
         private static void AddPage(OcrBatchResult batch, OcrEngineBase engine, Bitmap bitmap, int pageNumber)
         {
             var ocrTimer = Stopwatch.StartNew();
-            var page = engine.RecognizePage(bitmap, false);
+            var page = engine.RunOcrOnBitmap(bitmap, false);
             page.PageNumber = pageNumber;
             Console.Out.WriteLine("PROGRESS|OCR batch page " + ocrTimer.ElapsedMilliseconds);
             page.Text = CleanXmlText(page.Text);

@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using App.Dialogs;
+using Licensing;
+using Xunit;
+using Zendabex.AddIn.Infrastructure;
+using Zendabex.Core.Models;
+
+namespace Zendabex.Tests
+{
+    /// <summary>
+    /// PDF text and OCR through the add-in's classes: PDFium for the text layer, the OCR worker
+    /// process with tesseract, and the PaddleOCR engine setting through its replacement worker.
+    /// </summary>
+    public sealed class OcrTests : IDisposable
+    {
+        private readonly string temp = Path.Combine(Path.GetTempPath(), "zdx-ocr-" + Guid.NewGuid().ToString("N"));
+        private readonly string pdf;
+
+        public OcrTests()
+        {
+            Directory.CreateDirectory(temp);
+            // Settings, work folders and the OCR runtime live under the local application data,
+            // which Mono takes from XDG_DATA_HOME; the worker processes inherit it.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data"));
+            pdf = Path.Combine(temp, "scan.pdf");
+            File.WriteAllBytes(pdf, TwoPagePdf());
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(temp, true); } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { }
+        }
+
+        /// <summary>
+        /// Page 1 (300 x 200 pt) has a text layer; page 2 is only a scanned image of a line of text.
+        /// </summary>
+        private static byte[] TwoPagePdf()
+        {
+            byte[] jpeg;
+            using (var image = new Bitmap(900, 600))
+            using (var graphics = Graphics.FromImage(image))
+            using (var font = new Font(FontFamily.GenericSansSerif, 48, GraphicsUnit.Pixel))
+            using (var stream = new MemoryStream())
+            {
+                graphics.Clear(Color.White);
+                graphics.DrawString("Invoice", font, Brushes.Black, 60, 250);
+                graphics.DrawString("4711 paid", font, Brushes.Black, 500, 250);
+                image.Save(stream, ImageFormat.Jpeg);
+                jpeg = stream.ToArray();
+            }
+            string text = "BT /F1 24 Tf 30 140 Td (Hello Zendabex) Tj 0 -60 Td (Total 42) Tj ET";
+            string scan = "q 300 0 0 200 0 0 cm /Im1 Do Q";
+            var objects = new List<byte[]>
+            {
+                Latin("<< /Type /Catalog /Pages 2 0 R >>"),
+                Latin("<< /Type /Pages /Kids [3 0 R 5 0 R] /Count 2 >>"),
+                Latin("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 200] /Resources << /Font << /F1 7 0 R >> >> /Contents 4 0 R >>"),
+                Latin("<< /Length " + text.Length + " >>\nstream\n" + text + "\nendstream"),
+                Latin("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 200] /Resources << /XObject << /Im1 8 0 R >> >> /Contents 6 0 R >>"),
+                Latin("<< /Length " + scan.Length + " >>\nstream\n" + scan + "\nendstream"),
+                Latin("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>"),
+                Latin("<< /Type /XObject /Subtype /Image /Width 900 /Height 600 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length " + jpeg.Length + " >>\nstream\n")
+                    .Concat(jpeg).Concat(Latin("\nendstream")).ToArray()
+            };
+            var output = new MemoryStream();
+            output.Write(Latin("%PDF-1.4\n"), 0, 9);
+            var offsets = new List<long>();
+            for (int i = 0; i < objects.Count; i++)
+            {
+                offsets.Add(output.Position);
+                byte[] item = Latin((i + 1) + " 0 obj\n").Concat(objects[i]).Concat(Latin("\nendobj\n")).ToArray();
+                output.Write(item, 0, item.Length);
+            }
+            long xref = output.Position;
+            var table = new StringBuilder("xref\n0 " + (objects.Count + 1) + "\n0000000000 65535 f \n");
+            foreach (long offset in offsets) table.Append(offset.ToString("D10")).Append(" 00000 n \n");
+            table.Append("trailer\n<< /Size " + (objects.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
+            byte[] tail = Latin(table.ToString());
+            output.Write(tail, 0, tail.Length);
+            return output.ToArray();
+        }
+
+        private static byte[] Latin(string text) => Encoding.GetEncoding("ISO-8859-1").GetBytes(text);
+
+        private (ProjectFileStore Store, ProjectState State, DocumentRecord Document) Project()
+        {
+            var store = new ProjectFileStore(Path.Combine(temp, "project"));
+            var state = new ProjectState();
+            var document = new DocumentImporter2(store).ImportDocument(state, pdf, "alice", save: false);
+            return (store, state, document);
+        }
+
+        private static string Words(PageTextRecord page) => string.Join(" ", page.Words.Select(word => word.Text));
+
+        private static void AssertBoxesInPage(PageTextRecord page)
+            => Assert.All(page.Words, word => Assert.True(word.X >= 0 && word.Y >= 0 && word.Width > 0 && word.Height > 0
+                && word.X + word.Width <= 1.0001 && word.Y + word.Height <= 1.0001, word.Text));
+
+        [Fact]
+        public void IndexProjectDocuments_ReadsTextLayer_AndOcrsImagePageInWorkerBatch()
+        {
+            var (store, state, document) = Project();
+            var progress = new List<int>();
+
+            var failures = new PageIndexer(store, new OcrClient()).IndexProjectDocuments(state, (name, done, total) => { lock (progress) progress.Add(done); }, CancellationToken.None);
+
+            Assert.Empty(failures);
+            Assert.True(document.IndexComplete);
+            Assert.Null(document.IndexError);
+            Assert.Equal(2, document.PageCount);
+            Assert.Equal(new[] { 1, 2 }, document.IndexedPages.Select(page => page.PageNumber));
+            PageTextRecord text = document.IndexedPages[0], scan = document.IndexedPages[1];
+            Assert.Equal("Hello Zendabex Total 42", Words(text));
+            // "Hello" starts 30 pt from the left of the 300 pt page, and its line 60 pt above "Total".
+            WordRecord hello = text.Words[0], total = text.Words[2];
+            Assert.InRange(hello.X, 0.09, 0.11);
+            Assert.Equal((1, 2), (hello.Line, total.Line));
+            Assert.InRange(total.Y - hello.Y, 0.25, 0.35);
+            AssertBoxesInPage(text);
+            Assert.Contains("4711", scan.Text);
+            Assert.Contains(scan.Words, word => word.Text == "4711");
+            AssertBoxesInPage(scan);
+            // The worker's page-done marker moved the progress to the second page.
+            Assert.Equal(2, progress.Max());
+            Assert.Contains(state.AuditTrail, entry => entry.Action == "IndexDocument" && entry.EntityId == document.Id);
+            Assert.True(store.IsIndexValid(document));
+        }
+
+        [Fact]
+        public void IndexDocument_WithForcedOcr_RecognizesTheTextLayerPageToo()
+        {
+            var (store, state, document) = Project();
+
+            new PageIndexer(store, new OcrClient()).IndexDocument(state, document, null, CancellationToken.None, forceOcr: true);
+
+            PageTextRecord text = document.IndexedPages[0];
+            Assert.Contains("Zendabex", text.Text);
+            Assert.True(text.Confidence > 0.5f, "OCR sets a confidence; the text layer leaves 0");
+            Assert.Contains("4711", document.IndexedPages[1].Text);
+            Assert.True(document.IndexComplete);
+        }
+
+        [Fact]
+        public void ExtractPageText_ReturnsTextLayerWords_AndNullWithoutText()
+        {
+            PageTextRecord page = PageIndexer.ExtractPageText(pdf, 1);
+
+            Assert.Equal(1, page.PageNumber);
+            Assert.Equal("Hello Zendabex Total 42", Words(page));
+            Assert.Null(PageIndexer.ExtractPageText(pdf, 2));
+            Assert.Null(PageIndexer.ExtractPageText(pdf, 3));
+        }
+
+        [Fact]
+        public void RunOcrOnRegion_ReturnsWordsRelativeToRegion_WithAndWithoutTableFlag()
+        {
+            // The right half of the scanned line: "4711 paid" lies there, "Invoice" does not.
+            var region = new RectangleF(0.45f, 0.3f, 0.55f, 0.4f);
+            using (var client = new OcrClient())
+            {
+                foreach (bool table in new[] { false, true })
+                {
+                    PageTextRecord page = client.RunOcrOnRegion(pdf, 2, region, table, CancellationToken.None);
+
+                    Assert.Equal(2, page.PageNumber);
+                    Assert.Contains("4711", Words(page));
+                    Assert.DoesNotContain("Invoice", page.Text);
+                    AssertBoxesInPage(page);
+                }
+            }
+        }
+
+        [Fact]
+        public void PaddleEngineSetting_RunsThroughReplacementWorker()
+        {
+            new AppSettings { Ocr_Engine = "PaddleOCR" }.Save();
+            // The installed runtime: its Python interpreter and its configuration file.
+            Directory.CreateDirectory(Path.GetDirectoryName(OcrRuntime.GetEnginePath()));
+            Process.Start("ln", "-s /usr/bin/python3 \"" + OcrRuntime.GetEnginePath() + "\"").WaitForExit();
+            File.WriteAllText(OcrRuntime.GetConfigPath(), "{}");
+
+            using (var client = new OcrClient())
+            {
+                PageTextRecord page = client.RunOcrOnRegion(pdf, 2, new RectangleF(0, 0, 1, 1), false, CancellationToken.None);
+
+                Assert.Contains("4711", page.Text);
+                WordRecord word = Assert.Single(page.Words, w => w.Text == "4711");
+                Assert.True(word.X > 0 && word.X < 1 && word.Width > 0 && word.Confidence > 0);
+            }
+        }
+
+        [Fact]
+        public void WorkerFailure_ExitsWith70_AndItsMessageReachesTheCaller()
+        {
+            string request = Path.Combine(temp, "request.xml");
+            using (var writer = File.CreateText(request))
+                new System.Xml.Serialization.XmlSerializer(typeof(OcrWorkRequest)).Serialize(writer, new OcrWorkRequest { Source = pdf, PageNumber = 9 });
+            Assert.Equal(70, OcrWorkerEntry.Run(request, Path.Combine(temp, "result.xml")));
+
+            using (var client = new OcrClient())
+            {
+                var error = Assert.Throws<InvalidOperationException>(() =>
+                    client.RunOcrOnRegion(Path.Combine(temp, "missing.pdf"), 1, new RectangleF(0, 0, 1, 1), false, CancellationToken.None));
+                Assert.StartsWith("The PDF file could not be opened", error.Message);
+            }
+        }
+    }
+}
