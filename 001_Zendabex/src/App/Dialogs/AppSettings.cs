@@ -31,6 +31,13 @@ namespace App.Dialogs
         public string Last_Import_Folder { get; set; }
         /// <summary>Threads for indexing; 0 means the computed default.</summary>
         public int Thread_Count { get; set; }
+        /// <summary>The snip colour palette, as #RRGGBB.</summary>
+        public string Text_Color { get; set; } = "#0F6B46";
+        public string Number_Color { get; set; } = "#2563EB";
+        public string Date_Color { get; set; } = "#7C3AED";
+        public string Sum_Color { get; set; } = "#D97706";
+        public string Table_Color { get; set; } = "#0891B2";
+        public string Marked_Comment_Color { get; set; } = "#DC2626";
 
         public static AppSettings Current => Load();
 
@@ -75,6 +82,22 @@ namespace App.Dialogs
         /// <summary>One or more language codes of letters and underscores, joined with '+'.</summary>
         public static bool Is_Supported_OCR_Language(string language)
             => language != null && Regex.IsMatch(language, @"^[a-z_]+(\+[a-z_]+)*$", RegexOptions.IgnoreCase);
+
+        /// <summary>The snip colour palette: these settings' colours.</summary>
+        public static AppSettings bsc() => Load();
+
+        public Color bse() => ColorTranslator.FromHtml(Text_Color);
+
+        public Color bsf() => ColorTranslator.FromHtml(Number_Color);
+
+        public Color bsg() => ColorTranslator.FromHtml(Date_Color);
+
+        public Color bsh() => ColorTranslator.FromHtml(Sum_Color);
+
+        public Color bsi() => ColorTranslator.FromHtml(Table_Color);
+
+        /// <summary>The colour of snips whose comment starts with a marker.</summary>
+        public Color bsj() => ColorTranslator.FromHtml(Marked_Comment_Color);
 
         public static string ToHexString(Color color) => "#" + color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2");
     }
