@@ -149,6 +149,47 @@ namespace Zendabex.Tests
         }
 
         [Fact]
+        public void IndexWithoutOcr_LeavesScanEmptyAndIndexPartial_NextRunOcrsOnlyThatPage()
+        {
+            var (store, state, document) = Project();
+            var indexer = new PageIndexer(store, new OcrClient());
+
+            Assert.Empty(indexer.IndexProjectDocuments(state, null, CancellationToken.None, allowOcr: false));
+            Assert.False(document.IndexComplete);
+            Assert.True(string.IsNullOrEmpty(document.IndexedPages[1].Text));
+            Assert.Equal("IndexDocumentPartial", state.AuditTrail.Last().Action);
+            Assert.False(store.IsIndexValid(document));
+
+            Assert.Empty(indexer.IndexProjectDocuments(state, null, CancellationToken.None));
+            Assert.True(document.IndexComplete);
+            Assert.Equal(0f, document.IndexedPages[0].Confidence);
+            Assert.Contains("4711", document.IndexedPages[1].Text);
+        }
+
+        [Fact]
+        public void OcrRequestsOutsideTheRules_AreRefused()
+        {
+            using (var client = new OcrClient())
+            {
+                Assert.Empty(client.RunOcrOnPages(pdf, new int[0], null, CancellationToken.None));
+                foreach (var pages in new[] { Enumerable.Range(1, 17).ToArray(), new[] { 1, 1 }, new[] { 0 } })
+                    Assert.Throws<ArgumentException>(() => client.RunOcrOnPages(pdf, pages, null, CancellationToken.None));
+                // A region reaching past the page's right edge fails in the worker.
+                var error = Assert.Throws<InvalidOperationException>(() =>
+                    client.RunOcrOnRegion(pdf, 2, new RectangleF(0.5f, 0, 0.6f, 1), false, CancellationToken.None));
+                Assert.Equal(new InvalidDataException().Message, error.Message);
+            }
+            // A blank page skips the engine: full confidence, no words.
+            using (var engine = ZendaBex.Excel.OcrEngineFactory.Create())
+            using (var blank = new Bitmap(200, 100))
+            {
+                PageTextRecord page = engine.RunOcrOnBitmap(blank);
+                Assert.Equal((1f, ""), (page.Confidence, page.Text));
+                Assert.Empty(page.Words);
+            }
+        }
+
+        [Fact]
         public void ExtractPageText_ReturnsTextLayerWords_AndNullWithoutText()
         {
             PageTextRecord page = PageIndexer.ExtractPageText(pdf, 1);
