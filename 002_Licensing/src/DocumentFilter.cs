@@ -18,7 +18,7 @@ namespace Licensing
                 .Where(document => (allowedIds == null || allowedIds.Contains(document.Id)) &&
                     (category == null || (category.Length == 0
                         ? document.Categories.Count == 0
-                        : document.Categories.Any(documentCategory => CategoryManager.IsSameOrDescendant(documentCategory, category)))))
+                        : document.Categories.Any(documentCategory => CategoryLookup.IsInCategory(documentCategory, category)))))
                 .ToList();
         }
     }

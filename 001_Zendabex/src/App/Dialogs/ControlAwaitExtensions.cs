@@ -45,7 +45,7 @@ internal static class ControlAwaitExtensions
             this.context = context;
         }
 
-        public ControlTaskAwaiter GetAwaiter2()
+        public ControlTaskAwaiter GetAwaiter()
         {
             return this;
         }
@@ -58,7 +58,7 @@ internal static class ControlAwaitExtensions
             }
         }
 
-        public void GetResult2()
+        public void GetResult()
         {
             task.GetAwaiter().GetResult();
         }
@@ -87,7 +87,7 @@ internal static class ControlAwaitExtensions
             this.context = context;
         }
 
-        public ControlResultAwaiter<T> GetAwaiter3()
+        public ControlResultAwaiter<T> GetAwaiter()
         {
             return this;
         }
@@ -104,7 +104,7 @@ internal static class ControlAwaitExtensions
         /// GetAwaiter().GetResult() rethrows the task's original exception rather than an
         /// AggregateException.
         /// </summary>
-        public T GetResult3()
+        public T GetResult()
         {
             return task.GetAwaiter().GetResult();
         }

@@ -1,7 +1,7 @@
 using App.Strings;
 using ZendaBex.Excel;
 using Zendabex.Core.Models;
-using GridSupport;
+using Licensing;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -38,7 +38,7 @@ namespace App.Dialogs
 
         public string GetCurrentNodeKey() => this.GetNodeKey();
 
-        public DocumentIdPicker(IProjectStore store, ProjectState project, Action beforeAction = null)
+        public DocumentIdPicker(ProjectFileStore store, ProjectState project, Action beforeAction = null)
         {
             this.project = project;
             this.categories = new CategoryLookup(store);

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using Zendabex.Core.Models;
 using App.Strings;
 using ZendaBex.Excel;
-using GridSupport;
+using Licensing;
 namespace App.Dialogs
 {
     /// <summary>

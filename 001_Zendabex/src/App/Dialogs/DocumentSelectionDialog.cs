@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using Zendabex.Core.Models;
 using App.Strings;
 using ZendaBex.Excel;
-using GridSupport;
+using Licensing;
 namespace App.Dialogs
 {
     /// <summary>
@@ -248,7 +248,7 @@ namespace App.Dialogs
                 _documentList.Items.Clear();
                 // A null or non-VaultItem selection gives a null key and so loads all categories.
                 string category = (_categoryCombo.SelectedItem as VaultItem)?.GetKey();
-                foreach (DocumentRecord document in DocumentLookup.ForCategory(_project, category, null).OrderBy(d => d.DisplayName))
+                foreach (DocumentRecord document in DocumentFilter.FilterDocuments(_project, category, null).OrderBy(d => d.DisplayName))
                 {
                     ListViewItem item = new ListViewItem(document.DisplayName);
                     item.Tag = document;

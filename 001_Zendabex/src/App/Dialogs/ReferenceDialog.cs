@@ -123,10 +123,10 @@ namespace App.Dialogs
                 // discard a selection.
                 int currentReference = this.numberComboBox.SelectedItem is int selectedNumber ? selectedNumber : this.document.ReferenceNumber;
                 // Caps the list at 1000 entries in case the sequence is long or unbounded.
-                var availableReferences = this.project.NextAutomaticReferences(this.GetReferenceText(), this.document.Id).Take(1000).ToList();
+                var availableReferences = Licensing.XrefNumbering.GetReservedNumbersForDocument(this.project, this.GetReferenceText(), this.document.Id).Take(1000).ToList();
                 // A current number beyond the first 1000 is still kept in the list, as long as the
                 // project still offers it for this reference.
-                if (currentReference > 0 && !availableReferences.Contains(currentReference) && this.project.NextAutomaticReferences(this.GetReferenceText(), this.document.Id).Contains(currentReference))
+                if (currentReference > 0 && !availableReferences.Contains(currentReference) && Licensing.XrefNumbering.GetReservedNumbersForDocument(this.project, this.GetReferenceText(), this.document.Id).Contains(currentReference))
                 {
                     availableReferences.Add(currentReference);
                 }

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using App.Strings;
 using ZendaBex.Excel;
 using Zendabex.Core.Models;
-using GridSupport;
+using Licensing;
 
 namespace App.Dialogs
 {
@@ -26,9 +26,9 @@ namespace App.Dialogs
         private TableData result;
         private IReadOnlyList<CellInfo> cells;
 
-        protected override bool UseWorkingAreaLayout
+        protected override bool UseWorkingAreaLayout()
         {
-            get { return true; }
+            return true;
         }
 
         public Exception GetLoadError()
@@ -173,9 +173,8 @@ namespace App.Dialogs
             Controls.Add(buttonBar);
             CancelButton = cancelButton;
 
-            // The handler is taken off before the first build. The render-failed event then closes
-            // the form through FailLoading and does not rebuild the grid.
-            viewer.RemoveRenderFailedHandler(RebuildGrid);
+            // The grid is built once, before the document opens; the render-failed event closes
+            // the form through FailLoading.
             RebuildGrid();
             viewer.AddRenderFailedHandler(FailLoading);
             // The document opens only after the form is shown, so a failure can set loadError and

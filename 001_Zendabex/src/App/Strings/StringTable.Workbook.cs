@@ -15,7 +15,6 @@ namespace App.Strings
         public static string dap() => GetString17();
         public static string daq() => GetString98();
         public static string ckp() => string.Empty;
-        public static string clo() => "|";
         public static string cme() => "!";
         public static string ddf() => ",";
         public static string ProjectPartNamespace() => "urn:zendabex:project";
@@ -36,7 +35,6 @@ namespace App.Strings
         public static string DatePattern() => Licensing.DateParser.WorkbookDateFormat;
         public static string NumberPattern() => "0.############";
         public static string NumberPadding() => "0";
-        public static string EmptyText() => string.Empty;
         public static string TagPrefix() => App.Dialogs.SnipCellWriter.SnipPrefix;
         public static string CommentLinePattern() => @"\r\n|\r|\n";
         public static string CommentTagSeparator() => "\n";

@@ -135,7 +135,7 @@ namespace ZendaBex.Excel
         private void BindEvents()
         {
             documentPicker.browseButton.Click += OnSelectionChanged;
-            documentPicker.AddCompleted(OnToolbarStateChanged);
+            documentPicker.Completed += OnToolbarStateChanged;
             candidateList.AddLinkRequestedHandler(LinkByKey);
             candidateList.AddCommentEditHandler(EditCommentText);
             candidateList.AddCommentResizeHandler(ResizeComment);

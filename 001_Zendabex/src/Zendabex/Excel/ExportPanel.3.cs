@@ -663,7 +663,7 @@ namespace ZendaBex.Excel
             internal bool MatchesWorksheet(string e)
             {
                 return e.Length > 0
-                    && GridSupport.CategoryLookup.IsMatch(worksheetName, e);
+                    && Licensing.CategoryLookup.IsInCategory(worksheetName, e);
             }
         }
         sealed class ExportContext
@@ -752,7 +752,7 @@ namespace ZendaBex.Excel
                     // Width and height are entered as percentages and passed as fractions; 50
                     // becomes 0.5.
                     var suggestedBounds =
-                        panel.candidateList.FitCommentBounds(
+                        panel.candidateList.DocumentTextBoxRectangle(
                             new System.Drawing.RectangleF(
                                 (float)comment.X,
                                 (float)comment.Y,

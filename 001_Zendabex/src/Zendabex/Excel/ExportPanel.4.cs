@@ -244,7 +244,7 @@ namespace ZendaBex.Excel
             state.Owner = this;
             state.DocumentIds = documentPaths;
             state.IdSelector = pathSelector;
-            state.FallbackId = (documentPicker.Selector.SelectedItem as VaultItem)?.GetKey();
+            state.FallbackId = (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey();
             // Ids present before the import are captured now, so the documents added by this run
             // can later be found as those not in this set.
             state.ExcludedIds = new HashSet<string>(documentSession.GetProject().Documents.Select(DelegateCache.DelegateSource.DocumentIdCheck));
@@ -274,7 +274,7 @@ namespace ZendaBex.Excel
                         suppressAutoSearch = true;
                         try
                         {
-                            documentPicker.Selector.SelectedIndex = 0;
+                            documentPicker.sourceCombo.SelectedIndex = 0;
                         }
                         finally
                         {

@@ -24,10 +24,10 @@ namespace ZendaBex.Excel
       try
       {
         PrepareContext(true);
-        List<DocumentRecord> selectedDocuments = sheetNames == null ? null : GridSupport.DocumentQuery.FindDocuments(documentSession.GetProjectState(), (string) null, (IEnumerable<string>) sheetNames);
+        List<DocumentRecord> selectedDocuments = sheetNames == null ? null : Licensing.DocumentFilter.FilterDocuments(documentSession.GetProjectState(), (string) null, (IEnumerable<string>) sheetNames);
         if (selectedDocuments == null)
         {
-          using (DocumentSelectionDialog documentSelectionDialog = new DocumentSelectionDialog(documentSession.GetProjectState(), (documentPicker.DatabaseCombo.SelectedItem as VaultItem)?.GetKey(), null))
+          using (DocumentSelectionDialog documentSelectionDialog = new DocumentSelectionDialog(documentSession.GetProjectState(), (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey(), null))
           {
             if (documentSelectionDialog.ShowDialog((IWin32Window) this) != DialogResult.OK)
               return;
@@ -222,7 +222,7 @@ namespace ZendaBex.Excel
         {
           PageTextLookup pageTextLookup = new PageTextLookup();
           pageTextLookup.Context = exportContext;
-          pageTextLookup.DocumentId = candidateList.GetSelectedDocumentId();
+          pageTextLookup.DocumentId = candidateList.CurrentDocumentId();
           PageTextRecord loadedText = await ControlAwaitExtensions.AwaitOnForm<PageTextRecord>(Task.Run<PageTextRecord>(new Func<PageTextRecord>(pageTextLookup.LoadPageText)), (Control) this);
           // Checked after the background load, because that load receives no token and cannot stop
           // itself.
@@ -233,7 +233,7 @@ namespace ZendaBex.Excel
         {
           PageTextLoader pageTextLoader = new PageTextLoader() { Context = exportContext };
           SetStatus(StringTable.LookupString814());
-          pageTextLoader.DocumentId = candidateList.GetSelectedDocumentId();
+          pageTextLoader.DocumentId = candidateList.CurrentDocumentId();
           pageTextLoader.Token = cancellationSource.Token;
           pageTextLoader.PageNumber = pageTextLoader.Context.resolver.snip.PageNumber;
           pageText = await ControlAwaitExtensions.AwaitOnForm<PageTextRecord>(Task.Run<PageTextRecord>(new Func<PageTextRecord>(pageTextLoader.LoadPageTextBatch)), (Control) this);
@@ -291,8 +291,8 @@ namespace ZendaBex.Excel
             RefreshSnipFilter();
             // The resolver itself is used here because its fields stay null when the method
             // returns before the lookups run.
-            if (resolver.snip != null && resolver.document != null && candidateList.GetSelectedDocumentId() != null)
-              candidateList.SelectSnip(candidateList.GetSelectedDocumentId(), resolver.snip);
+            if (resolver.snip != null && resolver.document != null && candidateList.CurrentDocumentId() != null)
+              candidateList.SelectSnip(candidateList.CurrentDocumentId(), resolver.snip);
           }
         }
         catch (Exception ex)

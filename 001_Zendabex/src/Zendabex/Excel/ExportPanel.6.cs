@@ -39,8 +39,8 @@ namespace ZendaBex.Excel
 				{
 					throw new InvalidOperationException(StringTable.LookupString156());
 				}
-				Range range = this.GetCell(selection.FirstSheet(), selection.FirstRange());
-				Range range2 = this.GetCell(selection.SecondSheet(), selection.SecondRange());
+				Range range = this.GetCell(selection.FirstSheet, selection.FirstRange);
+				Range range2 = this.GetCell(selection.SecondSheet, selection.SecondRange);
 				ExportPanel.ValidateRange(range, StringTable.LookupString819());
 				ExportPanel.ValidateRange(range2, StringTable.LookupString820());
 				bool flag = range.Rows.Count != range2.Rows.Count;
@@ -48,7 +48,7 @@ namespace ZendaBex.Excel
 				{
 					throw new InvalidOperationException(StringTable.LookupString821());
 				}
-				int rowOffset = selection.IncludeHeaders() ? 1 : 0;
+				int rowOffset = selection.IncludeHeaders ? 1 : 0;
 				int value = (int)range.Rows.Count - rowOffset;
 				bool flag2 = value <= 0;
 				if (flag2)
@@ -236,7 +236,7 @@ namespace ZendaBex.Excel
 					StringTable.LookupString850(),
 					num.ToString(),
 					StringTable.LookupString851(),
-					selection.IncludeHeaders() ? StringTable.LookupString839() : StringTable.LookupString74(),
+					selection.IncludeHeaders ? StringTable.LookupString839() : StringTable.LookupString74(),
 					((bridgedCount > 0) ? (StringTable.LookupString840() + bridgedCount.ToString() + StringTable.LookupString841()) : StringTable.LookupString74())
 				}));
 				bool flag17 = num > 0;
@@ -296,7 +296,7 @@ namespace ZendaBex.Excel
 				long token = this.versionCounter.Current();
 				this.StartOperation();
 				this.messageListBox.DataSource = null;
-				this.documentPicker.ResetCount();
+				this.documentPicker.CancelSelection();
 				builder.State = this.BuildProjectState();
 				List<string> list = await ControlAwaitExtensions.AwaitOnForm(this.CollectDocumentTextAsync(builder.State.Documents), this);
 				List<string> preselectionErrors = list;
@@ -322,7 +322,7 @@ namespace ZendaBex.Excel
 						rows = rows.Take(200).ToList<CandidateRow>();
 					}
 					this.messageListBox.DataSource = rows;
-					this.documentPicker.SetCount(rows.Count);
+					this.documentPicker.SetSelectedCount(rows.Count);
 					this.SetStatus(string.Concat(new string[]
 					{
 						(rows.Count == 0) ? StringTable.LookupString859() : string.Concat(new string[]

@@ -40,8 +40,8 @@ namespace ZendaBex.Excel
                     throw new InvalidOperationException(StringTable.LookupString156());
                 }
 
-                Range valueRange = GetCell(e.SourceSheet(), e.SourceRange());
-                Range fieldRange = GetCell(e.TargetSheet(), e.TargetRange());
+                Range valueRange = GetCell(e.SourceSheet, e.SourceRange);
+                Range fieldRange = GetCell(e.TargetSheet, e.TargetRange);
                 ValidateSelection(valueRange, StringTable.LookupString819());
                 ValidateSelection(fieldRange, StringTable.LookupString820());
 
@@ -64,7 +64,7 @@ namespace ZendaBex.Excel
                 // When Overwrite is set, the first row is treated as a header and skipped. For
                 // example, 5 selected rows with Overwrite set give 4 record rows. With only 1
                 // selected row, recordRows is 0 and the step is rejected.
-                int headerRows = e.Overwrite() ? 1 : 0;
+                int headerRows = e.Overwrite ? 1 : 0;
                 int recordRows = rowCount - headerRows;
                 if (recordRows <= 0)
                 {
@@ -274,7 +274,7 @@ namespace ZendaBex.Excel
                 int skippedDocuments = batch.Documents.Count - records.Count;
                 SetStatus(
                     createdRows + StringTable.LookupString837() + missingValueRows + StringTable.LookupString838() +
-                    (e.Overwrite() ? StringTable.LookupString839() : StringTable.LookupString74()) +
+                    (e.Overwrite ? StringTable.LookupString839() : StringTable.LookupString74()) +
                     (skippedDocuments > 0
                         ? StringTable.LookupString840() + skippedDocuments + StringTable.LookupString841()
                         : StringTable.LookupString74()));

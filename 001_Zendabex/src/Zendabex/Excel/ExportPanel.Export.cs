@@ -32,7 +32,7 @@ namespace ZendaBex.Excel
                     if (dialog.ShowDialog((IWin32Window)Form.ActiveForm ?? this) != DialogResult.OK)
                         return;
 
-                    context.fileName = dialog.SelectedPath();
+                    context.fileName = dialog.SelectedPath;
                     // An empty selection skips the folder check and still saves, reporting the
                     // no-name message instead.
                     if (!string.IsNullOrEmpty(context.fileName))

@@ -317,7 +317,7 @@ namespace ZendaBex.Excel
                 // "uncategorized", whose key is the blank text. The categories from the state
                 // follow them.
                 List<VaultItem> choices = new[] { allItem, blankItem }
-                    .Concat(GridSupport.CategoryLookup.GetCategories(documentSession.State).Select(name => ToDatabase2(name)))
+                    .Concat(Licensing.CategoryLookup.GetCategories(documentSession.State).Select(name => ToDatabase2(name)))
                     .ToList();
                 documentPicker.sourceCombo.DisplayMember = StringTable.CategoryDisplayMember();
                 documentPicker.sourceCombo.DataSource = choices;
@@ -334,7 +334,7 @@ namespace ZendaBex.Excel
         private IEnumerable<DocumentRecord> GetDocumentsForSelection()
         {
             string databaseName = (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey();
-            return GridSupport.DocumentQuery.ForCategory(documentSession.State, databaseName, null);
+            return Licensing.DocumentFilter.FilterDocuments(documentSession.State, databaseName, null);
         }
 
         private ProjectState BuildProjectState()

@@ -53,7 +53,7 @@ namespace ZendaBex.Excel
                                 object originalFormula = cell.Formula;
                                 windowHandle = new IntPtr(excelApp.ActiveWindow.Hwnd);
                                 context.Page = candidateList.CurrentPage();
-                                context.Bounds = candidateList.SelectionBounds();
+                                context.Bounds = candidateList.GetSelection();
                                 ErrorLogger.Log(
                                         StringTable.LookupString740() + snipKind + StringTable.LookupString741() + context.Page,
                                         null);
@@ -139,8 +139,8 @@ namespace ZendaBex.Excel
                                                         return;
                                                 }
 
-                                                int rowCount = dialog.RowCount();
-                                                int columnCount = dialog.ColumnCount();
+                                                int rowCount = dialog.RowCount;
+                                                int columnCount = dialog.ColumnCount;
                                                 IReadOnlyList<CellInfo> iconRows = dialog.GetWords();
                                                 // Both the row and the column limits are checked
                                                 // before any cell is touched, so a table that would
@@ -170,16 +170,16 @@ namespace ZendaBex.Excel
                                                                 CellInfo iconRow = iconRows[row * columnCount + column];
                                                                 // Cell boxes are fractions of the selection, so they
                                                                 // are scaled into page coordinates. For example,
-                                                                // with bounds X=100 and Width=200, BboxX 0.25 maps
+                                                                // with bounds X=100 and Width=200, Left 0.25 maps
                                                                 // to X=150. A null entry falls back to the whole
                                                                 // selection.
                                                                 RectangleF region = iconRow == null
                                                                         ? context.Bounds
                                                                         : new RectangleF(
-                                                                                context.Bounds.X + (float)iconRow.BboxX * context.Bounds.Width,
-                                                                                context.Bounds.Y + (float)iconRow.BboxY * context.Bounds.Height,
-                                                                                (float)iconRow.BboxW * context.Bounds.Width,
-                                                                                (float)iconRow.BboxH * context.Bounds.Height);
+                                                                                context.Bounds.X + (float)iconRow.Left * context.Bounds.Width,
+                                                                                context.Bounds.Y + (float)iconRow.Top * context.Bounds.Height,
+                                                                                (float)(iconRow.Right - iconRow.Left) * context.Bounds.Width,
+                                                                                (float)(iconRow.Bottom - iconRow.Top) * context.Bounds.Height);
 
                                                                 Range targetCell = cell.Offset[row, column];
                                                                 // Each table cell gets its own type from its text,
@@ -190,8 +190,8 @@ namespace ZendaBex.Excel
                                                                 write.CellSnip().SourceType = SnipType.Table;
                                                                 // If the cell text was edited in the dialog, the
                                                                 // original label is preserved in the comment.
-                                                                if (iconRow != null && iconRow.RawLabel != text)
-                                                                        write.CellSnip().Comment = StringTable.LookupString752() + iconRow.RawLabel;
+                                                                if (iconRow != null && iconRow.Text != text)
+                                                                        write.CellSnip().Comment = StringTable.LookupString752() + iconRow.Text;
                                                                 snips.Add(write);
                                                         }
                                                 }

@@ -663,7 +663,7 @@ namespace ZendaBex.Excel
                                     if (state != 0)
                                     {
                                         // Cancelling the dialog sets proceed to false, so
-                                        // GetResult2 and the success status are skipped, yet the
+                                        // GetResult and the success status are skipped, yet the
                                         // dialog is still disposed and EndOperation still runs.
                                         if (this.context.saveDialog.ShowDialog(owner) != System.Windows.Forms.DialogResult.OK)
                                         {
@@ -677,12 +677,12 @@ namespace ZendaBex.Excel
                                             // through AwaitOnForm, so the code after the await
                                             // resumes with the panel as its target rather than on
                                             // the pool thread.
-                                            taskAwaiter = App.Dialogs.ControlAwaitExtensions.AwaitOnForm(System.Threading.Tasks.Task.Run(new System.Action(this.context.Save)), owner).GetAwaiter2();
+                                            taskAwaiter = App.Dialogs.ControlAwaitExtensions.AwaitOnForm(System.Threading.Tasks.Task.Run(new System.Action(this.context.Save)), owner).GetAwaiter();
                                             // If the task is still running, the state becomes 0
                                             // and the awaiter is stored in a field before
                                             // returning, so the next MoveNext can pick up the same
                                             // awaiter.
-                                            if (!taskAwaiter.IsCompleted())
+                                            if (!taskAwaiter.IsCompleted)
                                             {
                                                 state = 0;
                                                 this.State = 0;
@@ -708,9 +708,9 @@ namespace ZendaBex.Excel
 
                                     if (proceed)
                                     {
-                                        // GetResult2 rethrows any failure from Save, and that
+                                        // GetResult rethrows any failure from Save, and that
                                         // failure is sent to the cancelled or error catch below.
-                                        taskAwaiter.GetResult2();
+                                        taskAwaiter.GetResult();
                                         owner.SetStatus(App.Strings.StringTable.dkc());
                                     }
                                 }
@@ -800,7 +800,7 @@ namespace ZendaBex.Excel
                             {
                                 proceed = false;
                             }
-                            else if (owner.candidateList.bcw())
+                            else if (owner.candidateList.IsCommentMode())
                             {
                                 owner.AddComment();
                                 proceed = false;
@@ -813,8 +813,8 @@ namespace ZendaBex.Excel
                             {
                                 // ApplySnipTypeAsync is given the current value of lastSnipType; a
                                 // change made while it runs is not picked up by this pass.
-                                taskAwaiter = App.Dialogs.ControlAwaitExtensions.AwaitOnForm(owner.ApplySnipTypeAsync(owner.lastSnipType.Value), owner).GetAwaiter2();
-                                if (!taskAwaiter.IsCompleted())
+                                taskAwaiter = App.Dialogs.ControlAwaitExtensions.AwaitOnForm(owner.ApplySnipTypeAsync(owner.lastSnipType.Value), owner).GetAwaiter();
+                                if (!taskAwaiter.IsCompleted)
                                 {
                                     state = 0;
                                     this.State = 0;
@@ -834,7 +834,7 @@ namespace ZendaBex.Excel
 
                         if (proceed)
                         {
-                            taskAwaiter.GetResult2();
+                            taskAwaiter.GetResult();
                         }
                     }
                     catch (System.Exception error)
