@@ -147,7 +147,7 @@ namespace ZendaBex.Excel
         private void RefreshSnipState()
         {
             // A locked session leaves the toolbar and status untouched.
-            if (documentSession.IsLocked) return;
+            if (documentSession.IsLocked()) return;
             bool enabled = !candidateList.Suspended;
             SnipType snipType = AppSettings.Current.SnipType;
             // The snip type is remembered only while the list is suspended. It is cleared when
@@ -205,7 +205,7 @@ namespace ZendaBex.Excel
                     excelApp.EnableEvents = false;
                     try
                     {
-                        cellLinker.ApplySnipTag(selectedRange, jump.snip, documentSession.State.Documents.First(jump.RangeDocumentMatches), true);
+                        cellLinker.ApplySnipTag(selectedRange, jump.snip, documentSession.State().Documents.First(jump.RangeDocumentMatches), true);
                         documentSession.SyncCellLinks();
                         // Marking the workbook unsaved makes Excel prompt to save the restored
                         // link.
@@ -351,7 +351,7 @@ namespace ZendaBex.Excel
                 // user's size may therefore differ from what is stored.
                 System.Drawing.RectangleF persisted = candidateList.DocumentTextBoxRectangle(new System.Drawing.RectangleF((float)input.X, (float)input.Y, (float)input.Width, (float)input.Height), input.Text, input.FontSize);
                 // A null id creates a new comment on the page currently shown.
-                new ZendabexPdfTextMutation(documentSession.Archive).SaveComment(documentSession.State, document.Id, candidateList.CurrentPage(), new RectangleSpec(persisted.X, persisted.Y, persisted.Width, persisted.Height), input.Text, null, input.FontSize);
+                new ZendabexPdfTextMutation(documentSession.Archive()).SaveComment(documentSession.State(), document.Id, candidateList.CurrentPage(), new RectangleSpec(persisted.X, persisted.Y, persisted.Width, persisted.Height), input.Text, null, input.FontSize);
                 candidateList.ClearSelection();
                 RefreshSnipFilter();
                 documentSession.MarkUnsaved();
@@ -365,7 +365,7 @@ namespace ZendaBex.Excel
 
         private void EditCommentText(string commentId)
         {
-            if (documentSession.IsLocked) return;
+            if (documentSession.IsLocked()) return;
             try
             {
                 PrepareContext(true);
@@ -377,7 +377,7 @@ namespace ZendaBex.Excel
                 RequireLicense();
                 System.Drawing.RectangleF persisted = candidateList.DocumentTextBoxRectangle(new System.Drawing.RectangleF((float)edited.X, (float)edited.Y, (float)edited.Width, (float)edited.Height), edited.Text, edited.FontSize);
                 // The comment keeps its original page even if another page is now shown.
-                new ZendabexPdfTextMutation(documentSession.Archive).SaveComment(documentSession.State, document.Id, current.PageNumber, new RectangleSpec(persisted.X, persisted.Y, persisted.Width, persisted.Height), edited.Text, commentId, edited.FontSize);
+                new ZendabexPdfTextMutation(documentSession.Archive()).SaveComment(documentSession.State(), document.Id, current.PageNumber, new RectangleSpec(persisted.X, persisted.Y, persisted.Width, persisted.Height), edited.Text, commentId, edited.FontSize);
                 RefreshSnipFilter();
                 documentSession.MarkUnsaved();
                 SetStatus(StringTable.CommentUpdatedStatus());
@@ -390,7 +390,7 @@ namespace ZendaBex.Excel
 
         private void ResizeComment(string commentId, System.Drawing.RectangleF bounds)
         {
-            if (documentSession.IsLocked) return;
+            if (documentSession.IsLocked()) return;
             try
             {
                 PrepareContext(true);
@@ -400,7 +400,7 @@ namespace ZendaBex.Excel
                 // Resizing never grows the box. If the text needs more height than the new bounds
                 // give, beyond a 0.002 tolerance for rounding, the resize is refused.
                 if (candidateList.DocumentTextBoxRectangle(bounds, current.Text, current.FontSize).Height > bounds.Height + 0.002) throw new InvalidOperationException(StringTable.CommentTooSmall());
-                new ZendabexPdfTextMutation(documentSession.Archive).SaveComment(documentSession.State, document.Id, current.PageNumber, new RectangleSpec(bounds.X, bounds.Y, bounds.Width, bounds.Height), current.Text, commentId, current.FontSize);
+                new ZendabexPdfTextMutation(documentSession.Archive()).SaveComment(documentSession.State(), document.Id, current.PageNumber, new RectangleSpec(bounds.X, bounds.Y, bounds.Width, bounds.Height), current.Text, commentId, current.FontSize);
                 RefreshSnipFilter();
                 documentSession.MarkUnsaved();
                 SetStatus(StringTable.CommentResizedStatus());
@@ -416,7 +416,7 @@ namespace ZendaBex.Excel
 
         private void DeleteComment(string commentId)
         {
-            if (documentSession.IsLocked) return;
+            if (documentSession.IsLocked()) return;
             try
             {
                 PrepareContext(true);
@@ -424,7 +424,7 @@ namespace ZendaBex.Excel
                 // Deletion asks for confirmation first; anything other than Yes leaves the comment
                 // in place.
                 if (MessageBoxHelper.ShowMessage(this, StringTable.DeleteCommentPrompt(), StringTable.DeleteCommentTitle(), MessageBoxButtons.YesNo, MessageBoxIcon.None) != DialogResult.Yes) return;
-                new ZendabexPdfTextMutation(documentSession.Archive).DeleteComment(documentSession.State, SelectedDocument.Id, commentId);
+                new ZendabexPdfTextMutation(documentSession.Archive()).DeleteComment(documentSession.State(), SelectedDocument.Id, commentId);
                 RefreshSnipFilter();
                 documentSession.MarkUnsaved();
                 SetStatus(StringTable.CommentDeletedStatus());

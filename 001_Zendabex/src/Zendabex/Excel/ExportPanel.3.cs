@@ -441,7 +441,7 @@ namespace ZendaBex.Excel
                 try
                 {
                     return extractor.IndexProjectDocuments(
-                        panel.documentSession.GetProject(),
+                        panel.documentSession.State(),
                         progressReporter ?? (progressReporter = ReportProgress),
                         cancellation,
                         pending,
@@ -459,7 +459,7 @@ namespace ZendaBex.Excel
             }
             internal bool IsIndexedForJob(Zendabex.Core.Models.DocumentRecord e)
             {
-                return !panel.documentSession.GetStore().IsUpToDate(e);
+                return !panel.documentSession.Archive().IsIndexValid(e);
             }
             internal void ReportProgress(string e, int @as, int by)
             {
@@ -561,7 +561,7 @@ namespace ZendaBex.Excel
             public SaveFileDialog saveDialog;
             internal void Save()
             {
-                GridSupport.VaultImporter.Import(panel.documentSession.GetStore(), panel.documentSession.GetProject(), saveDialog.FileName, panel.cancellationSource.Token);
+                Licensing.ProjectArchive.SaveArchive(panel.documentSession.Archive(), panel.documentSession.State(), saveDialog.FileName, panel.cancellationSource.Token);
             }
         }
         sealed class LinkCollector
@@ -631,7 +631,7 @@ namespace ZendaBex.Excel
                         }
 
                         SnipWriter.Export(
-                            panel.documentSession.GetStore().GetFilePath(document),
+                            panel.documentSession.Archive().EnsureDocumentFile(document),
                             document,
                             documentSnips,
                             outputPath,
@@ -672,7 +672,7 @@ namespace ZendaBex.Excel
             public string fileName;
             internal void SaveWorkbook()
             {
-                GridSupport.WorkbookExporter.Export(panel.documentSession.GetStore(), panel.documentSession.GetProject(), fileName, panel.cancellationSource.Token);
+                Licensing.ProjectArchive.SaveArchive(panel.documentSession.Archive(), panel.documentSession.State(), fileName, panel.cancellationSource.Token);
             }
         }
         sealed class SnipIdMatcher
@@ -824,7 +824,7 @@ namespace ZendaBex.Excel
             }
             internal Zendabex.Core.Models.SnipRecord FindSnipById(string e)
             {
-                return panel.documentSession.GetProject().Snips.FirstOrDefault(s => s.Id == e);
+                return panel.documentSession.State().Snips.FirstOrDefault(s => s.Id == e);
             }
         }
         sealed class PageContext

@@ -61,7 +61,7 @@ namespace ZendaBex.Excel
             writer.panel = this;
             // Only one operation may run at a time; this check happens before any dialog is shown,
             // so a busy session returns silently.
-            if (documentSession.IsBusy())
+            if (documentSession.IsLocked())
             {
                 return;
             }
@@ -76,11 +76,11 @@ namespace ZendaBex.Excel
                         folderDescription = StringTable.LookupString761();
                         break;
                     case ExportStatus.All:
-                        writer.rows = DistinctPairs(documentSession.GetProject().Documents);
+                        writer.rows = DistinctPairs(documentSession.State().Documents);
                         folderDescription = StringTable.LookupString762();
                         break;
                     case ExportStatus.PickedDocuments:
-                        using (DocumentOverviewDialog documentDialog = new DocumentOverviewDialog(documentSession.GetProject(), LoadMode.Documents))
+                        using (DocumentOverviewDialog documentDialog = new DocumentOverviewDialog(documentSession.State(), LoadMode.Documents))
                         {
                             if (documentDialog.ShowDialog(this) != DialogResult.OK)
                             {
@@ -92,7 +92,7 @@ namespace ZendaBex.Excel
                         break;
                     case ExportStatus.Categories:
                         List<string> categories;
-                        using (DocumentOverviewDialog categoryDialog = new DocumentOverviewDialog(documentSession.GetProject(), LoadMode.Categories))
+                        using (DocumentOverviewDialog categoryDialog = new DocumentOverviewDialog(documentSession.State(), LoadMode.Categories))
                         {
                             if (categoryDialog.ShowDialog(this) != DialogResult.OK)
                             {
@@ -100,7 +100,7 @@ namespace ZendaBex.Excel
                             }
                             categories = categoryDialog.GetCategories();
                         }
-                        writer.rows = PairRecordsWithFilter(documentSession.GetProject().Documents, categories);
+                        writer.rows = PairRecordsWithFilter(documentSession.State().Documents, categories);
                         folderDescription = StringTable.LookupString764();
                         break;
                     default:
@@ -122,13 +122,13 @@ namespace ZendaBex.Excel
                     RequireLicense();
                     // Pending session changes are flushed before the background write so the
                     // exported rows and snippets reflect the current state.
-                    documentSession.Flush();
+                    documentSession.SyncCellLinks();
                     StartOperation();
                     writer.baseFolder = folderDialog.SelectedPath;
                     writer.cancellation = cancellationSource.Token;
                     // Snippets are grouped once on the UI thread into a lookup keyed per document,
                     // so the background writer never touches the project collections directly.
-                    writer.snipsByDocument = documentSession.GetProject().Snips
+                    writer.snipsByDocument = documentSession.State().Snips
                         .GroupBy(DelegateCache.DelegateSource.SnipDocumentId)
                         .ToDictionary(DelegateCache.DelegateSource.CellLinkFromGroup, DelegateCache.DelegateSource.GroupSnips);
                     List<string> errors = await ControlAwaitExtensions.AwaitOnForm(Task.Run(() => writer.WriteFolders()), this);
@@ -166,7 +166,7 @@ namespace ZendaBex.Excel
 
         private async void ImportFiles()
         {
-            if (documentSession.IsBusy())
+            if (documentSession.IsLocked())
             {
                 SetStatus(StringTable.OperationInProgress());
                 return;
@@ -195,7 +195,7 @@ namespace ZendaBex.Excel
 
         private async void ImportFolder()
         {
-            if (documentSession.IsBusy())
+            if (documentSession.IsLocked())
             {
                 return;
             }
@@ -247,7 +247,7 @@ namespace ZendaBex.Excel
             state.FallbackId = (documentPicker.Selector.SelectedItem as VaultItem)?.GetKey();
             // Ids present before the import are captured now, so the documents added by this run
             // can later be found as those not in this set.
-            state.ExcludedIds = new HashSet<string>(documentSession.GetProject().Documents.Select(DelegateCache.DelegateSource.DocumentIdCheck));
+            state.ExcludedIds = new HashSet<string>(documentSession.State().Documents.Select(DelegateCache.DelegateSource.DocumentIdCheck));
             StartOperation();
             state.Result = null;
             try
@@ -290,7 +290,7 @@ namespace ZendaBex.Excel
             {
                 return;
             }
-            List<DocumentRecord> newDocuments = documentSession.GetProject().Documents.Where(state.IsNotExcluded).ToList();
+            List<DocumentRecord> newDocuments = documentSession.State().Documents.Where(state.IsNotExcluded).ToList();
             // Indexing follows only for an import that was not cancelled, with the setting enabled
             // and at least one new document.
             if (!state.Result.Canceled() && AppSettings.Load().IndexAfterImport() && newDocuments.Count > 0)

@@ -19,15 +19,15 @@ namespace ZendaBex.Excel
     /// </summary>
     private async void SyncLinksAsync(string[] sheetNames)
     {
-      if (documentSession.IsBusy())
+      if (documentSession.IsLocked())
         return;
       try
       {
         PrepareContext(true);
-        List<DocumentRecord> selectedDocuments = sheetNames == null ? null : GridSupport.DocumentQuery.FindDocuments(documentSession.GetProjectState(), (string) null, (IEnumerable<string>) sheetNames);
+        List<DocumentRecord> selectedDocuments = sheetNames == null ? null : GridSupport.DocumentQuery.FindDocuments(documentSession.State(), (string) null, (IEnumerable<string>) sheetNames);
         if (selectedDocuments == null)
         {
-          using (DocumentSelectionDialog documentSelectionDialog = new DocumentSelectionDialog(documentSession.GetProjectState(), (documentPicker.DatabaseCombo.SelectedItem as VaultItem)?.GetKey(), null))
+          using (DocumentSelectionDialog documentSelectionDialog = new DocumentSelectionDialog(documentSession.State(), (documentPicker.DatabaseCombo.SelectedItem as VaultItem)?.GetKey(), null))
           {
             if (documentSelectionDialog.ShowDialog((IWin32Window) this) != DialogResult.OK)
               return;
@@ -76,7 +76,7 @@ namespace ZendaBex.Excel
 
     private async void IndexConfiguredFolderAsync()
     {
-      if (documentSession.IsBusy())
+      if (documentSession.IsLocked())
         return;
       try
       {
@@ -116,7 +116,7 @@ namespace ZendaBex.Excel
         if (scanRunner.Document == null)
           return;
         string indexMode = AppSettings.Load().GetIndexMode() ?? StringTable.DefaultIndexMode();
-        bool isIndexed = documentSession.GetIndexStore().IsIndexed(scanRunner.Document);
+        bool isIndexed = documentSession.Archive().IsIndexValid(scanRunner.Document);
         // In the skip mode, any indexed document is left alone. In the default mode, an indexed
         // document is left alone only when at least one page has text.
         if (indexMode == StringTable.SkipIndexedMode() && isIndexed)
@@ -156,7 +156,7 @@ namespace ZendaBex.Excel
         SetStatus(StringTable.LookupString795() + sourceName + StringTable.LookupString807());
         await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(scanRunner.RunScan)), (Control) this);
         RefreshDocuments((string) null);
-        documentSession.SaveState();
+        documentSession.Archive().SaveProject(documentSession.State(), true);
         SetStatus(StringTable.LookupString808());
       }
       catch (OperationCanceledException)
@@ -185,7 +185,7 @@ namespace ZendaBex.Excel
       resolver.snipId = snipId;
       resolver.panel = this;
       resolver.bounds = bounds;
-      if (documentSession.IsBusy())
+      if (documentSession.IsLocked())
         return;
       List<SnipCellWriter.RangeSnapshot> exports = new List<SnipCellWriter.RangeSnapshot>();
       bool priorEventsEnabled = true;
@@ -200,8 +200,8 @@ namespace ZendaBex.Excel
         // restores the same value it found.
         priorEventsEnabled = excelApp.EnableEvents;
         PrepareContext(true);
-        exportContext.resolver.snip = ((IEnumerable<SnipRecord>) documentSession.GetProjectState().Snips).FirstOrDefault<SnipRecord>(exportContext.resolver.MatchesSnipId);
-        exportContext.resolver.document = exportContext.resolver.snip == null ? null : ((IEnumerable<DocumentRecord>) documentSession.GetProjectState().Documents).FirstOrDefault<DocumentRecord>(exportContext.resolver.MatchesSnipDocument);
+        exportContext.resolver.snip = ((IEnumerable<SnipRecord>) documentSession.State().Snips).FirstOrDefault<SnipRecord>(exportContext.resolver.MatchesSnipId);
+        exportContext.resolver.document = exportContext.resolver.snip == null ? null : ((IEnumerable<DocumentRecord>) documentSession.State().Documents).FirstOrDefault<DocumentRecord>(exportContext.resolver.MatchesSnipDocument);
         if (exportContext.resolver.document == null)
           return;
         exportContext.ranges = ((IEnumerable<Range>) cellLinker.GetTaggedRanges(workbook)).Where<Range>(exportContext.resolver.RangeHasSnipId).ToList<Range>();
@@ -250,7 +250,7 @@ namespace ZendaBex.Excel
         // Workbook events are switched off for the write and put back to the earlier value in the
         // finally block, even when the update throws.
         excelApp.EnableEvents = false;
-        documentSession.GetSnipEditor().UpdateSnip(documentSession.GetProjectState(), exportContext.resolver.snipId, new GridSupport.RectangleSpec((double) exportContext.resolver.bounds.X, (double) exportContext.resolver.bounds.Y, (double) exportContext.resolver.bounds.Width, (double) exportContext.resolver.bounds.Height), snipText, Environment.UserName, new Action<SnipRecord>(exportContext.WriteSnipToCells));
+        documentSession.Writer().UpdateSnip(documentSession.State(), exportContext.resolver.snipId, new GridSupport.RectangleSpec((double) exportContext.resolver.bounds.X, (double) exportContext.resolver.bounds.Y, (double) exportContext.resolver.bounds.Width, (double) exportContext.resolver.bounds.Height), snipText, Environment.UserName, new Action<SnipRecord>(exportContext.WriteSnipToCells));
         ErrorLogger.Log(StringTable.LookupString815(), (Exception) null);
         // The snapshots are cleared once the update succeeds, so a later exception cannot roll
         // back cells that were written correctly.

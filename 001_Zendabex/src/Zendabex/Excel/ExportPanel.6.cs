@@ -201,7 +201,7 @@ namespace ZendaBex.Excel
 							{
 								// First throws if the session no longer holds a document with that
 								// path, which ends in the error box.
-								DocumentRecord record2 = this.documentSession.GetState().Documents.First((DocumentRecord x) => StringComparer.OrdinalIgnoreCase.Equals(x.FilePath, match.FilePath));
+								DocumentRecord record2 = this.documentSession.State().Documents.First((DocumentRecord x) => StringComparer.OrdinalIgnoreCase.Equals(x.FilePath, match.FilePath));
 								Range range6 = range5.get_Offset(i, 0);
 								RectangleF crop = new RectangleF((float)candidate.X, (float)candidate.Y, (float)candidate.Width, (float)candidate.Height);
 								PendingSnip snip = this.CreateSnip(range6, record2, match.PageNumber, crop, default(SnipType), candidate.Evidence);

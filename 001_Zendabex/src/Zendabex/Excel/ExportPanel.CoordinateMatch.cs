@@ -35,7 +35,7 @@ namespace ZendaBex.Excel
 
                 PrepareContext(true);
                 // This step cannot start while a document session is open.
-                if (documentSession.IsOpen())
+                if (documentSession.IsLocked())
                 {
                     throw new InvalidOperationException(StringTable.LookupString156());
                 }
@@ -225,7 +225,7 @@ namespace ZendaBex.Excel
 
                     // First throws if no session document satisfies the filter. The general
                     // handler then reports that as an error.
-                    DocumentRecord document = documentSession.GetState().Documents.First(filter.MatchesDocument);
+                    DocumentRecord document = documentSession.State().Documents.First(filter.MatchesDocument);
                     for (int index = 0; index < fieldColumns.Count; index++)
                     {
                         MatchCandidate match = filter.Candidate.Fields[index];

@@ -48,7 +48,7 @@ namespace ZendaBex.Excel
         {
             // While the session is locked, every command is dropped without a message, so callers
             // cannot tell a skipped command from a finished one.
-            if (documentSession.IsLocked)
+            if (documentSession.IsLocked())
             {
                 return;
             }
@@ -144,7 +144,7 @@ namespace ZendaBex.Excel
                 }
                 else if (command == StringTable.CommandOpenWorkingFolder())
                 {
-                    Process.Start(StringTable.FolderBrowserProgram(), WorkbookTracker.WorkingDirectory);
+                    Process.Start(StringTable.FolderBrowserProgram(), WorkbookTracker.WorkingDirectory());
                 }
                 else if (command == StringTable.CommandCreateSnip())
                 {
@@ -173,7 +173,7 @@ namespace ZendaBex.Excel
         {
             // With no loaded state there is nothing to match tags against, so cell formatting is
             // left untouched.
-            if (documentSession.State == null)
+            if (documentSession.State() == null)
             {
                 return;
             }
@@ -185,7 +185,7 @@ namespace ZendaBex.Excel
                     var snipIds = cellLinker.GetTags(range);
                     // When several snips match the cell's tags, the last one in the state's list
                     // decides the colour.
-                    SnipRecord snip = documentSession.State.Snips.LastOrDefault(candidate => IsInSnipIds(candidate, snipIds));
+                    SnipRecord snip = documentSession.State().Snips.LastOrDefault(candidate => IsInSnipIds(candidate, snipIds));
                     if (snip == null)
                     {
                         // A tagged range whose snips no longer exist has its fill removed instead
@@ -317,7 +317,7 @@ namespace ZendaBex.Excel
                 // "uncategorized", whose key is the blank text. The categories from the state
                 // follow them.
                 List<VaultItem> choices = new[] { allItem, blankItem }
-                    .Concat(GridSupport.CategoryLookup.GetCategories(documentSession.State).Select(name => ToDatabase2(name)))
+                    .Concat(GridSupport.CategoryLookup.GetCategories(documentSession.State()).Select(name => ToDatabase2(name)))
                     .ToList();
                 documentPicker.sourceCombo.DisplayMember = StringTable.CategoryDisplayMember();
                 documentPicker.sourceCombo.DataSource = choices;
@@ -334,7 +334,7 @@ namespace ZendaBex.Excel
         private IEnumerable<DocumentRecord> GetDocumentsForSelection()
         {
             string databaseName = (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey();
-            return GridSupport.DocumentQuery.ForCategory(documentSession.State, databaseName, null);
+            return GridSupport.DocumentQuery.ForCategory(documentSession.State(), databaseName, null);
         }
 
         private ProjectState BuildProjectState()
@@ -344,7 +344,7 @@ namespace ZendaBex.Excel
 
         private void ShowMappingDialog()
         {
-            if (documentSession.IsLocked)
+            if (documentSession.IsLocked())
             {
                 return;
             }
@@ -353,7 +353,7 @@ namespace ZendaBex.Excel
             {
                 string[] selectedIds = null;
                 PrepareContext(true);
-                using (DocumentIdPicker picker = new DocumentIdPicker(documentSession.Archive, documentSession.State, RequireLicense))
+                using (DocumentIdPicker picker = new DocumentIdPicker(documentSession.Archive(), documentSession.State(), RequireLicense))
                 {
                     picker.ShowDialog(this);
                     selectedIds = picker.GetSelectedIds();
@@ -397,7 +397,7 @@ namespace ZendaBex.Excel
         private bool EditTestReference()
         {
             PrepareContext(true);
-            string reference = PromptForText(this, StringTable.TestReferenceTitle(), StringTable.TestReferencePrompt(), documentSession.State.TestReference);
+            string reference = PromptForText(this, StringTable.TestReferenceTitle(), StringTable.TestReferencePrompt(), documentSession.State().TestReference);
             // A cancelled prompt returns null and, like a blank entry, leaves the reference
             // unchanged and returns false.
             if (string.IsNullOrWhiteSpace(reference))
@@ -416,15 +416,15 @@ namespace ZendaBex.Excel
 
             // The trimmed value is assigned before the save and reverted if the save throws, so
             // the in-memory state never holds a value that failed to persist.
-            string previousReference = documentSession.State.TestReference;
-            documentSession.State.TestReference = reference;
+            string previousReference = documentSession.State().TestReference;
+            documentSession.State().TestReference = reference;
             try
             {
-                documentSession.Archive.Save(documentSession.State, true);
+                documentSession.Archive().SaveProject(documentSession.State(), true);
             }
             catch
             {
-                documentSession.State.TestReference = previousReference;
+                documentSession.State().TestReference = previousReference;
                 throw;
             }
 
@@ -435,7 +435,7 @@ namespace ZendaBex.Excel
 
         private void EditDocumentRecord()
         {
-            if (documentSession.IsLocked)
+            if (documentSession.IsLocked())
             {
                 return;
             }
@@ -449,7 +449,7 @@ namespace ZendaBex.Excel
                     return;
                 }
 
-                using (ReferenceDialog dialog = new ReferenceDialog(documentSession.State, document))
+                using (ReferenceDialog dialog = new ReferenceDialog(documentSession.State(), document))
                 {
                     if (dialog.ShowDialog(this) != DialogResult.OK)
                     {
@@ -459,8 +459,8 @@ namespace ZendaBex.Excel
                     RequireLicense();
                     string previousReference = document.TestReference;
                     int previousNumber = document.ReferenceNumber;
-                    string previousProjectReference = documentSession.State.TestReference;
-                    int reservationCount = documentSession.State.XrefReservations.Count;
+                    string previousProjectReference = documentSession.State().TestReference;
+                    int reservationCount = documentSession.State().XrefReservations.Count;
                     List<SnipCellWriter.RangeSnapshot> snapshots = new List<SnipCellWriter.RangeSnapshot>();
                     // The current events setting is captured so that the finally block can restore
                     // it exactly, whether the edit succeeds or fails.
@@ -469,27 +469,27 @@ namespace ZendaBex.Excel
                     {
                         try
                         {
-                            GridSupport.ReferenceAssigner.Assign(documentSession.State, document, dialog.GetReferenceText(), dialog.GetSelectedNumber());
+                            GridSupport.ReferenceAssigner.Assign(documentSession.State(), document, dialog.GetReferenceText(), dialog.GetSelectedNumber());
                             if (dialog.IsOptionChecked())
                             {
-                                documentSession.State.TestReference = dialog.GetReferenceText();
+                                documentSession.State().TestReference = dialog.GetReferenceText();
                             }
 
                             // Events are turned off before the save so that cell writes made
                             // during it do not raise workbook event handlers. The finally block
                             // below puts back the value captured earlier rather than forcing true.
                             excelApp.EnableEvents = false;
-                            documentSession.Archive.Save(documentSession.State, true);
+                            documentSession.Archive().SaveProject(documentSession.State(), true);
                         }
                         catch (Exception ex)
                         {
                             document.TestReference = previousReference;
                             document.ReferenceNumber = previousNumber;
-                            documentSession.State.TestReference = previousProjectReference;
+                            documentSession.State().TestReference = previousProjectReference;
                             // Trims the reservation list back to its length before Assign, which
                             // drops only the entries added during this attempt. Example: 3 entries
                             // before and 5 after removes the 2 at index 3.
-                            documentSession.State.XrefReservations.RemoveRange(reservationCount, documentSession.State.XrefReservations.Count - reservationCount);
+                            documentSession.State().XrefReservations.RemoveRange(reservationCount, documentSession.State().XrefReservations.Count - reservationCount);
                             List<string> restoreErrors = new List<string>();
                             foreach (SnipCellWriter.RangeSnapshot snapshot in snapshots)
                             {
@@ -522,7 +522,7 @@ namespace ZendaBex.Excel
                     documentComboBox.Refresh();
                     RefreshDocuments(null);
                     RefreshSnipFilter();
-                    candidateList.OpenAndGoToPage(documentSession.Archive.GetDocumentPath(document), 1);
+                    candidateList.OpenAndGoToPage(documentSession.Archive().GetDocumentPath(document), 1);
                     documentSession.MarkUnsaved();
                     SetStatus(StringTable.DocumentUpdatedPrefix() + document.DisplayName);
                 }
@@ -535,7 +535,7 @@ namespace ZendaBex.Excel
 
         private void OpenProjectFile()
         {
-            if (documentSession.IsLocked)
+            if (documentSession.IsLocked())
             {
                 return;
             }
@@ -585,7 +585,7 @@ namespace ZendaBex.Excel
 
         private void SyncCellLinks()
         {
-            if (documentSession.IsLocked)
+            if (documentSession.IsLocked())
             {
                 return;
             }
@@ -609,14 +609,14 @@ namespace ZendaBex.Excel
                 HashSet<string> excludedKeys = new HashSet<string>(cellLinker.GetTaggedRanges(workbook).SelectMany(range => GetSnipIds(range)));
                 HashSet<string> orphanedNames = ProofTracker.FindOrphanedNames(workbook);
                 HashSet<string> skippedIds = new HashSet<string>();
-                List<CellLinkRecord> links = documentSession.State.CellLinks.ToList();
+                List<CellLinkRecord> links = documentSession.State().CellLinks.ToList();
                 // Ids already named by a stored cell link. Together with the set above, these keep
                 // the AddRange below from creating a second link for a snip that is already
                 // placed.
                 HashSet<string> excludedIds = new HashSet<string>(links.SelectMany(link => SnipIdsOfCell(link)));
                 // Unplaced snips are grouped by their cell key, so snips that share a cell become
                 // one link rather than one link per snip.
-                links.AddRange(documentSession.State.Snips
+                links.AddRange(documentSession.State().Snips
                     .Where(snip => IsNotExcludedSnip(snip, excludedIds, excludedKeys))
                     .GroupBy(snip => CellKeyOfSnip2(snip))
                     .Select(group => CellLinkFromGroup(group)));
@@ -678,11 +678,11 @@ namespace ZendaBex.Excel
                     // The snapshot is taken before any tag is written to the cell, so the catch
                     // block can return it to its prior contents.
                     snapshots.Add(cellLinker.CaptureSnapshot(cell));
-                    foreach (SnipRecord snip in documentSession.State.Snips.Where(candidate => IsListedSnip(candidate, snipIds)))
+                    foreach (SnipRecord snip in documentSession.State().Snips.Where(candidate => IsListedSnip(candidate, snipIds)))
                     {
                         // First throws when no document owns the snip. That exception rolls back
                         // every cell touched so far.
-                        cellLinker.ApplySnipTag(cell, snip, documentSession.State.Documents.First(document => IsSnipOwner(document, snip)), true);
+                        cellLinker.ApplySnipTag(cell, snip, documentSession.State().Documents.First(document => IsSnipOwner(document, snip)), true);
                     }
 
                     linkedCount++;

@@ -31,7 +31,7 @@ namespace ZendaBex.Excel
                         // This check happens before the try block, so returning here skips
                         // EndOperation and the topmost restore, which is fine because neither has
                         // been touched yet.
-                        if (documentSession.IsBusy())
+                        if (documentSession.IsLocked())
                                 return;
 
                         // Both values are read by the finally block; a zero handle means the
@@ -46,7 +46,7 @@ namespace ZendaBex.Excel
                                 DocumentRecord document = SelectedDocument();
                                 if (document == null || !candidateList.HasSelection())
                                         throw new InvalidOperationException(StringTable.LookupString739());
-                                Range cell = cellLinker.ActiveCell();
+                                Range cell = cellLinker.GetSelectedRange();
                                 // The formula is recorded before the awaits so that an edit made
                                 // by the user while the text loads can be detected afterwards and
                                 // the write abandoned.
@@ -219,7 +219,7 @@ namespace ZendaBex.Excel
                                 // it.
                                 if (snipKind == SnipType.Number)
                                 {
-                                        List<SnipRecord> oldNumberSnips = cellLinker.SnipIdsAt(cell).Select(finder.FindSnipById).ToList();
+                                        List<SnipRecord> oldNumberSnips = cellLinker.GetTags(cell).Select(finder.FindSnipById).ToList();
                                         if (oldNumberSnips.Count > 0)
                                         {
                                                 // The merge is done only when every existing snip
@@ -282,7 +282,7 @@ namespace ZendaBex.Excel
                                         snipKind != SnipType.Number &&
                                         snips.Max(x => x.CellSnip().Row) < cell.Worksheet.Rows.Count &&
                                         (excelApp.Selection as Range)?.Cells.CountLarge == 1 &&
-                                        cellLinker.ActiveCell().Address[true, true, XlReferenceStyle.xlA1, true] == cell.Address[true, true, XlReferenceStyle.xlA1, true])
+                                        cellLinker.GetSelectedRange().Address[true, true, XlReferenceStyle.xlA1, true] == cell.Address[true, true, XlReferenceStyle.xlA1, true])
                                 {
                                         // After a table the cursor moves to the row below its last
                                         // written row. For example, a 3-row table at row 5 moves

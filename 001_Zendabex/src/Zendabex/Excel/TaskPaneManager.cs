@@ -312,7 +312,7 @@ namespace ZendaBex.Excel
         public bool IsWorkbookReady(Workbook workbook)
         {
             WorkbookTracker session;
-            return offlineSessions.TryGetValue(workbook, out session) && session.IsLocked;
+            return offlineSessions.TryGetValue(workbook, out session) && session.IsLocked();
         }
 
         public void ShowActivePanel()

@@ -192,7 +192,7 @@ namespace ZendaBex.Excel
             {
                 // The loader and progress delegates are created on first use and cached in their
                 // fields, so later calls pass the same instances.
-                return GridSupport.__n194566d294e6ca30b37d3a55.__nabfbd10daf8965c8860b3582(this.State.Owner.documentSession.bkd(), this.State.Owner.documentSession.bke(), this.State.DocumentIds, this.Loader ?? (this.Loader = new System.Func<string, Zendabex.Core.Models.DocumentRecord>(this.LoadDocumentById)), this.State.Progress ?? (this.State.Progress = new System.Action<int, string>(this.State.LogProgress)), this.Token);
+                return GridSupport.__n194566d294e6ca30b37d3a55.__nabfbd10daf8965c8860b3582(this.State.Owner.documentSession.Archive(), this.State.Owner.documentSession.State(), this.State.DocumentIds, this.Loader ?? (this.Loader = new System.Func<string, Zendabex.Core.Models.DocumentRecord>(this.LoadDocumentById)), this.State.Progress ?? (this.State.Progress = new System.Action<int, string>(this.State.LogProgress)), this.Token);
             }
 
             internal Zendabex.Core.Models.DocumentRecord LoadDocumentById(string documentId)
@@ -219,7 +219,7 @@ namespace ZendaBex.Excel
             {
                 ExportPanel.SnipIdFinder finder = new ExportPanel.SnipIdFinder();
                 finder.SnipId = snipId;
-                return System.Linq.Enumerable.FirstOrDefault<Zendabex.Core.Models.SnipRecord>(this.Owner.documentSession.bke().Snips, new System.Func<Zendabex.Core.Models.SnipRecord, bool>(finder.MatchesSnipIdValue));
+                return System.Linq.Enumerable.FirstOrDefault<Zendabex.Core.Models.SnipRecord>(this.Owner.documentSession.State().Snips, new System.Func<Zendabex.Core.Models.SnipRecord, bool>(finder.MatchesSnipIdValue));
             }
         }
 
@@ -294,7 +294,7 @@ namespace ZendaBex.Excel
             {
                 // Progress is reported through SetProgress and the scan stops on the panel's
                 // shared cancellation token, so cancelling the panel also stops this scan.
-                new App.Dialogs.PageIndexer(this.Owner.documentSession.bkd(), this.Owner.backgroundRunner).IndexDocument(this.Owner.documentSession.bke(), this.Document, new System.Action<int, int>(this.Owner.SetProgress), this.Owner.cancellationSource.Token, true, true);
+                new App.Dialogs.PageIndexer(this.Owner.documentSession.Archive(), this.Owner.backgroundRunner).IndexDocument(this.Owner.documentSession.State(), this.Document, new System.Action<int, int>(this.Owner.SetProgress), this.Owner.cancellationSource.Token, true, true);
             }
         }
 
@@ -316,7 +316,7 @@ namespace ZendaBex.Excel
                 row.Match(filter.Candidate);
                 // First throws when no document in the session has the candidate's document id, so
                 // each candidate must point to a loaded document.
-                row.Document(System.Linq.Enumerable.First<Zendabex.Core.Models.DocumentRecord>(this.Owner.documentSession.bke().Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(filter.MatchesCandidate)));
+                row.Document(System.Linq.Enumerable.First<Zendabex.Core.Models.DocumentRecord>(this.Owner.documentSession.State().Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(filter.MatchesCandidate)));
                 return row;
             }
         }
@@ -382,7 +382,7 @@ namespace ZendaBex.Excel
 
             internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] GetCandidatesWithIds()
             {
-                return this.Owner.documentSession.bkh().__nabfbd10daf8965c8860b3582(this.State, this.Ids, this.Owner.cancellationSource.Token);
+                return this.Owner.documentSession.Index().__nabfbd10daf8965c8860b3582(this.State, this.Ids, this.Owner.cancellationSource.Token);
             }
 
             internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetMatchedDocuments()
@@ -392,7 +392,7 @@ namespace ZendaBex.Excel
 
             internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] GetCandidatesForMatched()
             {
-                return this.Owner.documentSession.bkh().__nabfbd10daf8965c8860b3582(this.State, this.Ids, this.Owner.cancellationSource.Token);
+                return this.Owner.documentSession.Index().__nabfbd10daf8965c8860b3582(this.State, this.Ids, this.Owner.cancellationSource.Token);
             }
         }
 
@@ -456,7 +456,7 @@ namespace ZendaBex.Excel
 
             internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] GetCandidateRows()
             {
-                return this.Owner.documentSession.bkh().__n52971bcba71a75792dbd36ac(this.State, this.Ids, this.Owner.cancellationSource.Token);
+                return this.Owner.documentSession.Index().__n52971bcba71a75792dbd36ac(this.State, this.Ids, this.Owner.cancellationSource.Token);
             }
 
             internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetSkippedDocuments()
@@ -466,7 +466,7 @@ namespace ZendaBex.Excel
 
             internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] GetSkippedCandidates()
             {
-                return this.Owner.documentSession.bkh().__n52971bcba71a75792dbd36ac(this.State, this.Ids, this.Owner.cancellationSource.Token);
+                return this.Owner.documentSession.Index().__n52971bcba71a75792dbd36ac(this.State, this.Ids, this.Owner.cancellationSource.Token);
             }
 
             /// <summary>
@@ -535,7 +535,7 @@ namespace ZendaBex.Excel
             {
                 // Writes the link for one snip into the shared target range, passing true for the
                 // last argument of cdc.
-                this.Context.Owner.cellLinker.cdc(this.Context.Range, snip, this.Document, true);
+                this.Context.Owner.cellLinker.ApplySnipTag(this.Context.Range, snip, this.Document, true);
             }
         }
 
@@ -631,7 +631,7 @@ namespace ZendaBex.Excel
                         this.context.panel = this.Owner;
                         // When bkb() reports true the whole body is skipped, so no dialog is
                         // shown, no operation is started and EndOperation is never reached.
-                        skip = owner.documentSession.bkb();
+                        skip = owner.documentSession.IsLocked();
                     }
 
                     if (!skip)
@@ -671,7 +671,7 @@ namespace ZendaBex.Excel
                                         }
                                         else
                                         {
-                                            owner.documentSession.bkk();
+                                            owner.documentSession.SyncCellLinks();
                                             owner.StartOperation();
                                             // The save runs on a pool thread and is awaited
                                             // through AwaitOnForm, so the code after the await
@@ -796,7 +796,7 @@ namespace ZendaBex.Excel
                             // No refresh happens while bkb() is true or once the panel is
                             // disposed, because the awaited work would touch controls that may
                             // already be gone.
-                            if (owner.documentSession.bkb() || owner.IsDisposed)
+                            if (owner.documentSession.IsLocked() || owner.IsDisposed)
                             {
                                 proceed = false;
                             }

@@ -103,7 +103,7 @@ namespace ZendaBex.Excel
                 // Snapshots are cleared only after the store write succeeds; if RemoveLinks
                 // throws, the catch still holds every snapshot and restores the cells whose tags
                 // or contents were already changed.
-                var vRemoved_ = documentSession.Writer().RemoveLinks(documentSession.State(), vPrevEntries_, Environment.UserName);
+                var vRemoved_ = documentSession.Writer().RemoveCellLinksAndSnips(documentSession.State(), vPrevEntries_, Environment.UserName);
                 vCreated_.Clear();
                 lastSnipId = null;
                 candidateList.ClearSelection();
@@ -181,7 +181,7 @@ namespace ZendaBex.Excel
                     if (vClear_) vCell_.ClearContents();
                 }
 
-                documentSession.Writer().RemoveLinks(documentSession.State(), pSnipId, Environment.UserName);
+                documentSession.Writer().RemoveSnip(documentSession.State(), pSnipId, Environment.UserName);
                 vCreated_.Clear();
                 lastSnipId = null;
                 candidateList.ClearSelection();
