@@ -345,9 +345,6 @@ namespace ExcelStandIn
             Sheet.Book.App.Changed(this);
             return true;
         }
-
-        public override bool Equals(object obj) => obj is ExcelRange other && other.Sheet == Sheet && other.get_Address(true, true, XlReferenceStyle.xlA1, false, null) == get_Address(true, true, XlReferenceStyle.xlA1, false, null);
-        public override int GetHashCode() => get_Address(true, true, XlReferenceStyle.xlA1, false, null).GetHashCode();
     }
 
     internal sealed class ExcelComment : Comment

@@ -44,7 +44,7 @@ namespace App.Dialogs
             }
 
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(StringTable.LookupString485()));
-            string pdfPath = Path.Combine(folder, Path.GetFileNameWithoutExtension(filePath) + StringTable.LookupString691());
+            string pdfPath = Path.Combine(folder, Path.GetFileNameWithoutExtension(filePath) + StringTable.GetString21());
             Directory.CreateDirectory(folder);
             try
             {

@@ -41,8 +41,8 @@ namespace App.Strings
         public static string CommentLinePattern() => @"\r\n|\r|\n";
         public static string CommentTagSeparator() => "\n";
 
-        // Documents accepted for import, and the Word automation names of the conversion to PDF.
-        public static string LookupString691() => ".pdf";
+        // Word files accepted for import (PDFs are known by their content), and the Word automation names of the conversion to PDF.
+        public static string LookupString691() => ".doc";
         public static string LookupString692() => ".docx";
         public static string LookupString485() => "N";
         public static string LookupString1070() => "AutomationSecurity";
