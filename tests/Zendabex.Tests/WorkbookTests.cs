@@ -196,6 +196,50 @@ namespace Zendabex.Tests
         }
 
         [Fact]
+        public void ApplyProjectTags_RemovingASnip_RetintsForTheRest_AndClearsTheLastOne()
+        {
+            var book = NewBook();
+            var cell = Cell(book, "A3");
+            var doc = new DocumentRecord { Id = "d1" };
+            var project = new ProjectState { Documents = { doc } };
+            project.Snips.Add(new SnipRecord { Id = "s1", DocumentId = "d1", Type = SnipType.Exception });
+            project.Snips.Add(new SnipRecord { Id = "s2", DocumentId = "d1", Type = SnipType.Number });
+            var writer = new SnipCellWriter(excel);
+            writer.ApplySnipTag(cell, project.Snips[0], doc);
+            writer.ApplySnipTag(cell, project.Snips[1], doc);
+            writer.ApplyProjectTags(cell, "s2", project);
+            Assert.Equal(new[] { "s1" }, writer.GetTags(cell));
+            Assert.Equal(ColorTranslator.ToOle(IconFactory.RecordTintColor(project.Snips[0])), (int)cell.Interior.Color);
+            writer.ApplyProjectTags(cell, "s1", project);
+            Assert.Empty(writer.GetTags(cell));
+            Assert.Equal((int)Excel.XlPattern.xlPatternNone, (int)cell.Interior.Pattern);
+        }
+
+        [Fact]
+        public void ValidateWritable_RefusesAProtectedSheet_AndSeveralAreas()
+        {
+            var book = NewBook();
+            Assert.Throws<InvalidOperationException>(() => SnipCellWriter.ValidateWritable(Cell(book, "A1,C3")));
+            SnipCellWriter.ValidateWritable(Cell(book, "A1"));
+            book.Sheet("Sheet1").ProtectContents = true;
+            Assert.Throws<InvalidOperationException>(() => SnipCellWriter.ValidateWritable(Cell(book, "A1")));
+        }
+
+        [Fact]
+        public void GetCellText_ReadsDatesAsDates_AndPadsExactlyThreeDecimals()
+        {
+            var book = NewBook();
+            var writer = new SnipCellWriter(excel);
+            writer.WriteSnipCell(Cell(book, "A1"), new SnipRecord { Id = "d", Type = SnipType.Date, ExtractedValue = "2024-02-29" }, new DocumentRecord());
+            Cell(book, "A2").Value2 = 1.234;
+            Cell(book, "A3").Value2 = 1.5;
+            Assert.Equal("2024-02-29", SnipCellWriter.GetCellText(Cell(book, "A1")));
+            Assert.Equal("1.2340", SnipCellWriter.GetCellText(Cell(book, "A2")));
+            Assert.Equal("1.234", SnipCellWriter.GetCellText(Cell(book, "A2"), true));
+            Assert.Equal("1.5", SnipCellWriter.GetCellText(Cell(book, "A3")));
+        }
+
+        [Fact]
         public void RefreshWorkbookTags_MovesCommentTagsIntoProofNames_AndKeepsTheUsersComment()
         {
             var book = NewBook();
