@@ -134,6 +134,7 @@ Namespace Microsoft.Office.Interop.Excel
 
     <ComImport, Guid("5cc5a77c-4488-4a91-8923-b38ded97dbc8")>
     Public Interface Areas
+        Inherits IEnumerable
         ReadOnly Property Count As Integer
     End Interface
 

@@ -135,7 +135,7 @@ namespace ExcelStandIn
     /// One or more rectangles of a sheet. Mode 1 and 2 are the Rows and Columns views, whose
     /// Count counts rows or columns.
     /// </summary>
-    public sealed class ExcelRange : Range, Areas, Interior
+    public sealed class ExcelRange : Range, Interior
     {
         internal readonly ExcelSheet Sheet;
         internal readonly List<Rect> Rects;
@@ -177,8 +177,7 @@ namespace ExcelStandIn
         public IEnumerator GetEnumerator() => CellKeys().Select(k => CellAt(k.Item1, k.Item2)).GetEnumerator();
 
         public Worksheet Worksheet => Sheet;
-        public Areas Areas => this;
-        int Areas.Count => Rects.Count;
+        public Areas Areas => new ExcelAreas(this);
         public Range Cells => new ExcelRange(Sheet, Rects);
         public Range Rows => new ExcelRange(Sheet, Rects, 1);
         public Range Columns => new ExcelRange(Sheet, Rects, 2);
@@ -353,5 +352,17 @@ namespace ExcelStandIn
         public ExcelComment(CellData cell) { this.cell = cell; }
         public string Text(object Value, object Start, object Overwrite) => cell.Comment;
         public void Delete() => cell.Comment = null;
+    }
+
+    /// <summary>The rectangles of a range, each as a range of its own.</summary>
+    internal sealed class ExcelAreas : Areas
+    {
+        private readonly ExcelRange range;
+
+        public ExcelAreas(ExcelRange range) { this.range = range; }
+
+        public int Count => range.Rects.Count;
+
+        public IEnumerator GetEnumerator() => range.Rects.Select(rect => new ExcelRange(range.Sheet, new[] { rect })).GetEnumerator();
     }
 }

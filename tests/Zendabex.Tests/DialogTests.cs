@@ -9,6 +9,9 @@ using App.Strings;
 using Licensing;
 using Xunit;
 using Zendabex.Core.Models;
+using ZendaBex.Excel;
+using ExcelStandIn;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Zendabex.Tests
 {
@@ -117,6 +120,81 @@ namespace Zendabex.Tests
                 All(dialog).OfType<TextBox>().Single().Text = " " + temp + " ";
                 ok.PerformClick();
                 Assert.Equal((DialogResult.OK, temp), (dialog.DialogResult, dialog.SelectedPath));
+            }
+        }
+    
+        /// <summary>Selects an address in the stand-in's sheet and clicks a pick button, as the user does.</summary>
+        private static void Pick(Excel.Worksheet sheet, string address, Button button)
+        {
+            sheet.Range[address].Select();
+            button.PerformClick();
+        }
+
+        [Fact]
+        public void RangePicker_TakesOneColumnEach_WithEqualRows_AndRowsBeyondTheHeader()
+        {
+            var excel = new ExcelApplication();
+            var book = excel.Add();
+            var sheet = (Excel.Worksheet)book.Sheet("Sheet1");
+            using (var form = new RangePickerForm(excel, book))
+            {
+                form.Show();
+                var picks = All(form).OfType<Button>().Where(b => b.Text == StringTable.LookupString959()).ToList();
+                var run = (Button)typeof(RangePickerForm).GetField("executeButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+                var header = All(form).OfType<CheckBox>().Single();
+                SelectionEventArgs picked = null;
+                form.AddConfirmedHandler((_, e) => picked = e);
+
+                Pick(sheet, "A1:B3", picks[0]);
+                Assert.Contains(All(form).OfType<Label>(), l => l.Text == StringTable.LookupString961());
+                Pick(sheet, "A1:A3", picks[0]);
+                Pick(sheet, "C1:C4", picks[1]);
+                Assert.False(run.Enabled);
+                Pick(sheet, "C1:C3", picks[1]);
+                Assert.True(run.Enabled);
+                Pick(sheet, "A1", picks[0]);
+                Pick(sheet, "C1", picks[1]);
+                header.Checked = true;
+                run.PerformClick();
+                Assert.Null(picked);
+
+                header.Checked = false;
+                Pick(sheet, "A2:A4", picks[0]);
+                Pick(sheet, "C2:C4", picks[1]);
+                run.PerformClick();
+                Assert.Equal(("Sheet1", "A2:A4", "C2:C4", false), (picked.FirstSheet, picked.FirstRange, picked.SecondRange, picked.IncludeHeaders));
+            }
+        }
+
+        [Fact]
+        public void RangeSelection_TakesTwoToTenColumnsEach_OfEqualWidthAndRows()
+        {
+            var excel = new ExcelApplication();
+            var book = excel.Add();
+            var sheet = (Excel.Worksheet)book.Sheet("Sheet1");
+            using (var form = new RangeSelectionForm(excel, book))
+            {
+                form.Show();
+                var picks = All(form).OfType<Button>().Where(b => b.Text == StringTable.LookupString959()).ToList();
+                var compare = (Button)typeof(RangeSelectionForm).GetField("compareButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+                ConfirmEventArgs picked = null;
+                form.RangeSelected += (_, e) => picked = e;
+
+                Pick(sheet, "A1:A5", picks[0]);
+                Assert.Contains(All(form).OfType<Label>(), l => l.Text == StringTable.LookupString976());
+                Pick(sheet, "A1:K5", picks[0]);
+                Assert.Contains(All(form).OfType<Label>(), l => l.Text == StringTable.LookupString976());
+                Pick(sheet, "A1:A5,C2:C6", picks[0]);
+                Assert.Contains(All(form).OfType<Label>(), l => l.Text == StringTable.LookupString975());
+
+                Pick(sheet, "A1:A5,C1:C5", picks[0]);
+                Pick(sheet, "E1:G5", picks[1]);
+                Assert.False(compare.Enabled);
+                Pick(sheet, "E1:F4", picks[1]);
+                Assert.False(compare.Enabled);
+                Pick(sheet, "E1:F5", picks[1]);
+                compare.PerformClick();
+                Assert.Equal(("A1:A5,C1:C5", "E1:F5", false), (picked.SourceRange, picked.TargetRange, picked.Overwrite));
             }
         }
     }
