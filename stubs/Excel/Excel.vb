@@ -1,6 +1,7 @@
 ' Stand-in for Microsoft.Office.Interop.Excel (Excel cannot run here): the interfaces, events and
-' enums the add-in calls, and only those. Variant members are typed dynamic for C#, parameterized
-' properties keep their indexed and get_X forms. The workbooks behind them live in stubs/ExcelHost.
+' enums the add-in calls, and only those, with the Office library's (Microsoft.Office.Core) beside
+' them. Variant members are typed dynamic for C#, parameterized properties keep their indexed and
+' get_X forms. The workbooks behind them live in stubs/ExcelHost.
 Imports System.Collections
 Imports System.Runtime.CompilerServices
 Imports System.Runtime.InteropServices
@@ -201,6 +202,27 @@ Namespace Microsoft.Office.Core
     Public Interface CustomXMLPart
         ReadOnly Property XML As String
         Sub Delete()
+    End Interface
+
+    ' The ribbon and task pane types of the Office library that the add-in calls.
+    Public Enum MsoCTPDockPosition
+        msoCTPDockPositionRight = 2
+    End Enum
+
+    <ComImport, Guid("000c0396-0000-0000-c000-000000000046")>
+    Public Interface IRibbonExtensibility
+        Function GetCustomUI(RibbonID As String) As String
+    End Interface
+
+    <ComImport, Guid("000c03a7-0000-0000-c000-000000000046")>
+    Public Interface IRibbonUI
+        Sub Invalidate()
+    End Interface
+
+    <ComImport, Guid("000c0395-0000-0000-c000-000000000046")>
+    Public Interface IRibbonControl
+        ReadOnly Property Id As String
+        ReadOnly Property Tag As String
     End Interface
 
 End Namespace

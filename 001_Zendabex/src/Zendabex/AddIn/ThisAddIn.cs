@@ -193,7 +193,7 @@ namespace Zendabex.AddIn
                 if (Controller != null)
                     Controller.SetAllPanelsVisible(usable);
 
-                Zendabex.AddIn.Ribbon.ZendabexRibbon.GetInstance()?.Refresh();
+                Zendabex.AddIn.Ribbon.ZendabexRibbon.Current?.RefreshUi();
                 // Null means not yet evaluated, so the first evaluation never counts as a
                 // transition.
                 bool? wasUsable = lastLicenseUsable;
@@ -309,7 +309,7 @@ namespace Zendabex.AddIn
 
         private void Application_SheetBeforeDoubleClick(object sheet, Range target, ref bool cancel)
         {
-            Controller?.StopRefreshTimer();
+            Controller?.Suspend();
         }
 
         /// <summary>
@@ -325,7 +325,7 @@ namespace Zendabex.AddIn
             {
                 ProofTracker.Invalidate(workbook);
                 Controller?.ShowActivePanel();
-                Zendabex.AddIn.Ribbon.ZendabexRibbon.GetInstance()?.Refresh();
+                Zendabex.AddIn.Ribbon.ZendabexRibbon.Current?.RefreshUi();
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {

@@ -7,7 +7,6 @@ using App.Dialogs;
 using App.Strings;
 using Zendabex.AddIn;
 using Zendabex.Core.Models;
-using GridSupport;
 using Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Tools;
 using Application = Microsoft.Office.Interop.Excel.Application;
@@ -217,7 +216,7 @@ namespace ZendaBex.Excel
             WithCockpit(delegate(ExportPanel cockpit) { cockpit.EditSnip(); });
         }
 
-        public void StopRefreshTimer()
+        public void Suspend()
         {
             cockpitTimer.Stop();
         }
