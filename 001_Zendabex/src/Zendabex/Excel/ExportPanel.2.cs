@@ -1,7 +1,7 @@
 using App.Dialogs;
 using App.Strings;
 using Zendabex.Core.Models;
-using GridSupport;
+using Licensing;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -97,7 +97,7 @@ namespace ZendaBex.Excel
 
         private static string CleanFolderSegment(string segment)
         {
-            string safe = FileNameCleaner.Clean(segment ?? String.Empty).Trim();
+            string safe = XrefNumbering.SanitizeFileName(segment ?? String.Empty).Trim();
             // A segment of one or two dots would point at the current or parent folder once
             // combined into a path, so it is prefixed and its dots are replaced.
             if (safe == StringTable.SingleDot() || safe == StringTable.DoubleDot()) safe = StringTable.ReservedSegmentPrefix() + safe.Replace(StringTable.SingleDot(), StringTable.DotReplacement());
@@ -113,7 +113,7 @@ namespace ZendaBex.Excel
         {
             // Any extension on the preferred name is replaced by the export suffix. "report.pdf"
             // becomes "report" plus the suffix.
-            string baseName = FileNameCleaner.Clean(Path.GetFileNameWithoutExtension(preferredName ?? String.Empty)).Trim();
+            string baseName = XrefNumbering.SanitizeFileName(Path.GetFileNameWithoutExtension(preferredName ?? String.Empty)).Trim();
             if (baseName.Length == 0) baseName = StringTable.DefaultDocumentName();
             // The base name is capped at 120 characters so the numbered variants below stay
             // bounded too.
@@ -351,7 +351,7 @@ namespace ZendaBex.Excel
                 // user's size may therefore differ from what is stored.
                 System.Drawing.RectangleF persisted = candidateList.DocumentTextBoxRectangle(new System.Drawing.RectangleF((float)input.X, (float)input.Y, (float)input.Width, (float)input.Height), input.Text, input.FontSize);
                 // A null id creates a new comment on the page currently shown.
-                new ZendabexPdfTextMutation(documentSession.Archive()).SaveComment(documentSession.State(), document.Id, candidateList.CurrentPage(), new RectangleSpec(persisted.X, persisted.Y, persisted.Width, persisted.Height), input.Text, null, input.FontSize);
+                new CommentService(documentSession.Archive()).AddComment(documentSession.State(), document.Id, candidateList.CurrentPage(), new NormalizedRect(persisted.X, persisted.Y, persisted.Width, persisted.Height), input.Text, null, input.FontSize);
                 candidateList.ClearSelection();
                 RefreshSnipFilter();
                 documentSession.MarkUnsaved();
@@ -377,7 +377,7 @@ namespace ZendaBex.Excel
                 RequireLicense();
                 System.Drawing.RectangleF persisted = candidateList.DocumentTextBoxRectangle(new System.Drawing.RectangleF((float)edited.X, (float)edited.Y, (float)edited.Width, (float)edited.Height), edited.Text, edited.FontSize);
                 // The comment keeps its original page even if another page is now shown.
-                new ZendabexPdfTextMutation(documentSession.Archive()).SaveComment(documentSession.State(), document.Id, current.PageNumber, new RectangleSpec(persisted.X, persisted.Y, persisted.Width, persisted.Height), edited.Text, commentId, edited.FontSize);
+                new CommentService(documentSession.Archive()).AddComment(documentSession.State(), document.Id, current.PageNumber, new NormalizedRect(persisted.X, persisted.Y, persisted.Width, persisted.Height), edited.Text, commentId, edited.FontSize);
                 RefreshSnipFilter();
                 documentSession.MarkUnsaved();
                 SetStatus(StringTable.CommentUpdatedStatus());
@@ -400,7 +400,7 @@ namespace ZendaBex.Excel
                 // Resizing never grows the box. If the text needs more height than the new bounds
                 // give, beyond a 0.002 tolerance for rounding, the resize is refused.
                 if (candidateList.DocumentTextBoxRectangle(bounds, current.Text, current.FontSize).Height > bounds.Height + 0.002) throw new InvalidOperationException(StringTable.CommentTooSmall());
-                new ZendabexPdfTextMutation(documentSession.Archive()).SaveComment(documentSession.State(), document.Id, current.PageNumber, new RectangleSpec(bounds.X, bounds.Y, bounds.Width, bounds.Height), current.Text, commentId, current.FontSize);
+                new CommentService(documentSession.Archive()).AddComment(documentSession.State(), document.Id, current.PageNumber, new NormalizedRect(bounds.X, bounds.Y, bounds.Width, bounds.Height), current.Text, commentId, current.FontSize);
                 RefreshSnipFilter();
                 documentSession.MarkUnsaved();
                 SetStatus(StringTable.CommentResizedStatus());
@@ -424,7 +424,7 @@ namespace ZendaBex.Excel
                 // Deletion asks for confirmation first; anything other than Yes leaves the comment
                 // in place.
                 if (MessageBoxHelper.ShowMessage(this, StringTable.DeleteCommentPrompt(), StringTable.DeleteCommentTitle(), MessageBoxButtons.YesNo, MessageBoxIcon.None) != DialogResult.Yes) return;
-                new ZendabexPdfTextMutation(documentSession.Archive()).DeleteComment(documentSession.State(), SelectedDocument.Id, commentId);
+                new CommentService(documentSession.Archive()).RemoveComment(documentSession.State(), SelectedDocument.Id, commentId);
                 RefreshSnipFilter();
                 documentSession.MarkUnsaved();
                 SetStatus(StringTable.CommentDeletedStatus());

@@ -347,9 +347,9 @@ namespace ZendaBex.Excel
             {
                 return e.CellSnip;
             }
-            internal string ValueOfGeneratedItem(GridSupport.CellInfo e)
+            internal string ValueOfGeneratedItem(CellInfo e)
             {
-                return e.GetValue();
+                return e.Text;
             }
             internal int LineOfWordRecord(Zendabex.Core.Models.WordRecord e)
             {
@@ -464,10 +464,9 @@ namespace ZendaBex.Excel
             internal void ReportProgress(string e, int @as, int by)
             {
                 panel.PostStatus(
-                    (isSnippetRun == true ? "" : "Fehler bei ")
-                    + "" + e
-                    + "" + @as + "/" + by
-                    + "" + extractor.GetMaxDegree() + "");
+                    (isSnippetRun == true ? App.Strings.StringTable.IndexingProgressPrefix() : App.Strings.StringTable.ReadingProgressPrefix())
+                    + e + " " + @as + "/" + by
+                    + App.Strings.StringTable.ThreadCountPrefix() + extractor.GetMaxDegree() + App.Strings.StringTable.LookupString262());
             }
         }
         sealed class PageFinder
@@ -546,12 +545,11 @@ namespace ZendaBex.Excel
                 var nu = Path.GetDirectoryName(e)
                     .Substring(rootFolder.TrimEnd(Path.DirectorySeparatorChar).Length)
                     .Trim(Path.DirectorySeparatorChar);
-                // A file directly in the root goes to outputFolder. For a deeper file the same
-                // marker text is put in front of the relative path and replaces each separator, so
-                // the nested levels end up in a single folder name instead of subfolders.
+                // A file directly in the root goes to outputFolder. For a deeper file each folder
+                // level below the root becomes a subcategory of outputFolder.
                 return
                     string.IsNullOrWhiteSpace(nu) == false
-                    ? outputFolder + "Anhang: Quelldateien" + nu.Replace(Path.DirectorySeparatorChar.ToString(), "Anhang: Quelldateien")
+                    ? outputFolder + App.Strings.StringTable.CategorySeparator() + nu.Replace(Path.DirectorySeparatorChar.ToString(), App.Strings.StringTable.CategorySeparator())
                     : outputFolder;
             }
         }
@@ -670,9 +668,18 @@ namespace ZendaBex.Excel
         {
             public ExportPanel panel;
             public string fileName;
+            /// <summary>
+            /// Publishes the project to the shared vault folder: the folder is kept as the
+            /// project's vault and the documents are copied into it; an empty name keeps the
+            /// project in the workbook only.
+            /// </summary>
             internal void SaveWorkbook()
             {
-                Licensing.ProjectArchive.SaveArchive(panel.documentSession.Archive(), panel.documentSession.State(), fileName, panel.cancellationSource.Token);
+                var state = panel.documentSession.State();
+                state.SharedVaultPath = string.IsNullOrEmpty(fileName) ? null : fileName;
+                if (!string.IsNullOrEmpty(fileName))
+                    Licensing.DocumentStore.CopyDocumentsToStore(fileName, panel.documentSession.Archive(), state, panel.cancellationSource.Token);
+                panel.documentSession.Archive().SaveProject(state, true);
             }
         }
         sealed class SnipIdMatcher
@@ -747,7 +754,7 @@ namespace ZendaBex.Excel
                         // Blank text is rejected by throwing, so it is handled by the same catch
                         // that cancels the close and shows the message.
                         throw new System.InvalidOperationException(
-                            "");
+                            App.Strings.StringTable.CommentTextRequired());
                     }
                     // Width and height are entered as percentages and passed as fractions; 50
                     // becomes 0.5.
@@ -775,7 +782,7 @@ namespace ZendaBex.Excel
                     MessageBoxHelper.ShowMessage(
                         dialog,
                         ex.Message,
-                        "Hinweis",
+                        App.Strings.StringTable.FormatCommentTitle(),
                         System.Windows.Forms.MessageBoxButtons.OK,
                         System.Windows.Forms.MessageBoxIcon.Information
                     );
@@ -854,7 +861,7 @@ namespace ZendaBex.Excel
                     // snips.
                     if (oldSnips.All(snip => snip.Type == Zendabex.Core.Models.SnipType.Sum))
                     {
-                        range.Formula = GridSupport.CellAggregator.BuildFormula(oldSnips);
+                        range.Formula = Licensing.DateParser.BuildFormula(oldSnips);
                     }
                 }
             }

@@ -249,14 +249,14 @@ namespace ZendaBex.Excel
             // can later be found as those not in this set.
             state.ExcludedIds = new HashSet<string>(documentSession.State().Documents.Select(DelegateCache.DelegateSource.DocumentIdCheck));
             StartOperation();
-            state.Result = null;
+            state.ImportResult = null;
             try
             {
                 DocumentLookup lookup = new DocumentLookup();
                 lookup.State = state;
                 lookup.Token = cancellationSource.Token;
                 // The lookup runs on a worker thread and observes the shared cancellation token.
-                state.Result = await ControlAwaitExtensions.AwaitOnForm(Task.Run(() => lookup.BuildQuery()), this);
+                state.ImportResult = await ControlAwaitExtensions.AwaitOnForm(Task.Run(() => lookup.BuildQuery()), this);
             }
             finally
             {
@@ -266,7 +266,7 @@ namespace ZendaBex.Excel
                 if (!IsDisposed)
                 {
                     ReloadDocumentChoices();
-                    if (state.Result?.SelectedKey() != null && !GetDocumentsForSelection().Any(state.IsSelectedDocument))
+                    if (state.ImportResult?.GetLastDocumentId() != null && !GetDocumentsForSelection().Any(state.IsSelectedDocument))
                     {
                         // Suppresses the automatic search that a programmatic selection change
                         // would otherwise set off, and the finally block restores it even if
@@ -281,7 +281,7 @@ namespace ZendaBex.Excel
                             suppressAutoSearch = false;
                         }
                     }
-                    RefreshDocuments(state.Result?.SelectedKey());
+                    RefreshDocuments(state.ImportResult?.GetLastDocumentId());
                 }
             }
             // Also stops the indexing and summary below when the panel was closed during the
@@ -293,7 +293,7 @@ namespace ZendaBex.Excel
             List<DocumentRecord> newDocuments = documentSession.State().Documents.Where(state.IsNotExcluded).ToList();
             // Indexing follows only for an import that was not cancelled, with the setting enabled
             // and at least one new document.
-            if (!state.Result.Canceled() && AppSettings.Load().IndexAfterImport() && newDocuments.Count > 0)
+            if (!state.ImportResult.IsCancelled() && AppSettings.Load().IndexAfterImport() && newDocuments.Count > 0)
             {
                 StartOperation();
                 try
@@ -302,7 +302,7 @@ namespace ZendaBex.Excel
                     {
                         SetStatus(StringTable.LookupString776() + newDocuments.Count.ToString() + StringTable.LookupString777());
                         List<string> scanErrors = await ControlAwaitExtensions.AwaitOnForm(ScanDocumentsAsync(newDocuments, true, false, true), this);
-                        state.Result.Errors().AddRange(scanErrors.Select(DelegateCache.DelegateSource.PrefixedName));
+                        state.ImportResult.GetErrors().AddRange(scanErrors.Select(DelegateCache.DelegateSource.PrefixedName));
                     }
                     catch (OperationCanceledException)
                     {
@@ -316,16 +316,16 @@ namespace ZendaBex.Excel
             }
             SetStatus(string.Concat(new string[]
             {
-                state.Result.Canceled() ? StringTable.LookupString780() : StringTable.LookupString779(),
-                state.Result.ImportedCount().ToString(),
+                state.ImportResult.IsCancelled() ? StringTable.LookupString780() : StringTable.LookupString779(),
+                state.ImportResult.GetProcessedCount().ToString(),
                 StringTable.LookupString781(),
-                state.Result.Errors().Count.ToString(),
+                state.ImportResult.GetErrors().Count.ToString(),
                 StringTable.LookupString782(),
                 AppSettings.Load().IndexAfterImport() ? StringTable.LookupString784() : StringTable.LookupString783()
             }));
-            if (state.Result.Errors().Count > 0)
+            if (state.ImportResult.GetErrors().Count > 0)
             {
-                MessageBoxHelper.ShowMessage(this, string.Join(StringTable.ListSeparator(), state.Result.Errors().Take(30)), StringTable.LookupString785(), MessageBoxButtons.OK, MessageBoxIcon.None);
+                MessageBoxHelper.ShowMessage(this, string.Join(StringTable.ListSeparator(), state.ImportResult.GetErrors().Take(30)), StringTable.LookupString785(), MessageBoxButtons.OK, MessageBoxIcon.None);
             }
         }
 

@@ -112,7 +112,7 @@ namespace ZendaBex.Excel
         DocumentScanRunner scanRunner = new DocumentScanRunner();
         scanRunner.Owner = this;
         PrepareContext(true);
-        scanRunner.Document = SelectedDocument();
+        scanRunner.Document = SelectedDocument;
         if (scanRunner.Document == null)
           return;
         string indexMode = AppSettings.Load().GetIndexMode() ?? StringTable.DefaultIndexMode();
@@ -151,7 +151,7 @@ namespace ZendaBex.Excel
         if (!sourceName.Equals(StringTable.DefaultIndexFolder(), StringComparison.OrdinalIgnoreCase) && !OcrRuntime.IsInstalled())
         {
           SetStatus(StringTable.LookupString793() + sourceName + StringTable.LookupString794());
-          await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(ObserveCancellationToken)), (Control) this);
+          await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(ObserveCancellation)), (Control) this);
         }
         SetStatus(StringTable.LookupString795() + sourceName + StringTable.LookupString807());
         await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(scanRunner.RunScan)), (Control) this);
@@ -250,7 +250,7 @@ namespace ZendaBex.Excel
         // Workbook events are switched off for the write and put back to the earlier value in the
         // finally block, even when the update throws.
         excelApp.EnableEvents = false;
-        documentSession.Writer().UpdateSnip(documentSession.State(), exportContext.resolver.snipId, new GridSupport.RectangleSpec((double) exportContext.resolver.bounds.X, (double) exportContext.resolver.bounds.Y, (double) exportContext.resolver.bounds.Width, (double) exportContext.resolver.bounds.Height), snipText, Environment.UserName, new Action<SnipRecord>(exportContext.WriteSnipToCells));
+        documentSession.Writer().UpdateSnip(documentSession.State(), exportContext.resolver.snipId, new Licensing.NormalizedRect((double) exportContext.resolver.bounds.X, (double) exportContext.resolver.bounds.Y, (double) exportContext.resolver.bounds.Width, (double) exportContext.resolver.bounds.Height), snipText, Environment.UserName, new Action<SnipRecord>(exportContext.WriteSnipToCells));
         ErrorLogger.Log(StringTable.LookupString815(), (Exception) null);
         // The snapshots are cleared once the update succeeds, so a later exception cannot roll
         // back cells that were written correctly.

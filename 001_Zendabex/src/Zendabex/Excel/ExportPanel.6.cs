@@ -83,9 +83,9 @@ namespace ZendaBex.Excel
 				started = true;
 				plan.Documents = this.GetDocumentsForSelection().OrderBy(delegate(DocumentRecord record)
 				{
-					DateTime uploadedUtc = record.UploadedUtc;
+					DateTime uploadedUtc = record.AddedAtUtc;
 					return uploadedUtc;
-				}).ThenBy((DocumentRecord record) => record.FilePath, StringComparer.Ordinal).ToList<DocumentRecord>();
+				}).ThenBy((DocumentRecord record) => record.Id, StringComparer.Ordinal).ToList<DocumentRecord>();
 				plan.Ids = plan.Rows.Select((string[] row) => (IReadOnlyList<string>)row).ToList<IReadOnlyList<string>>();
 				List<DocumentRecord> filteredEntries = await ControlAwaitExtensions.AwaitOnForm(Task.Run<List<DocumentRecord>>(plan.GetPendingDocuments), this);
 				this.SetStatus(string.Concat(new string[]
@@ -133,7 +133,7 @@ namespace ZendaBex.Excel
 						{
 							Documents = bridgedRecords
 						}, null, from record in bridgedRecords
-						select record.FilePath))
+						select record.Id))
 						{
 							bool flag7 = dk.ShowDialog(this) != DialogResult.OK;
 							if (flag7)
@@ -201,11 +201,11 @@ namespace ZendaBex.Excel
 							{
 								// First throws if the session no longer holds a document with that
 								// path, which ends in the error box.
-								DocumentRecord record2 = this.documentSession.State().Documents.First((DocumentRecord x) => StringComparer.OrdinalIgnoreCase.Equals(x.FilePath, match.FilePath));
+								DocumentRecord record2 = this.documentSession.State().Documents.First((DocumentRecord x) => StringComparer.OrdinalIgnoreCase.Equals(x.Id, match.DocumentId));
 								Range range6 = range5.get_Offset(i, 0);
-								RectangleF crop = new RectangleF((float)candidate.X, (float)candidate.Y, (float)candidate.Width, (float)candidate.Height);
+								RectangleF crop = new RectangleF((float)candidate.X, (float)candidate.Y, (float)Math.Max(0.0001, candidate.Width), (float)Math.Max(0.0001, candidate.Height));
 								PendingSnip snip = this.CreateSnip(range6, record2, match.PageNumber, crop, default(SnipType), candidate.Evidence);
-								snip.CellSnip().Comment = StringTable.LookupString848() + (candidate.HasLocation ? StringTable.LookupString74() : StringTable.LookupString835());
+								snip.CellSnip.Comment = StringTable.LookupString848() + (candidate.HasLocation ? StringTable.LookupString74() : StringTable.LookupString835());
 								table34Placements.Add(snip);
 							}
 						}
@@ -242,11 +242,11 @@ namespace ZendaBex.Excel
 				bool flag17 = num > 0;
 				if (flag17)
 				{
-					// Row numbers shown are 1-based positions within the data rows, not worksheet
-					// row numbers.
+					// Blank identifier rows are left out, as in the count; the numbers shown are
+					// worksheet row numbers.
 					MessageBoxHelper.ShowMessage(this, StringTable.LookupString852() + string.Join<int>(StringTable.LookupString96(), from x in Enumerable.Range(0, value)
-					where plan.Candidates[x].Count == 0
-					select x + 1), StringTable.LookupString853(), MessageBoxButtons.OK, MessageBoxIcon.None);
+					where plan.IsUnmatchedRow(x)
+					select plan.GetRowNumber(x)), StringTable.LookupString853(), MessageBoxButtons.OK, MessageBoxIcon.None);
 				}
 			}
 			catch (OperationCanceledException)
@@ -302,7 +302,7 @@ namespace ZendaBex.Excel
 				List<string> preselectionErrors = list;
 				// Only documents marked complete take part in matching, after their text has been
 				// collected.
-				builder.State.Documents = builder.State.Documents.Where((DocumentRecord record) => record.IsComplete).ToList<DocumentRecord>();
+				builder.State.Documents = builder.State.Documents.Where((DocumentRecord record) => record.IndexComplete).ToList<DocumentRecord>();
 				List<CandidateRow> list2 = await ControlAwaitExtensions.AwaitOnForm(Task.Run<List<CandidateRow>>(builder.BuildCandidates), this);
 				List<CandidateRow> rows = list2;
 				this.cancellationSource.Token.ThrowIfCancellationRequested();

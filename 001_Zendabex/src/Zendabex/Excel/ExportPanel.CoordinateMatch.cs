@@ -245,7 +245,7 @@ namespace ZendaBex.Excel
                             rect,
                             snipType,
                             match.Evidence);
-                        snip.CellSnip().Comment = StringTable.LookupString833() + fieldColumns.Count + StringTable.LookupString834() +
+                        snip.CellSnip.Comment = StringTable.LookupString833() + fieldColumns.Count + StringTable.LookupString834() +
                                                   (match.HasLocation ? StringTable.LookupString74() : StringTable.LookupString835());
                         workingTargets.Add(snip);
                     }

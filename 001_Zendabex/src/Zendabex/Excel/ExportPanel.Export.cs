@@ -9,12 +9,13 @@ namespace ZendaBex.Excel
 {
     internal sealed partial class ExportPanel : UserControl
     {
+        /// <summary>The scope of a proof export.</summary>
         private enum ExportStatus
         {
-            Idle = 0,
-            Running = 1,
-            Paused = 2,
-            Done = 3,
+            Selection = 0,
+            All = 1,
+            PickedDocuments = 2,
+            Categories = 3,
         }
 
         private async void ExportWorkbook()

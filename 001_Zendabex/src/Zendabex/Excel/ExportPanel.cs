@@ -10,10 +10,11 @@ using System.Windows.Forms;
 using App.Dialogs;
 using App.Strings;
 using Zendabex.Core.Models;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ZendaBex.Excel
 {
+    using Excel = Microsoft.Office.Interop.Excel;
+
     internal sealed partial class ExportPanel : UserControl
     {
         private bool suppressAutoSearch;
@@ -105,19 +106,19 @@ namespace ZendaBex.Excel
                 }
                 else if (command == StringTable.CommandRunPending())
                 {
-                    RunWithModeAsync(ExportStatus.Pending);
+                    RunWithModeAsync(ExportStatus.Selection);
                 }
                 else if (command == StringTable.CommandRunPartial() || command == StringTable.CommandRunPartialAlias())
                 {
-                    RunWithModeAsync(ExportStatus.Partial);
+                    RunWithModeAsync(ExportStatus.All);
                 }
                 else if (command == StringTable.CommandRunComplete())
                 {
-                    RunWithModeAsync(ExportStatus.Complete);
+                    RunWithModeAsync(ExportStatus.PickedDocuments);
                 }
                 else if (command == StringTable.CommandRunStale())
                 {
-                    RunWithModeAsync(ExportStatus.Stale);
+                    RunWithModeAsync(ExportStatus.Categories);
                 }
                 else if (command == StringTable.CommandStartWork())
                 {
@@ -145,6 +146,14 @@ namespace ZendaBex.Excel
                 else if (command == StringTable.CommandOpenWorkingFolder())
                 {
                     Process.Start(StringTable.FolderBrowserProgram(), WorkbookTracker.WorkingDirectory());
+                }
+                else if (command == StringTable.CommandImportFolder())
+                {
+                    ImportFolder();
+                }
+                else if (command == StringTable.CommandPublishProject())
+                {
+                    ExportWorkbook();
                 }
                 else if (command == StringTable.CommandCreateSnip())
                 {
@@ -185,7 +194,7 @@ namespace ZendaBex.Excel
                     var snipIds = cellLinker.GetTags(range);
                     // When several snips match the cell's tags, the last one in the state's list
                     // decides the colour.
-                    SnipRecord snip = documentSession.State().Snips.LastOrDefault(candidate => IsInSnipIds(candidate, snipIds));
+                    SnipRecord snip = documentSession.State().Snips.LastOrDefault(new SnipIdInListFilter { SnipIds = snipIds }.IsInSnipIds);
                     if (snip == null)
                     {
                         // A tagged range whose snips no longer exist has its fill removed instead
@@ -317,13 +326,13 @@ namespace ZendaBex.Excel
                 // "uncategorized", whose key is the blank text. The categories from the state
                 // follow them.
                 List<VaultItem> choices = new[] { allItem, blankItem }
-                    .Concat(Licensing.CategoryLookup.GetCategories(documentSession.State()).Select(name => ToDatabase2(name)))
+                    .Concat(Licensing.CategoryLookup.GetCategories(documentSession.State()).Select(DelegateCache.DelegateSource.ToDatabase2))
                     .ToList();
                 documentPicker.sourceCombo.DisplayMember = StringTable.CategoryDisplayMember();
                 documentPicker.sourceCombo.DataSource = choices;
                 // If the previous category no longer exists, selection falls back to the first
                 // entry, which is the "all" item.
-                documentPicker.sourceCombo.SelectedItem = choices.FirstOrDefault(item => MatchesDatabaseName(item, databaseName)) ?? choices[0];
+                documentPicker.sourceCombo.SelectedItem = choices.FirstOrDefault(new DatabaseNameFilter { databaseName = databaseName }.MatchesDatabaseName) ?? choices[0];
             }
             finally
             {
@@ -365,7 +374,7 @@ namespace ZendaBex.Excel
                     try
                     {
                         documentPicker.sourceCombo.SelectedItem = documentPicker.sourceCombo.Items.Cast<VaultItem>()
-                            .FirstOrDefault(item => MatchesDbKey(item, picker)) ?? documentPicker.sourceCombo.Items[0];
+                            .FirstOrDefault(new DbKeyFilter { options = picker }.MatchesDbKey) ?? documentPicker.sourceCombo.Items[0];
                     }
                     finally
                     {
@@ -469,7 +478,7 @@ namespace ZendaBex.Excel
                     {
                         try
                         {
-                            GridSupport.ReferenceAssigner.Assign(documentSession.State(), document, dialog.GetReferenceText(), dialog.GetSelectedNumber());
+                            Licensing.XrefNumbering.ReserveReferenceIfUnused(documentSession.State(), document, dialog.GetReferenceText(), dialog.GetSelectedNumber());
                             if (dialog.IsOptionChecked())
                             {
                                 documentSession.State().TestReference = dialog.GetReferenceText();
@@ -606,27 +615,27 @@ namespace ZendaBex.Excel
                 List<string> missingSheets = new List<string>();
                 // Ids already tagged on some range in the workbook. New links are never built for
                 // these.
-                HashSet<string> excludedKeys = new HashSet<string>(cellLinker.GetTaggedRanges(workbook).SelectMany(range => GetSnipIds(range)));
+                HashSet<string> excludedKeys = new HashSet<string>(cellLinker.GetTaggedRanges(workbook).SelectMany(range => cellLinker.GetTags(range)));
                 HashSet<string> orphanedNames = ProofTracker.FindOrphanedNames(workbook);
                 HashSet<string> skippedIds = new HashSet<string>();
                 List<CellLinkRecord> links = documentSession.State().CellLinks.ToList();
                 // Ids already named by a stored cell link. Together with the set above, these keep
                 // the AddRange below from creating a second link for a snip that is already
                 // placed.
-                HashSet<string> excludedIds = new HashSet<string>(links.SelectMany(link => SnipIdsOfCell(link)));
+                HashSet<string> excludedIds = new HashSet<string>(links.SelectMany(DelegateCache.DelegateSource.SnipIdsOfCell));
                 // Unplaced snips are grouped by their cell key, so snips that share a cell become
                 // one link rather than one link per snip.
                 links.AddRange(documentSession.State().Snips
-                    .Where(snip => IsNotExcludedSnip(snip, excludedIds, excludedKeys))
-                    .GroupBy(snip => CellKeyOfSnip2(snip))
-                    .Select(group => CellLinkFromGroup(group)));
+                    .Where(new LinkCollector { excludedIds = excludedIds, excludedKeys = excludedKeys }.IsNotExcludedSnip)
+                    .GroupBy(DelegateCache.DelegateSource.CellKeyOfSnip2)
+                    .Select(DelegateCache.DelegateSource.CellLinkFromGroup));
 
                 foreach (CellLinkRecord link in links)
                 {
                     RequireLicense();
                     // A link left with no ids after filtering is skipped, and it is not counted as
                     // linked or skipped.
-                    List<string> snipIds = link.SnipIds.Where(id => IsNotExcludedKey(id, excludedIds, excludedKeys)).ToList();
+                    List<string> snipIds = link.SnipIds.Where(new LinkCollector { excludedIds = excludedIds, excludedKeys = excludedKeys }.IsNotExcludedKey).ToList();
                     if (snipIds.Count == 0)
                     {
                         continue;
@@ -678,11 +687,11 @@ namespace ZendaBex.Excel
                     // The snapshot is taken before any tag is written to the cell, so the catch
                     // block can return it to its prior contents.
                     snapshots.Add(cellLinker.CaptureSnapshot(cell));
-                    foreach (SnipRecord snip in documentSession.State().Snips.Where(candidate => IsListedSnip(candidate, snipIds)))
+                    foreach (SnipRecord snip in documentSession.State().Snips.Where(new CellLinkState { snipIds = snipIds }.IsListedSnip))
                     {
                         // First throws when no document owns the snip. That exception rolls back
                         // every cell touched so far.
-                        cellLinker.ApplySnipTag(cell, snip, documentSession.State().Documents.First(document => IsSnipOwner(document, snip)), true);
+                        cellLinker.ApplySnipTag(cell, snip, documentSession.State().Documents.First(new SnipLinkState { snip = snip }.IsSnipOwner), true);
                     }
 
                     linkedCount++;

@@ -17,8 +17,10 @@ namespace ZendaBex.Excel
     /// comments are drawn over it. A click on a snip reports it, a double click asks to link it; a
     /// comment is edited by a double click, moved by dragging, resized from its lower right corner
     /// and deleted with the Delete key. ShowTable shows only a region with a table's grid and words.
-    /// The snips and comments come from the project that ProjectSource returns, for the document
-    /// whose stored file Store gives as the open path.
+    /// Dragging a snip moves its region (reported through the comment-move handlers, which
+    /// re-capture the snip); a snip's menu goes to its cell, reviews it or removes its links.
+    /// The snips and comments come from the Session's project, for the document whose stored
+    /// file is the open path.
     /// </summary>
     internal sealed class PdfPageViewer : Control
     {
@@ -36,6 +38,11 @@ namespace ZendaBex.Excel
         private readonly List<Action<string, RectangleF>> commentMoveHandlers = new List<Action<string, RectangleF>>();
         private readonly List<Action<string>> commentDeleteHandlers = new List<Action<string>>();
         private readonly List<Action<string>> snipClickedHandlers = new List<Action<string>>();
+        private readonly List<Action<string>> reviewRequestedHandlers = new List<Action<string>>();
+        private readonly ContextMenuStrip snipMenu = new ContextMenuStrip();
+        private string menuSnipId;
+        private SnipRecord movedSnip;
+        private bool draggingSnip;
         private PdfDocument document;
         private string documentPath;
         private int page = 1;
@@ -63,14 +70,14 @@ namespace ZendaBex.Excel
             nextButton.Click += (_, _) => GoToPage(page + 1);
             toolbar.Controls.AddRange(new Control[] { commentMode, pageLabel, nextButton, previousButton });
             Controls.Add(toolbar);
+            snipMenu.Items.Add(App.Strings.StringTable.GoToCellMenu(), null, (_, _) => Raise(snipClickedHandlers, menuSnipId));
+            snipMenu.Items.Add(App.Strings.StringTable.ReviewMenu(), null, (_, _) => Raise(reviewRequestedHandlers, menuSnipId));
+            snipMenu.Items.Add(App.Strings.StringTable.RemoveLinkMenu(), null, (_, _) => Raise(linkRequestedHandlers, menuSnipId));
             UpdateToolbar();
         }
 
-        /// <summary>The project whose snips and comments are drawn.</summary>
-        public Func<ProjectState> ProjectSource { get; set; }
-
-        /// <summary>The store that gives each document's file path.</summary>
-        public ProjectFileStore Store { get; set; }
+        /// <summary>The workbook's project session whose snips and comments are drawn.</summary>
+        public WorkbookTracker Session { get; set; }
 
         /// <summary>True while the snip tool is off: dragging then selects nothing.</summary>
         public bool Suspended { get; set; }
@@ -140,6 +147,13 @@ namespace ZendaBex.Excel
             Invalidate();
         }
 
+        /// <summary>Selects a region (fractions 0..1 of the page), as a drag would.</summary>
+        public void SetSelection(RectangleF region)
+        {
+            selection = region;
+            Invalidate();
+        }
+
         /// <summary>Opens the document, goes to the snip's page and marks the snip.</summary>
         public void SelectSnip(string path, SnipRecord snip)
         {
@@ -201,6 +215,15 @@ namespace ZendaBex.Excel
         public void AddCommentDeleteHandler(Action<string> handler) => commentDeleteHandlers.Add(handler);
 
         public void AddSnipClickedHandler(Action<string> handler) => snipClickedHandlers.Add(handler);
+
+        /// <summary>Called with a snip's id when its review is asked for from the snip's menu.</summary>
+        public void AddReviewRequestedHandler(Action<string> handler) => reviewRequestedHandlers.Add(handler);
+
+        private static void Raise(List<Action<string>> handlers, string id)
+        {
+            if (id == null) return;
+            foreach (var handler in handlers.ToList()) handler(id);
+        }
 
         private void GoToPage(int pageNumber)
         {
@@ -272,18 +295,18 @@ namespace ZendaBex.Excel
 
         private DocumentRecord OpenRecord()
         {
-            ProjectState project = ProjectSource?.Invoke();
-            if (project == null || Store == null || documentPath == null) return null;
+            ProjectState project = Session?.State();
+            if (project == null || documentPath == null) return null;
             return project.Documents.FirstOrDefault(d =>
             {
-                try { return string.Equals(Path.GetFullPath(Store.GetDocumentPath(d)), Path.GetFullPath(documentPath), StringComparison.OrdinalIgnoreCase); }
+                try { return string.Equals(Path.GetFullPath(Session.Archive().GetDocumentPath(d)), Path.GetFullPath(documentPath), StringComparison.OrdinalIgnoreCase); }
                 catch (InvalidOperationException) { return false; }
             });
         }
 
         private IEnumerable<SnipRecord> PageSnips(DocumentRecord record)
         {
-            ProjectState project = ProjectSource?.Invoke();
+            ProjectState project = Session?.State();
             if (project == null || record == null) return Enumerable.Empty<SnipRecord>();
             return project.Snips.Where(s => s.DocumentId == record.Id && s.PageNumber == page);
         }
@@ -331,7 +354,7 @@ namespace ZendaBex.Excel
                 Color color = IconFactory.RecordColor(snip);
                 using (var pen = new Pen(color, snip.Id == selectedSnipId ? 3 : 1.5f))
                 {
-                    RectangleF box = ToControl(Box(snip));
+                    RectangleF box = ToControl(movedSnip != null && movedSnip.Id == snip.Id ? Box(movedSnip) : Box(snip));
                     g.DrawRectangle(pen, box.X, box.Y, box.Width, box.Height);
                 }
             }
@@ -408,6 +431,7 @@ namespace ZendaBex.Excel
                 selectedCommentId = comment.Id;
                 RectangleF box = ToControl(Box(comment));
                 resizingComment = e.X >= box.Right - HandleSize && e.Y >= box.Bottom - HandleSize;
+                draggingSnip = false;
                 changedComment = null;
                 dragStart = point;
                 Invalidate();
@@ -419,12 +443,15 @@ namespace ZendaBex.Excel
             if (snip != null)
             {
                 selectedSnipId = snip.Id;
+                movedSnip = null;
+                draggingSnip = true;
+                dragStart = point;
                 Invalidate();
-                foreach (var handler in snipClickedHandlers.ToList()) handler(snip.Id);
                 return;
             }
 
             if (Suspended) return;
+            draggingSnip = false;
             dragStart = point;
             selection = null;
             Invalidate();
@@ -436,7 +463,18 @@ namespace ZendaBex.Excel
             if (!dragStart.HasValue) return;
             PointF point = ToFraction(e.Location);
             PointF start = dragStart.Value;
-            if (selectedCommentId != null)
+            SnipRecord dragged = draggingSnip ? PageSnips(OpenRecord()).FirstOrDefault(s => s.Id == selectedSnipId) : null;
+            if (draggingSnip)
+            {
+                if (dragged == null) return;
+                movedSnip = new SnipRecord
+                {
+                    Id = dragged.Id, Type = dragged.Type, SourceType = dragged.SourceType, Comment = dragged.Comment, Width = dragged.Width, Height = dragged.Height,
+                    X = Clamp((float)dragged.X + point.X - start.X, 0, 1 - (float)dragged.Width),
+                    Y = Clamp((float)dragged.Y + point.Y - start.Y, 0, 1 - (float)dragged.Height)
+                };
+            }
+            else if (selectedCommentId != null)
             {
                 DocumentComment stored = OpenRecord()?.Comments.FirstOrDefault(c => c.Id == selectedCommentId);
                 if (stored == null) return;
@@ -469,10 +507,21 @@ namespace ZendaBex.Excel
             {
                 DocumentComment changed = changedComment;
                 if (changed == null) return;
-                var handlers = resizingComment ? commentResizeHandlers : commentMoveHandlers;
-                foreach (var handler in handlers.ToList()) handler(changed.Id, Box(changed));
+                foreach (var handler in commentResizeHandlers.ToList()) handler(changed.Id, Box(changed));
                 changedComment = null;
                 Invalidate();
+                return;
+            }
+
+            if (draggingSnip)
+            {
+                draggingSnip = false;
+                SnipRecord moved = movedSnip;
+                movedSnip = null;
+                Invalidate();
+                // A click without a drag reports the snip; a drag re-captures its new region.
+                if (moved == null) Raise(snipClickedHandlers, selectedSnipId);
+                else foreach (var handler in commentMoveHandlers.ToList()) handler(moved.Id, Box(moved));
                 return;
             }
 
@@ -498,11 +547,17 @@ namespace ZendaBex.Excel
                 return;
             }
 
-            SnipRecord snip = PageSnips(record).LastOrDefault(s => Box(s).Contains(point));
-            if (snip != null)
-            {
-                foreach (var handler in linkRequestedHandlers.ToList()) handler(snip.Id);
-            }
+        }
+
+        protected override void OnMouseClick(MouseEventArgs e)
+        {
+            base.OnMouseClick(e);
+            if (document == null || e.Button != MouseButtons.Right || tableRegion.HasValue) return;
+            PointF point = ToFraction(e.Location);
+            SnipRecord snip = PageSnips(OpenRecord()).LastOrDefault(s => Box(s).Contains(point));
+            if (snip == null) return;
+            menuSnipId = snip.Id;
+            snipMenu.Show(this, e.Location);
         }
 
         protected override void OnMouseWheel(MouseEventArgs e)
@@ -533,6 +588,7 @@ namespace ZendaBex.Excel
                 DropPageImage();
                 document?.Dispose();
                 document = null;
+                snipMenu.Dispose();
             }
 
             base.Dispose(disposing);

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 using App.Dialogs;
 using App.Strings;
 using Zendabex.Core.Models;
-using GridSupport;
+using Licensing;
 using Microsoft.Office.Interop.Excel;
 
 namespace ZendaBex.Excel
@@ -43,7 +43,7 @@ namespace ZendaBex.Excel
                                 SnipContext context = new SnipContext();
                                 context.Finder = finder;
                                 PrepareContext(true);
-                                DocumentRecord document = SelectedDocument();
+                                DocumentRecord document = SelectedDocument;
                                 if (document == null || !candidateList.HasSelection())
                                         throw new InvalidOperationException(StringTable.LookupString739());
                                 Range cell = cellLinker.GetSelectedRange();
@@ -187,11 +187,11 @@ namespace ZendaBex.Excel
                                                                 // still recognised as part of a table capture.
                                                                 SnipType cellType = ParseSnipType(text);
                                                                 PendingSnip write = CreateSnip(targetCell, document, context.Page, region, cellType, text);
-                                                                write.CellSnip().SourceType = SnipType.Table;
+                                                                write.CellSnip.SourceType = SnipType.Table;
                                                                 // If the cell text was edited in the dialog, the
                                                                 // original label is preserved in the comment.
                                                                 if (iconRow != null && iconRow.Text != text)
-                                                                        write.CellSnip().Comment = StringTable.LookupString752() + iconRow.Text;
+                                                                        write.CellSnip.Comment = StringTable.LookupString752() + iconRow.Text;
                                                                 snips.Add(write);
                                                         }
                                                 }
@@ -231,7 +231,7 @@ namespace ZendaBex.Excel
                                                         // 0.1 and 0.2 compare equal to a cell value of 0.3.
                                                         // A snip text that cannot be parsed throws here, and
                                                         // the error is shown to the user.
-                                                        decimal oldValueSum = oldNumberSnips.Sum(x => decimal.Parse(x.Text, NumberStyles.Any, CultureInfo.InvariantCulture));
+                                                        decimal oldValueSum = oldNumberSnips.Sum(x => decimal.Parse(x.ExtractedValue, NumberStyles.Any, CultureInfo.InvariantCulture));
                                                         decimal cellValue;
 
                                                         // If the cell value no longer equals the sum of its
@@ -247,7 +247,7 @@ namespace ZendaBex.Excel
                                                         // same snips means the cell was edited, even when
                                                         // its value still matches.
                                                         if (Equals(cell.HasFormula, true)
-                                                                && Convert.ToString(cell.Formula) != CellAggregator.BuildFormula(oldNumberSnips))
+                                                                && Convert.ToString(cell.Formula) != Licensing.DateParser.BuildFormula(oldNumberSnips))
                                                         {
                                                                 throw new InvalidOperationException(StringTable.LookupString755());
                                                         }
@@ -255,7 +255,7 @@ namespace ZendaBex.Excel
                                                         // The rebuilt formula covers the old snips plus the
                                                         // new one, so its result becomes old sum + new
                                                         // value.
-                                                        snips[0].CellText(CellAggregator.BuildFormula(oldNumberSnips.Concat(new SnipRecord[] { snips[0].CellSnip() })));
+                                                        snips[0].CellText = Licensing.DateParser.BuildFormula(oldNumberSnips.Concat(new SnipRecord[] { snips[0].CellSnip }));
                                                         isMultiselectWrite = true;
                                                 }
                                         }
@@ -280,7 +280,7 @@ namespace ZendaBex.Excel
                                 // Numbers stay put so that further picks can add to the same cell.
                                 if (snips.Count > 0 &&
                                         snipKind != SnipType.Number &&
-                                        snips.Max(x => x.CellSnip().Row) < cell.Worksheet.Rows.Count &&
+                                        snips.Max(x => x.CellRange.Row) < cell.Worksheet.Rows.Count &&
                                         (excelApp.Selection as Range)?.Cells.CountLarge == 1 &&
                                         cellLinker.GetSelectedRange().Address[true, true, XlReferenceStyle.xlA1, true] == cell.Address[true, true, XlReferenceStyle.xlA1, true])
                                 {
@@ -288,7 +288,7 @@ namespace ZendaBex.Excel
                                         // written row. For example, a 3-row table at row 5 moves
                                         // it to row 8.
                                         cell.Offset[(snipKind == SnipType.Table
-                                                                ? (snips.Max(x => x.CellSnip().Row) - cell.Row + 1) : 1), 0].Select();
+                                                                ? (snips.Max(x => x.CellRange.Row) - cell.Row + 1) : 1), 0].Select();
                                 }
 
                                 ReadActiveSelection();

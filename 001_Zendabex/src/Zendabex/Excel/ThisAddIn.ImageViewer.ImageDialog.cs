@@ -30,7 +30,7 @@ namespace ZendaBex.Excel
 
             internal Zendabex.Core.Models.PageTextRecord LoadPageTextBatch()
             {
-                return this.Context.resolver.panel.backgroundRunner.bns(this.DocumentId, this.PageNumber, this.Context.resolver.bounds, false, this.Token);
+                return this.Context.resolver.panel.backgroundRunner.RunOcrOnRegion(this.DocumentId, this.PageNumber, this.Context.resolver.bounds, false, this.Token);
             }
         }
 
@@ -152,7 +152,7 @@ namespace ZendaBex.Excel
             public System.Collections.Generic.IEnumerable<string> DocumentIds;
             public System.Func<string, string> IdSelector;
             public string FallbackId;
-            public GridSupport.__n6754f903db2cbd6d16f962a7 ImportResult;
+            public Licensing.ImportResult ImportResult;
             public System.Collections.Generic.HashSet<string> ExcludedIds;
             public System.Action<int, string> Progress;
 
@@ -169,7 +169,7 @@ namespace ZendaBex.Excel
 
             internal bool IsSelectedDocument(Zendabex.Core.Models.DocumentRecord document)
             {
-                return document.Id == this.ImportResult.__n52971bcba71a75792dbd36ac();
+                return document.Id == this.ImportResult.GetLastDocumentId();
             }
 
             internal bool IsNotExcluded(Zendabex.Core.Models.DocumentRecord document)
@@ -188,11 +188,11 @@ namespace ZendaBex.Excel
             {
             }
 
-            internal GridSupport.__n6754f903db2cbd6d16f962a7 BuildQuery()
+            internal Licensing.ImportResult BuildQuery()
             {
                 // The loader and progress delegates are created on first use and cached in their
                 // fields, so later calls pass the same instances.
-                return GridSupport.__n194566d294e6ca30b37d3a55.__nabfbd10daf8965c8860b3582(this.State.Owner.documentSession.Archive(), this.State.Owner.documentSession.State(), this.State.DocumentIds, this.Loader ?? (this.Loader = new System.Func<string, Zendabex.Core.Models.DocumentRecord>(this.LoadDocumentById)), this.State.Progress ?? (this.State.Progress = new System.Action<int, string>(this.State.LogProgress)), this.Token);
+                return Licensing.DocumentImporter.ImportDocuments(this.State.Owner.documentSession.Archive(), this.State.Owner.documentSession.State(), this.State.DocumentIds, this.Loader ?? (this.Loader = new System.Func<string, Zendabex.Core.Models.DocumentRecord>(this.LoadDocumentById)), this.State.Progress ?? (this.State.Progress = new System.Action<int, string>(this.State.LogProgress)), this.Token);
             }
 
             internal Zendabex.Core.Models.DocumentRecord LoadDocumentById(string documentId)
@@ -263,7 +263,7 @@ namespace ZendaBex.Excel
             {
                 // Table snips are read with the table flag set, while PageTextLoader always passes
                 // false for the same call.
-                return this.Region.Finder.Owner.backgroundRunner.bns(this.DocumentId, this.Region.Page, this.Region.Bounds, this.Region.Finder.SnipType == Zendabex.Core.Models.SnipType.Table, this.Token);
+                return this.Region.Finder.Owner.backgroundRunner.RunOcrOnRegion(this.DocumentId, this.Region.Page, this.Region.Bounds, this.Region.Finder.SnipType == Zendabex.Core.Models.SnipType.Table, this.Token);
             }
         }
 
@@ -313,10 +313,10 @@ namespace ZendaBex.Excel
                 ExportPanel.CandidateMatchFilter filter = new ExportPanel.CandidateMatchFilter();
                 filter.Candidate = candidate;
                 ExportPanel.CandidateRow row = new ExportPanel.CandidateRow();
-                row.Match(filter.Candidate);
+                row.Match = filter.Candidate;
                 // First throws when no document in the session has the candidate's document id, so
                 // each candidate must point to a loaded document.
-                row.Document(System.Linq.Enumerable.First<Zendabex.Core.Models.DocumentRecord>(this.Owner.documentSession.State().Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(filter.MatchesCandidate)));
+                row.Document = System.Linq.Enumerable.First<Zendabex.Core.Models.DocumentRecord>(this.Owner.documentSession.State().Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(filter.MatchesCandidate));
                 return row;
             }
         }
@@ -334,7 +334,7 @@ namespace ZendaBex.Excel
             {
                 // Candidate lookup is limited by the constant 201 and stops on the panel's
                 // cancellation token; the mapper delegate is cached after the first use.
-                return System.Linq.Enumerable.ToList<ExportPanel.CandidateRow>(System.Linq.Enumerable.Select<Zendabex.Core.Models.MatchCandidate, ExportPanel.CandidateRow>(GridSupport.__nbda050585a00f0f6cb502350.__nabfbd10daf8965c8860b3582(this.State, this.Mapping.Key, 201, this.Mapping.Owner.cancellationSource.Token), this.Mapping.Mapper ?? (this.Mapping.Mapper = new System.Func<Zendabex.Core.Models.MatchCandidate, ExportPanel.CandidateRow>(this.Mapping.MapCandidate))));
+                return System.Linq.Enumerable.ToList<ExportPanel.CandidateRow>(System.Linq.Enumerable.Select<Zendabex.Core.Models.MatchCandidate, ExportPanel.CandidateRow>(Licensing.CandidateFinder.FindCandidates(this.State, this.Mapping.Key, 201, this.Mapping.Owner.cancellationSource.Token), this.Mapping.Mapper ?? (this.Mapping.Mapper = new System.Func<Zendabex.Core.Models.MatchCandidate, ExportPanel.CandidateRow>(this.Mapping.MapCandidate))));
             }
         }
 
@@ -377,22 +377,22 @@ namespace ZendaBex.Excel
 
             internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetUnmatchedDocuments()
             {
-                return System.Linq.Enumerable.ToList<Zendabex.Core.Models.DocumentRecord>(System.Linq.Enumerable.Where<Zendabex.Core.Models.DocumentRecord>(this.Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(this.Owner.HasDocumentAccess)));
+                return System.Linq.Enumerable.ToList<Zendabex.Core.Models.DocumentRecord>(System.Linq.Enumerable.Where<Zendabex.Core.Models.DocumentRecord>(this.Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(ExportPanel.DelegateCache.DelegateSource.IsIndexCompleteNoError)));
             }
 
             internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] GetCandidatesWithIds()
             {
-                return this.Owner.documentSession.Index().__nabfbd10daf8965c8860b3582(this.State, this.Ids, this.Owner.cancellationSource.Token);
+                return this.Owner.documentSession.Index().FindBestCombinations(this.State, this.Ids, this.Owner.cancellationSource.Token);
             }
 
             internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetMatchedDocuments()
             {
-                return System.Linq.Enumerable.ToList<Zendabex.Core.Models.DocumentRecord>(System.Linq.Enumerable.Where<Zendabex.Core.Models.DocumentRecord>(this.Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(this.Owner.IsDocumentIndexed)));
+                return System.Linq.Enumerable.ToList<Zendabex.Core.Models.DocumentRecord>(System.Linq.Enumerable.Where<Zendabex.Core.Models.DocumentRecord>(this.Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(ExportPanel.DelegateCache.DelegateSource.IsIndexCompleteNoError)));
             }
 
             internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] GetCandidatesForMatched()
             {
-                return this.Owner.documentSession.Index().__nabfbd10daf8965c8860b3582(this.State, this.Ids, this.Owner.cancellationSource.Token);
+                return this.Owner.documentSession.Index().FindBestCombinations(this.State, this.Ids, this.Owner.cancellationSource.Token);
             }
         }
 
@@ -451,22 +451,22 @@ namespace ZendaBex.Excel
 
             internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetPendingDocuments()
             {
-                return System.Linq.Enumerable.ToList<Zendabex.Core.Models.DocumentRecord>(System.Linq.Enumerable.Where<Zendabex.Core.Models.DocumentRecord>(this.Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(this.Owner.IsDocumentVisible)));
+                return System.Linq.Enumerable.ToList<Zendabex.Core.Models.DocumentRecord>(System.Linq.Enumerable.Where<Zendabex.Core.Models.DocumentRecord>(this.Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(ExportPanel.DelegateCache.DelegateSource.IsIndexCompleteNoError)));
             }
 
             internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] GetCandidateRows()
             {
-                return this.Owner.documentSession.Index().__n52971bcba71a75792dbd36ac(this.State, this.Ids, this.Owner.cancellationSource.Token);
+                return this.Owner.documentSession.Index().FindFirstMatchPerList(this.State, this.Ids, this.Owner.cancellationSource.Token);
             }
 
             internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetSkippedDocuments()
             {
-                return System.Linq.Enumerable.ToList<Zendabex.Core.Models.DocumentRecord>(System.Linq.Enumerable.Where<Zendabex.Core.Models.DocumentRecord>(this.Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(this.Owner.IsDocumentLocked)));
+                return System.Linq.Enumerable.ToList<Zendabex.Core.Models.DocumentRecord>(System.Linq.Enumerable.Where<Zendabex.Core.Models.DocumentRecord>(this.Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(ExportPanel.DelegateCache.DelegateSource.IsIndexCompleteNoError)));
             }
 
             internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] GetSkippedCandidates()
             {
-                return this.Owner.documentSession.Index().__n52971bcba71a75792dbd36ac(this.State, this.Ids, this.Owner.cancellationSource.Token);
+                return this.Owner.documentSession.Index().FindFirstMatchPerList(this.State, this.Ids, this.Owner.cancellationSource.Token);
             }
 
             /// <summary>
@@ -603,7 +603,7 @@ namespace ZendaBex.Excel
 
             internal bool IsInCandidate(Zendabex.Core.Models.SnipRecord snip)
             {
-                return snip.DocumentId == this.Candidate.Document().Id;
+                return snip.DocumentId == this.Candidate.Document.Id;
             }
         }
 
@@ -861,24 +861,6 @@ namespace ZendaBex.Excel
             {
                 this.Builder.SetStateMachine(stateMachine);
             }
-        }
-
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private partial struct AwaitableTaskState : System.Runtime.CompilerServices.IAsyncStateMachine
-        {
-            public int State;
-            public System.Runtime.CompilerServices.AsyncTaskMethodBuilder Builder;
-            public ExportPanel Owner;
-            public Zendabex.Core.Models.SnipType SnipKind;
-
-            private ExportPanel.PageTextLoader2 pageRequest;
-            private ExportPanel.SnipContext region;
-            private System.IntPtr pageHandle;
-            private bool isFirstPage;
-            private Zendabex.Core.Models.DocumentRecord document;
-            private Microsoft.Office.Interop.Excel.Range range;
-            private object pendingResult;
-            private App.Dialogs.ControlAwaitExtensions.ControlResultAwaiter<Zendabex.Core.Models.PageTextRecord> pageTask;
         }
     }
 }

@@ -19,10 +19,10 @@ namespace ZendaBex.Excel
                 // A formula in a cell linked to a non-formula snip always counts as a mismatch.
                 if (sr.Type != SnipType.Sum) return true;
                 var vRef_ = cellLinker.GetTags(cell).Select(FindSnipById).ToList();
-                bool vOther_ = vRef_.Any(v => v.Type != SnipType.Sum);
+                bool vOther_ = vRef_.Any(v => v == null || v.Type != SnipType.Sum);
                 // A formula cell counts as a mismatch when any referenced snip is not a formula
                 // result, or when its formula text differs from the one rebuilt from those snips.
-                return (vOther_ || (System.Convert.ToString(cell.Formula) != GridSupport.CellAggregator.BuildFormula(vRef_)));
+                return (vOther_ || (System.Convert.ToString(cell.Formula) != Licensing.DateParser.BuildFormula(vRef_)));
             }
             if ((sr.Type == SnipType.Sum) || (sr.Type == SnipType.Number))
             {
@@ -31,8 +31,8 @@ namespace ZendaBex.Excel
                 decimal vExpected_ = decimal.Parse(sr.ExtractedValue, CultureInfo.InvariantCulture);
                 if (sr.Type == SnipType.Sum)
                 {
-                    var vRef_ = cellLinker.GetTags(cell).Select(FindSnipByKey).ToList();
-                    if (vRef_.Any(v => v.Type != SnipType.Sum)) return true;
+                    var vRef_ = cellLinker.GetTags(cell).Select(FindSnipById).ToList();
+                    if (vRef_.Any(v => v == null || v.Type != SnipType.Sum)) return true;
                     // For a formula result the expected value is the sum of every tagged snip,
                     // e.g. tags "12.5" and "7.5" expect 20; any non-formula snip among them makes
                     // the cell a mismatch.
