@@ -30,8 +30,7 @@ namespace Zendabex.Tests
         {
             Assert.Same(office.AddIn, ApplicationHost.GetAddIn());
             Assert.NotNull(office.AddIn.Controller);
-            foreach (string name in new[] { "SheetChange", "SheetSelectionChange", "SheetBeforeDoubleClick", "WindowActivate", "WorkbookAfterSave", "WorkbookBeforeSave", "WorkbookBeforeClose" })
-                Assert.NotNull(typeof(ExcelApplication).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(office.Excel));
+            Assert.All(Office.Events, name => Assert.NotNull(office.Handlers(name)));
 
             // Every callback the XML names is a public method of the ribbon, and every command
             // button names a pane command.
@@ -98,7 +97,16 @@ namespace Zendabex.Tests
                 entry.FinishInitialization();
             }
 
-            public void Dispose() => ((IEntryPoint)AddIn).OnShutdown();
+            public static readonly string[] Events = { "SheetChange", "SheetSelectionChange", "SheetBeforeDoubleClick", "WindowActivate", "WorkbookAfterSave", "WorkbookBeforeSave", "WorkbookBeforeClose" };
+
+            public object Handlers(string name) => typeof(ExcelApplication).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Excel);
+
+            /// <summary>Shutdown unwires every Excel event.</summary>
+            public void Dispose()
+            {
+                ((IEntryPoint)AddIn).OnShutdown();
+                Assert.All(Events, name => Assert.Null(Handlers(name)));
+            }
 
             public CustomTaskPaneCollection CreateCustomTaskPaneCollection(IServiceProvider serviceProvider, object hostItemProvider, string primaryCookie, string identifier, object containerComponent) =>
                 Panes = new CustomTaskPaneCollection(pane => { });
