@@ -39,7 +39,7 @@ namespace Zendabex.Tests
             Assert.Contains(callbacks, a => a.Value == "OnAccount");
             Assert.All(callbacks, a => Assert.NotNull(typeof(ZendabexRibbon).GetMethod(a.Value)));
             var commands = ui.Descendants().Where(e => (string)e.Attribute("onAction") == "OnCommand").ToList();
-            Assert.Equal(24, commands.Count);
+            Assert.Equal(26, commands.Count);
             Assert.All(commands, e => office.Ribbon.GetCommandEnabled(new Control((string)e.Attribute("id"), null)));
             Assert.Same(office.Ribbon, ZendabexRibbon.Current);
             Assert.True(office.Invalidated);

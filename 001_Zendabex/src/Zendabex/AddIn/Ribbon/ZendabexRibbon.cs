@@ -31,6 +31,7 @@ namespace Zendabex.AddIn.Ribbon
             ["OpenProject"] = StringTable.CommandOpenProject, ["SyncCells"] = StringTable.CommandSyncCells,
             ["OpenLogFolder"] = StringTable.CommandOpenLogFolder, ["OpenWorkingFolder"] = StringTable.CommandOpenWorkingFolder,
             ["CreateSnip"] = StringTable.CommandCreateSnip, ["CreateSnipDirect"] = StringTable.CommandCreateSnipDirect,
+            ["ImportFolder"] = StringTable.CommandImportFolder, ["PublishProject"] = StringTable.CommandPublishProject,
         };
 
         private IRibbonUI ribbon;
