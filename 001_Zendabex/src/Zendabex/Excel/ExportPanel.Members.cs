@@ -58,7 +58,7 @@ namespace ZendaBex.Excel
             documentComboBox.SelectedIndexChanged += (_, _) => OpenSelectedDocument();
             messageListBox.SelectedIndexChanged += (_, _) => documentPicker.SetActionButtonsEnabled(messageListBox.SelectedItem != null);
             messageListBox.DoubleClick += (_, _) => OpenSelectedResult();
-            actionButton.Click += (_, _) => OpenSelectedResult();
+            actionButton.Click += (_, _) => LinkSelectedResult();
             documentPicker.copyButton.Click += (_, _) => { if (messageListBox.SelectedItem is CandidateRow row) Clipboard.SetText(row.Match.Evidence ?? string.Empty); };
             documentPicker.deleteButton.Click += (_, _) => RemoveSelectedResult();
             candidateList.AddSelectionCompletedHandler(StartCreateSnipAsync);
@@ -591,6 +591,28 @@ namespace ZendaBex.Excel
                 SelectDocument(row.Document.Id);
                 candidateList.OpenAndGoToPage(documentSession.Archive().EnsureDocumentFile(row.Document), row.Match.PageNumber);
                 if (row.Match.HasLocation) candidateList.SetSelection(new RectangleF((float)row.Match.X, (float)row.Match.Y, (float)row.Match.Width, (float)row.Match.Height));
+            }
+            catch (Exception ex)
+            {
+                ShowError(ex);
+            }
+        }
+
+        /// <summary>Writes the chosen search result into the active cell as a snip of its words.</summary>
+        private void LinkSelectedResult()
+        {
+            if (!(messageListBox.SelectedItem is CandidateRow row) || documentSession.IsLocked()) return;
+            try
+            {
+                PrepareContext(true);
+                EnsureActiveWorkbook();
+                MatchCandidate match = row.Match;
+                var region = new RectangleF((float)match.X, (float)match.Y, (float)Math.Max(0.0001, match.Width), (float)Math.Max(0.0001, match.Height));
+                var snips = new List<PendingSnip> { CreateSnip(cellLinker.GetSelectedRange(), row.Document, match.PageNumber, region, ParseSnipType(match.Evidence), match.Evidence) };
+                if (!ConfirmOverwrite(snips, false, new List<Excel.Range>())) return;
+                WriteSnips(snips, false, new List<Excel.Range>());
+                RefreshSnipFilter();
+                SetStatus(snips.Count + StringTable.LookupString758());
             }
             catch (Exception ex)
             {
