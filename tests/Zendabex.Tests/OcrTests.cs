@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using App.Dialogs;
 using Licensing;
@@ -31,64 +29,13 @@ namespace Zendabex.Tests
             // which Mono takes from XDG_DATA_HOME; the worker processes inherit it.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data"));
             pdf = Path.Combine(temp, "scan.pdf");
-            File.WriteAllBytes(pdf, TwoPagePdf());
+            File.WriteAllBytes(pdf, TestPdf.TwoPages());
         }
 
         public void Dispose()
         {
             try { Directory.Delete(temp, true); } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { }
         }
-
-        /// <summary>
-        /// Page 1 (300 x 200 pt) has a text layer; page 2 is only a scanned image of a line of text.
-        /// </summary>
-        private static byte[] TwoPagePdf()
-        {
-            byte[] jpeg;
-            using (var image = new Bitmap(900, 600))
-            using (var graphics = Graphics.FromImage(image))
-            using (var font = new Font(FontFamily.GenericSansSerif, 48, GraphicsUnit.Pixel))
-            using (var stream = new MemoryStream())
-            {
-                graphics.Clear(Color.White);
-                graphics.DrawString("Invoice", font, Brushes.Black, 60, 250);
-                graphics.DrawString("4711 paid", font, Brushes.Black, 500, 250);
-                image.Save(stream, ImageFormat.Jpeg);
-                jpeg = stream.ToArray();
-            }
-            string text = "BT /F1 24 Tf 30 140 Td (Hello Zendabex) Tj 0 -60 Td (Total 42) Tj ET";
-            string scan = "q 300 0 0 200 0 0 cm /Im1 Do Q";
-            var objects = new List<byte[]>
-            {
-                Latin("<< /Type /Catalog /Pages 2 0 R >>"),
-                Latin("<< /Type /Pages /Kids [3 0 R 5 0 R] /Count 2 >>"),
-                Latin("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 200] /Resources << /Font << /F1 7 0 R >> >> /Contents 4 0 R >>"),
-                Latin("<< /Length " + text.Length + " >>\nstream\n" + text + "\nendstream"),
-                Latin("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 200] /Resources << /XObject << /Im1 8 0 R >> >> /Contents 6 0 R >>"),
-                Latin("<< /Length " + scan.Length + " >>\nstream\n" + scan + "\nendstream"),
-                Latin("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>"),
-                Latin("<< /Type /XObject /Subtype /Image /Width 900 /Height 600 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length " + jpeg.Length + " >>\nstream\n")
-                    .Concat(jpeg).Concat(Latin("\nendstream")).ToArray()
-            };
-            var output = new MemoryStream();
-            output.Write(Latin("%PDF-1.4\n"), 0, 9);
-            var offsets = new List<long>();
-            for (int i = 0; i < objects.Count; i++)
-            {
-                offsets.Add(output.Position);
-                byte[] item = Latin((i + 1) + " 0 obj\n").Concat(objects[i]).Concat(Latin("\nendobj\n")).ToArray();
-                output.Write(item, 0, item.Length);
-            }
-            long xref = output.Position;
-            var table = new StringBuilder("xref\n0 " + (objects.Count + 1) + "\n0000000000 65535 f \n");
-            foreach (long offset in offsets) table.Append(offset.ToString("D10")).Append(" 00000 n \n");
-            table.Append("trailer\n<< /Size " + (objects.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
-            byte[] tail = Latin(table.ToString());
-            output.Write(tail, 0, tail.Length);
-            return output.ToArray();
-        }
-
-        private static byte[] Latin(string text) => Encoding.GetEncoding("ISO-8859-1").GetBytes(text);
 
         private (ProjectFileStore Store, ProjectState State, DocumentRecord Document) Project()
         {
