@@ -36,6 +36,8 @@ namespace Zendabex.Tests
         /// <summary>Answers the dialogs; a timer ticks in every message loop, also a modal one opened inside DoEvents.</summary>
         private readonly System.Windows.Forms.Timer ticker = new System.Windows.Forms.Timer { Interval = 20 };
         private readonly ExcelWorkbook book;
+        private readonly FieldInfo invokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", Private);
+        private readonly Control previousInvoker, invoker = new Control();
         private readonly ExportPanel panel;
         private readonly List<(Func<Form, bool> Match, Action<Form> Act)> answers = new List<(Func<Form, bool>, Action<Form>)>();
         private readonly HashSet<Form> seen = new HashSet<Form>();
@@ -46,6 +48,13 @@ namespace Zendabex.Tests
         {
             Directory.CreateDirectory(temp);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data"));
+            // Mono's WindowsFormsSynchronizationContext posts every continuation to one control,
+            // made on the first thread that used it: here it is one of this test's thread, which
+            // Wait pumps.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(WindowsFormsSynchronizationContext).TypeHandle);
+            invoker.CreateControl();
+            previousInvoker = (Control)invokeControl?.GetValue(null);
+            invokeControl?.SetValue(null, invoker);
             book = excel.Add();
             book.SaveAs(Path.Combine(temp, "Book.xlsx"));
             panel = new ExportPanel(excel, book, session);
@@ -59,6 +68,8 @@ namespace Zendabex.Tests
         {
             ticker.Dispose();
             host.Dispose();
+            invokeControl?.SetValue(null, previousInvoker);
+            invoker.Dispose();
             session.Dispose();
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
             try { Directory.Delete(temp, true); } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { }
@@ -78,13 +89,14 @@ namespace Zendabex.Tests
                 if (index < 0)
                 {
                     unexpected.Add(dialogs.Last());
-                    form.DialogResult = DialogResult.Cancel;
+                    form.BeginInvoke(new Action(() => form.DialogResult = DialogResult.Cancel));
                     continue;
                 }
 
                 Action<Form> act = answers[index].Act;
                 answers.RemoveAt(index);
-                act(form);
+                // Later, so that a dialog the answer opens is answered by the next tick.
+                form.BeginInvoke(new Action(() => act(form)));
             }
         }
 
@@ -335,6 +347,13 @@ namespace Zendabex.Tests
             Assert.Equal(20 / 300.0, snip.X, 3);
             Assert.Equal(new[] { snip.Id }, Tags.GetTags(Cell("A1")));
             Assert.Empty(dialogs);
+
+            // A cell edited by hand is overwritten only when the user agrees.
+            Cell("A1").Value2 = "typed by hand";
+            Reply(DialogResult.No);
+            Run("MoveCommentAsync", snip.Id, Region(20, 200, 170));
+            Assert.Equal("typed by hand", Cell("A1").Value2);
+            Assert.Equal("Total", session.State().Snips.Single().ExtractedValue);
         }
 
         [Fact]
@@ -347,7 +366,7 @@ namespace Zendabex.Tests
             Expect(f => f is ChoiceDialog, f => f.DialogResult = DialogResult.OK);
             Reply(DialogResult.OK);
 
-            Call("LinkSelectedCells");
+            panel.RunCommand(StringTable.CommandLinkSelectedCells());
 
             Assert.Contains("Remove the cell links of 1 cell(s)?", dialogs[0]);
             Assert.Contains(StringTable.LicenceRequiredStatus(), dialogs[1]);
@@ -375,6 +394,14 @@ namespace Zendabex.Tests
             var edited = (DocumentComment)Call("EditComment", comment);
             service.AddComment(session.State(), document.Id, 1, new NormalizedRect(edited.X, edited.Y, edited.Width, edited.Height), edited.Text, comment.Id, edited.FontSize);
             Assert.Equal(("Checked twice", 0.4, 12.0), (document.Comments.Single().Text, document.Comments.Single().Width, document.Comments.Single().FontSize));
+            // Blank text is refused with a message, and the editor stays open until cancelled.
+            Form open = null;
+            Expect(editor, f => { open = f; All(f).OfType<TextBox>().Single(t => t.Multiline).Text = " "; f.DialogResult = DialogResult.OK; });
+            Expect(f => All(f).Any(c => c.Name == StringTable.LookupString283()), f => { f.DialogResult = DialogResult.OK; seen.Remove(open); });
+            Expect(editor, f => f.DialogResult = DialogResult.Cancel);
+            Assert.Null(Call("EditComment", comment));
+            Assert.Contains(StringTable.FormatCommentTitle() + ": " + StringTable.CommentTextRequired(), dialogs);
+            Assert.NotEmpty(StringTable.CommentTextRequired().Trim());
 
             Reply(DialogResult.OK);
             Call("ResizeComment", comment.Id, new RectangleF(0.1f, 0.1f, 0.4f, 0.001f));
@@ -491,7 +518,7 @@ namespace Zendabex.Tests
             Expect(f => f is ReferenceDialog, f => { All(f).OfType<TextBox>().Single().Text = "TR-9"; f.DialogResult = DialogResult.OK; });
             Reply(DialogResult.OK);
 
-            Call("EditDocumentRecord");
+            panel.RunCommand(StringTable.CommandEditDocument());
 
             Assert.Contains(StringTable.LicenceRequiredStatus(), dialogs.Last());
             Assert.Null(document.TestReference);
@@ -509,7 +536,10 @@ namespace Zendabex.Tests
             Assert.False((bool)Call("EditTestReference"));
 
             Expect(prompt, f => { All(f).OfType<TextBox>().Single().Text = new string('x', 81); f.DialogResult = DialogResult.OK; });
-            Assert.Equal(StringTable.LicenceRequiredStatus(), Assert.Throws<InvalidOperationException>(() => Call("EditTestReference")).Message);
+            Reply(DialogResult.OK);
+            panel.RunCommand(StringTable.CommandEditTestReference());
+            // The length rule lies behind the gate, which refuses first.
+            Assert.Contains(StringTable.LicenceRequiredStatus(), dialogs.Last());
             Assert.Equal("TR-1", session.State().TestReference);
         }
 
@@ -518,12 +548,12 @@ namespace Zendabex.Tests
         {
             Func<Form, bool> dialog = f => All(f).OfType<NumericUpDown>().Any(n => n.AccessibleName == StringTable.ThreadCountAccessibleName());
             Expect(dialog, f => { var n = All(f).OfType<NumericUpDown>().Single(); n.Value = n.Minimum; f.DialogResult = DialogResult.OK; });
-            Call("ShowThreadCountDialog");
+            panel.RunCommand(StringTable.CommandThreadCount());
             Assert.Equal(1, AppLimits.ThreadCount());
             Assert.Equal("1" + StringTable.ThreadCountSavedSuffix(), Status);
 
             Expect(dialog, f => { var n = All(f).OfType<NumericUpDown>().Single(); n.Value = n.Maximum; f.DialogResult = DialogResult.Cancel; });
-            Call("ShowThreadCountDialog");
+            panel.RunCommand(StringTable.CommandThreadCount());
             Assert.Equal(1, AppLimits.ThreadCount());
         }
     }
