@@ -49,8 +49,8 @@ namespace Zendabex.Tests
             Directory.CreateDirectory(temp);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data"));
             // Mono's WindowsFormsSynchronizationContext posts every continuation to one control,
-            // made on the first thread that used it: here it is one of this test's thread, which
-            // Wait pumps.
+            // made on the first thread that used it: here it is one made on this test's thread,
+            // which Wait pumps.
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(WindowsFormsSynchronizationContext).TypeHandle);
             invoker.CreateControl();
             previousInvoker = (Control)invokeControl?.GetValue(null);
@@ -135,12 +135,14 @@ namespace Zendabex.Tests
         }
 
         /// <summary>Runs an async void member of the pane to its end.</summary>
-        private void Run(string name, params object[] args)
+        private void Run(string name, params object[] args) => Run(() => Call(name, args));
+
+        private void Run(Action start)
         {
             var operations = new Operations();
             SynchronizationContext previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(operations);
-            try { Call(name, args); }
+            try { start(); }
             finally { SynchronizationContext.SetSynchronizationContext(previous); }
             Wait(() => operations.Pending == 0);
             Assert.Null(operations.Error);
@@ -220,14 +222,20 @@ namespace Zendabex.Tests
             Assert.True(errors.Count == 0, string.Join(" / ", errors));
         }
 
-        /// <summary>Selects the region in the viewer and snips it into the active cell.</summary>
+        /// <summary>Selects the region in the viewer and snips it into the active cell with the ribbon's snip type.</summary>
         private SnipRecord Snip(SnipType type, RectangleF region)
         {
             var cell = (Excel.Range)excel.Selection;
-            Viewer.SetSelection(region);
-            Await<object>(Call("ApplySnipTypeAsync", type));
+            Capture(type, region);
             Assert.True(unexpected.Count == 0, string.Join(" / ", unexpected));
             return session.State().Snips.Single(s => s.Id == Tags.GetLastTag(cell));
+        }
+
+        private void Capture(SnipType type, RectangleF region)
+        {
+            panel.SetSnipType(type);
+            Viewer.SetSelection(region);
+            Run(() => panel.RunCommand(StringTable.CommandCreateSnip()));
         }
 
         // ---- Jobs ----------------------------------------------------------------------------
@@ -325,8 +333,7 @@ namespace Zendabex.Tests
 
             Cell("B5").Value2 = 170.0;
             Reply(DialogResult.OK);
-            Viewer.SetSelection(Region(140, 200, 140));
-            Await<object>(Call("ApplySnipTypeAsync", SnipType.Number));
+            Capture(SnipType.Number, Region(140, 200, 140));
             Assert.Contains(dialogs, d => d.Contains(StringTable.LookupString754()));
             Assert.Equal(2, Tags.GetTags(Cell("B5")).Count);
             Assert.Equal(2, session.State().Snips.Count);
