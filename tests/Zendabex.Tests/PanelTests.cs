@@ -495,6 +495,19 @@ namespace Zendabex.Tests
         }
 
         [Fact]
+        public void ExportRows_TakeACategoryWithItsSubfoldersOnly_MakeDotSegmentsSafe_AndNumberRepeatedFileNames()
+        {
+            var document = new DocumentRecord { Id = "d", OriginalName = "x.pdf", Categories = { "A/..", "AB", "a/.." } };
+
+            var rows = (List<ExportPanel.DocumentRow>)Call("PairRecordsWithFilter", new List<DocumentRecord> { document }, new[] { "A" });
+
+            // "AB" is not under "A", the case-blind repeat is dropped, and ".." never climbs out of the export folder.
+            Assert.Equal(new[] { Path.Combine("A", "Document") }, rows.Select(r => r.Note));
+            File.WriteAllText(Path.Combine(temp, "x.pdf"), "");
+            Assert.Equal(Path.Combine(temp, "x_2.pdf"), Call("UniqueFilePath", temp, "x.pdf"));
+        }
+
+        [Fact]
         public void ProjectArchive_SavedToAFile_OpensBackWithItsDocuments()
         {
             DocumentRecord document = Open();
