@@ -39,9 +39,7 @@ namespace App.Dialogs
         public string Table_Color { get; set; } = "#0891B2";
         public string Marked_Comment_Color { get; set; } = "#DC2626";
 
-        public static AppSettings Current => Load();
 
-        public static AppSettings Get_Instance() => Load();
 
         public static string FilePath()
             => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringTable.AppFolderName(), "settings.xml");

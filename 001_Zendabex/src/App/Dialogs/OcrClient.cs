@@ -184,7 +184,7 @@ namespace App.Dialogs
             operationGate.Wait(cancellationToken);
             try
             {
-                string engine = (AppSettings.Current.GetOcrEngine() ?? StringTable.BuiltInOcrEngineName()).Trim();
+                string engine = (AppSettings.Load().GetOcrEngine() ?? StringTable.BuiltInOcrEngineName()).Trim();
                 // Only non-built-in engines need the installed runtime; the install may run while
                 // the operation gate is held.
                 if (!engine.Equals(StringTable.BuiltInOcrEngineName(), StringComparison.OrdinalIgnoreCase))

@@ -192,7 +192,7 @@ namespace App.Dialogs
             int configured = Math.Max(1, Math.Min(16, GetMaxDegree()));
             // The configured setting is clamped to between 1 and 16. When the OCR language matches
             // the single-thread language, the degree is forced to 1.
-            int degree = string.Equals(AppSettings.Current.OcrLanguage(), StringTable.SingleThreadOcrLanguage(), StringComparison.OrdinalIgnoreCase) ? 1 : configured;
+            int degree = string.Equals(AppSettings.Load().OcrLanguage(), StringTable.SingleThreadOcrLanguage(), StringComparison.OrdinalIgnoreCase) ? 1 : configured;
             List<PageBatch> batches = new List<PageBatch>();
             foreach (IndexJob job in jobs)
             {
@@ -359,7 +359,7 @@ namespace App.Dialogs
             List<string> failures = new List<string>();
             bool needsSave = false;
             List<DocumentRecord> queue = (documents ?? state.Documents).ToList();
-            int degree = string.Equals(AppSettings.Current.OcrLanguage(), StringTable.SingleThreadOcrLanguage(), StringComparison.OrdinalIgnoreCase) ? 1 : Math.Max(1, Math.Min(16, GetMaxDegree()));
+            int degree = string.Equals(AppSettings.Load().OcrLanguage(), StringTable.SingleThreadOcrLanguage(), StringComparison.OrdinalIgnoreCase) ? 1 : Math.Max(1, Math.Min(16, GetMaxDegree()));
             int groupSize = allowOcr && ocrEngine is OcrClient ? degree : 1;
             try
             {

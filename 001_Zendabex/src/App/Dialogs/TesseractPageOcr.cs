@@ -52,7 +52,7 @@ namespace App.Dialogs
                     PageTextRecord result = Read_Page(engine, bitmap, mode);
                     // Read on every call, so a settings change takes effect on the next page
                     // without recreating this object.
-                    string orientation = (AppSettings.Get_Instance().Text_Orientation ?? "Horizontal").Trim();
+                    string orientation = (AppSettings.Load().Text_Orientation ?? "Horizontal").Trim();
 
                     // In Vertical mode the caller's flag already chose the segmentation mode, so
                     // no cleanup or retry is attempted.
@@ -485,7 +485,7 @@ namespace App.Dialogs
             }
 
             TesseractEnviornment.CustomSearchPath = tessDataPath;
-            languagePacks = AppSettings.Get_Instance().Ocr_Language;
+            languagePacks = AppSettings.Load().Ocr_Language;
             // An unsupported configured language falls back to English; the choice is fixed once
             // the engine exists.
             if (!AppSettings.Is_Supported_OCR_Language(languagePacks))

@@ -149,7 +149,7 @@ namespace ZendaBex.Excel
             // A locked session leaves the toolbar and status untouched.
             if (documentSession.IsLocked()) return;
             bool enabled = !candidateList.Suspended;
-            SnipType snipType = AppSettings.Current.SnipType;
+            SnipType snipType = AppSettings.Load().SnipType;
             // The snip type is remembered only while the list is suspended. It is cleared when
             // snips are active again.
             lastSnipType = enabled ? (SnipType?)null : snipType;

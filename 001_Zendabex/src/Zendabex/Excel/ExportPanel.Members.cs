@@ -448,7 +448,7 @@ namespace ZendaBex.Excel
         /// <summary>Creates a snip of the viewer's selection in the current snip type.</summary>
         private async void CreateSnip()
         {
-            await ControlAwaitExtensions.AwaitOnForm(ApplySnipTypeAsync(lastSnipType ?? AppSettings.Current.SnipType), this);
+            await ControlAwaitExtensions.AwaitOnForm(ApplySnipTypeAsync(lastSnipType ?? AppSettings.Load().SnipType), this);
         }
 
         /// <summary>Asks before cells with content would be overwritten; a merge into a sum is expected and not asked.</summary>
@@ -659,7 +659,7 @@ namespace ZendaBex.Excel
         /// <summary>After a settings change: an active snip tool takes the snip type set.</summary>
         private void ReloadSnips()
         {
-            if (lastSnipType.HasValue && !candidateList.Suspended) SetSnipType(AppSettings.Current.SnipType);
+            if (lastSnipType.HasValue && !candidateList.Suspended) SetSnipType(AppSettings.Load().SnipType);
             RefreshSnipFilter();
         }
 

@@ -10,8 +10,8 @@ namespace ZendaBex.Excel
         /// </summary>
         public static OcrEngineBase Create()
         {
-            string engine = (AppSettings.Get_Instance().Ocr_Engine ?? "Tesseract").Trim();
-            string orientation = (AppSettings.Get_Instance().Text_Orientation ?? "Horizontal").Trim();
+            string engine = (AppSettings.Load().Ocr_Engine ?? "Tesseract").Trim();
+            string orientation = (AppSettings.Load().Text_Orientation ?? "Horizontal").Trim();
             if (engine.Equals("PaddleOCR", System.StringComparison.OrdinalIgnoreCase))
             {
                 return new ExternalProcessOcr("paddle", orientation);
