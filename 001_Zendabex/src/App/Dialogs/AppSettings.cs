@@ -39,8 +39,6 @@ namespace App.Dialogs
         public string Table_Color { get; set; } = "#0891B2";
         public string Marked_Comment_Color { get; set; } = "#DC2626";
 
-
-
         public static string FilePath()
             => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringTable.AppFolderName(), "settings.xml");
 
