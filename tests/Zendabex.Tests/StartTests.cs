@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using System.Reflection;
 using System.Xml.Linq;
 using ExcelStandIn;
@@ -64,6 +67,43 @@ namespace Zendabex.Tests
             office.AddIn.Controller.SetAllPanelsVisible(false);
             Assert.Empty(office.Panes);
             Assert.True(pane.Control.IsDisposed);
+        }
+
+        [Fact]
+        public void SaveAndClose_AreRefusedWithAMessage_WhileThePanesOperationRuns()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "zdx-start-" + Guid.NewGuid().ToString("N") + ".xlsx");
+            ExcelWorkbook book = office.Excel.Add();
+            book.SaveAs(path);
+            office.Ribbon.OnTogglePane(new Control("TogglePane", null));
+            var sessions = (Dictionary<Interop.Workbook, WorkbookTracker>)typeof(TaskPaneManager).GetField("offlineSessions", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(office.AddIn.Controller);
+            var messages = new List<string>();
+            // Each refusal shows a message box, answered here as the user would.
+            var answer = new Timer { Interval = 50 };
+            answer.Tick += (_, _) =>
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
+                {
+                    messages.Add(string.Join(" ", box.Controls.Cast<System.Windows.Forms.Control>().SelectMany(c => c.Controls.Cast<System.Windows.Forms.Control>().Concat(new[] { c })).OfType<Label>().Select(l => l.Text)));
+                    box.DialogResult = DialogResult.OK;
+                }
+            };
+            answer.Start();
+            try
+            {
+                sessions[book].IsLocked(true);
+                Assert.False(book.Save());
+                Assert.False(book.Close());
+                Assert.Equal(2, messages.Count);
+
+                sessions[book].IsLocked(false);
+                Assert.True(book.Close());
+            }
+            finally
+            {
+                answer.Dispose();
+                File.Delete(path);
+            }
         }
 
         private sealed class Control : IRibbonControl
