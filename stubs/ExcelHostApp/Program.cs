@@ -81,6 +81,9 @@ namespace ExcelHostApp
             entry.InitializeDataBindings();
             entry.FinishInitialization();
             excel.SheetChange += (sheet, target) => ShowSheet();
+            // Excel always shows what the cells hold, also what the add-in writes with events off.
+            var repaint = new Timer { Interval = 500, Enabled = true };
+            repaint.Tick += (s, a) => ShowSheet();
             book = path != null && File.Exists(path) ? excel.Open(path) : excel.Add();
             ShowSheet();
         }
@@ -132,8 +135,10 @@ namespace ExcelHostApp
                 for (int c = 0; c < ColumnCount; c++)
                 {
                     Excel.Range cell = Sheet.Range[Address(r, c)];
-                    grid[c, r].Value = (string)cell.Text;
-                    grid[c, r].Style.BackColor = ColorTranslator.FromOle((int)cell.Interior.Color);
+                    string text = (string)cell.Text;
+                    Color color = ColorTranslator.FromOle((int)cell.Interior.Color);
+                    if (!Equals(grid[c, r].Value, text)) grid[c, r].Value = text;
+                    if (grid[c, r].Style.BackColor != color) grid[c, r].Style.BackColor = color;
                 }
         }
 

@@ -55,7 +55,7 @@ namespace ZendaBex.Excel
             documentPicker.clearButton.Click += (_, _) => { searchTextBox.Text = string.Empty; ClearResults(); };
             documentPicker.cancelButton.Click += (_, _) => cancellationSource.Cancel();
             searchTextBox.KeyDown += OnSearchKeyDown;
-            documentComboBox.SelectedIndexChanged += (_, _) => OpenSelectedDocument();
+            documentComboBox.SelectedIndexChanged += (_, _) => { if (!listingDocuments) OpenSelectedDocument(); };
             messageListBox.SelectedIndexChanged += (_, _) => documentPicker.SetActionButtonsEnabled(messageListBox.SelectedItem != null);
             messageListBox.DoubleClick += (_, _) => OpenSelectedResult();
             actionButton.Click += (_, _) => LinkSelectedResult();
@@ -84,6 +84,9 @@ namespace ZendaBex.Excel
 
         /// <summary>The document chosen in the pane's document list.</summary>
         private DocumentRecord SelectedDocument => documentComboBox.SelectedItem as DocumentRecord;
+
+        /// <summary>Set while the document list is refilled, so only a changed choice opens a document.</summary>
+        private bool listingDocuments;
 
         // ---- What TaskPaneManager calls --------------------------------------------------------
 
@@ -282,9 +285,15 @@ namespace ZendaBex.Excel
             if (documentSession.State() == null) return;
             string keep = selectId ?? SelectedDocument?.Id;
             List<DocumentRecord> documents = GetDocumentsForSelection().OrderBy(d => d.DisplayName, StringComparer.CurrentCultureIgnoreCase).ToList();
-            documentComboBox.DisplayMember = StringTable.ItemDisplayMember();
-            documentComboBox.DataSource = documents;
-            documentComboBox.SelectedItem = documents.FirstOrDefault(d => d.Id == keep) ?? documents.FirstOrDefault();
+            listingDocuments = true;
+            try
+            {
+                documentComboBox.DisplayMember = StringTable.ItemDisplayMember();
+                documentComboBox.DataSource = documents;
+                documentComboBox.SelectedItem = documents.FirstOrDefault(d => d.Id == keep) ?? documents.FirstOrDefault();
+            }
+            finally { listingDocuments = false; }
+            OpenSelectedDocument();
             documentPicker.SetTooltipCounts(documents.Count, documentSession.State().Documents.Count);
         }
 
