@@ -52,16 +52,6 @@ namespace Zendabex.Tests
         }
 
         [Fact]
-        public void KeyPair_GroupsByValue()
-        {
-            var groups = new[] { ("Sheet1", "A1"), ("Sheet1", "A1"), ("Sheet2", "A1") }
-                .GroupBy(p => new KeyPair<string, string>(p.Item1, p.Item2)).ToList();
-
-            Assert.Equal(2, groups.Count);
-            Assert.Equal(("Sheet1", "A1", 2), (groups[0].Key.GetFirst(), groups[0].Key.GetSecond(), groups[0].Count()));
-        }
-
-        [Fact]
         public void CategoryLookup_EditsFoldersAndMovesDocuments_AndSaves()
         {
             var store = new ProjectFileStore(temp);

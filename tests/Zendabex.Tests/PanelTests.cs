@@ -302,6 +302,31 @@ namespace Zendabex.Tests
         }
 
         [Fact]
+        public void RibbonSnip_AfterThePanesRefresh_TakesTheRegionOnThePageOfTheChosenDocument()
+        {
+            Open(pdf: Pdf("a.pdf"));
+            string path = Path.Combine(temp, "b.pdf");
+            File.WriteAllBytes(path, TestPdf.Build(new[] { (30, 170, 12, "Cover") }, new[] { (30, 140, 12, "Total"), (150, 140, 12, "77") }));
+            DocumentRecord second = DocumentRecordResolver.SubmitDocument(session, path, null, true, CancellationToken.None);
+            panel.Refresh();
+            var list = Field<ComboBox>("documentComboBox");
+            list.SelectedItem = list.Items.Cast<DocumentRecord>().Single(d => d.Id == second.Id);
+            Viewer.OpenAndGoToPage(Viewer.CurrentDocumentId(), 2);
+            Viewer.SetSelection(Region(140, 200, 140));
+            Cell("A1").Select();
+
+            // The ribbon's command as TaskPaneManager.WithCockpit runs it: the pane refreshed first.
+            panel.Refresh();
+            panel.SetSnipType(SnipType.Number);
+            panel.Refresh();
+            Run(() => panel.RunCommand(StringTable.CommandCreateSnip()));
+
+            Assert.Equal(77.0, (object)Cell("A1").Value2);
+            SnipRecord snip = session.State().Snips.Single();
+            Assert.Equal((second.Id, 2), (snip.DocumentId, snip.PageNumber));
+        }
+
+        [Fact]
         public void TableSnip_WritesOneCellPerGridCell_AndMovesTheCursorBelowIt()
         {
             Open();
@@ -407,7 +432,7 @@ namespace Zendabex.Tests
             Expect(f => All(f).Any(c => c.Name == StringTable.LookupString283()), f => { f.DialogResult = DialogResult.OK; seen.Remove(open); });
             Expect(editor, f => f.DialogResult = DialogResult.Cancel);
             Assert.Null(Call("EditComment", comment));
-            Assert.Contains(StringTable.FormatCommentTitle() + ": " + StringTable.CommentTextRequired(), dialogs);
+            Assert.Contains("Hinweis: " + StringTable.CommentTextRequired(), dialogs);
             Assert.NotEmpty(StringTable.CommentTextRequired().Trim());
 
             Reply(DialogResult.OK);

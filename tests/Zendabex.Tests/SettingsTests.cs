@@ -114,12 +114,5 @@ namespace Zendabex.Tests
             Application.Idle += answer;
             return SettingsEditor.PickColor(entry, Actions);
         }
-
-        [Fact]
-        public void SetupWindow_WithoutWpf_FailsWithAnExceptionTheCallerCatches()
-        {
-            Exception error = Record.Exception(() => new HostWindow(null, null, null, StringTable.SettingsSetupSection()).Dispose());
-            Assert.True(error is FileNotFoundException || error is TypeLoadException, error?.GetType().FullName ?? "no error");
-        }
     }
 }

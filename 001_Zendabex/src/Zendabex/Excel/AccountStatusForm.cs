@@ -180,22 +180,12 @@ internal sealed class AccountStatusForm : Form
     }
 
     /// <summary>
-    /// Synchronous and unconfirmed, unlike sign out; the view is redrawn right after, and a store
-    /// that could not be cleared is reported like the other actions' failures.
+    /// Synchronous and unconfirmed, unlike sign out; the view is redrawn right after.
     /// </summary>
     private void ResetStoredSession(object? sender, EventArgs e)
     {
-        try
-        {
-            TokenManager.Current.ResetSession();
-            UpdateState();
-        }
-        catch (Exception exception)
-        {
-            ErrorLogger.Log("Clearing the station session failed.", exception);
-            UpdateState();
-            sessionText.Text = exception.Message;
-        }
+        TokenManager.Current.ResetSession();
+        UpdateState();
     }
 
     private void SetActionsEnabled(bool value)

@@ -782,7 +782,7 @@ namespace ZendaBex.Excel
                     MessageBoxHelper.ShowMessage(
                         dialog,
                         ex.Message,
-                        App.Strings.StringTable.FormatCommentTitle(),
+                        "Hinweis",
                         System.Windows.Forms.MessageBoxButtons.OK,
                         System.Windows.Forms.MessageBoxIcon.Information
                     );

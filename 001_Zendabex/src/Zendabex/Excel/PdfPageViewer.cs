@@ -199,8 +199,6 @@ namespace ZendaBex.Excel
 
         public void AddRenderFailedHandler(Action<Exception> handler) => renderFailedHandlers.Add(handler);
 
-        public void RemoveRenderFailedHandler(Action<Exception> handler) => renderFailedHandlers.Remove(handler);
-
         /// <summary>Called when the mouse is released after selecting a region.</summary>
         public void AddSelectionCompletedHandler(Action handler) => selectionCompletedHandlers.Add(handler);
 
