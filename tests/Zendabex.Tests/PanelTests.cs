@@ -216,6 +216,23 @@ namespace Zendabex.Tests
             return document;
         }
 
+        /// <summary>Imports b.pdf, whose page 2 holds "Total" and "77" at baseline 140 in its text layer.</summary>
+        private DocumentRecord SecondDocument()
+        {
+            string path = Path.Combine(temp, "b.pdf");
+            File.WriteAllBytes(path, TestPdf.Build(new[] { (30, 170, 12, "Cover") }, new[] { (30, 140, 12, "Total"), (150, 140, 12, "77") }));
+            DocumentRecord document = DocumentRecordResolver.SubmitDocument(session, path, null, true, CancellationToken.None);
+            panel.Refresh();
+            return document;
+        }
+
+        /// <summary>Chooses the document in the pane's document list, as the user does.</summary>
+        private void Choose(DocumentRecord document)
+        {
+            var list = Field<ComboBox>("documentComboBox");
+            list.SelectedItem = list.Items.Cast<DocumentRecord>().Single(d => d.Id == document.Id);
+        }
+
         private void Index(DocumentRecord document)
         {
             var errors = Await<List<string>>(Call("ScanDocumentsAsync", new List<DocumentRecord> { document }, true, false, true));
@@ -305,12 +322,8 @@ namespace Zendabex.Tests
         public void RibbonSnip_AfterThePanesRefresh_TakesTheRegionOnThePageOfTheChosenDocument()
         {
             Open(pdf: Pdf("a.pdf"));
-            string path = Path.Combine(temp, "b.pdf");
-            File.WriteAllBytes(path, TestPdf.Build(new[] { (30, 170, 12, "Cover") }, new[] { (30, 140, 12, "Total"), (150, 140, 12, "77") }));
-            DocumentRecord second = DocumentRecordResolver.SubmitDocument(session, path, null, true, CancellationToken.None);
-            panel.Refresh();
-            var list = Field<ComboBox>("documentComboBox");
-            list.SelectedItem = list.Items.Cast<DocumentRecord>().Single(d => d.Id == second.Id);
+            DocumentRecord second = SecondDocument();
+            Choose(second);
             Viewer.OpenAndGoToPage(Viewer.CurrentDocumentId(), 2);
             Viewer.SetSelection(Region(140, 200, 140));
             Cell("A1").Select();
@@ -324,6 +337,32 @@ namespace Zendabex.Tests
             Assert.Equal(77.0, (object)Cell("A1").Value2);
             SnipRecord snip = session.State().Snips.Single();
             Assert.Equal((second.Id, 2), (snip.DocumentId, snip.PageNumber));
+        }
+
+        [Fact]
+        public void ProofCell_ShowsItsSnipsDocumentAndPage_AndTheSnipJumpsBackToItsCell()
+        {
+            DocumentRecord first = Open(pdf: Pdf("a.pdf"));
+            DocumentRecord second = SecondDocument();
+            Choose(second);
+            Viewer.OpenAndGoToPage(Viewer.CurrentDocumentId(), 2);
+            Cell("B2").Select();
+            SnipRecord snip = Snip(SnipType.Number, Region(140, 200, 140));
+            Choose(first);
+            Cell("B2").Select();
+
+            // As TaskPaneManager passes Excel's selection change on.
+            panel.OnRangeSelected(Cell("B2"));
+
+            Assert.Equal(second.Id, ((DocumentRecord)Field<ComboBox>("documentComboBox").SelectedItem).Id);
+            Assert.Equal((session.Archive().EnsureDocumentFile(second), 2), (Viewer.CurrentDocumentId(), Viewer.CurrentPage()));
+            Assert.Equal(snip.Id, typeof(PdfPageViewer).GetField("selectedSnipId", Private).GetValue(Viewer));
+
+            // A click on the snip (or its "Go to cell") selects the cell it is linked to.
+            Cell("D9").Select();
+            Call("SelectSnipById", snip.Id);
+            Assert.Equal("B2", Selected);
+            Assert.Empty(dialogs);
         }
 
         [Fact]
@@ -530,6 +569,30 @@ namespace Zendabex.Tests
             Assert.Equal(new[] { Path.Combine("A", "Document") }, rows.Select(r => r.Note));
             File.WriteAllText(Path.Combine(temp, "x.pdf"), "");
             Assert.Equal(Path.Combine(temp, "x_2.pdf"), Call("UniqueFilePath", temp, "x.pdf"));
+        }
+
+        [Fact]
+        public void Publish_CopiesTheDocumentsIntoTheSharedFolder_KeepsIt_AndTheNextSavePushesANewDocument()
+        {
+            DocumentRecord document = Open();
+            string vault = Path.Combine(temp, "shared");
+            Expect(f => f is PathPickerDialog, f =>
+            {
+                All(f).OfType<RadioButton>().Single(r => r.Text == StringTable.ManualPathOption()).Checked = true;
+                All(f).OfType<TextBox>().Single().Text = vault;
+                All(f).OfType<Button>().Single(b => b.Text == StringTable.LookupString928()).PerformClick();
+            });
+            Reply(DialogResult.OK);
+
+            Run(() => panel.RunCommand(StringTable.CommandPublishProject()));
+
+            Assert.True(unexpected.Count == 0, string.Join(" / ", unexpected));
+            Assert.Equal(vault, session.State().SharedVaultPath);
+            Assert.True(File.Exists(DocumentStore.GetDocumentPath(vault, document)));
+            DocumentRecord later = DocumentRecordResolver.SubmitDocument(session, Pdf("later.pdf", "Later"), null, true, CancellationToken.None);
+            Assert.False(File.Exists(DocumentStore.GetDocumentPath(vault, later)));
+            session.Save(false);
+            Assert.True(File.Exists(DocumentStore.GetDocumentPath(vault, later)));
         }
 
         [Fact]
