@@ -216,21 +216,21 @@ namespace Zendabex.Tests
             return document;
         }
 
-        /// <summary>Imports b.pdf, whose page 2 holds "Total" and "77" at baseline 140 in its text layer.</summary>
-        private DocumentRecord SecondDocument()
+        /// <summary>
+        /// Opens a.pdf, imports b.pdf, whose page 2 holds "Total" and "77" at baseline 140 in its
+        /// text layer, chooses it in the pane's document list, as the user does, and shows its page 2.
+        /// </summary>
+        private DocumentRecord ShowSecondDocumentsPageTwo()
         {
+            Open(pdf: Pdf("a.pdf"));
             string path = Path.Combine(temp, "b.pdf");
             File.WriteAllBytes(path, TestPdf.Build(new[] { (30, 170, 12, "Cover") }, new[] { (30, 140, 12, "Total"), (150, 140, 12, "77") }));
             DocumentRecord document = DocumentRecordResolver.SubmitDocument(session, path, null, true, CancellationToken.None);
             panel.Refresh();
-            return document;
-        }
-
-        /// <summary>Chooses the document in the pane's document list, as the user does.</summary>
-        private void Choose(DocumentRecord document)
-        {
             var list = Field<ComboBox>("documentComboBox");
             list.SelectedItem = list.Items.Cast<DocumentRecord>().Single(d => d.Id == document.Id);
+            Viewer.OpenAndGoToPage(Viewer.CurrentDocumentId(), 2);
+            return document;
         }
 
         private void Index(DocumentRecord document)
@@ -321,10 +321,7 @@ namespace Zendabex.Tests
         [Fact]
         public void RibbonSnip_AfterThePanesRefresh_TakesTheRegionOnThePageOfTheChosenDocument()
         {
-            Open(pdf: Pdf("a.pdf"));
-            DocumentRecord second = SecondDocument();
-            Choose(second);
-            Viewer.OpenAndGoToPage(Viewer.CurrentDocumentId(), 2);
+            DocumentRecord second = ShowSecondDocumentsPageTwo();
             Viewer.SetSelection(Region(140, 200, 140));
             Cell("A1").Select();
 
@@ -342,13 +339,11 @@ namespace Zendabex.Tests
         [Fact]
         public void ProofCell_ShowsItsSnipsDocumentAndPage_AndTheSnipJumpsBackToItsCell()
         {
-            DocumentRecord first = Open(pdf: Pdf("a.pdf"));
-            DocumentRecord second = SecondDocument();
-            Choose(second);
-            Viewer.OpenAndGoToPage(Viewer.CurrentDocumentId(), 2);
+            DocumentRecord second = ShowSecondDocumentsPageTwo();
             Cell("B2").Select();
             SnipRecord snip = Snip(SnipType.Number, Region(140, 200, 140));
-            Choose(first);
+            // a.pdf, listed first, is shown instead.
+            Field<ComboBox>("documentComboBox").SelectedIndex = 0;
             Cell("B2").Select();
 
             // As TaskPaneManager passes Excel's selection change on.
