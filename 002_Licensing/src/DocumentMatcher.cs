@@ -143,7 +143,7 @@ namespace Licensing
                                 continue;
                             }
 
-                            if (values.All(string.IsNullOrWhiteSpace))
+                            if (values.All(value => Normalize(value).Length == 0))
                             {
                                 continue;
                             }
@@ -152,10 +152,11 @@ namespace Licensing
                             var supported = true;
                             foreach (var value in values)
                             {
-                                // Blank values are recorded as null components. They neither
+                                // Blank values, and values of punctuation only such as a dash
+                                // placeholder, are recorded as null components. They neither
                                 // support nor reject the page.
                                 MatchCandidate componentMatch = null;
-                                if (!string.IsNullOrWhiteSpace(value) &&
+                                if (Normalize(value).Length > 0 &&
                                     !searchableFieldEvidence.TryGetValue(value, out componentMatch))
                                 {
                                     componentMatch = Evaluate(document, page, value, allowPartial, regionEvidenceMatcher, cancellationToken);

@@ -115,6 +115,19 @@ namespace Zendabex.Tests
             Assert.Empty(results[2]);
         }
 
+        [Fact]
+        public void FindListCandidates_TakesAPunctuationPlaceholderAsBlank()
+        {
+            var project = Project(Doc("d1",
+                Page(1, ("Ref", 0, 0.1, 0.1), ("-", 0, 0.3, 0.1)),
+                Page(2, ("Acme", 0, 0.1, 0.1))));
+            var matcher = new DocumentMatcher();
+
+            Assert.Empty(matcher.FindListCandidates(project, new[] { "-" }));
+            var hit = Assert.Single(matcher.FindListCandidates(project, new[] { "-", "Acme" }));
+            Assert.Equal(2, hit.PageNumber);
+        }
+
         [Theory]
         [InlineData("1.234,56", "1234.56")]
         [InlineData("1,234.56", "1234.56")]
