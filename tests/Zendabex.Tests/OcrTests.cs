@@ -133,6 +133,45 @@ namespace Zendabex.Tests
                 PageTextRecord page = engine.RunOcrOnBitmap(blank);
                 Assert.Equal((1f, ""), (page.Confidence, page.Text));
                 Assert.Empty(page.Words);
+                // A full page holding one short line is not taken for blank.
+                using (var sparse = new Bitmap(2480, 3508))
+                {
+                    using (var graphics = Graphics.FromImage(sparse))
+                    using (var font = new Font("DejaVu Sans", 24f))
+                    {
+                        graphics.Clear(Color.White);
+                        graphics.DrawString("4711", font, Brushes.Black, 300, 300);
+                    }
+                    Assert.Contains("4711", engine.RunOcrOnBitmap(sparse).Text);
+                }
+            }
+        }
+
+        [Fact]
+        public void CancelledRuntimeInstall_StopsTheInstaller()
+        {
+            // The installer script beside the add-in, and a stand-in for PowerShell on the PATH
+            // that records its process id and keeps running.
+            string scriptFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OCR");
+            Directory.CreateDirectory(scriptFolder);
+            File.WriteAllText(Path.Combine(scriptFolder, "install-ocr.ps1"), "");
+            string bin = Path.Combine(temp, "bin"), pidFile = Path.Combine(temp, "installer.pid");
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(Path.Combine(bin, "powershell.exe"), "#!/bin/sh\necho $$ > \"" + pidFile + "\"\nexec sleep 60\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(bin, "powershell.exe") + "\"").WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try
+            {
+                using (var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
+                    Assert.Throws<OperationCanceledException>(() => OcrRuntime.EnsureInstalled(cancellation.Token));
+
+                Assert.False(Directory.Exists("/proc/" + File.ReadAllText(pidFile).Trim()), "the installer still runs");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(scriptFolder, true);
             }
         }
 

@@ -64,6 +64,7 @@ namespace App.Dialogs
                     process.StandardInput.Flush();
                     TimeSpan beforeCpu = process.TotalProcessorTime;
                     Stopwatch waitTimer = Stopwatch.StartNew();
+                    bool done = false;
                     while (waitTimer.Elapsed < TimeSpan.FromMinutes(5))
                     {
                         if (process.HasExited)
@@ -79,12 +80,19 @@ namespace App.Dialogs
                         }
                         if (line == "DONE")
                         {
+                            done = true;
                             break;
                         }
                         if (line.StartsWith("ERROR\t", StringComparison.Ordinal))
                         {
                             throw new InvalidOperationException(engine + " OCR failed: " + line.Substring(6));
                         }
+                    }
+                    // A worker still busy when the wait expired is stopped, so its late DONE cannot
+                    // answer the next request; the next call starts a fresh one.
+                    if (!done && !process.HasExited)
+                    {
+                        process.Kill();
                     }
                     // A missing result file, whether after DONE or after the wait expired, is
                     // reported as a timeout.
@@ -160,6 +168,8 @@ namespace App.Dialogs
             startInfo.CreateNoWindow = true;
             startInfo.WorkingDirectory = Path.GetDirectoryName(worker);
             ProcessStartInfo paddleStartInfo = startInfo;
+            // The exited worker's handle is released before a new one replaces it.
+            process?.Dispose();
             // Forces UTF-8 output from Python so protocol lines decode the same way on every
             // system locale.
             paddleStartInfo.EnvironmentVariables["PYTHONIOENCODING"] = "utf-8";

@@ -87,10 +87,15 @@ namespace App.Dialogs
                 {
                     if (process == null)
                         throw new InvalidOperationException(StringTable.InstallLaunchFailedMessage());
-                    // Waits in short slices so the token is observed; cancelling throws but leaves
-                    // the installer script running.
+                    // Waits in short slices so the token is observed; cancelling stops the
+                    // installer before it throws, so the lock is never released while it runs.
                     while (!process.WaitForExit(ProcessPollMs))
                     {
+                        if (cancellationToken.IsCancellationRequested && !process.HasExited)
+                        {
+                            process.Kill();
+                            process.WaitForExit();
+                        }
                         cancellationToken.ThrowIfCancellationRequested();
                     }
                     // The parameterless wait after a timed wait returns true lets redirected or
@@ -131,6 +136,11 @@ namespace App.Dialogs
                     if (process == null) throw new InvalidOperationException(StringTable.ReinstallLaunchFailedMessage());
                     while (!process.WaitForExit(ProcessPollMs))
                     {
+                        if (cancellationToken.IsCancellationRequested && !process.HasExited)
+                        {
+                            process.Kill();
+                            process.WaitForExit();
+                        }
                         cancellationToken.ThrowIfCancellationRequested();
                     }
                     process.WaitForExit();

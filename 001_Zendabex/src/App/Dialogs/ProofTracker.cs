@@ -80,9 +80,10 @@ namespace App.Dialogs
         private static WorkbookState GetState(Workbook e)
         {
             var state = States.GetValue(e, _ => new WorkbookState());
-            // Cache is reused only while it is marked current and the workbook's name count is
-            // unchanged; a rename that keeps the count would not rebuild it.
-            if (state.IsCurrent && state.NameCount == e.Names.Count)
+            // Cache is reused only while it is marked current, the workbook's name count is
+            // unchanged and no cached cell has moved (rows inserted above it keep the count); a
+            // rename that keeps the count would not rebuild it.
+            if (state.IsCurrent && state.NameCount == e.Names.Count && !HasMovedCells(state))
             {
                 return state;
             }
@@ -141,6 +142,19 @@ namespace App.Dialogs
             state.NameCount = e.Names.Count;
             state.IsCurrent = true;
             return state;
+        }
+
+        private static bool HasMovedCells(WorkbookState state)
+        {
+            // A cached cell whose key no longer matches, or that fails to answer, is stale.
+            try
+            {
+                return state.ProofsByKey.Any(pair => pair.Value.Any(entry => GetCellKey(entry.Cell) != pair.Key));
+            }
+            catch (COMException)
+            {
+                return true;
+            }
         }
 
         public static IReadOnlyList<string> ListProofNames(Range e)

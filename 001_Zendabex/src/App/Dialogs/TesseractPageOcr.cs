@@ -408,13 +408,14 @@ namespace App.Dialogs
         }
 
         /// <summary>
-        /// Checks a sample of at most 64x64; the page counts as empty if luminance varies by less
-        /// than 8 or no pixel is darker than 245.
+        /// Checks every pixel, so thin strokes of sparse text are not lost to a downscaled sample;
+        /// the page counts as empty if luminance varies by less than 8 or no pixel is darker than
+        /// 245.
         /// </summary>
         private static bool Is_Empty_Image(Bitmap bitmap)
         {
-            int sample_width = Math.Min(64, Math.Max(2, bitmap.Width));
-            int sample_height = Math.Min(64, Math.Max(2, bitmap.Height));
+            int sample_width = Math.Max(2, bitmap.Width);
+            int sample_height = Math.Max(2, bitmap.Height);
             using (var sample = new Bitmap(sample_width, sample_height, PixelFormat.Format24bppRgb))
             {
                 using (Graphics graphics = Graphics.FromImage(sample))
@@ -423,6 +424,12 @@ namespace App.Dialogs
                     graphics.DrawImage(bitmap, new Rectangle(0, 0, sample_width, sample_height));
                 }
 
+                BitmapData data = sample.LockBits(new Rectangle(0, 0, sample_width, sample_height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                int stride = Math.Abs(data.Stride);
+                byte[] pixels = new byte[stride * sample_height];
+                Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+                sample.UnlockBits(data);
+
                 int minimum = 255;
                 int maximum = 0;
                 int dark_pixels = 0;
@@ -430,8 +437,8 @@ namespace App.Dialogs
                 {
                     for (int x = 0; x < sample_width; x++)
                     {
-                        Color color = sample.GetPixel(x, y);
-                        int luminance = (color.R * 299 + color.G * 587 + color.B * 114) / 1000;
+                        int offset = y * stride + x * 3;
+                        int luminance = (pixels[offset + 2] * 299 + pixels[offset + 1] * 587 + pixels[offset] * 114) / 1000;
                         minimum = Math.Min(minimum, luminance);
                         maximum = Math.Max(maximum, luminance);
                         if (luminance < 245)
