@@ -390,6 +390,11 @@ namespace Zendabex.Tests
             Assert.Equal(167.0, Convert.ToDouble(Cell("B5").Value2));
             Assert.Equal(new[] { first.Id, second.Id }, Tags.GetTags(Cell("B5")));
 
+            // Capturing one of them again keeps the sum, with its new value, and asks nothing.
+            Run("MoveCommentAsync", first.Id, Region(140, 200, 50));
+            Assert.Equal("=SUM(125,125)", Cell("B5").Formula);
+            Assert.Empty(dialogs);
+
             Cell("B5").Value2 = 170.0;
             Reply(DialogResult.OK);
             Capture(SnipType.Number, Region(140, 200, 140));

@@ -45,10 +45,9 @@ namespace ZendaBex.Excel
             List<DocumentRow> result = new List<DocumentRow>();
             foreach (DocumentRecord document in documents)
             {
-                // This tests the raw list, unlike the method above. A document whose only
-                // categories are blank does not take this branch; its loop below finds nothing and
-                // it is left out entirely.
-                if (document.Categories.Count == 0)
+                // Blank categories are dropped as in the method above, so a document whose
+                // categories are all blank counts as unfiled here too.
+                if (document.Categories.All(string.IsNullOrWhiteSpace))
                 {
                     // Unfiled documents are included only when the key set holds the empty string.
                     if (normalizedKeys.Contains(string.Empty)) result.Add(new DocumentRow { Document = document, Note = StringTable.UnfiledCategory() });
@@ -330,7 +329,10 @@ namespace ZendaBex.Excel
             }
             finally
             {
+                // The dialog does not dispose the font it was given, so it is released here.
+                Font dialogFont = editor.dialog?.Font;
                 editor.dialog?.Dispose();
+                dialogFont?.Dispose();
             }
         }
 

@@ -848,18 +848,18 @@ namespace ZendaBex.Excel
                             .Where(snip => snip != null)
                             .ToList();
                     resolver.panel.cellLinker.WriteSnipCell(range, e, resolver.document, true);
-                    // Only a Sum snip can turn a cell into a formula; every other type keeps the
-                    // value the writer put there.
-                    if (e.Type != Zendabex.Core.Models.SnipType.Sum)
+                    // Only a Sum snip, or a Number snip merged with other numbers into a sum,
+                    // can turn a cell into a formula; every other type keeps the value the
+                    // writer put there.
+                    if (e.Type != Zendabex.Core.Models.SnipType.Sum && !(e.Type == Zendabex.Core.Models.SnipType.Number && oldSnips.Count > 1))
                     {
                         continue;
                     }
 
-                    // The formula is rebuilt only when every earlier snip on the cell is also a
-                    // Sum; a mix leaves the written value as it is. An empty old list passes All,
-                    // so a first Sum snip on a bare cell also gets a formula, built from no
-                    // snips.
-                    if (oldSnips.All(snip => snip.Type == Zendabex.Core.Models.SnipType.Sum))
+                    // The cell's tags hold this snip too, already updated, so the formula is
+                    // rebuilt from every snip of the cell, and only when all of them have its
+                    // type; a mix leaves the written value as it is.
+                    if (oldSnips.All(snip => snip.Type == e.Type))
                     {
                         range.Formula = Licensing.DateParser.BuildFormula(oldSnips);
                     }

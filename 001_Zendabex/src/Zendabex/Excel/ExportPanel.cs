@@ -729,19 +729,21 @@ namespace ZendaBex.Excel
             catch (Exception ex)
             {
                 // Restoration is best effort: a snapshot that fails to restore is skipped so that
-                // the remaining ones are still attempted.
+                // the remaining ones are still attempted, and its failure is added to the message.
+                List<string> restoreErrors = new List<string>();
                 foreach (SnipCellWriter.RangeSnapshot snapshot in snapshots)
                 {
                     try
                     {
                         snapshot.Restore();
                     }
-                    catch
+                    catch (Exception restoreError)
                     {
+                        restoreErrors.Add(restoreError.Message);
                     }
                 }
 
-                ShowError(ex);
+                ShowError(restoreErrors.Count == 0 ? ex : new InvalidOperationException(ex.Message + StringTable.RollbackFailedSeparator() + string.Join(StringTable.ErrorListSeparator(), restoreErrors)));
             }
             finally
             {

@@ -485,11 +485,11 @@ namespace ZendaBex.Excel
 
         protected override void OnFontChanged(EventArgs e)
         {
-            base.OnFontChanged(e);
             // The row height is the larger of the fixed minimum and three font lines plus 16, so
             // the title and details fit at larger fonts. For example, a font height of 20 gives
-            // 76.
+            // 76. It is set before the base raises FontChanged, so handlers see the new height.
             ItemHeight = Math.Max(detailLevel == DetailLevel.Detailed ? 62 : 54, Font.Height * 3 + 16);
+            base.OnFontChanged(e);
         }
 
         protected override void OnDrawItem(DrawItemEventArgs e)

@@ -470,12 +470,13 @@ namespace ZendaBex.Excel
             }
 
             /// <summary>
-            /// A row counts as unmatched only when it has no candidates and its first cell holds
-            /// text other than white space, so blank rows are not reported.
+            /// A row counts as unmatched, as the import counts it, when its first cell holds text
+            /// other than white space and it has no candidates or its first candidate's first
+            /// field is null; blank rows are not reported.
             /// </summary>
             internal bool IsUnmatchedRow(int index)
             {
-                return this.Candidates[index].Count == 0 && !string.IsNullOrWhiteSpace(this.Rows[index][0]);
+                return !string.IsNullOrWhiteSpace(this.Rows[index][0]) && (this.Candidates[index].Count == 0 || this.Candidates[index][0].Fields[0] == null);
             }
 
             internal int GetRowNumber(int index)

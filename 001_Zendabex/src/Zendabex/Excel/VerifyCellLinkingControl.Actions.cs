@@ -16,12 +16,14 @@ namespace ZendaBex.Excel
         {
             if (cell.HasFormula == true)
             {
-                // A formula in a cell linked to a non-formula snip always counts as a mismatch.
-                if (sr.Type != SnipType.Sum) return true;
+                // A formula in a cell linked to a snip that is neither a Sum nor a Number merged
+                // into a sum always counts as a mismatch.
+                if (sr.Type != SnipType.Sum && sr.Type != SnipType.Number) return true;
                 var vRef_ = cellLinker.GetTags(cell).Select(FindSnipById).ToList();
-                bool vOther_ = vRef_.Any(v => v == null || v.Type != SnipType.Sum);
-                // A formula cell counts as a mismatch when any referenced snip is not a formula
-                // result, or when its formula text differs from the one rebuilt from those snips.
+                bool vOther_ = vRef_.Any(v => v == null || v.Type != sr.Type);
+                // A formula cell counts as a mismatch when any referenced snip is not of the
+                // snip's type, or when its formula text differs from the one rebuilt from those
+                // snips.
                 return (vOther_ || (System.Convert.ToString(cell.Formula) != Licensing.DateParser.BuildFormula(vRef_)));
             }
             if ((sr.Type == SnipType.Sum) || (sr.Type == SnipType.Number))

@@ -99,11 +99,11 @@ namespace Zendabex.AddIn.Infrastructure
                             if (page > document.PageCount) throw new InvalidDataException();
                             var size = PageIndexer.GetRenderSize(document.PageSizes[page - 1]);
                             var renderTimer = Stopwatch.StartNew();
-                            // Pages are rendered at 216 dpi with annotations included, the same
-                            // settings as the single-page path, so both paths see identical
-                            // pixels.
+                            // Pages are rendered at 216 dpi with annotations included and prepared
+                            // as the whole-page region, the same steps as the single-page path, so
+                            // both paths see identical pixels.
                             using (var rendered = document.Render(page - 1, size.Width, size.Height, 216f, 216f, PdfRenderFlags.Annotations))
-                            using (var bitmap = new Bitmap(rendered))
+                            using (var bitmap = RenderPage(rendered, new OcrWorkRequest()))
                             {
                                 Console.Out.WriteLine("PROGRESS|Rendered batch page " + renderTimer.ElapsedMilliseconds);
                                 AddPage(batch, engine, bitmap, page);
@@ -120,8 +120,7 @@ namespace Zendabex.AddIn.Infrastructure
                         // Only multi-frame images, such as TIFF, select a frame. Page numbers are
                         // 1-based and frames are 0-based.
                         if (count > 1) image.SelectActiveFrame(FrameDimension.Page, page - 1);
-                        // A fresh request has zero for X, Y, Width and Height, so this crop would
-                        // be empty and fail the 2-pixel check.
+                        // A fresh request's defaults select the whole frame.
                         using (var bitmap = RenderPage(image, new OcrWorkRequest()))
                         {
                             AddPage(batch, engine, bitmap, page);
