@@ -35,14 +35,14 @@ namespace Licensing
             // Every listed format re-renders one parsed date, so a query in any of these forms
             // also matches the others.
             return DateTime.TryParseExact((text ?? StringTable.GetString4()).Trim(), formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out date)
-                ? formats.Select(format => Normalize3(date.ToString(format, CultureInfo.InvariantCulture))).Distinct().ToArray()
-                : new[] { Normalize3(text) };
+                ? formats.Select(format => NormalizeCompact(date.ToString(format, CultureInfo.InvariantCulture))).Distinct().ToArray()
+                : new[] { NormalizeCompact(text) };
         }
 
         internal static string[] ExpandVariants(string? text, bool includeDates = false)
         {
             // Whitespace-only input returns no variants at all, not even a normalised one.
-            var variants = (includeDates ? ExpandDateVariants(text) : new[] { Normalize3(text) }).Where(variant => !string.IsNullOrWhiteSpace(variant)).ToList(); string trimmed = (text ?? string.Empty).Trim(); if (trimmed.Length == 0) return Array.Empty<string>(); if (Regex.IsMatch(trimmed, StringTable.GetString44())) return variants.Distinct().ToArray(); var parser = new DateParser(); decimal value;
+            var variants = (includeDates ? ExpandDateVariants(text) : new[] { NormalizeCompact(text) }).Where(variant => !string.IsNullOrWhiteSpace(variant)).ToList(); string trimmed = (text ?? string.Empty).Trim(); if (trimmed.Length == 0) return Array.Empty<string>(); if (Regex.IsMatch(trimmed, StringTable.GetString44())) return variants.Distinct().ToArray(); var parser = new DateParser(); decimal value;
 
             if (!parser.TryParseNumber(trimmed, out value)) return variants.Distinct().ToArray(); string sign = value < decimal.Zero ? StringTable.GetString20() : StringTable.GetString4(); decimal magnitude = Math.Abs(value);
 
@@ -68,12 +68,12 @@ namespace Licensing
                         sign + groupedSecond + (fraction == null ? StringTable.GetString4() : StringTable.GetString52() + fraction),
                         sign + groupedSecond + (fraction == null ? StringTable.GetString4() : StringTable.GetString51() + fraction)
                     })
-                    { string normalized = Normalize3(written); if (normalized.Length > 0) variants.Add(normalized); }
+                    { string normalized = NormalizeCompact(written); if (normalized.Length > 0) variants.Add(normalized); }
                 }
             } return variants.Distinct().ToArray();
         }
 
-        internal static string Normalize3(string? text)
+        internal static string NormalizeCompact(string? text)
 
         {
             return new TextNormalizer(text).Normalized;
@@ -139,7 +139,7 @@ namespace Licensing
                 for (int i = 0; i < words.Count; i++)
                 {
                     if (i % 128 == 0) cancellationToken.ThrowIfCancellationRequested();
-                    string normalized = Normalize3(words[i].Text);
+                    string normalized = NormalizeCompact(words[i].Text);
                     if (normalized.Length == 0) continue;
                     // The search starts after the previous placed word, so repeated words map in
                     // reading order. It falls back to the page start if that fails.
@@ -208,7 +208,7 @@ namespace Licensing
                 string evidence = text.Original.Substring(start, end - start);
                 // A match is partial when the widened words normalise to more than the term. Such
                 // a match scores 0.9.
-                bool partial = Normalize3(evidence) != text.Normalized.Substring(position, length);
+                bool partial = NormalizeCompact(evidence) != text.Normalized.Substring(position, length);
                 var candidate = new MatchCandidate { DocumentId = document.Id, PageNumber = page.PageNumber, Evidence = evidence, Score = partial ? 0.9 : 1.0, IsPartial = partial, IsExact = !partial };
                 var wordIds = new HashSet<int>();
                 // If any matched character maps to no word, the candidate is returned without a

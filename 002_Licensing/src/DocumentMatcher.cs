@@ -38,9 +38,9 @@ namespace Licensing
             }
 
             var candidates = new List<MatchCandidate>();
-            // With allowPartial the query is checked with CandidateFinder.Normalize3 rather than
+            // With allowPartial the query is checked with CandidateFinder.NormalizeCompact rather than
             // the local Normalize, matching the partial matcher used below.
-            if ((allowPartial ? CandidateFinder.Normalize3(query) : Normalize(query)).Length == 0 || maxResults <= 0)
+            if ((allowPartial ? CandidateFinder.NormalizeCompact(query) : Normalize(query)).Length == 0 || maxResults <= 0)
             {
                 return candidates;
             }
@@ -205,7 +205,7 @@ namespace Licensing
         }
 
         /// <summary>
-        /// For lists of 2 to 10 values, all non-empty after Normalize3, finds per document the set
+        /// For lists of 2 to 10 values, all non-empty after NormalizeCompact, finds per document the set
         /// of hits that lies closest together. Each list keeps at most one candidate, the best
         /// across documents. Other lists get an empty result.
         /// </summary>
@@ -224,7 +224,7 @@ namespace Licensing
                 fieldValues[index] != null &&
                 fieldValues[index].Count >= 2 &&
                 fieldValues[index].Count <= 10 &&
-                fieldValues[index].All(value => CandidateFinder.Normalize3(value).Length > 0)));
+                fieldValues[index].All(value => CandidateFinder.NormalizeCompact(value).Length > 0)));
 
             cancellationToken.ThrowIfCancellationRequested();
             foreach (var document in project.Documents)
@@ -454,7 +454,7 @@ namespace Licensing
         /// For each list, returns the first page, in document order and then ascending page order,
         /// where every value with tokens has a match. Values whose ExpandVariants result is empty
         /// are recorded as null and are not required. Lists with no value left non-empty by
-        /// Normalize3 stay empty.
+        /// NormalizeCompact stay empty.
         /// </summary>
         public IReadOnlyList<MatchCandidate>[] FindFirstMatchPerList(
             ProjectState project,
@@ -464,7 +464,7 @@ namespace Licensing
             var results = fieldValues.Select(_ => (IReadOnlyList<MatchCandidate>)new List<MatchCandidate>()).ToArray();
             var unresolved = new HashSet<int>(Enumerable.Range(0, fieldValues.Count).Where(index =>
                 fieldValues[index] != null &&
-                fieldValues[index].Any(value => CandidateFinder.Normalize3(value).Length > 0)));
+                fieldValues[index].Any(value => CandidateFinder.NormalizeCompact(value).Length > 0)));
 
             cancellationToken.ThrowIfCancellationRequested();
             foreach (var document in project.Documents)
@@ -642,11 +642,11 @@ namespace Licensing
 
             // Shorter phrases are tried first, and the earliest word position wins within each
             // length. The first hit is the tightest span.
-            for (var start = 1; start <= maximumPhraseLength; start++)
+            for (var phraseLength = 1; phraseLength <= maximumPhraseLength; phraseLength++)
             {
-                for (var offset = 0; offset + start <= words.Count; offset++)
+                for (var offset = 0; offset + phraseLength <= words.Count; offset++)
                 {
-                    var phraseWords = words.Skip(offset).Take(start).ToList();
+                    var phraseWords = words.Skip(offset).Take(phraseLength).ToList();
                     // Phrases crossing a line break are skipped, so the computed box covers one
                     // line.
                     if (phraseWords.Any(word => word.Line != phraseWords[0].Line))
