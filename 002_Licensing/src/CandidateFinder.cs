@@ -11,7 +11,7 @@ using App.Strings;
 namespace Licensing
 {
     public static class CandidateFinder
-    { // match pipeline
+    {
         public static IReadOnlyList<MatchCandidate> FindCandidates(ProjectState project, string query, int maxResults = 201, CancellationToken cancellationToken = default)
         {
             // ExpandDateVariants always returns at least one term, so terms[0] is safe to read. An

@@ -98,8 +98,7 @@ public static class DocumentStore
         return Directory.GetFiles(dir, "*.reservation").Select(f =>
         {
             // File names that do not parse as positive numbers are ignored.
-            var number = int.TryParse(Path.GetFileNameWithoutExtension(f), out var n) ? n : 0;
-            return number;
+            return int.TryParse(Path.GetFileNameWithoutExtension(f), out var n) ? n : 0;
         }).Where(n => n > 0).ToArray();
     }
 

@@ -55,7 +55,6 @@ namespace Licensing
 
         public static ProjectState ReadProjectState(Stream stream)
         {
-            var input = stream;
             var settings = new XmlReaderSettings
             {
                 CheckCharacters = false,
@@ -63,7 +62,7 @@ namespace Licensing
                 XmlResolver = null,
                 MaxCharactersInDocument = 268435456
             };
-            using (var reader = XmlReader.Create(input, settings))
+            using (var reader = XmlReader.Create(stream, settings))
             {
                 var state = (ProjectState)projectReader.Deserialize(reader);
                 NormalizeProjectState(state);

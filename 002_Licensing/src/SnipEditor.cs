@@ -59,7 +59,7 @@ public sealed class SnipEditor
             resolvedType = DateParser.InferType(rawText);
         }
 
-        SnipRecord snip = new()
+        return new SnipRecord
         {
             Id = Guid.NewGuid().ToString("N"),
             DocumentId = documentId,
@@ -78,8 +78,6 @@ public sealed class SnipEditor
             PreparedAtUtc = DateTime.UtcNow,
             Status = ReviewStatus.Prepared
         };
-
-        return snip;
     }
 
     /// <summary>

@@ -99,7 +99,7 @@ namespace Licensing {
       assignedCodeName = codeName;
       assignedName = name;
       SetName(name);
-      var next = GetVersion(); SetVersion(next + 1);
+      SetVersion(GetVersion() + 1);
     }
 
     public void Rename ( string name ) {
@@ -111,7 +111,7 @@ namespace Licensing {
       }
 
       SetName(name);
-      var next = GetVersion(); SetVersion(next + 1);
+      SetVersion(GetVersion() + 1);
     }
   }
 
