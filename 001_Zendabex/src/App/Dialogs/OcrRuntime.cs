@@ -16,8 +16,8 @@ namespace App.Dialogs
         // Pinned component.
         public const string PackageVersion = "paddle-3.3.1-ocr-3.7.0";
         /// <summary>Folders under an add-in base folder that hold the OCR language data.</summary>
-        public const string TESSDATA_FOLDER_NAME = "tessdata";
-        public const string VERTICAL_FOLDER_NAME = "tessdata_vertical";
+        public const string TessdataFolderName = "tessdata";
+        public const string VerticalTessdataFolderName = "tessdata_vertical";
 
         /// <summary>
         /// Poll interval for the installer process; cancellation is noticed within this many

@@ -20,7 +20,7 @@ namespace App.Dialogs
         private readonly object gate = new object();
         private TesseractEngine engine;
         private TesseractEngine verticalEngine;
-        private string tessDataPath;
+        private string baseFolder;
         private string languagePacks;
         private bool closed;
 
@@ -33,7 +33,7 @@ namespace App.Dialogs
 
             // Blank or near-uniform pages skip the engine and report full confidence with no text
             // and no words.
-            if (Is_Empty_Image(bitmap))
+            if (IsEmptyImage(bitmap))
             {
                 return new PageTextRecord { Text = string.Empty, Confidence = 1f };
             }
@@ -47,9 +47,9 @@ namespace App.Dialogs
 
                 try
                 {
-                    Create_Engine_If_Needed();
-                    PageSegMode mode = Select_Page_Segmentation_Mode(bitmap, vertical);
-                    PageTextRecord result = Read_Page(engine, bitmap, mode);
+                    CreateEngineIfNeeded();
+                    PageSegMode mode = SelectPageSegmentationMode(bitmap, vertical);
+                    PageTextRecord result = ReadPage(engine, bitmap, mode);
                     // Read on every call, so a settings change takes effect on the next page
                     // without recreating this object.
                     string orientation = (AppSettings.Load().Text_Orientation ?? "Horizontal").Trim();
@@ -68,14 +68,14 @@ namespace App.Dialogs
                         return result;
                     }
 
-                    using (Bitmap prepared = Prepare_Image(bitmap))
+                    using (Bitmap prepared = PrepareImage(bitmap))
                     {
                         if (prepared == null)
                         {
                             return result;
                         }
 
-                        PageTextRecord improved = Read_Page(engine, prepared, mode);
+                        PageTextRecord improved = ReadPage(engine, prepared, mode);
                         // Ties keep the unprocessed result.
                         PageTextRecord best = Score(improved) > Score(result) ? improved : result;
 
@@ -89,13 +89,13 @@ namespace App.Dialogs
                         // is installed.
                         if (best.Confidence < 0.82f || string.IsNullOrWhiteSpace(best.Text))
                         {
-                            Create_Vertical_Engine_If_Needed();
+                            CreateVerticalEngineIfNeeded();
                             if (verticalEngine != null)
                             {
-                                PageTextRecord vertical_page = Read_Page(verticalEngine, prepared, mode);
-                                if (Score(vertical_page) > Score(best))
+                                PageTextRecord verticalPage = ReadPage(verticalEngine, prepared, mode);
+                                if (Score(verticalPage) > Score(best))
                                 {
-                                    best = vertical_page;
+                                    best = verticalPage;
                                 }
                             }
                         }
@@ -105,11 +105,11 @@ namespace App.Dialogs
                 }
                 catch (DllNotFoundException exception)
                 {
-                    throw Tesseract_Error(exception);
+                    throw TesseractError(exception);
                 }
                 catch (TypeInitializationException exception)
                 {
-                    throw Tesseract_Error(exception);
+                    throw TesseractError(exception);
                 }
             }
         }
@@ -118,13 +118,13 @@ namespace App.Dialogs
         /// Word boxes are returned as fractions of the image size, clipped to 0..1; boxes that
         /// collapse to zero width or height after clipping are dropped.
         /// </summary>
-        private static PageTextRecord Read_Page(
-            TesseractEngine target_engine,
+        private static PageTextRecord ReadPage(
+            TesseractEngine targetEngine,
             Bitmap bitmap,
             PageSegMode mode)
         {
             using (Pix pix = PixConverter.ToPix(bitmap))
-            using (Page page = target_engine.Process(pix, mode))
+            using (Page page = targetEngine.Process(pix, mode))
             {
                 var result = new PageTextRecord
                 {
@@ -207,7 +207,7 @@ namespace App.Dialogs
         /// Returns a new 24-bit image with contrast stretched and a soft threshold applied, or null
         /// below 2x2; the caller owns and disposes it.
         /// </summary>
-        private static Bitmap Prepare_Image(Bitmap original)
+        private static Bitmap PrepareImage(Bitmap original)
         {
             if (original.Width < 2 || original.Height < 2)
             {
@@ -260,8 +260,8 @@ namespace App.Dialogs
 
                 // A mean below 128 is taken as light text on dark, and the histogram is mirrored
                 // so later steps always see dark text on light.
-                bool dark_background = total / (double)count < 128;
-                if (dark_background)
+                bool darkBackground = total / (double)count < 128;
+                if (darkBackground)
                 {
                     int[] inverted = new int[256];
                     for (int i = 0; i < histogram.Length; i++)
@@ -280,7 +280,7 @@ namespace App.Dialogs
                     return bitmap;
                 }
 
-                int threshold = Otsu_Threshold(histogram, low, high);
+                int threshold = OtsuThreshold(histogram, low, high);
                 for (int y = 0; y < bitmap.Height; y++)
                 {
                     int row = y * stride;
@@ -288,7 +288,7 @@ namespace App.Dialogs
                     {
                         int offset = row + x * 3;
                         int value = (pixels[offset + 2] * 299 + pixels[offset + 1] * 587 + pixels[offset] * 114) / 1000;
-                        if (dark_background)
+                        if (darkBackground)
                         {
                             value = 255 - value;
                         }
@@ -356,14 +356,14 @@ namespace App.Dialogs
         /// Chooses the cut between low and high that maximizes between-class variance; 128 is
         /// returned only if that range holds no pixels.
         /// </summary>
-        private static int Otsu_Threshold(int[] histogram, int low, int high)
+        private static int OtsuThreshold(int[] histogram, int low, int high)
         {
             long total = 0;
-            long weighted_total = 0;
+            long weightedTotal = 0;
             for (int value = low; value <= high; value++)
             {
                 total += histogram[value];
-                weighted_total += (long)value * histogram[value];
+                weightedTotal += (long)value * histogram[value];
             }
 
             if (total == 0)
@@ -371,40 +371,40 @@ namespace App.Dialogs
                 return 128;
             }
 
-            long background_total = 0;
-            long background_weighted = 0;
-            double best_score = -1;
-            int best_threshold = (low + high) / 2;
+            long backgroundTotal = 0;
+            long backgroundWeighted = 0;
+            double bestScore = -1;
+            int bestThreshold = (low + high) / 2;
 
             for (int threshold = low; threshold < high; threshold++)
             {
-                background_total += histogram[threshold];
-                background_weighted += (long)threshold * histogram[threshold];
+                backgroundTotal += histogram[threshold];
+                backgroundWeighted += (long)threshold * histogram[threshold];
 
-                if (background_total == 0)
+                if (backgroundTotal == 0)
                 {
                     continue;
                 }
 
-                long foreground_total = total - background_total;
-                if (foreground_total == 0)
+                long foregroundTotal = total - backgroundTotal;
+                if (foregroundTotal == 0)
                 {
                     break;
                 }
 
-                double background_mean = background_weighted / (double)background_total;
-                double foreground_mean = (weighted_total - background_weighted) / (double)foreground_total;
-                double difference = background_mean - foreground_mean;
-                double score = background_total * (double)foreground_total * difference * difference;
+                double backgroundMean = backgroundWeighted / (double)backgroundTotal;
+                double foregroundMean = (weightedTotal - backgroundWeighted) / (double)foregroundTotal;
+                double difference = backgroundMean - foregroundMean;
+                double score = backgroundTotal * (double)foregroundTotal * difference * difference;
 
-                if (score > best_score)
+                if (score > bestScore)
                 {
-                    best_score = score;
-                    best_threshold = threshold;
+                    bestScore = score;
+                    bestThreshold = threshold;
                 }
             }
 
-            return best_threshold;
+            return bestThreshold;
         }
 
         /// <summary>
@@ -412,30 +412,30 @@ namespace App.Dialogs
         /// the page counts as empty if luminance varies by less than 8 or no pixel is darker than
         /// 245.
         /// </summary>
-        private static bool Is_Empty_Image(Bitmap bitmap)
+        private static bool IsEmptyImage(Bitmap bitmap)
         {
-            int sample_width = Math.Max(2, bitmap.Width);
-            int sample_height = Math.Max(2, bitmap.Height);
-            using (var sample = new Bitmap(sample_width, sample_height, PixelFormat.Format24bppRgb))
+            int sampleWidth = Math.Max(2, bitmap.Width);
+            int sampleHeight = Math.Max(2, bitmap.Height);
+            using (var sample = new Bitmap(sampleWidth, sampleHeight, PixelFormat.Format24bppRgb))
             {
                 using (Graphics graphics = Graphics.FromImage(sample))
                 {
                     graphics.Clear(Color.White);
-                    graphics.DrawImage(bitmap, new Rectangle(0, 0, sample_width, sample_height));
+                    graphics.DrawImage(bitmap, new Rectangle(0, 0, sampleWidth, sampleHeight));
                 }
 
-                BitmapData data = sample.LockBits(new Rectangle(0, 0, sample_width, sample_height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                BitmapData data = sample.LockBits(new Rectangle(0, 0, sampleWidth, sampleHeight), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
                 int stride = Math.Abs(data.Stride);
-                byte[] pixels = new byte[stride * sample_height];
+                byte[] pixels = new byte[stride * sampleHeight];
                 Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
                 sample.UnlockBits(data);
 
                 int minimum = 255;
                 int maximum = 0;
-                int dark_pixels = 0;
-                for (int y = 0; y < sample_height; y++)
+                int darkPixels = 0;
+                for (int y = 0; y < sampleHeight; y++)
                 {
-                    for (int x = 0; x < sample_width; x++)
+                    for (int x = 0; x < sampleWidth; x++)
                     {
                         int offset = y * stride + x * 3;
                         int luminance = (pixels[offset + 2] * 299 + pixels[offset + 1] * 587 + pixels[offset] * 114) / 1000;
@@ -443,12 +443,12 @@ namespace App.Dialogs
                         maximum = Math.Max(maximum, luminance);
                         if (luminance < 245)
                         {
-                            dark_pixels++;
+                            darkPixels++;
                         }
                     }
                 }
 
-                return maximum - minimum < 8 || dark_pixels == 0;
+                return maximum - minimum < 8 || darkPixels == 0;
             }
         }
 
@@ -456,7 +456,7 @@ namespace App.Dialogs
         /// A wide strip (at least 4:1 and no taller than 700) is read as one line, a small image as
         /// one block, and anything larger uses automatic layout.
         /// </summary>
-        private static PageSegMode Select_Page_Segmentation_Mode(Bitmap bitmap, bool vertical)
+        private static PageSegMode SelectPageSegmentationMode(Bitmap bitmap, bool vertical)
         {
             if (vertical)
             {
@@ -474,7 +474,7 @@ namespace App.Dialogs
             return PageSegMode.Auto;
         }
 
-        private void Create_Engine_If_Needed()
+        private void CreateEngineIfNeeded()
         {
             if (engine != null)
             {
@@ -483,15 +483,15 @@ namespace App.Dialogs
 
             // A base folder is used only if it holds both the English and the orientation data
             // files.
-            tessDataPath = PdfRuntime.Get_App_Base_Folders().FirstOrDefault(root =>
-                File.Exists(Path.Combine(root, OcrRuntime.TESSDATA_FOLDER_NAME, "eng.traineddata")) &&
-                File.Exists(Path.Combine(root, OcrRuntime.TESSDATA_FOLDER_NAME, "osd.traineddata")));
-            if (tessDataPath == null)
+            baseFolder = PdfRuntime.Get_App_Base_Folders().FirstOrDefault(root =>
+                File.Exists(Path.Combine(root, OcrRuntime.TessdataFolderName, "eng.traineddata")) &&
+                File.Exists(Path.Combine(root, OcrRuntime.TessdataFolderName, "osd.traineddata")));
+            if (baseFolder == null)
             {
                 throw new FileNotFoundException("Tesseract language data is unavailable.");
             }
 
-            TesseractEnviornment.CustomSearchPath = tessDataPath;
+            TesseractEnviornment.CustomSearchPath = baseFolder;
             languagePacks = AppSettings.Load().Ocr_Language;
             // An unsupported configured language falls back to English; the choice is fixed once
             // the engine exists.
@@ -500,11 +500,11 @@ namespace App.Dialogs
                 languagePacks = AppSettings.OCR_LANGUAGE_ENGLISH;
             }
 
-            string tess_data = Path.Combine(tessDataPath, OcrRuntime.TESSDATA_FOLDER_NAME);
-            engine = Create_Engine(tess_data, languagePacks);
+            string dataPath = Path.Combine(baseFolder, OcrRuntime.TessdataFolderName);
+            engine = CreateEngine(dataPath, languagePacks);
         }
 
-        private void Create_Vertical_Engine_If_Needed()
+        private void CreateVerticalEngineIfNeeded()
         {
             if (verticalEngine != null)
             {
@@ -512,31 +512,31 @@ namespace App.Dialogs
             }
             // The vertical engine reuses the data folder and language resolved for the main
             // engine.
-            if (string.IsNullOrWhiteSpace(tessDataPath))
+            if (string.IsNullOrWhiteSpace(baseFolder))
             {
-                Create_Engine_If_Needed();
+                CreateEngineIfNeeded();
             }
 
-            string path = Path.Combine(tessDataPath, OcrRuntime.VERTICAL_FOLDER_NAME);
+            string path = Path.Combine(baseFolder, OcrRuntime.VerticalTessdataFolderName);
             if (!File.Exists(Path.Combine(path, "eng.traineddata")) ||
                 !File.Exists(Path.Combine(path, "osd.traineddata")))
             {
                 return;
             }
 
-            verticalEngine = Create_Engine(path, languagePacks);
+            verticalEngine = CreateEngine(path, languagePacks);
         }
 
-        private static TesseractEngine Create_Engine(string dataPath, string languages)
+        private static TesseractEngine CreateEngine(string dataPath, string languages)
         {
             var created = new TesseractEngine(dataPath, languages, EngineMode.LstmOnly);
-            // Fixes the assumed resolution at 300, matching the resolution Prepare_Image sets.
+            // Fixes the assumed resolution at 300, matching the resolution PrepareImage sets.
             created.SetVariable("user_defined_dpi", "300");
             created.SetVariable("preserve_interword_spaces", "1");
             return created;
         }
 
-        private static Exception Tesseract_Error(Exception exception)
+        private static Exception TesseractError(Exception exception)
         {
             return new InvalidOperationException(Application_Strings.Ocr_LoadFailed, exception);
         }
