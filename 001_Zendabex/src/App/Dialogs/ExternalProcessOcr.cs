@@ -46,7 +46,7 @@ namespace App.Dialogs
                     throw new ObjectDisposedException(nameof(ExternalProcessOcr));
                 }
 
-                Start_If_Needed();
+                StartIfNeeded();
                 string directory = Path.Combine(Path.GetTempPath(), "ZendaBex_PaddleOCR");
                 Directory.CreateDirectory(directory);
                 // A fresh id per call keeps concurrent instances from sharing temporary files.
@@ -148,19 +148,19 @@ namespace App.Dialogs
             }
         }
 
-        private void Start_If_Needed()
+        private void StartIfNeeded()
         {
             // A worker that has exited is restarted on the next call.
             if (process != null && !process.HasExited)
             {
                 return;
             }
-            string python = Get_Python_Path();
-            string worker = Find_Worker();
+            string python = GetPythonPath();
+            string worker = FindWorker();
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = python;
-            startInfo.Arguments = "\"" + Escape_Argument(worker) + "\" \"" + Escape_Argument(engine) + "\" \"" +
-                Escape_Argument(orientation.ToLowerInvariant()) + "\"";
+            startInfo.Arguments = "\"" + EscapeArgument(worker) + "\" \"" + EscapeArgument(engine) + "\" \"" +
+                EscapeArgument(orientation.ToLowerInvariant()) + "\"";
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardInput = true;
             startInfo.RedirectStandardOutput = true;
@@ -199,13 +199,13 @@ namespace App.Dialogs
         /// Doubles the backslashes that come before a quote or sit at the end, and escapes quotes,
         /// so the value survives Windows argument parsing inside double quotes.
         /// </summary>
-        private static string Escape_Argument(string value)
+        private static string EscapeArgument(string value)
         {
             string escaped = Regex.Replace(value ?? string.Empty, "(\\\\*)\"", "$1$1\\\"");
             return Regex.Replace(escaped, "(\\\\+)$", "$1$1");
         }
 
-        private static string Get_Python_Path()
+        private static string GetPythonPath()
         {
             // An environment override wins only if the file it names exists.
             string configured = Environment.GetEnvironmentVariable("ZENDABEX_PADDLE_PYTHON");
@@ -221,7 +221,7 @@ namespace App.Dialogs
             throw new FileNotFoundException("PaddleOCR is not installed.");
         }
 
-        private static string Find_Worker()
+        private static string FindWorker()
         {
             foreach (string folder in PdfRuntime.Get_App_Base_Folders())
             {
