@@ -201,9 +201,9 @@ namespace App.Dialogs
                 if (string.IsNullOrEmpty(executable) || !File.Exists(executable))
                     throw new FileNotFoundException(StringTable.LookupString1030());
 
-                string jsonRequest = Path.Combine(directory, StringTable.LookupString1031());
-                string jsonResult = Path.Combine(directory, StringTable.LookupString1032());
-                using (var writer = XmlWriter.Create(jsonRequest))
+                string requestPath = Path.Combine(directory, StringTable.LookupString1031());
+                string resultPath = Path.Combine(directory, StringTable.LookupString1032());
+                using (var writer = XmlWriter.Create(requestPath))
                     new XmlSerializer(typeof(OcrWorkRequest)).Serialize(writer, request);
 
                 // Page progress markers reset the inactivity clock.
@@ -221,7 +221,7 @@ namespace App.Dialogs
                     var startInfo = new ProcessStartInfo(executable);
                     // The host's process id is passed as the third argument after the request and
                     // result paths.
-                    startInfo.Arguments = Quote(jsonRequest) + StringTable.ArgumentSeparator() + Quote(jsonResult)
+                    startInfo.Arguments = Quote(requestPath) + StringTable.ArgumentSeparator() + Quote(resultPath)
                         + StringTable.ArgumentSeparator() + Process.GetCurrentProcess().Id.ToString();
                     startInfo.WorkingDirectory = Path.GetDirectoryName(executable);
                     startInfo.UseShellExecute = false;
@@ -348,13 +348,13 @@ namespace App.Dialogs
                         cancellationToken.ThrowIfCancellationRequested();
                         // A missing result file counts as failure even when the exit code is zero;
                         // the worker's own failure text is preferred in the message.
-                        if (process.ExitCode != 0 || !File.Exists(jsonResult))
+                        if (process.ExitCode != 0 || !File.Exists(resultPath))
                         {
                             ErrorLogger.Log(StringTable.LookupString1038() + process.ExitCode.ToString(StringTable.ExitCodeFormat()), null);
                             throw new InvalidOperationException(string.IsNullOrWhiteSpace(failureMessage) ? StringTable.LookupString1039() : failureMessage);
                         }
 
-                        using (var reader = XmlReader.Create(jsonResult, OcrWorkerEntry.CreateSafeXmlReaderSettings()))
+                        using (var reader = XmlReader.Create(resultPath, OcrWorkerEntry.CreateSafeXmlReaderSettings()))
                         {
                             var deserialized = (T)new XmlSerializer(typeof(T)).Deserialize(reader);
                             if (deserialized == null) throw new InvalidDataException(StringTable.LookupString1040());
