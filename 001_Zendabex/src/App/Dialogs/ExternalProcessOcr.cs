@@ -223,7 +223,7 @@ namespace App.Dialogs
 
         private static string FindWorker()
         {
-            foreach (string folder in PdfRuntime.Get_App_Base_Folders())
+            foreach (string folder in PdfRuntime.GetSearchDirectories())
             {
                 string expected = Path.Combine(folder, "PaddleOCR", "paddle_ocr_worker.py");
                 if (File.Exists(expected))

@@ -36,8 +36,6 @@ namespace App.Dialogs
             return folders.Distinct(StringComparer.Ordinal).ToList();
         }
 
-        public static IEnumerable<string> Get_App_Base_Folders() => GetSearchDirectories();
-
         /// <summary>
         /// Loads the native PDF library from the first base folder that holds it, so the PDF
         /// library's calls find it whatever folder the host process started in; throws

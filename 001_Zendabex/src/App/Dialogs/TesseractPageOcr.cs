@@ -483,7 +483,7 @@ namespace App.Dialogs
 
             // A base folder is used only if it holds both the English and the orientation data
             // files.
-            baseFolder = PdfRuntime.Get_App_Base_Folders().FirstOrDefault(root =>
+            baseFolder = PdfRuntime.GetSearchDirectories().FirstOrDefault(root =>
                 File.Exists(Path.Combine(root, OcrRuntime.TessdataFolderName, "eng.traineddata")) &&
                 File.Exists(Path.Combine(root, OcrRuntime.TessdataFolderName, "osd.traineddata")));
             if (baseFolder == null)
