@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -10,7 +11,6 @@ using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using Zendabex.Core.Models;
 using ZendaBex.Excel;
-using Formats = System.Drawing.Imaging.ImageFormat;
 
 namespace App.Dialogs
 {
@@ -55,7 +55,7 @@ namespace App.Dialogs
                 string resultPath = Path.Combine(directory, id + ".xml");
                 try
                 {
-                    bitmap.Save(imagePath, Formats.Png);
+                    bitmap.Save(imagePath, ImageFormat.Png);
                     // Paths are Base64 UTF-8, so tabs or non-ASCII characters cannot break the
                     // tab-separated request.
                     string request = "EXTRACT\t" + Encode(imagePath) + "\t" + Encode(resultPath) + "\t" +
@@ -167,13 +167,12 @@ namespace App.Dialogs
             startInfo.RedirectStandardError = false;
             startInfo.CreateNoWindow = true;
             startInfo.WorkingDirectory = Path.GetDirectoryName(worker);
-            ProcessStartInfo paddleStartInfo = startInfo;
             // The exited worker's handle is released before a new one replaces it.
             process?.Dispose();
             // Forces UTF-8 output from Python so protocol lines decode the same way on every
             // system locale.
-            paddleStartInfo.EnvironmentVariables["PYTHONIOENCODING"] = "utf-8";
-            process = Process.Start(paddleStartInfo);
+            startInfo.EnvironmentVariables["PYTHONIOENCODING"] = "utf-8";
+            process = Process.Start(startInfo);
             Stopwatch watch = Stopwatch.StartNew();
             // Waits up to three minutes for READY; any other lines seen before it are ignored.
             while (watch.Elapsed < TimeSpan.FromMinutes(3))
