@@ -450,7 +450,7 @@ namespace App.Dialogs
                 }
                 catch (ArgumentException) { break; }
                 catch (InvalidOperationException) { break; }
-                System.Threading.Thread.Sleep(PollStepMs);
+                Thread.Sleep(PollStepMs);
             }
         }
 

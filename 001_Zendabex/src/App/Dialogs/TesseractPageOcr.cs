@@ -545,7 +545,7 @@ namespace App.Dialogs
         {
             lock (gate)
             {
-                // Marked closed before the engines are disposed, so any later Recognize throws
+                // Marked closed before the engines are disposed, so any later RunOcrOnBitmap throws
                 // instead of recreating them.
                 closed = true;
                 verticalEngine?.Dispose();
