@@ -16,7 +16,7 @@ namespace ZendaBex.Excel
         public static DialogResult ShowMessage(string message, string caption = "Zendabex", MessageBoxButtons buttons =
             MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.None)
         {
-            return ShowMessage((IWin32Window)Form.ActiveForm, message, caption, buttons, icon);
+            return ShowMessage(Form.ActiveForm, message, caption, buttons, icon);
         }
 
         public static DialogResult ShowMessage(IWin32Window owner, string message, string caption = "Zendabex", MessageBoxButtons buttons =

@@ -247,7 +247,7 @@ namespace ZendaBex.Excel
             // Passing true suspends the viewer and clears its snip type, so the toggle is shown as
             // pressed.
             selection.Suspended = active;
-            selection.SetSnipType((SnipType?)null);
+            selection.SetSnipType(null);
             UpdateToggleAppearance();
         }
 
