@@ -139,6 +139,6 @@ namespace ZendaBex.Excel
         }
 
         [DllImport("user32.dll")] private static extern bool ReleaseCapture();
-        [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr p0, int p1, IntPtr p2, IntPtr p3);
+        [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
     }
 }

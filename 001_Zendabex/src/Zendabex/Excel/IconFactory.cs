@@ -47,7 +47,7 @@ namespace ZendaBex.Excel
                 BackColor = Color.White,
                 Margin = new Padding(0, 0, 6, 0)
             };
-            var chevron = new PictureBox
+            var icon = new PictureBox
             {
                 Image = RenderGlyph(iconName, 18, BrandGreen),
                 SizeMode = PictureBoxSizeMode.CenterImage,
@@ -58,7 +58,7 @@ namespace ZendaBex.Excel
             };
             // The PictureBox does not dispose an image assigned to it, so the rendered glyph is
             // freed here together with the control.
-            chevron.Disposed += (_, __) => chevron.Image?.Dispose();
+            icon.Disposed += (_, __) => icon.Image?.Dispose();
             var box = new TableLayoutPanel
             {
                 Name = boxName,
@@ -92,11 +92,11 @@ namespace ZendaBex.Excel
                 select.DroppedDown = true;
             }
 
-            box.Controls.Add(chevron, 0, 0);
+            box.Controls.Add(icon, 0, 0);
             box.Controls.Add(placeholderLabel, 1, 0);
             box.Controls.Add(select, 2, 0);
             placeholderLabel.Click += (_, __) => Open();
-            chevron.Click += (_, __) => Open();
+            icon.Click += (_, __) => Open();
             // Draws a one-pixel border inside the panel's bounds. Width - 1 keeps the right and
             // bottom edges visible, and Math.Max stops the size going negative when the panel has
             // collapsed to zero.
@@ -115,23 +115,23 @@ namespace ZendaBex.Excel
         /// </summary>
         public static Color SnipTypeColor(SnipType type)
         {
-            var p = AppSettings.bsc();
+            var palette = AppSettings.bsc();
             switch (type)
             {
                 case SnipType.Number:
-                    return p.bsf();
+                    return palette.bsf();
                 case SnipType.Date:
-                    return p.bsg();
+                    return palette.bsg();
                 case SnipType.Sum:
-                    return p.bsh();
+                    return palette.bsh();
                 case SnipType.Table:
-                    return p.bsi();
+                    return palette.bsi();
                 case SnipType.Validation:
                     return SuccessGreen;
                 case SnipType.Exception:
                     return DangerRed;
                 default:
-                    return p.bse();
+                    return palette.bse();
             }
         }
 
@@ -245,7 +245,7 @@ namespace ZendaBex.Excel
             var unit = scale / 32f;
             var x = 1f * unit;
             var y = 1f * unit;
-            var size = 30f * unit;
+            var width = 30f * unit;
             var height = 30f * unit;
             var radius = 5f * unit;
 
@@ -257,8 +257,8 @@ namespace ZendaBex.Excel
                 // CloseFigure joins them into one rounded rectangle.
                 var d = radius * 2f;
                 path.AddArc(x, y, d, d, 180, 90);
-                path.AddArc(x + size - d, y, d, d, 270, 90);
-                path.AddArc(x + size - d, y + height - d, d, d, 0, 90);
+                path.AddArc(x + width - d, y, d, d, 270, 90);
+                path.AddArc(x + width - d, y + height - d, d, d, 0, 90);
                 path.AddArc(x, y + height - d, d, d, 90, 90);
                 path.CloseFigure();
                 graphics.FillPath(fill, path);
@@ -280,7 +280,7 @@ namespace ZendaBex.Excel
         /// </summary>
         private static Bitmap DrawIcon(string name, int size)
         {
-            var g = Color.FromArgb(0x00, 0x69, 0x4e);
+            var green = Color.FromArgb(0x00, 0x69, 0x4e);
             var paper = Color.White;
             var bmp = new Bitmap(size, size, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             using (var surface = Graphics.FromImage(bmp))
@@ -317,11 +317,11 @@ namespace ZendaBex.Excel
                 // earlier one only ever reaches the earlier one.
                 if (name == StringTable.cjq())
                 {
-                    sparkle(g, 16f);
+                    sparkle(green, 16f);
                 }
                 else if (name == StringTable.cjm() || name == StringTable.cjk())
                 {
-                    using (var pen = new Pen(g, 2.4f))
+                    using (var pen = new Pen(green, 2.4f))
                     {
                         pen.LineJoin = LineJoin.Round;
                         surface.DrawLines(pen, new[] { new PointF(4, 25), new PointF(4, 7), new PointF(13, 7), new PointF(16, 11), new PointF(28, 11), new PointF(28, 25), new PointF(4, 25) });
@@ -330,7 +330,7 @@ namespace ZendaBex.Excel
                 }
                 else if (name == StringTable.cjr())
                 {
-                    using (var pen = new Pen(g, 2.6f))
+                    using (var pen = new Pen(green, 2.6f))
                     {
                         pen.StartCap = pen.EndCap = LineCap.Round;
                         pen.LineJoin = LineJoin.Round;
@@ -343,7 +343,7 @@ namespace ZendaBex.Excel
                 }
                 else if (name == StringTable.cpz())
                 {
-                    using (var pen = new Pen(g, 2.8f))
+                    using (var pen = new Pen(green, 2.8f))
                     {
                         pen.LineJoin = LineJoin.Round;
                         surface.DrawLines(pen, new[] { new PointF(8, 4), new PointF(20, 4), new PointF(25, 9), new PointF(25, 27), new PointF(8, 27), new PointF(8, 4) });
@@ -356,7 +356,7 @@ namespace ZendaBex.Excel
                 }
                 else if (name == StringTable.cqc())
                 {
-                    using (var pen = new Pen(g, 2.6f))
+                    using (var pen = new Pen(green, 2.6f))
                     {
                         pen.StartCap = pen.EndCap = LineCap.Round;
                         pen.LineJoin = LineJoin.Round;
@@ -371,7 +371,7 @@ namespace ZendaBex.Excel
                 }
                 else if (name == StringTable.cqd())
                 {
-                    using (var pen = new Pen(g, 3.4f))
+                    using (var pen = new Pen(green, 3.4f))
                     {
                         pen.LineJoin = LineJoin.Round;
                         surface.DrawLines(pen, new[] { new PointF(25, 6), new PointF(9, 6), new PointF(18, 16), new PointF(9, 26), new PointF(25, 26) });
@@ -379,7 +379,7 @@ namespace ZendaBex.Excel
                 }
                 else if (name == StringTable.cqf())
                 {
-                    using (var brush = new SolidBrush(g))
+                    using (var brush = new SolidBrush(green))
                         surface.FillRectangle(brush, 5, 5, 22, 22);
                     using (var pen = new Pen(paper, 1.6f))
                     {
@@ -391,7 +391,7 @@ namespace ZendaBex.Excel
                 }
                 else if (name == StringTable.cqg())
                 {
-                    using (var brush = new SolidBrush(g))
+                    using (var brush = new SolidBrush(green))
                         surface.FillEllipse(brush, 4, 4, 24, 24);
                     using (var pen = new Pen(paper, 2.5f))
                     {
@@ -403,7 +403,7 @@ namespace ZendaBex.Excel
                 else if (name == StringTable.cqj())
                 {
                     using (var path = new GraphicsPath())
-                    using (var brush = new SolidBrush(g))
+                    using (var brush = new SolidBrush(green))
                     {
                         path.AddLine(14.3f, 4.5f, 2.6f, 25);
                         path.AddBezier(2.6f, 25, 1.8f, 26.4f, 2.6f, 28, 4.3f, 28);
@@ -425,8 +425,8 @@ namespace ZendaBex.Excel
                 else if (name == StringTable.cqa())
                 {
                     using (var path = new GraphicsPath())
-                    using (var brush = new SolidBrush(g))
-                    using (var pen = new Pen(g, 2.2f) { LineJoin = LineJoin.Round })
+                    using (var brush = new SolidBrush(green))
+                    using (var pen = new Pen(green, 2.2f) { LineJoin = LineJoin.Round })
                     {
                         path.AddArc(4, 6, 6, 6, 180, 90);
                         path.AddArc(22, 6, 6, 6, 270, 90);
@@ -454,13 +454,13 @@ namespace ZendaBex.Excel
                     // Each paper-coloured dot is drawn first and the ring line is drawn over it.
                     // Swapping the two would hide the ring lines under the dots.
                     using (var dot = new SolidBrush(paper))
-                    using (var pen = new Pen(g, 1.8f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+                    using (var pen = new Pen(green, 1.8f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                         foreach (var x in new[] { 8f, 12, 16, 20, 24 })
                         {
                             surface.FillEllipse(dot, x - 1.5f, 6.5f, 3, 3);
                             surface.DrawLine(pen, x, 3.5f, x, 7.5f);
                         }
-                    using (var pen = new Pen(g, 1.7f)
+                    using (var pen = new Pen(green, 1.7f)
                     {
                         StartCap = LineCap.Round,
                         EndCap = LineCap.Round,
@@ -476,19 +476,19 @@ namespace ZendaBex.Excel
                 }
                 else if (name == StringTable.cqh())
                 {
-                    using (var pen = new Pen(g, 2.8f))
+                    using (var pen = new Pen(green, 2.8f))
                     {
                         pen.StartCap = pen.EndCap = LineCap.Round;
                         surface.DrawEllipse(pen, 4, 7, 17, 17);
                         surface.DrawLine(pen, 18.5f, 21.5f, 26, 29);
                     }
-                    using (var brush = new SolidBrush(g))
+                    using (var brush = new SolidBrush(green))
                         surface.FillPolygon(brush, new[] {
                             new PointF(25, 2), new PointF(26.5f, 6.5f), new PointF(31, 8), new PointF(26.5f, 9.5f), new PointF(25, 14), new PointF(23.5f, 9.5f), new PointF(19, 8), new PointF(23.5f, 6.5f) });
                 }
                 else if (name == StringTable.cqi())
                 {
-                    using (var pen = new Pen(g, 2.4f))
+                    using (var pen = new Pen(green, 2.4f))
                     {
                         pen.StartCap = pen.EndCap = LineCap.Round;
                         pen.LineJoin = LineJoin.Round;
@@ -500,7 +500,7 @@ namespace ZendaBex.Excel
                 }
                 else if (name == StringTable.cqk())
                 {
-                    using (var pen = new Pen(g, 2.6f)
+                    using (var pen = new Pen(green, 2.6f)
                     {
                         LineJoin = LineJoin.Round
                     })
@@ -511,7 +511,7 @@ namespace ZendaBex.Excel
                         surface.DrawLine(pen, 10, 15, 18, 15);
                         surface.DrawLine(pen, 10, 19, 16, 19);
                     }
-                    using (var brush = new SolidBrush(g))
+                    using (var brush = new SolidBrush(green))
                         surface.FillEllipse(brush, 18, 18, 12, 12);
                     using (var pen = new Pen(paper, 2.0f))
                     {
@@ -522,7 +522,7 @@ namespace ZendaBex.Excel
                 }
                 else if (name == StringTable.cql())
                 {
-                    using (var pen = new Pen(g, 3.2f))
+                    using (var pen = new Pen(green, 3.2f))
                     {
                         pen.StartCap = pen.EndCap = LineCap.Round;
                         surface.DrawEllipse(pen, 5, 4, 16, 16);
@@ -531,7 +531,7 @@ namespace ZendaBex.Excel
                 }
                 else if (name == StringTable.cjl())
                 {
-                    using (var pen = new Pen(g, 2.6f))
+                    using (var pen = new Pen(green, 2.6f))
                     {
                         pen.StartCap = pen.EndCap = LineCap.Round;
                         pen.LineJoin = LineJoin.Round;
@@ -539,7 +539,7 @@ namespace ZendaBex.Excel
                         surface.DrawLines(pen, new[] { new PointF(23, 3), new PointF(29, 3), new PointF(29, 9) });
                         surface.DrawLines(pen, new[] { new PointF(3, 23), new PointF(3, 29), new PointF(9, 29) });
                         surface.DrawLines(pen, new[] { new PointF(23, 29), new PointF(29, 29), new PointF(29, 23) });
-                        using (var card = new Pen(g, 1.8f)
+                        using (var card = new Pen(green, 1.8f)
                         { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
                         {
                             surface.DrawPolygon(card, new[] { new PointF(9, 7), new PointF(19, 7), new PointF(23, 11), new PointF(23, 25), new PointF(9, 25) });
@@ -556,7 +556,7 @@ namespace ZendaBex.Excel
                 }
                 else if (name == StringTable.cqe())
                 {
-                    using (var pen = new Pen(g, 2.8f))
+                    using (var pen = new Pen(green, 2.8f))
                     {
                         surface.DrawEllipse(pen, 6, 4, 20, 7);
                         surface.DrawLine(pen, 6f, 7.5f, 6, 24);
@@ -571,12 +571,12 @@ namespace ZendaBex.Excel
                 }
                 else if (name == StringTable.cqb())
                 {
-                    using (var pen = new Pen(g, 2f)
+                    using (var pen = new Pen(green, 2f)
                     {
                         StartCap = LineCap.Round,
                         EndCap = LineCap.Round
                     })
-                    using (var brush = new SolidBrush(g))
+                    using (var brush = new SolidBrush(green))
                     {
                         surface.DrawLine(pen, 16, 8, 9, 22);
                         surface.DrawLine(pen, 16, 8, 24, 22);
@@ -591,7 +591,7 @@ namespace ZendaBex.Excel
                     // The blank canvas is disposed before falling back, because RenderGlyph
                     // returns a new bitmap of its own. Returning bmp as well would leak it.
                     bmp.Dispose();
-                    return RenderGlyph(name, size, g);
+                    return RenderGlyph(name, size, green);
                 }
             }
             return bmp;
@@ -721,8 +721,8 @@ namespace ZendaBex.Excel
                 else if (name == StringTable.cqw())
                 {
                     using (var brush = new SolidBrush(pen.Color))
-                        foreach (var ty in new[] { 5f, 12, 19 })
-                            g.FillEllipse(brush, ty - 1, 11, 2, 2);
+                        foreach (var x in new[] { 5f, 12, 19 })
+                            g.FillEllipse(brush, x - 1, 11, 2, 2);
                 }
                 else if (name == StringTable.cqy())
                 {

@@ -242,11 +242,11 @@ namespace ZendaBex.Excel
             UpdateToggleAppearance();
         }
 
-        public void SetSnipsActive(bool active)
+        public void SetSnipsActive(bool suspended)
         {
             // Passing true suspends the viewer and clears its snip type, so the toggle is shown as
             // pressed.
-            selection.Suspended = active;
+            selection.Suspended = suspended;
             selection.SetSnipType(null);
             UpdateToggleAppearance();
         }
