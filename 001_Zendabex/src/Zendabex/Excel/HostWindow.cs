@@ -18,7 +18,7 @@ namespace ZendaBex.Excel
         /// <summary>
         /// Creates a floating window around the settings panel.
         /// </summary>
-        public HostWindow(Action firstAction, Action secondAction, Action thirdAction, string initialSection = "Appearance")
+        public HostWindow(Action refreshRibbon, Action refreshView, Action reloadSnips, string initialSection = "Appearance")
         {
             // Declares the layout at 96 DPI so sizes scale with the monitor's DPI.
             AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
@@ -33,11 +33,11 @@ namespace ZendaBex.Excel
             ShowInTaskbar = false;
             KeyPreview = true;
 
-            SettingsPanel view = new SettingsPanel(firstAction, secondAction, thirdAction, initialSection);
-            // The panel reports completion as a bool for OK or Cancel, and the parameterless
-            // overload asks for a drag.
-            view.AddCompleted(new Action<bool>(CloseWithResult));
-            view.AddCompleted(new Action(BeginDrag));
+            SettingsPanel view = new SettingsPanel(refreshRibbon, refreshView, reloadSnips, initialSection);
+            // The panel reports completion as a bool for OK or Cancel, and asks for a drag
+            // through AddDragRequested.
+            view.AddCompleted(CloseWithResult);
+            view.AddDragRequested(BeginDrag);
             System.Windows.Forms.Integration.ElementHost host = new System.Windows.Forms.Integration.ElementHost
             {
                 Dock = DockStyle.Fill,
@@ -118,7 +118,7 @@ namespace ZendaBex.Excel
             ReleaseCapture();
             // Sends a non-client left-button-down on the caption so Windows runs its own move
             // loop.
-            SendMessage(Handle, 0xA1, new IntPtr(2), IntPtr.Zero);
+            SendMessage(Handle, WmNcLButtonDown, new IntPtr(HtCaption), IntPtr.Zero);
         }
 
         /// <summary>

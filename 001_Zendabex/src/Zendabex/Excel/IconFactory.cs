@@ -25,7 +25,7 @@ namespace ZendaBex.Excel
         /// </summary>
         public static TableLayoutPanel WrapComboBox(ComboBox select) => WrapComboBox(select, StringTable.clu(), StringTable.cpl(), StringTable.clu());
 
-        public static TableLayoutPanel WrapComboBoxAlternate(ComboBox select) => WrapComboBox(select, StringTable.clv(), StringTable.cpm(), StringTable.clv());
+        public static TableLayoutPanel WrapDocumentComboBox(ComboBox select) => WrapComboBox(select, StringTable.clv(), StringTable.cpm(), StringTable.clv());
 
         /// <summary>
         /// Puts the combo box in a white, bordered three-column panel laid out as icon, label,

@@ -17,7 +17,7 @@ namespace ZendaBex.Excel
     /// comments are drawn over it. A click on a snip reports it, a double click asks to link it; a
     /// comment is edited by a double click, moved by dragging, resized from its lower right corner
     /// and deleted with the Delete key. ShowTable shows only a region with a table's grid and words.
-    /// Dragging a snip moves its region (reported through the comment-move handlers, which
+    /// Dragging a snip moves its region (reported through the snip-move handlers, which
     /// re-capture the snip); a snip's menu goes to its cell, reviews it or removes its links.
     /// The snips and comments come from the Session's project, for the document whose stored
     /// file is the open path.
@@ -35,7 +35,7 @@ namespace ZendaBex.Excel
         private readonly List<Action<string>> linkRequestedHandlers = new List<Action<string>>();
         private readonly List<Action<string>> commentEditHandlers = new List<Action<string>>();
         private readonly List<Action<string, RectangleF>> commentResizeHandlers = new List<Action<string, RectangleF>>();
-        private readonly List<Action<string, RectangleF>> commentMoveHandlers = new List<Action<string, RectangleF>>();
+        private readonly List<Action<string, RectangleF>> snipMoveHandlers = new List<Action<string, RectangleF>>();
         private readonly List<Action<string>> commentDeleteHandlers = new List<Action<string>>();
         private readonly List<Action<string>> snipClickedHandlers = new List<Action<string>>();
         private readonly List<Action<string>> reviewRequestedHandlers = new List<Action<string>>();
@@ -208,7 +208,7 @@ namespace ZendaBex.Excel
 
         public void AddCommentResizeHandler(Action<string, RectangleF> handler) => commentResizeHandlers.Add(handler);
 
-        public void AddCommentMoveHandler(Action<string, RectangleF> handler) => commentMoveHandlers.Add(handler);
+        public void AddCommentMoveHandler(Action<string, RectangleF> handler) => snipMoveHandlers.Add(handler);
 
         public void AddCommentDeleteHandler(Action<string> handler) => commentDeleteHandlers.Add(handler);
 
@@ -519,7 +519,7 @@ namespace ZendaBex.Excel
                 Invalidate();
                 // A click without a drag reports the snip; a drag re-captures its new region.
                 if (moved == null) Raise(snipClickedHandlers, selectedSnipId);
-                else foreach (var handler in commentMoveHandlers.ToList()) handler(moved.Id, Box(moved));
+                else foreach (var handler in snipMoveHandlers.ToList()) handler(moved.Id, Box(moved));
                 return;
             }
 

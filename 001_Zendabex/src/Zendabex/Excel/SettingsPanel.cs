@@ -23,9 +23,9 @@ namespace ZendaBex.Excel
         private Action<bool> completed;
         private Action dragRequested;
 
-        public SettingsPanel(Action firstAction, Action secondAction, Action thirdAction, string initialSection)
+        public SettingsPanel(Action refreshRibbon, Action refreshView, Action reloadSnips, string initialSection)
         {
-            afterChange = new[] { firstAction, secondAction, thirdAction };
+            afterChange = new[] { refreshRibbon, refreshView, reloadSnips };
             Background = Brushes.White;
             FontFamily = new FontFamily(StringTable.UiFontName());
             FontSize = 13;
@@ -62,7 +62,7 @@ namespace ZendaBex.Excel
         public void AddCompleted(Action<bool> handler) => completed += handler;
 
         /// <summary>A request to move the window, from a press on the header.</summary>
-        public void AddCompleted(Action handler) => dragRequested += handler;
+        public void AddDragRequested(Action handler) => dragRequested += handler;
 
         private UIElement AppearanceSection()
         {

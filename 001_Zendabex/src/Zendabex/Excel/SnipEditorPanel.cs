@@ -147,7 +147,7 @@ namespace ZendaBex.Excel
             sourceCombo.Anchor = itemCombo.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             TableLayoutPanel sourcePanel = IconFactory.WrapComboBox(sourceCombo);
             sourcePanel.Margin = new Padding(0, 0, 6, 0);
-            TableLayoutPanel itemPanel = IconFactory.WrapComboBoxAlternate(itemCombo);
+            TableLayoutPanel itemPanel = IconFactory.WrapDocumentComboBox(itemCombo);
             filterRow.Controls.Add(sourcePanel, 0, 0);
             filterRow.Controls.Add(itemPanel, 1, 0);
             AddRow(rootLayout, filterRow, SizeType.Absolute, 32f);
