@@ -28,7 +28,7 @@ namespace ZendaBex.Excel
         public static void DrawComments(Graphics graphics, Size size, DocumentRecord document, int pageNumber, DocumentComment changed = null)
         {
             // Nothing is drawn for no document or an empty page size.
-            if ((document is null || size.Width < 1 || size.Height < 1))
+            if (document is null || size.Width < 1 || size.Height < 1)
             {
                 return;
             }
@@ -58,8 +58,7 @@ namespace ZendaBex.Excel
                 }
                 // The reference stamp goes only on the first page and only when a reference is
                 // set.
-                bool showTestReference = pageNumber == 1 && !string.IsNullOrWhiteSpace(document.TestReference);
-                if (showTestReference)
+                if (pageNumber == 1 && !string.IsNullOrWhiteSpace(document.TestReference))
                 {
                     string referenceText = document.TestReference + StringTable.LookupString100() + document.ReferenceNumber.ToString(StringTable.LookupString109());
                     RectangleF referenceRectangle = new RectangleF(

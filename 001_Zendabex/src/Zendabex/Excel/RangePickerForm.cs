@@ -48,7 +48,7 @@ namespace App.Dialogs {
         public RangePickerForm(Excel.Application application, Excel.Workbook workbook) : this()
         { _application = application ?? throw new ArgumentNullException(StringTable.ApplicationArgumentName()); _workbook = workbook ?? throw new ArgumentNullException(StringTable.LookupString951()); }
 
-        private readonly System.Windows.Forms.TextBox geldTextBox = new System.Windows.Forms.TextBox();
+        private readonly TextBox geldTextBox = new TextBox();
         readonly TextBox vorlageTextBox = new TextBox();
         readonly CheckBox headerCheckBox = new CheckBox();
         readonly Label summaryLabel = new Label();
