@@ -335,15 +335,15 @@ namespace Zendabex.AddIn
 
         private void Application_WorkbookAfterSave(Workbook workbook, bool success)
         {
-            Controller?.SetWorkbookLocked(workbook, success);
+            Controller?.OnWorkbookSaved(workbook, success);
         }
 
         private void Application_WorkbookBeforeSave(Workbook workbook, bool saveAs, ref bool cancel)
         {
-            // When IsWorkbookReady is true the save is cancelled with a message; otherwise the
+            // When IsWorkbookLocked is true the save is cancelled with a message; otherwise the
             // controller is told about the save, and any exception it throws also cancels the
             // save.
-            if (Controller?.IsWorkbookReady(workbook) ?? false)
+            if (Controller?.IsWorkbookLocked(workbook) ?? false)
             {
                 cancel = true;
                 MessageBoxHelper.ShowMessage(StringTable.SaveBlockedMessage(), StringTable.MessageCaption(), MessageBoxButtons.OK, MessageBoxIcon.None);
@@ -351,7 +351,7 @@ namespace Zendabex.AddIn
             }
             try
             {
-                Controller?.SetWorkbookEnabled(workbook, saveAs);
+                Controller?.SaveWorkbook(workbook, saveAs);
             }
             catch (Exception ex)
             {
@@ -363,7 +363,7 @@ namespace Zendabex.AddIn
         private void Application_WorkbookBeforeClose(Workbook workbook, ref bool cancel)
         {
             // Closing is blocked under the same condition as saving.
-            if (Controller?.IsWorkbookReady(workbook) ?? false)
+            if (Controller?.IsWorkbookLocked(workbook) ?? false)
             {
                 cancel = true;
                 MessageBoxHelper.ShowMessage(StringTable.CloseBlockedMessage(), StringTable.MessageCaption(), MessageBoxButtons.OK, MessageBoxIcon.None);

@@ -71,7 +71,7 @@ namespace ZendaBex.Excel
         /// Returns the panel for the active window, creating it on first use. A window whose entry
         /// belongs to another workbook gets its pane replaced.
         /// </summary>
-        private PaneEntry GetWorkbookPanes(bool pruneClosed = true)
+        private PaneEntry GetActivePane(bool pruneClosed = true)
         {
             // Pruning runs before the lookup so a reused handle of a closed window never returns a
             // dead panel.
@@ -104,9 +104,9 @@ namespace ZendaBex.Excel
             // window gives 550 and a 600-wide window gives 400.
             documentsCockpit.Width = Math.Max(400, Math.Min(760, (int)(activeWindow.Width * 0.55)));
 
-            PaneEntry paneSet = new PaneEntry { Workbook = workbook, Panel = documentsPane, TaskPane = documentsCockpit };
-            panes[activeWindow.Hwnd] = paneSet;
-            return paneSet;
+            PaneEntry entry = new PaneEntry { Workbook = workbook, Panel = documentsPane, TaskPane = documentsCockpit };
+            panes[activeWindow.Hwnd] = entry;
+            return entry;
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace ZendaBex.Excel
         {
             try
             {
-                action(GetWorkbookPanes(true));
+                action(GetActivePane(true));
             }
             catch (Exception ex)
             {
@@ -153,29 +153,29 @@ namespace ZendaBex.Excel
             WithCockpit(delegate(ExportPanel cockpit) { cockpit.Refresh(); });
         }
 
-        public void SearchPanels(string text)
+        public void RunCommand(string command)
         {
-            WithCockpit(delegate(ExportPanel cockpit) { cockpit.RunCommand(text); });
+            WithCockpit(delegate(ExportPanel cockpit) { cockpit.RunCommand(command); });
         }
 
         /// <summary>
         /// Only checks a panel that already exists and never creates one, so it is cheap to call
         /// when Excel asks for ribbon state.
         /// </summary>
-        public bool TrySearch(string text)
+        public bool CanRunCommand(string command)
         {
             Window window = excelApplication.ActiveWindow;
             PaneEntry current;
             if (window == null || !panes.TryGetValue(window.Hwnd, out current)) return false;
-            return current.Panel.CanRunCommand(text);
+            return current.Panel.CanRunCommand(command);
         }
 
-        public void ClosePane()
+        public void ReloadPane()
         {
             WithCockpit(delegate(ExportPanel cockpit) { cockpit.Reload(); });
         }
 
-        public void FilterBySnipType(SnipType? snipType)
+        public void SetSnipType(SnipType? snipType)
         {
             WithCockpit(delegate(ExportPanel cockpit) { cockpit.SetSnipType(snipType); });
         }
@@ -184,34 +184,34 @@ namespace ZendaBex.Excel
         /// Returns false when the window has no panel yet, so asking for the state never opens a
         /// pane.
         /// </summary>
-        public bool CanFilterBySnipType(SnipType snipType)
+        public bool IsSnipType(SnipType snipType)
         {
             Window window = excelApplication.ActiveWindow;
             PaneEntry current;
             return window != null && panes.TryGetValue(window.Hwnd, out current) && current.Panel.IsSnipType(snipType);
         }
 
-        public void ResetPanel()
+        public void ResetSelection()
         {
             WithCockpit(delegate(ExportPanel cockpit) { cockpit.ResetSelection(); });
         }
 
-        public void ClearHighlights()
+        public void ShowMatches()
         {
             WithCockpit(delegate(ExportPanel cockpit) { cockpit.ShowMatches(); });
         }
 
-        public void RefreshPanel()
+        public void ReloadDocuments()
         {
             WithCockpit(delegate(ExportPanel cockpit) { cockpit.ReloadDocuments(); });
         }
 
-        public void NextMatch()
+        public void LinkSelectedRange()
         {
             WithCockpit(delegate(ExportPanel cockpit) { cockpit.LinkSelectedRangeCommand(); });
         }
 
-        public void PreviousMatch()
+        public void EditSnip()
         {
             WithCockpit(delegate(ExportPanel cockpit) { cockpit.EditSnip(); });
         }
@@ -246,7 +246,7 @@ namespace ZendaBex.Excel
                 Window window = excelApplication.ActiveWindow;
                 if (window == null) return;
 
-                PaneEntry activePanes;
+                PaneEntry activeEntry;
                 // Without a valid session an existing panel is only deactivated; no pane is
                 // created.
                 if (!HasValidSession())
@@ -258,26 +258,26 @@ namespace ZendaBex.Excel
 
                 windowHandle = new IntPtr(window.Hwnd);
                 previousFocus = WindowFocusHelper.CaptureFocus(windowHandle);
-                if (panes.TryGetValue(window.Hwnd, out activePanes))
+                if (panes.TryGetValue(window.Hwnd, out activeEntry))
                 {
-                    focusPanel = activePanes.Panel;
-                    activePanes.Panel.OnRangeSelected(range);
+                    focusPanel = activeEntry.Panel;
+                    activeEntry.Panel.OnRangeSelected(range);
                 }
-                // A locked workbook (IsWorkbookReady reads IsLocked) still updates an existing
+                // A locked workbook (IsWorkbookLocked reads IsLocked) still updates an existing
                 // panel, but it never opens a new pane.
-                if (IsWorkbookReady(workbook)) return;
+                if (IsWorkbookLocked(workbook)) return;
 
                 // A pane is created only for a proof cell that holds at least one tag; any other
                 // selection clears the current match.
                 if (!ProofTracker.HasProofCell(range) || new SnipCellWriter(excelApplication).GetTags(range).Count == 0)
                 {
-                    if (window != null && panes.TryGetValue(window.Hwnd, out activePanes)) activePanes.Panel.ClearMatch();
+                    if (window != null && panes.TryGetValue(window.Hwnd, out activeEntry)) activeEntry.Panel.ClearMatch();
                     return;
                 }
 
                 // false skips pruning on this frequent path; pruning runs on the explicit user
                 // commands.
-                PaneEntry current = GetWorkbookPanes(false);
+                PaneEntry current = GetActivePane(false);
                 focusPanel = current.Panel;
                 current.Panel.OnRangeSelected(range);
                 // The pane is shown only when the range resolves, and it is never hidden here.
@@ -296,19 +296,19 @@ namespace ZendaBex.Excel
             }
         }
 
-        public void SetWorkbookEnabled(Workbook workbook, bool enabled)
+        public void SaveWorkbook(Workbook workbook, bool allowReadOnly)
         {
             WorkbookTracker session;
-            if (offlineSessions.TryGetValue(workbook, out session)) session.Save(enabled);
+            if (offlineSessions.TryGetValue(workbook, out session)) session.Save(allowReadOnly);
         }
 
-        public void SetWorkbookLocked(Workbook workbook, bool locked)
+        public void OnWorkbookSaved(Workbook workbook, bool success)
         {
             WorkbookTracker session;
-            if (offlineSessions.TryGetValue(workbook, out session)) session.MarkPending(locked);
+            if (offlineSessions.TryGetValue(workbook, out session)) session.MarkPending(success);
         }
 
-        public bool IsWorkbookReady(Workbook workbook)
+        public bool IsWorkbookLocked(Workbook workbook)
         {
             WorkbookTracker session;
             return offlineSessions.TryGetValue(workbook, out session) && session.IsLocked();
@@ -318,10 +318,10 @@ namespace ZendaBex.Excel
         {
             EnsureActiveWorkbookTracking();
             Window window = excelApplication.ActiveWindow;
-            PaneEntry activePanes;
-            if (window != null && panes.TryGetValue(window.Hwnd, out activePanes) && activePanes.TaskPane.Visible)
+            PaneEntry activeEntry;
+            if (window != null && panes.TryGetValue(window.Hwnd, out activeEntry) && activeEntry.TaskPane.Visible)
             {
-                activePanes.Panel.Refresh();
+                activeEntry.Panel.Refresh();
             }
         }
 
@@ -388,9 +388,9 @@ namespace ZendaBex.Excel
         {
             cockpitTimer.Stop();
             cockpitTimer.Dispose();
-            foreach (PaneEntry workbookPanes in panes.Values)
+            foreach (PaneEntry entry in panes.Values)
             {
-                workbookPanes.Panel.Dispose();
+                entry.Panel.Dispose();
             }
             foreach (WorkbookTracker session in offlineSessions.Values) session.Dispose();
             panes.Clear();

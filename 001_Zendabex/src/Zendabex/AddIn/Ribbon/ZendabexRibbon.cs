@@ -62,20 +62,20 @@ namespace Zendabex.AddIn.Ribbon
         public void OnLoad(IRibbonUI ribbonUI) => ribbon = ribbonUI;
         public void OnTogglePane(IRibbonControl control) => Controller?.TogglePane();
         public void OnActivatePane(IRibbonControl control) => Controller?.ActivatePane();
-        public void OnClosePane(IRibbonControl control) => Controller?.ClosePane();
-        public void OnRefreshPanel(IRibbonControl control) => Controller?.RefreshPanel();
-        public void OnResetPanel(IRibbonControl control) => Controller?.ResetPanel();
-        public void OnClearHighlights(IRibbonControl control) => Controller?.ClearHighlights();
-        public void OnNextMatch(IRibbonControl control) => Controller?.NextMatch();
-        public void OnPreviousMatch(IRibbonControl control) => Controller?.PreviousMatch();
-        public void OnCommand(IRibbonControl control) => Controller?.SearchPanels(Commands[control.Id]());
-        public bool GetCommandEnabled(IRibbonControl control) => Controller?.TrySearch(Commands[control.Id]()) ?? false;
+        public void OnClosePane(IRibbonControl control) => Controller?.ReloadPane();
+        public void OnRefreshPanel(IRibbonControl control) => Controller?.ReloadDocuments();
+        public void OnResetPanel(IRibbonControl control) => Controller?.ResetSelection();
+        public void OnClearHighlights(IRibbonControl control) => Controller?.ShowMatches();
+        public void OnNextMatch(IRibbonControl control) => Controller?.LinkSelectedRange();
+        public void OnPreviousMatch(IRibbonControl control) => Controller?.EditSnip();
+        public void OnCommand(IRibbonControl control) => Controller?.RunCommand(Commands[control.Id]());
+        public bool GetCommandEnabled(IRibbonControl control) => Controller?.CanRunCommand(Commands[control.Id]()) ?? false;
 
         /// <summary>A pressed toggle picks its snip type; releasing it clears the type.</summary>
         public void OnSnipType(IRibbonControl control, bool pressed) =>
-            Controller?.FilterBySnipType(pressed ? (SnipType?)SnipTypeOf(control) : null);
+            Controller?.SetSnipType(pressed ? (SnipType?)SnipTypeOf(control) : null);
 
-        public bool GetSnipTypePressed(IRibbonControl control) => Controller?.CanFilterBySnipType(SnipTypeOf(control)) ?? false;
+        public bool GetSnipTypePressed(IRibbonControl control) => Controller?.IsSnipType(SnipTypeOf(control)) ?? false;
 
         /// <summary>The account form is the way to a first sign-in.</summary>
         public void OnAccount(IRibbonControl control)
