@@ -13,7 +13,7 @@ internal sealed class LoginForm : Form
 {
     private readonly TextBox username = new TextBox();
     private readonly TextBox password = new TextBox();
-    private readonly Label error = new Label();
+    private readonly Label status = new Label();
     private readonly Button signIn = new Button();
 
     public LoginForm()
@@ -28,8 +28,8 @@ internal sealed class LoginForm : Form
         ShowInTaskbar = false;
         BackColor = Color.White;
         Font = new Font(StringTable.DefaultFontName(), 9F);
-        Label p = new Label { Text = StringTable.Title(), Font = new Font(Font, FontStyle.Bold), AutoSize = true, Location = new Point(24, 22) };
-        Controls.Add(p);
+        Label title = new Label { Text = StringTable.Title(), Font = new Font(Font, FontStyle.Bold), AutoSize = true, Location = new Point(24, 22) };
+        Controls.Add(title);
         Label subtitle = new Label { Text = StringTable.LoginPrompt(), AutoSize = false, Size = new Size(360, 36), Location = new Point(24, 48), ForeColor = Color.DimGray };
         Controls.Add(subtitle);
         Controls.Add(new Label { Text = StringTable.IdentityNumber(), AutoSize = true, Location = new Point(24, 94) });
@@ -54,11 +54,11 @@ internal sealed class LoginForm : Form
         // reaching the message loop.
         signIn.Click += async (_, _) => await SignInAsync();
         Controls.Add(signIn);
-        error.AutoSize = false;
-        error.Location = new Point(24, 205);
-        error.Size = new Size(360, 36);
-        error.ForeColor = Color.DimGray;
-        Controls.Add(error);
+        status.AutoSize = false;
+        status.Location = new Point(24, 205);
+        status.Size = new Size(360, 36);
+        status.ForeColor = Color.DimGray;
+        Controls.Add(status);
         AcceptButton = signIn;
     }
 
@@ -71,15 +71,15 @@ internal sealed class LoginForm : Form
         signIn.Enabled = false;
         username.Enabled = false;
         password.Enabled = false;
-        error.ForeColor = Color.DimGray;
-        error.Text = StringTable.LookupString931();
+        status.ForeColor = Color.DimGray;
+        status.Text = StringTable.LookupString931();
         try
         {
             Account account = await TokenManager.Current.SignInAsync(username.Text, password.Text);
-            error.ForeColor = Color.FromArgb(16, 124, 65);
+            status.ForeColor = Color.FromArgb(16, 124, 65);
             // Trial accounts get a fixed string; other tiers show the message from the returned
             // profile.
-            error.Text = account.Detail?.Plan == Licensing.PlanTier.Trial ? StringTable.LookupString932() : account.Profile.Message;
+            status.Text = account.Detail?.Plan == Licensing.PlanTier.Trial ? StringTable.LookupString932() : account.Profile.Message;
             // Short pause so the success text stays visible before the form closes.
             await System.Threading.Tasks.Task.Delay(400);
             DialogResult = DialogResult.OK;
@@ -87,26 +87,26 @@ internal sealed class LoginForm : Form
         }
         catch (ServiceException exception)
         {
-            error.ForeColor = Color.Firebrick;
-            error.Text = LocalizeError(exception.Message);
+            status.ForeColor = Color.Firebrick;
+            status.Text = LocalizeError(exception.Message);
         }
         catch (System.Net.Http.HttpRequestException exception)
         {
             ErrorLogger.Log(StringTable.LookupString933(), exception);
-            error.ForeColor = Color.Firebrick;
-            error.Text = StringTable.LookupString934();
+            status.ForeColor = Color.Firebrick;
+            status.Text = StringTable.LookupString934();
         }
         catch (System.Threading.Tasks.TaskCanceledException exception)
         {
             ErrorLogger.Log(StringTable.LookupString935(), exception);
-            error.ForeColor = Color.Firebrick;
-            error.Text = StringTable.LookupString936();
+            status.ForeColor = Color.Firebrick;
+            status.Text = StringTable.LookupString936();
         }
         catch (Exception exception)
         {
             ErrorLogger.Log(StringTable.LookupString937(), exception);
-            error.ForeColor = Color.Firebrick;
-            error.Text = StringTable.LookupString938();
+            status.ForeColor = Color.Firebrick;
+            status.Text = StringTable.LookupString938();
         }
         finally
         {
