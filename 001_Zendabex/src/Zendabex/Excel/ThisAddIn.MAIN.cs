@@ -50,9 +50,9 @@ namespace ZendaBex.Excel {
 
         private void SetWriter(SnipEditor value) => writer = value;
 
-        public DocumentMatcher Index() => index;
+        public DocumentMatcher Index() => matcher;
 
-        private void SetIndex(DocumentMatcher value) => index = value;
+        private void SetMatcher(DocumentMatcher value) => matcher = value;
 
         public static string WorkingDirectory() => Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData),
@@ -121,13 +121,13 @@ namespace ZendaBex.Excel {
                     workingDirectory + Path.DirectorySeparatorChar,
                     StringComparison.OrdinalIgnoreCase)) {
                 if (!temporaryDirectories.Contains(store.RootDirectory))
-                    temporaryDirectories.Add((store.RootDirectory));
+                    temporaryDirectories.Add(store.RootDirectory);
             }
 
             Archive().Saved += OnArchiveChanged;
             SetMapper(new SnipMapper(store));
             SetWriter(new SnipEditor(store, new DateParser()));
-            SetIndex(new DocumentMatcher());
+            SetMatcher(new DocumentMatcher());
         }
 
         /// <summary>

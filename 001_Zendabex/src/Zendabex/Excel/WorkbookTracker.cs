@@ -6,7 +6,7 @@ namespace ZendaBex.Excel {
         private ProjectFileStore archive;
         private SnipMapper mapper;
         private SnipEditor writer;
-        private DocumentMatcher index;
+        private DocumentMatcher matcher;
         private CustomXmlPartStore partStore;
         private ProjectSource projectSource;
     }
