@@ -98,13 +98,13 @@ namespace ZendaBex.Excel
 
             ExportPanel documentsPane = new ExportPanel(excelApplication, workbook, session);
             documentsPane.SetActive(HasValidSession());
-            CustomTaskPane documentsCockpit = addIn.CustomTaskPanes.Add(documentsPane, StringTable.PaneTitle(), activeWindow);
-            documentsCockpit.DockPosition = Microsoft.Office.Core.MsoCTPDockPosition.msoCTPDockPositionRight;
+            CustomTaskPane taskPane = addIn.CustomTaskPanes.Add(documentsPane, StringTable.PaneTitle(), activeWindow);
+            taskPane.DockPosition = Microsoft.Office.Core.MsoCTPDockPosition.msoCTPDockPositionRight;
             // About 55% of the window width, kept between 400 and 760. For example, a 1000-wide
             // window gives 550 and a 600-wide window gives 400.
-            documentsCockpit.Width = Math.Max(400, Math.Min(760, (int)(activeWindow.Width * 0.55)));
+            taskPane.Width = Math.Max(400, Math.Min(760, (int)(activeWindow.Width * 0.55)));
 
-            PaneEntry entry = new PaneEntry { Workbook = workbook, Panel = documentsPane, TaskPane = documentsCockpit };
+            PaneEntry entry = new PaneEntry { Workbook = workbook, Panel = documentsPane, TaskPane = taskPane };
             panes[activeWindow.Hwnd] = entry;
             return entry;
         }
