@@ -11,38 +11,38 @@ namespace App.Dialogs
     internal static class ProofTracker
     {
         private const string ProofNamePrefix = "_ZendabexProof_";
-        private static Workbook GetWorkbook(Range e)
+        private static Workbook GetWorkbook(Range cell)
         {
-            return (Workbook)e.Worksheet.Parent;
+            return (Workbook)cell.Worksheet.Parent;
         }
-        private static string GetCellKey(Range e)
+        private static string GetCellKey(Range cell)
         {
-            return e.Worksheet.CodeName + StringTable.cme() + e.Address[true, true];
+            return cell.Worksheet.CodeName + StringTable.cme() + cell.Address[true, true];
         }
 
-        public static Range ResolveProofCell(Range e)
+        public static Range ResolveProofCell(Range range)
         {
             // Multi-area selections have no single proof cell.
-            if (e == null || e.Areas.Count != 1)
+            if (range == null || range.Areas.Count != 1)
             {
                 return null;
             }
 
             try
             {
-                if (e.Cells.CountLarge == 1)
+                if (range.Cells.CountLarge == 1)
                 {
-                    if (Equals(e.MergeCells, true))
+                    if (Equals(range.MergeCells, true))
                     {
-                        var mergeArea = e.MergeArea;
-                        return mergeArea?.Cells[1, 1] ?? e;
+                        var mergeArea = range.MergeArea;
+                        return mergeArea?.Cells[1, 1] ?? range;
                     }
 
-                    return e;
+                    return range;
                 }
                 // A multi-cell range qualifies only when it is exactly one merged area, checked by
                 // comparing its absolute address with the merge area of its first cell.
-                var firstCell = (Range)e.Cells[1, 1];
+                var firstCell = (Range)range.Cells[1, 1];
                 if (firstCell == null || !Equals(firstCell.MergeCells, true))
                 {
                     return null;
@@ -54,7 +54,7 @@ namespace App.Dialogs
                     return null;
                 }
 
-                var cellAddress = e.Address[true, true];
+                var cellAddress = range.Address[true, true];
                 var mergeAddress = firstMergeArea.Address[true, true];
                 return string.Equals(cellAddress, mergeAddress, StringComparison.OrdinalIgnoreCase)
                     ? firstMergeArea.Cells[1, 1]
@@ -66,24 +66,24 @@ namespace App.Dialogs
             }
         }
 
-        public static bool HasProofCell(Range e)
+        public static bool HasProofCell(Range range)
         {
-            return ResolveProofCell(e) != null;
+            return ResolveProofCell(range) != null;
         }
-        public static void Invalidate(Workbook e)
+        public static void Invalidate(Workbook workbook)
         {
-            if (e != null && States.TryGetValue(e, out var state))
+            if (workbook != null && States.TryGetValue(workbook, out var state))
             {
                 state.IsCurrent = false;
             }
         }
-        private static WorkbookState GetState(Workbook e)
+        private static WorkbookState GetState(Workbook workbook)
         {
-            var state = States.GetValue(e, _ => new WorkbookState());
+            var state = States.GetValue(workbook, _ => new WorkbookState());
             // Cache is reused only while it is marked current, the workbook's name count is
             // unchanged and no cached cell has moved (rows inserted above it keep the count); a
             // rename that keeps the count would not rebuild it.
-            if (state.IsCurrent && state.NameCount == e.Names.Count && !HasMovedCells(state))
+            if (state.IsCurrent && state.NameCount == workbook.Names.Count && !HasMovedCells(state))
             {
                 return state;
             }
@@ -92,7 +92,7 @@ namespace App.Dialogs
             // behind.
             state.ProofsByKey.Clear();
 
-            foreach (Name name in e.Names)
+            foreach (Name name in workbook.Names)
             {
                 var nameText = name.Name;
                 // Worksheet-scoped names come back as "Sheet!Name"; strip everything up to the
@@ -116,7 +116,7 @@ namespace App.Dialogs
                     var cell = ResolveProofCell(name.RefersToRange);
                     // Names whose range resolves to no proof cell or into another workbook are
                     // skipped, so they never enter the cache.
-                    if (cell == null || !Equals(cell.Worksheet.Parent, e))
+                    if (cell == null || !Equals(cell.Worksheet.Parent, workbook))
                     {
                         continue;
                     }
@@ -139,7 +139,7 @@ namespace App.Dialogs
                 }
             }
 
-            state.NameCount = e.Names.Count;
+            state.NameCount = workbook.Names.Count;
             state.IsCurrent = true;
             return state;
         }
@@ -157,13 +157,13 @@ namespace App.Dialogs
             }
         }
 
-        public static IReadOnlyList<string> ListProofNames(Range e)
+        public static IReadOnlyList<string> ListProofNames(Range cell)
         {
-            e = ResolveProofCell(e);
-            if (e == null) return new string[0];
+            cell = ResolveProofCell(cell);
+            if (cell == null) return new string[0];
 
-            var workbook = GetWorkbook(e);
-            var cellKey = GetCellKey(e);
+            var workbook = GetWorkbook(cell);
+            var cellKey = GetCellKey(cell);
             if (GetState(workbook).ProofsByKey.TryGetValue(cellKey, out var entries))
             {
                 try
@@ -185,21 +185,21 @@ namespace App.Dialogs
                 ? (IReadOnlyList<string>)current.Select(entry => entry.Key).Distinct().ToList()
                 : new string[0];
         }
-        public static List<Range> ListProofCells(Workbook e)
+        public static List<Range> ListProofCells(Workbook workbook)
         {
             // Always rescans, so the returned cells reflect the workbook's current names even if
             // the cache was marked current.
-            Invalidate(e);
+            Invalidate(workbook);
             // Each list holds the entries of one cell, so its first entry's cell stands for that
             // cell.
-            return GetState(e).ProofsByKey.Values
+            return GetState(workbook).ProofsByKey.Values
                 .Select(entries => entries[0].Cell)
                 .ToList();
         }
-        public static HashSet<string> FindOrphanedNames(Workbook e)
+        public static HashSet<string> FindOrphanedNames(Workbook workbook)
         {
             var orphaned = new HashSet<string>();
-            foreach (Name name in e.Names)
+            foreach (Name name in workbook.Names)
             {
                 var nameText = name.Name;
                 var bangIndex = nameText.LastIndexOf('!');
@@ -229,17 +229,17 @@ namespace App.Dialogs
             return orphaned;
         }
 
-        public static void SetProofNames(Range e, IEnumerable<string> names)
+        public static void SetProofNames(Range cell, IEnumerable<string> names)
         {
-            e = ResolveProofCell(e);
-            if (e == null)
+            cell = ResolveProofCell(cell);
+            if (cell == null)
             {
                 throw new InvalidOperationException(StringTable.djg());
             }
 
-            var workbook = GetWorkbook(e);
+            var workbook = GetWorkbook(cell);
             var state = GetState(workbook);
-            var cellKey = GetCellKey(e);
+            var cellKey = GetCellKey(cell);
             // Duplicate keys in the input collapse to one name per key.
             var keepKeys = names.Distinct().ToList();
             if (!state.ProofsByKey.TryGetValue(cellKey, out var entries))
@@ -262,13 +262,13 @@ namespace App.Dialogs
                     // A new GUID suffix makes each defined name unique even when the same key is
                     // set on several cells.
                     var nameText = StringTable.djf() + key + StringTable.cls() + System.Guid.NewGuid().ToString(StringTable.dak());
-                    var refersTo = StringTable.djh() + e.Worksheet.Name.Replace(StringTable.dji(), StringTable.djj()) + StringTable.djk() + e.Address[true, true];
+                    var refersTo = StringTable.djh() + cell.Worksheet.Name.Replace(StringTable.dji(), StringTable.djj()) + StringTable.djk() + cell.Address[true, true];
                     workbook.Names.Add(nameText, refersTo, false);
                     entries.Add(new ProofEntry
                     {
                         Name = nameText,
                         Key = key,
-                        Cell = e
+                        Cell = cell
                     });
                 }
 
