@@ -134,9 +134,9 @@ namespace App.Dialogs
             // When editing, the snip's id is removed and then appended, so it is always last and
             // appears once. GetLastTag and the tint both depend on that order. Without editing,
             // any earlier tags are replaced.
-            List<string> list = (editAttribution ? GetTags(cell).Where((string snipId) => snipId != snip.Id).ToList() : new List<string>());
-            list.Add(snip.Id);
-            ProofTracker.SetProofNames(cell, list);
+            List<string> tags = (editAttribution ? GetTags(cell).Where((string snipId) => snipId != snip.Id).ToList() : new List<string>());
+            tags.Add(snip.Id);
+            ProofTracker.SetProofNames(cell, tags);
             StripCommentTags(cell);
             System.Drawing.Color color = IconFactory.RecordTintColor(snip);
             cell.Interior.Color = ColorTranslator.ToOle(color);
@@ -159,17 +159,17 @@ namespace App.Dialogs
             // If removing the linked record leaves no tags, the cell is fully cleared. Otherwise
             // the tint follows the last snip in the project list whose id is still on the cell.
             // When that snip's document is not found, the existing tint is left unchanged.
-            List<string> list = GetTags(cell).Where((string id) => id != linkedRecordId).ToList();
-            if (list.Count == 0)
+            List<string> remainingTags = GetTags(cell).Where((string id) => id != linkedRecordId).ToList();
+            if (remainingTags.Count == 0)
             {
                 ClearSnipTag(cell);
                 return;
             }
-            ProofTracker.SetProofNames(cell, list);
+            ProofTracker.SetProofNames(cell, remainingTags);
             StripCommentTags(cell);
             // When ApplySnipTag is reached here, editAttribution defaults to true, so the
             // remaining tags are kept and the chosen snip moves to the end.
-            Zendabex.Core.Models.SnipRecord snipRecord = project.Snips.LastOrDefault((Zendabex.Core.Models.SnipRecord snip) => list.Contains(snip.Id));
+            Zendabex.Core.Models.SnipRecord snipRecord = project.Snips.LastOrDefault((Zendabex.Core.Models.SnipRecord snip) => remainingTags.Contains(snip.Id));
             DocumentRecord document = ((snipRecord == null) ? null : project.Documents.FirstOrDefault((Zendabex.Core.Models.DocumentRecord item) => item.Id == snipRecord.DocumentId));
             if (document != null)
             {
@@ -179,49 +179,49 @@ namespace App.Dialogs
 
         public IReadOnlyList<string> GetTags(Microsoft.Office.Interop.Excel.Range cell)
         {
-            Microsoft.Office.Interop.Excel.Range range = ProofTracker.ResolveProofCell(cell);
-            if (range == null)
+            Microsoft.Office.Interop.Excel.Range proofCell = ProofTracker.ResolveProofCell(cell);
+            if (proofCell == null)
             {
                 return new List<string>();
             }
             // Proof names come first and comment tags after, with duplicates removed, so during
             // migration the first occurrence sets the order.
-            return Enumerable.Distinct(Enumerable.Concat(ProofTracker.ListProofNames(range), ReadCommentTags(range))).ToList();
+            return Enumerable.Distinct(Enumerable.Concat(ProofTracker.ListProofNames(proofCell), ReadCommentTags(proofCell))).ToList();
         }
 
         private static IEnumerable<string> ReadCommentTags(Microsoft.Office.Interop.Excel.Range cell)
         {
-            Microsoft.Office.Interop.Excel.Range range = ProofTracker.ResolveProofCell(cell);
-            if (range == null)
+            Microsoft.Office.Interop.Excel.Range proofCell = ProofTracker.ResolveProofCell(cell);
+            if (proofCell == null)
             {
                 return new string[0];
             }
-            string text = ((range.Comment == null) ? StringTable.EmptyText() : (range.Comment.Text(Type.Missing, Type.Missing, Type.Missing) ?? StringTable.EmptyText()));
+            string text = ((proofCell.Comment == null) ? StringTable.EmptyText() : (proofCell.Comment.Text(Type.Missing, Type.Missing, Type.Missing) ?? StringTable.EmptyText()));
             IEnumerable<string> values = Regex.Split(text, StringTable.CommentLinePattern()).Where((string segment) => segment.StartsWith(StringTable.TagPrefix(), StringComparison.Ordinal)).Select((string segment) => segment.Substring(StringTable.TagPrefix().Length).Trim());
             return values.Where((string segment) => segment.Length > 0);
         }
 
         private static void StripCommentTags(Microsoft.Office.Interop.Excel.Range cell)
         {
-            Microsoft.Office.Interop.Excel.Range range = ProofTracker.ResolveProofCell(cell);
+            Microsoft.Office.Interop.Excel.Range proofCell = ProofTracker.ResolveProofCell(cell);
             // This returns early when the comment holds no tags, so comments without tags are
             // never rewritten.
-            if (range == null || range.Comment == null || !ReadCommentTags(range).Any())
+            if (proofCell == null || proofCell.Comment == null || !ReadCommentTags(proofCell).Any())
             {
                 return;
             }
             // Only the text before the first tag separator stays as the user's comment. If that
             // part is itself a tag, nothing of the user's is kept, and the comment is deleted
             // without being re-added.
-            string text = (range.Comment.Text(Type.Missing, Type.Missing, Type.Missing) ?? StringTable.EmptyText()).Split(new string[1] { StringTable.CommentTagSeparator() }, StringSplitOptions.None)[0];
+            string text = (proofCell.Comment.Text(Type.Missing, Type.Missing, Type.Missing) ?? StringTable.EmptyText()).Split(new string[1] { StringTable.CommentTagSeparator() }, StringSplitOptions.None)[0];
             if (text.StartsWith(StringTable.TagPrefix(), StringComparison.Ordinal))
             {
                 text = StringTable.EmptyText();
             }
-            range.Comment.Delete();
+            proofCell.Comment.Delete();
             if (!string.IsNullOrEmpty(text))
             {
-                range.AddComment(text);
+                proofCell.AddComment(text);
             }
         }
 
@@ -234,12 +234,12 @@ namespace App.Dialogs
         {
             foreach (Microsoft.Office.Interop.Excel.Worksheet worksheet in workbook.Worksheets)
             {
-                Microsoft.Office.Interop.Excel.Range range;
+                Microsoft.Office.Interop.Excel.Range commentCells;
                 try
                 {
                     // SpecialCells throws a COMException when the sheet has no comments, so that
                     // sheet is skipped.
-                    range = worksheet.Cells.SpecialCells(XlCellType.xlCellTypeComments);
+                    commentCells = worksheet.Cells.SpecialCells(XlCellType.xlCellTypeComments);
                 }
                 catch (COMException)
                 {
@@ -248,23 +248,23 @@ namespace App.Dialogs
                 // Tagged cells are gathered first and changed afterwards, because deleting and
                 // re-adding comments while walking the comment range would change the range being
                 // walked.
-                List<Microsoft.Office.Interop.Excel.Range> list = new List<Microsoft.Office.Interop.Excel.Range>();
-                foreach (Microsoft.Office.Interop.Excel.Range cell in range.Cells)
+                List<Microsoft.Office.Interop.Excel.Range> taggedCells = new List<Microsoft.Office.Interop.Excel.Range>();
+                foreach (Microsoft.Office.Interop.Excel.Range cell in commentCells.Cells)
                 {
                     if (ReadCommentTags(cell).Any())
                     {
-                        list.Add(cell);
+                        taggedCells.Add(cell);
                     }
                 }
-                foreach (Microsoft.Office.Interop.Excel.Range item in list)
+                foreach (Microsoft.Office.Interop.Excel.Range taggedCell in taggedCells)
                 {
                     // Tags from comments are always copied into the proof names, even on a
                     // protected sheet. The comments themselves are stripped only where the
                     // contents are unprotected.
-                    ProofTracker.SetProofNames(item, GetTags(item));
+                    ProofTracker.SetProofNames(taggedCell, GetTags(taggedCell));
                     if (!worksheet.ProtectContents)
                     {
-                        StripCommentTags(item);
+                        StripCommentTags(taggedCell);
                     }
                 }
             }
@@ -302,10 +302,10 @@ namespace App.Dialogs
             {
                 double number = (double)cellValue;
                 string text = number.ToString(StringTable.NumberPattern(), CultureInfo.InvariantCulture);
-                int num = text.IndexOf('.');
+                int decimalPoint = text.IndexOf('.');
                 // Under numbersAsIs the number is returned as formatted. Otherwise, padding is
                 // added only when exactly three digits follow the decimal point.
-                if (!numbersAsIs && num >= 0 && text.Length - num - 1 == 3)
+                if (!numbersAsIs && decimalPoint >= 0 && text.Length - decimalPoint - 1 == 3)
                 {
                     text += StringTable.NumberPadding();
                 }
