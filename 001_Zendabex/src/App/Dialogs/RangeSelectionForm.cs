@@ -7,19 +7,19 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 namespace App.Dialogs
 {
-    // Dialog for choosing an old and a new range of matching size in the workbook.
+    // Dialog for choosing the value columns and the link columns, of matching size, in the workbook.
     internal sealed class RangeSelectionForm : BorderlessDialog
     {
         private readonly Excel.Application application;
         private readonly Excel.Workbook workbook;
-        private string oldSheet;
-        private string oldRange;
-        private int oldRows;
-        private int oldColumns;
-        private string newSheet;
-        private string newRange;
-        private int newRows;
-        private int newColumns;
+        private string valueSheet;
+        private string valueRange;
+        private int valueRows;
+        private int valueColumns;
+        private string linkSheet;
+        private string linkRange;
+        private int linkRows;
+        private int linkColumns;
 
         public event EventHandler<ConfirmEventArgs> RangeSelected;
 
@@ -35,9 +35,9 @@ namespace App.Dialogs
             this.workbook = workbook ?? throw new ArgumentNullException(StringTable.LookupString951());
         }
 
-        private readonly TextBox oldRangeInput = new TextBox();
-        private readonly TextBox newRangeInput = new TextBox();
-        private readonly CheckBox piiOnlyCheck = new CheckBox();
+        private readonly TextBox valueRangeInput = new TextBox();
+        private readonly TextBox linkRangeInput = new TextBox();
+        private readonly CheckBox headerRowCheck = new CheckBox();
         private readonly Label guidance = new Label();
         private readonly Button compareButton = new Button();
 
@@ -87,17 +87,17 @@ namespace App.Dialogs
             form.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             form.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            AttachRangeRow(form, 0, StringTable.LookupString970(), oldRangeInput, (sender, eventArgs) => Capture(true));
-            AttachRangeRow(form, 1, StringTable.LookupString971(), newRangeInput, (sender, eventArgs) => Capture(false));
-            piiOnlyCheck.Text = StringTable.LookupString956();
-            piiOnlyCheck.AutoSize = true;
-            piiOnlyCheck.ForeColor = IconFactory.TextDark;
-            piiOnlyCheck.Margin = new Padding(0, 10, 0, 0);
+            AttachRangeRow(form, 0, StringTable.LookupString970(), valueRangeInput, (sender, eventArgs) => Capture(true));
+            AttachRangeRow(form, 1, StringTable.LookupString971(), linkRangeInput, (sender, eventArgs) => Capture(false));
+            headerRowCheck.Text = StringTable.LookupString956();
+            headerRowCheck.AutoSize = true;
+            headerRowCheck.ForeColor = IconFactory.TextDark;
+            headerRowCheck.Margin = new Padding(0, 10, 0, 0);
             // Toggling the option can change whether the pair is valid, so the state is recomputed
             // immediately.
-            piiOnlyCheck.CheckedChanged += (sender, eventArgs) => RefreshState();
-            form.Controls.Add(piiOnlyCheck, 1, 2);
-            form.SetColumnSpan(piiOnlyCheck, 2);
+            headerRowCheck.CheckedChanged += (sender, eventArgs) => RefreshState();
+            form.Controls.Add(headerRowCheck, 1, 2);
+            form.SetColumnSpan(headerRowCheck, 2);
             root.Controls.Add(form);
 
             guidance.AutoSize = true;
@@ -163,7 +163,7 @@ namespace App.Dialogs
         }
 
         // Captures the current single- or multi-area selection from Excel.
-        private void Capture(bool isOld)
+        private void Capture(bool isValueRange)
         {
             try
             {
@@ -177,17 +177,17 @@ namespace App.Dialogs
                 // COM wrappers of the two workbooks.
                 if (sheet == null || owningWorkbook == null || !object.Equals(owningWorkbook, workbook)) throw new InvalidOperationException(StringTable.LookupString960());
                 // A relative A1 address without sheet name; the sheet name is stored separately in
-                // oldSheet or newSheet.
+                // valueSheet or linkSheet.
                 string captured = range.Address[false, false, Excel.XlReferenceStyle.xlA1];
-                if (isOld)
+                if (isValueRange)
                 {
-                    oldSheet = sheet.Name; oldRange = captured; oldRows = dimensions.Item1; oldColumns = dimensions.Item2;
-                    oldRangeInput.Text = sheet.Name + StringTable.LookupString115() + captured;
+                    valueSheet = sheet.Name; valueRange = captured; valueRows = dimensions.Item1; valueColumns = dimensions.Item2;
+                    valueRangeInput.Text = sheet.Name + StringTable.LookupString115() + captured;
                 }
                 else
                 {
-                    newSheet = sheet.Name; newRange = captured; newRows = dimensions.Item1; newColumns = dimensions.Item2;
-                    newRangeInput.Text = sheet.Name + StringTable.LookupString115() + captured;
+                    linkSheet = sheet.Name; linkRange = captured; linkRows = dimensions.Item1; linkColumns = dimensions.Item2;
+                    linkRangeInput.Text = sheet.Name + StringTable.LookupString115() + captured;
                 }
                 RefreshState();
                 // Returns focus to the dialog after the user worked in the workbook to make the
@@ -235,7 +235,7 @@ namespace App.Dialogs
         {
             // Until both sides are captured, the neutral guidance text shows and Compare stays
             // disabled.
-            if (string.IsNullOrWhiteSpace(oldRange) || string.IsNullOrWhiteSpace(newRange))
+            if (string.IsNullOrWhiteSpace(valueRange) || string.IsNullOrWhiteSpace(linkRange))
             {
                 compareButton.Enabled = false; guidance.ForeColor = IconFactory.BrandGreen;
                 guidance.Text = StringTable.LookupString972();
@@ -243,20 +243,20 @@ namespace App.Dialogs
             }
             // Capture already enforces 2 to 10 columns per side; this adds the rule that both
             // sides have the same width.
-            if (oldColumns < 2 || oldColumns > 10 || newColumns != oldColumns)
+            if (valueColumns < 2 || valueColumns > 10 || linkColumns != valueColumns)
             {
                 compareButton.Enabled = false; guidance.ForeColor = Color.FromArgb(176, 55, 55);
                 guidance.Text = StringTable.LookupString977();
                 return;
             }
-            if (oldRows != newRows)
+            if (valueRows != linkRows)
             {
                 compareButton.Enabled = false; guidance.ForeColor = Color.FromArgb(176, 55, 55);
                 guidance.Text = StringTable.LookupString821();
                 return;
             }
             // With the option checked, at least two rows are required.
-            if (piiOnlyCheck.Checked && oldRows < 2)
+            if (headerRowCheck.Checked && valueRows < 2)
             {
                 compareButton.Enabled = false; guidance.ForeColor = Color.FromArgb(176, 55, 55);
                 guidance.Text = StringTable.LookupString823();
@@ -265,7 +265,7 @@ namespace App.Dialogs
             compareButton.Enabled = true; guidance.ForeColor = IconFactory.BrandGreen;
             // Green summary text built from the two input texts, followed by a suffix that depends
             // on the option.
-            guidance.Text = oldRangeInput.Text + StringTable.LookupString965() + newRangeInput.Text + (piiOnlyCheck.Checked ? StringTable.LookupString967() : StringTable.LookupString966());
+            guidance.Text = valueRangeInput.Text + StringTable.LookupString965() + linkRangeInput.Text + (headerRowCheck.Checked ? StringTable.LookupString967() : StringTable.LookupString966());
         }
 
         // Raises the selected ranges to subscribers.
@@ -281,11 +281,11 @@ namespace App.Dialogs
             if (handler == null) return;
             handler(this, new ConfirmEventArgs
             {
-                SourceSheet = oldSheet,
-                SourceRange = oldRange,
-                TargetSheet = newSheet,
-                TargetRange = newRange,
-                Overwrite = piiOnlyCheck.Checked
+                SourceSheet = valueSheet,
+                SourceRange = valueRange,
+                TargetSheet = linkSheet,
+                TargetRange = linkRange,
+                Overwrite = headerRowCheck.Checked
             });
         }
 
