@@ -24,7 +24,7 @@ namespace App.Dialogs
         private readonly ListView documentList = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = true, HideSelection = false, BorderStyle = BorderStyle.None };
         private readonly Label statusLabel = new Label { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(10), Text = StringTable.LookupString871() };
         private string[] selectedIds;
-        private string selectedFolder;
+        private string openedDocumentId;
 
         protected override bool UseWorkingAreaLayout() => true;
 
@@ -32,9 +32,9 @@ namespace App.Dialogs
 
         private void SetSelectedIds(string[] ids) => this.selectedIds = ids;
 
-        public string GetSelectedFolder() => this.selectedFolder;
+        public string GetSelectedFolder() => this.openedDocumentId;
 
-        private void SetSelectedFolder(string folder) => this.selectedFolder = folder;
+        private void SetOpenedDocumentId(string folder) => this.openedDocumentId = folder;
 
         public string GetCurrentNodeKey() => this.GetNodeKey();
 
@@ -121,13 +121,13 @@ namespace App.Dialogs
             // to the uncategorized node, so after removing a top-level folder (whose parent is
             // empty) the uncategorized node is selected.
             TreeNode selected = selectKey == null ? allNode : uncategorizedNode;
-            foreach (string text in CategoryLookup.GetCategories(this.project))
+            foreach (string category in CategoryLookup.GetCategories(this.project))
             {
                 VaultItem key = new VaultItem();
-                key.SetKey(text);
-                TreeNode node = new TreeNode(text.Split(new[] { StringTable.CategorySeparator() }, StringSplitOptions.None).Last()) { Tag = key };
-                nodes[text] = node;
-                string parent = CategoryLookup.GetParent(text);
+                key.SetKey(category);
+                TreeNode node = new TreeNode(category.Split(new[] { StringTable.CategorySeparator() }, StringSplitOptions.None).Last()) { Tag = key };
+                nodes[category] = node;
+                string parent = CategoryLookup.GetParent(category);
                 // A child is nested only if its parent was already seen, so GetCategories must
                 // list parents before children. Otherwise the child appears at the root. Lookups
                 // ignore case.
@@ -141,7 +141,7 @@ namespace App.Dialogs
                 }
                 // The comparison ignores case, matching the dictionary, so a key typed with
                 // different casing still reselects its node.
-                if (string.Equals(text, selectKey, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(category, selectKey, StringComparison.OrdinalIgnoreCase))
                 {
                     selected = node;
                 }
@@ -324,7 +324,7 @@ namespace App.Dialogs
         {
             if (this.documentList.SelectedItems.Count == 1)
             {
-                this.SetSelectedFolder((string)this.documentList.SelectedItems[0].Tag);
+                this.SetOpenedDocumentId((string)this.documentList.SelectedItems[0].Tag);
                 this.DialogResult = DialogResult.OK;
                 this.Close();
             }
