@@ -33,10 +33,10 @@ namespace App.Dialogs
             Font = new Font(StringTable.LookupString64(),10);ClientSize=new Size(760,500);
             MinimumSize=new Size(500,360);StartPosition=FormStartPosition.CenterParent;
             Padding=new Padding(12);MinimizeBox=false;MaximizeBox=false;
-            var lbl=new Label{Dock=DockStyle.Top,Height=44,Text=mode==LoadMode.Documents?StringTable.LookupString896():StringTable.LookupString895()};
-            EventHandler descriptionReflow = (s, e) => {lbl.Height = TextRenderer.MeasureText(lbl.Text, lbl.Font, new Size(Math.Max(80, lbl.Width), int.MaxValue), TextFormatFlags.WordBreak).Height + 10;
+            var descriptionLabel=new Label{Dock=DockStyle.Top,Height=44,Text=mode==LoadMode.Documents?StringTable.LookupString896():StringTable.LookupString895()};
+            EventHandler descriptionReflow = (s, e) => {descriptionLabel.Height = TextRenderer.MeasureText(descriptionLabel.Text, descriptionLabel.Font, new Size(Math.Max(80, descriptionLabel.Width), int.MaxValue), TextFormatFlags.WordBreak).Height + 10;
             };
-            lbl.SizeChanged+=descriptionReflow;
+            descriptionLabel.SizeChanged+=descriptionReflow;
             _list.AccessibleName=mode==LoadMode.Documents?StringTable.LookupString897():StringTable.LookupString898();
             if(mode==LoadMode.Documents)
             {_list.Columns.Add(StringTable.LookupString106(),470);_list.Columns.Add(StringTable.LookupString105(),240);}
@@ -62,7 +62,7 @@ namespace App.Dialogs
             var buttons=new FlowLayoutPanel{Dock=DockStyle.Bottom,AutoSize=true,FlowDirection=FlowDirection.RightToLeft};
             var cancel=new Button{Text=StringTable.LookupString125(),AutoSize=true,DialogResult=DialogResult.Cancel};
             buttons.Controls.Add(cancel);buttons.Controls.Add(_okButton);
-            Controls.Add(_list);Controls.Add(helpers);Controls.Add(lbl);Controls.Add(_statusLabel);Controls.Add(buttons);
+            Controls.Add(_list);Controls.Add(helpers);Controls.Add(descriptionLabel);Controls.Add(_statusLabel);Controls.Add(buttons);
             AcceptButton=_okButton;CancelButton=cancel;
             // The checked state updates only after this event returns, so once the handle exists
             // the refresh is posted to run after the change; before that it runs at once.
@@ -111,14 +111,14 @@ namespace App.Dialogs
                     }
                     return;
                 }
-                int without=_project.Documents.Count(d=>d.Categories.Count==0);
+                int uncategorizedCount=_project.Documents.Count(d=>d.Categories.Count==0);
                 // The no-category row appears only when at least one document has no category, and
                 // is tagged with an empty key.
-                if(without>0)
+                if(uncategorizedCount>0)
                 {
                     var noCategory=new ListViewItem(StringTable.LookupString75());
                     noCategory.Tag=string.Empty;
-                    noCategory.SubItems.Add(without.ToString());
+                    noCategory.SubItems.Add(uncategorizedCount.ToString());
                     _list.Items.Add(noCategory);
                 }
                 foreach(string category in CategoryLookup.GetCategories(_project))

@@ -41,10 +41,10 @@ namespace App.Dialogs
             this.Padding = new Padding(12);
             this.MinimizeBox = false;
             this.MaximizeBox = false;
-            Label lbl = new Label();
-            lbl.Text = StringTable.LookupString883();
-            lbl.Dock = DockStyle.Top;
-            lbl.Height = 48;
+            Label descriptionLabel = new Label();
+            descriptionLabel.Text = StringTable.LookupString883();
+            descriptionLabel.Dock = DockStyle.Top;
+            descriptionLabel.Height = 48;
             _categoryCombo = new OwnerDrawComboBox();
             _categoryCombo.Dock = DockStyle.Top;
             _categoryCombo.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -77,9 +77,9 @@ namespace App.Dialogs
             // measuring never wraps against a zero or tiny width.
             EventHandler descriptionReflow = (s, e) =>
             {
-                lbl.Height = TextRenderer.MeasureText(lbl.Text, lbl.Font, new Size(Math.Max(80, lbl.Width), Int32.MaxValue), TextFormatFlags.WordBreak).Height + 10;
+                descriptionLabel.Height = TextRenderer.MeasureText(descriptionLabel.Text, descriptionLabel.Font, new Size(Math.Max(80, descriptionLabel.Width), Int32.MaxValue), TextFormatFlags.WordBreak).Height + 10;
             };
-            lbl.SizeChanged += descriptionReflow;
+            descriptionLabel.SizeChanged += descriptionReflow;
             // Declared before the status label is created, which is fine because the lambda only
             // reads the field once a resize fires.
             EventHandler statusReflow = (s, e) => {
@@ -117,7 +117,7 @@ namespace App.Dialogs
             this.Controls.Add(_documentList);
             this.Controls.Add(helpers);
             this.Controls.Add(titleRow);
-            this.Controls.Add(lbl);
+            this.Controls.Add(descriptionLabel);
             this.Controls.Add(_statusLabel);
             this.Controls.Add(buttons);
             this.AcceptButton = _okButton;
@@ -266,9 +266,9 @@ namespace App.Dialogs
                 UpdateState();
             }
         }
-        private bool IsChecked(DocumentRecord e)
+        private bool IsChecked(DocumentRecord document)
         {
-            return _checkedIds.Contains(e.Id);
+            return _checkedIds.Contains(document.Id);
         }
     }
 }
