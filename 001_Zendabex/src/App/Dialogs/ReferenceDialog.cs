@@ -28,18 +28,18 @@ namespace App.Dialogs
             var selected = this.numberComboBox.SelectedItem;
             // Returns 0 when nothing is selected, which callers and the closing check treat as no
             // number.
-            return selected is int num ? num : 0;
+            return selected is int number ? number : 0;
         }
 
         [System.Runtime.CompilerServices.SpecialName]
         public bool IsOptionChecked()
         {
-            return this.optionCheckBox.Checked;
+            return this.projectDefaultCheckBox.Checked;
         }
 
         private readonly TextBox referenceTextBox = new TextBox { Dock = DockStyle.Fill, MaxLength = 80, AccessibleName = StringTable.LookupString915() };
         private readonly ComboBox numberComboBox = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = true, AccessibleName = StringTable.LookupString916() };
-        private readonly CheckBox optionCheckBox = new CheckBox { Text = StringTable.LookupString917(), Checked = true, AutoSize = true };
+        private readonly CheckBox projectDefaultCheckBox = new CheckBox { Text = StringTable.LookupString917(), Checked = true, AutoSize = true };
         private readonly Label statusLabel = new Label { AutoSize = true, MaximumSize = new Size(490, 0), Padding = new Padding(12), BackColor = IconFactory.PressedTint, ForeColor = IconFactory.BrandGreen };
 
         /// <summary>
@@ -83,9 +83,9 @@ namespace App.Dialogs
             this.numberComboBox.Margin = new Padding(0, 0, 0, 18);
             layout.Controls.Add(this.referenceTextBox, 0, 1);
             layout.Controls.Add(this.numberComboBox, 1, 1);
-            this.optionCheckBox.Margin = new Padding(0, 0, 0, 18);
-            layout.Controls.Add(this.optionCheckBox, 0, 2);
-            layout.SetColumnSpan(this.optionCheckBox, 2);
+            this.projectDefaultCheckBox.Margin = new Padding(0, 0, 0, 18);
+            layout.Controls.Add(this.projectDefaultCheckBox, 0, 2);
+            layout.SetColumnSpan(this.projectDefaultCheckBox, 2);
             this.statusLabel.Text = StringTable.LookupString919();
             layout.Controls.Add(this.statusLabel, 0, 3);
             layout.SetColumnSpan(this.statusLabel, 2);

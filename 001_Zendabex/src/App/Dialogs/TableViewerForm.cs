@@ -115,21 +115,21 @@ namespace App.Dialogs
                 WrapContents = true
             };
             RadioButton allRadio = new RadioButton { Text = StringTable.LookupString982(), Checked = true, AutoSize = true, Appearance = Appearance.Button };
-            RadioButton trueRadio = new RadioButton { Text = StringTable.LookupString983(), AutoSize = true, Appearance = Appearance.Button };
-            RadioButton falseRadio = new RadioButton { Text = StringTable.LookupString984(), AutoSize = true, Appearance = Appearance.Button };
+            RadioButton gridLinesRadio = new RadioButton { Text = StringTable.LookupString983(), AutoSize = true, Appearance = Appearance.Button };
+            RadioButton cellsRadio = new RadioButton { Text = StringTable.LookupString984(), AutoSize = true, Appearance = Appearance.Button };
             allRadio.CheckedChanged += delegate
             {
                 if (allRadio.Checked) viewer.SetWordFilter(null);
             };
-            trueRadio.CheckedChanged += delegate
+            gridLinesRadio.CheckedChanged += delegate
             {
-                if (trueRadio.Checked) viewer.SetWordFilter(true);
+                if (gridLinesRadio.Checked) viewer.SetWordFilter(true);
             };
-            falseRadio.CheckedChanged += delegate
+            cellsRadio.CheckedChanged += delegate
             {
-                if (falseRadio.Checked) viewer.SetWordFilter(false);
+                if (cellsRadio.Checked) viewer.SetWordFilter(false);
             };
-            filterBar.Controls.AddRange(new Control[] { allRadio, trueRadio, falseRadio });
+            filterBar.Controls.AddRange(new Control[] { allRadio, gridLinesRadio, cellsRadio });
 
             sizeLabel = new Label { AutoSize = true, Padding = new Padding(12, 7, 0, 0) };
             filterBar.Controls.Add(sizeLabel);
