@@ -182,7 +182,7 @@ namespace App.Dialogs
             }
 
             return GetState(workbook).ProofsByKey.TryGetValue(cellKey, out var current)
-                ? (IReadOnlyList<string>)current.Select(entry => entry.Key).Distinct().ToList()
+                ? current.Select(entry => entry.Key).Distinct().ToList()
                 : new string[0];
         }
         public static List<Range> ListProofCells(Workbook workbook)

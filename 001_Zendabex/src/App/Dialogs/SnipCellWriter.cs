@@ -107,7 +107,7 @@ namespace App.Dialogs
                             // Excel's 1904 date system counts days from a later base, so its
                             // serial for the same day is 1462 lower than the OLE Automation date:
                             // 1 Jan 2000 is 36526 under 1900 and 35064 under 1904.
-                            cell.Value2 = dateTime.ToOADate() - (double)(workbook.Date1904 ? 1462 : 0);
+                            cell.Value2 = dateTime.ToOADate() - (workbook.Date1904 ? 1462 : 0);
                             string numberFormat = Convert.ToString(cell.NumberFormat);
                             // Dates inferred from a Text snip keep a custom format the user set. A
                             // whole-number or text format is replaced so the serial number shows
