@@ -28,7 +28,7 @@ namespace App.Dialogs
         {
             // This resolves the selection to its proof cell, which may differ from the selected
             // range, and throws when there is none.
-            Microsoft.Office.Interop.Excel.Range cell = ProofTracker.ResolveProofCell(GetSingleSelection());
+            Range cell = ProofTracker.ResolveProofCell(GetSingleSelection());
             if (cell == null)
             {
                 throw new InvalidOperationException(StringTable.NoProofCellSelected());
@@ -38,7 +38,7 @@ namespace App.Dialogs
 
         public Range GetSingleSelection()
         {
-            Microsoft.Office.Interop.Excel.Range selection = application.Selection as Microsoft.Office.Interop.Excel.Range;
+            Range selection = application.Selection as Range;
             if (selection == null || selection.Areas.Count != 1)
             {
                 throw new InvalidOperationException(StringTable.SelectSingleArea());
@@ -46,7 +46,7 @@ namespace App.Dialogs
             return selection;
         }
 
-        public static void ValidateWritable(Microsoft.Office.Interop.Excel.Range cell)
+        public static void ValidateWritable(Range cell)
         {
             if (cell == null || cell.Areas.Count != 1)
             {
@@ -68,12 +68,12 @@ namespace App.Dialogs
             }
         }
 
-        public static bool HasSnipContent(Microsoft.Office.Interop.Excel.Range cell)
+        public static bool HasSnipContent(Range cell)
         {
             return cell.Value2 != null || Equals(cell.HasFormula, true) || cell.Comment != null;
         }
 
-        public void WriteSnipCell(Microsoft.Office.Interop.Excel.Range cell, Zendabex.Core.Models.SnipRecord snip, DocumentRecord document, bool editAttribution = false)
+        public void WriteSnipCell(Range cell, SnipRecord snip, DocumentRecord document, bool editAttribution = false)
         {
             if (snip.Type == SnipType.Sum)
             {
@@ -103,7 +103,7 @@ namespace App.Dialogs
                     case SnipType.Date:
                         {
                             DateTime dateTime = DateTime.ParseExact(snip.ExtractedValue, StringTable.DatePattern(), CultureInfo.InvariantCulture);
-                            Microsoft.Office.Interop.Excel.Workbook workbook = (Workbook)cell.Worksheet.Parent;
+                            Workbook workbook = (Workbook)cell.Worksheet.Parent;
                             // Excel's 1904 date system counts days from a later base, so its
                             // serial for the same day is 1462 lower than the OLE Automation date:
                             // 1 Jan 2000 is 36526 under 1900 and 35064 under 1904.
@@ -129,12 +129,12 @@ namespace App.Dialogs
             ApplySnipTag(cell, snip, document, editAttribution);
         }
 
-        public void ApplySnipTag(Microsoft.Office.Interop.Excel.Range cell, Zendabex.Core.Models.SnipRecord snip, DocumentRecord document, bool editAttribution = true)
+        public void ApplySnipTag(Range cell, SnipRecord snip, DocumentRecord document, bool editAttribution = true)
         {
             // When editing, the snip's id is removed and then appended, so it is always last and
             // appears once. GetLastTag and the tint both depend on that order. Without editing,
             // any earlier tags are replaced.
-            List<string> tags = (editAttribution ? GetTags(cell).Where((string snipId) => snipId != snip.Id).ToList() : new List<string>());
+            List<string> tags = editAttribution ? GetTags(cell).Where(snipId => snipId != snip.Id).ToList() : new List<string>();
             tags.Add(snip.Id);
             ProofTracker.SetProofNames(cell, tags);
             StripCommentTags(cell);
@@ -142,7 +142,7 @@ namespace App.Dialogs
             cell.Interior.Color = ColorTranslator.ToOle(color);
         }
 
-        public void ClearSnipTag(Microsoft.Office.Interop.Excel.Range cell)
+        public void ClearSnipTag(Range cell)
         {
             // A cell with no tags is left untouched, so its fill is not reset.
             if (GetTags(cell).Count == 0)
@@ -154,12 +154,12 @@ namespace App.Dialogs
             cell.Interior.Pattern = XlPattern.xlPatternNone;
         }
 
-        public void ApplyProjectTags(Microsoft.Office.Interop.Excel.Range cell, string linkedRecordId, ProjectState project)
+        public void ApplyProjectTags(Range cell, string linkedRecordId, ProjectState project)
         {
             // If removing the linked record leaves no tags, the cell is fully cleared. Otherwise
             // the tint follows the last snip in the project list whose id is still on the cell.
             // When that snip's document is not found, the existing tint is left unchanged.
-            List<string> remainingTags = GetTags(cell).Where((string id) => id != linkedRecordId).ToList();
+            List<string> remainingTags = GetTags(cell).Where(id => id != linkedRecordId).ToList();
             if (remainingTags.Count == 0)
             {
                 ClearSnipTag(cell);
@@ -169,41 +169,41 @@ namespace App.Dialogs
             StripCommentTags(cell);
             // When ApplySnipTag is reached here, editAttribution defaults to true, so the
             // remaining tags are kept and the chosen snip moves to the end.
-            Zendabex.Core.Models.SnipRecord snipRecord = project.Snips.LastOrDefault((Zendabex.Core.Models.SnipRecord snip) => remainingTags.Contains(snip.Id));
-            DocumentRecord document = ((snipRecord == null) ? null : project.Documents.FirstOrDefault((Zendabex.Core.Models.DocumentRecord item) => item.Id == snipRecord.DocumentId));
+            SnipRecord snipRecord = project.Snips.LastOrDefault(snip => remainingTags.Contains(snip.Id));
+            DocumentRecord document = snipRecord == null ? null : project.Documents.FirstOrDefault(item => item.Id == snipRecord.DocumentId);
             if (document != null)
             {
                 ApplySnipTag(cell, snipRecord, document);
             }
         }
 
-        public IReadOnlyList<string> GetTags(Microsoft.Office.Interop.Excel.Range cell)
+        public IReadOnlyList<string> GetTags(Range cell)
         {
-            Microsoft.Office.Interop.Excel.Range proofCell = ProofTracker.ResolveProofCell(cell);
+            Range proofCell = ProofTracker.ResolveProofCell(cell);
             if (proofCell == null)
             {
                 return new List<string>();
             }
             // Proof names come first and comment tags after, with duplicates removed, so during
             // migration the first occurrence sets the order.
-            return Enumerable.Distinct(Enumerable.Concat(ProofTracker.ListProofNames(proofCell), ReadCommentTags(proofCell))).ToList();
+            return ProofTracker.ListProofNames(proofCell).Concat(ReadCommentTags(proofCell)).Distinct().ToList();
         }
 
-        private static IEnumerable<string> ReadCommentTags(Microsoft.Office.Interop.Excel.Range cell)
+        private static IEnumerable<string> ReadCommentTags(Range cell)
         {
-            Microsoft.Office.Interop.Excel.Range proofCell = ProofTracker.ResolveProofCell(cell);
+            Range proofCell = ProofTracker.ResolveProofCell(cell);
             if (proofCell == null)
             {
                 return new string[0];
             }
             string text = ((proofCell.Comment == null) ? StringTable.EmptyText() : (proofCell.Comment.Text(Type.Missing, Type.Missing, Type.Missing) ?? StringTable.EmptyText()));
-            IEnumerable<string> values = Regex.Split(text, StringTable.CommentLinePattern()).Where((string segment) => segment.StartsWith(StringTable.TagPrefix(), StringComparison.Ordinal)).Select((string segment) => segment.Substring(StringTable.TagPrefix().Length).Trim());
-            return values.Where((string segment) => segment.Length > 0);
+            IEnumerable<string> values = Regex.Split(text, StringTable.CommentLinePattern()).Where(segment => segment.StartsWith(StringTable.TagPrefix(), StringComparison.Ordinal)).Select(segment => segment.Substring(StringTable.TagPrefix().Length).Trim());
+            return values.Where(segment => segment.Length > 0);
         }
 
-        private static void StripCommentTags(Microsoft.Office.Interop.Excel.Range cell)
+        private static void StripCommentTags(Range cell)
         {
-            Microsoft.Office.Interop.Excel.Range proofCell = ProofTracker.ResolveProofCell(cell);
+            Range proofCell = ProofTracker.ResolveProofCell(cell);
             // This returns early when the comment holds no tags, so comments without tags are
             // never rewritten.
             if (proofCell == null || proofCell.Comment == null || !ReadCommentTags(proofCell).Any())
@@ -225,16 +225,16 @@ namespace App.Dialogs
             }
         }
 
-        public List<Microsoft.Office.Interop.Excel.Range> GetTaggedRanges(Microsoft.Office.Interop.Excel.Workbook workbook)
+        public List<Range> GetTaggedRanges(Workbook workbook)
         {
             return ProofTracker.ListProofCells(workbook);
         }
 
-        public void RefreshWorkbookTags(Microsoft.Office.Interop.Excel.Workbook workbook)
+        public void RefreshWorkbookTags(Workbook workbook)
         {
-            foreach (Microsoft.Office.Interop.Excel.Worksheet worksheet in workbook.Worksheets)
+            foreach (Worksheet worksheet in workbook.Worksheets)
             {
-                Microsoft.Office.Interop.Excel.Range commentCells;
+                Range commentCells;
                 try
                 {
                     // SpecialCells throws a COMException when the sheet has no comments, so that
@@ -248,15 +248,15 @@ namespace App.Dialogs
                 // Tagged cells are gathered first and changed afterwards, because deleting and
                 // re-adding comments while walking the comment range would change the range being
                 // walked.
-                List<Microsoft.Office.Interop.Excel.Range> taggedCells = new List<Microsoft.Office.Interop.Excel.Range>();
-                foreach (Microsoft.Office.Interop.Excel.Range cell in commentCells.Cells)
+                List<Range> taggedCells = new List<Range>();
+                foreach (Range cell in commentCells.Cells)
                 {
                     if (ReadCommentTags(cell).Any())
                     {
                         taggedCells.Add(cell);
                     }
                 }
-                foreach (Microsoft.Office.Interop.Excel.Range taggedCell in taggedCells)
+                foreach (Range taggedCell in taggedCells)
                 {
                     // Tags from comments are always copied into the proof names, even on a
                     // protected sheet. The comments themselves are stripped only where the
@@ -270,12 +270,12 @@ namespace App.Dialogs
             }
         }
 
-        public string GetLastTag(Microsoft.Office.Interop.Excel.Range cell)
+        public string GetLastTag(Range cell)
         {
             return GetTags(cell).LastOrDefault();
         }
 
-        public static string GetDisplayText(Microsoft.Office.Interop.Excel.Range cell)
+        public static string GetDisplayText(Range cell)
         {
             string text = Convert.ToString(cell.Text, CultureInfo.CurrentCulture) ?? StringTable.EmptyText();
             // Excel fills a cell's displayed text with '#' when the column is too narrow to show
@@ -287,7 +287,7 @@ namespace App.Dialogs
             return text;
         }
 
-        public static string GetCellText(Microsoft.Office.Interop.Excel.Range cell, bool numbersAsIs = false)
+        public static string GetCellText(Range cell, bool numbersAsIs = false)
         {
             // Only the Value property gives back a DateTime for date-formatted cells. Value2 gives
             // the raw serial number, so it is read afterwards for everything else.
@@ -314,14 +314,14 @@ namespace App.Dialogs
             return Convert.ToString(cellValue, CultureInfo.InvariantCulture);
         }
 
-        public RangeSnapshot CaptureSnapshot(Microsoft.Office.Interop.Excel.Range cell)
+        public RangeSnapshot CaptureSnapshot(Range cell)
         {
             return new RangeSnapshot(cell);
         }
 
         internal sealed class RangeSnapshot
         {
-            private readonly Microsoft.Office.Interop.Excel.Range range;
+            private readonly Range range;
 
             private readonly object formula;
 
@@ -339,12 +339,12 @@ namespace App.Dialogs
 
             private readonly IReadOnlyList<string> tags;
 
-            public RangeSnapshot(Microsoft.Office.Interop.Excel.Range cell)
+            public RangeSnapshot(Range cell)
             {
                 range = cell;
                 // Only proof names are saved, not comment tags. The comment text is saved
                 // separately and put back as it was.
-                tags = Enumerable.ToList(ProofTracker.ListProofNames(cell));
+                tags = ProofTracker.ListProofNames(cell).ToList();
                 hasFormula = Equals(cell.HasFormula, true);
                 formula = cell.Formula;
                 value = cell.Value2;
