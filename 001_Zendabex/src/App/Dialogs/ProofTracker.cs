@@ -60,7 +60,7 @@ namespace App.Dialogs
                     ? firstMergeArea.Cells[1, 1]
                     : null;
             }
-            catch (System.Runtime.InteropServices.COMException)
+            catch (COMException)
             {
                 return null;
             }
@@ -124,7 +124,7 @@ namespace App.Dialogs
                     var cellKey = GetCellKey(cell);
                     if (!state.ProofsByKey.TryGetValue(cellKey, out var entries))
                     {
-                        state.ProofsByKey[cellKey] = entries = new System.Collections.Generic.List<ProofEntry>();
+                        state.ProofsByKey[cellKey] = entries = new List<ProofEntry>();
                     }
 
                     entries.Add(new ProofEntry
@@ -134,7 +134,7 @@ namespace App.Dialogs
                         Cell = cell
                     });
                 }
-                catch (System.Runtime.InteropServices.COMException)
+                catch (COMException)
                 {
                 }
             }
@@ -244,7 +244,7 @@ namespace App.Dialogs
             var keepKeys = names.Distinct().ToList();
             if (!state.ProofsByKey.TryGetValue(cellKey, out var entries))
             {
-                state.ProofsByKey[cellKey] = entries = new System.Collections.Generic.List<ProofEntry>();
+                state.ProofsByKey[cellKey] = entries = new List<ProofEntry>();
             }
 
             try
@@ -261,7 +261,7 @@ namespace App.Dialogs
                 {
                     // A new GUID suffix makes each defined name unique even when the same key is
                     // set on several cells.
-                    var nameText = StringTable.djf() + key + StringTable.cls() + System.Guid.NewGuid().ToString(StringTable.dak());
+                    var nameText = StringTable.djf() + key + StringTable.cls() + Guid.NewGuid().ToString(StringTable.dak());
                     var refersTo = StringTable.djh() + cell.Worksheet.Name.Replace(StringTable.dji(), StringTable.djj()) + StringTable.djk() + cell.Address[true, true];
                     workbook.Names.Add(nameText, refersTo, false);
                     entries.Add(new ProofEntry
