@@ -16,13 +16,11 @@ namespace App.Dialogs
         private readonly ProjectState project;
         private readonly DocumentRecord document;
 
-        [System.Runtime.CompilerServices.SpecialName]
         public string GetReferenceText()
         {
             return this.referenceTextBox.Text.Trim();
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public int GetSelectedNumber()
         {
             var selected = this.numberComboBox.SelectedItem;
@@ -31,7 +29,6 @@ namespace App.Dialogs
             return selected is int number ? number : 0;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public bool IsOptionChecked()
         {
             return this.projectDefaultCheckBox.Checked;
