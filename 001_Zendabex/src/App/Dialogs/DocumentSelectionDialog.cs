@@ -30,7 +30,7 @@ namespace App.Dialogs
         {
             _project = project;
             // A null initial set means nothing starts checked.
-            if ((initialCheckedDocumentIds != null)) {
+            if (initialCheckedDocumentIds != null) {
                 _checkedIds.UnionWith(initialCheckedDocumentIds);
             }
             this.Text = StringTable.LookupString882();
@@ -133,7 +133,7 @@ namespace App.Dialogs
                     // Every list item is tagged with its DocumentRecord in LoadDocuments, so this
                     // cast relies on that.
                     string id = ((DocumentRecord)e.Item.Tag).Id;
-                    if ((e.Item.Checked)) {
+                    if (e.Item.Checked) {
                         _checkedIds.Add(id);
                     }
                     else
@@ -205,7 +205,7 @@ namespace App.Dialogs
                 {
                     DocumentRecord document = (DocumentRecord)item.Tag;
                     item.Checked = value;
-                    if ((value)) {
+                    if (value) {
                         _checkedIds.Add(document.Id);
                     }
                     else
@@ -229,7 +229,7 @@ namespace App.Dialogs
         private void UpdateState()
         {
             int count = GetCheckedDocuments().Count;
-            _okButton.Enabled = (count > 0);
+            _okButton.Enabled = count > 0;
             _okButton.Text = StringTable.LookupString887() + count.ToString() + StringTable.LookupString262();
             _statusLabel.Text = count.ToString() + StringTable.LookupString888();
         }
@@ -255,7 +255,7 @@ namespace App.Dialogs
                     item.Checked = _checkedIds.Contains(document.Id);
                     item.SubItems.Add(string.Join(StringTable.LookupString83(), document.Categories));
                     // An index error wins over completeness in the status column.
-                    item.SubItems.Add(!(string.IsNullOrEmpty(document.IndexError)) ? StringTable.LookupString890() : (document.IndexComplete ? StringTable.LookupString111() : StringTable.LookupString889()));
+                    item.SubItems.Add(!string.IsNullOrEmpty(document.IndexError) ? StringTable.LookupString890() : (document.IndexComplete ? StringTable.LookupString111() : StringTable.LookupString889()));
                     _documentList.Items.Add(item);
                 }
             }
