@@ -156,7 +156,7 @@ namespace App.Dialogs
 
         private void OnDialogClosing(object sender, FormClosingEventArgs args)
         {
-            if (this.DialogResult != System.Windows.Forms.DialogResult.OK)
+            if (this.DialogResult != DialogResult.OK)
             {
                 return;
             }
