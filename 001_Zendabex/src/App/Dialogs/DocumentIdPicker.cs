@@ -34,7 +34,7 @@ namespace App.Dialogs
 
         public string GetSelectedFolder() => this.openedDocumentId;
 
-        private void SetOpenedDocumentId(string folder) => this.openedDocumentId = folder;
+        private void SetOpenedDocumentId(string documentId) => this.openedDocumentId = documentId;
 
         public string GetCurrentNodeKey() => this.GetNodeKey();
 
