@@ -74,7 +74,7 @@ namespace ZendaBex.Excel
                                 // the code skips straight to the remote fetch below.
                                 if (documentText == null && !document.IndexComplete)
                                 {
-                                        PageTextLoader2 loader = new PageTextLoader2();
+                                        RegionTextLookup loader = new RegionTextLookup();
                                         loader.Region = context;
                                         loader.DocumentId = candidateList.CurrentDocumentId();
                                         ErrorLogger.Log(StringTable.LookupString744(), null);
@@ -124,7 +124,7 @@ namespace ZendaBex.Excel
                                 List<PendingSnip> snips = new List<PendingSnip>();
                                 // This collects the table positions whose text is blank. They are
                                 // passed to the confirm and write steps rather than being dropped.
-                                var missingPositionWorksheets = new List<Range>();
+                                var blankCells = new List<Range>();
                                 if (snipKind == SnipType.Table)
                                 {
                                         if (documentText.Words == null || documentText.Words.Count == 0)
@@ -141,7 +141,7 @@ namespace ZendaBex.Excel
 
                                                 int rowCount = dialog.RowCount;
                                                 int columnCount = dialog.ColumnCount;
-                                                IReadOnlyList<CellInfo> iconRows = dialog.GetWords();
+                                                IReadOnlyList<CellInfo> tableCells = dialog.GetWords();
                                                 // Both the row and the column limits are checked
                                                 // before any cell is touched, so a table that would
                                                 // run past the sheet edge writes nothing at all. For
@@ -160,39 +160,39 @@ namespace ZendaBex.Excel
                                                                 string text = dialog.GetCellText(row, column);
                                                                 if (string.IsNullOrWhiteSpace(text))
                                                                 {
-                                                                        missingPositionWorksheets.Add(cell.Offset[row, column]);
+                                                                        blankCells.Add(cell.Offset[row, column]);
                                                                         continue;
                                                                 }
 
                                                                 // The word list is row-major with columnCount
                                                                 // entries per row, so cell (1,2) of a 4-column grid
                                                                 // is entry 6.
-                                                                CellInfo iconRow = iconRows[row * columnCount + column];
+                                                                CellInfo tableCell = tableCells[row * columnCount + column];
                                                                 // Cell boxes are fractions of the selection, so they
                                                                 // are scaled into page coordinates. For example,
                                                                 // with bounds X=100 and Width=200, Left 0.25 maps
                                                                 // to X=150. A null entry falls back to the whole
                                                                 // selection.
-                                                                RectangleF region = iconRow == null
+                                                                RectangleF region = tableCell == null
                                                                         ? context.Bounds
                                                                         : new RectangleF(
-                                                                                context.Bounds.X + (float)iconRow.Left * context.Bounds.Width,
-                                                                                context.Bounds.Y + (float)iconRow.Top * context.Bounds.Height,
-                                                                                (float)(iconRow.Right - iconRow.Left) * context.Bounds.Width,
-                                                                                (float)(iconRow.Bottom - iconRow.Top) * context.Bounds.Height);
+                                                                                context.Bounds.X + (float)tableCell.Left * context.Bounds.Width,
+                                                                                context.Bounds.Y + (float)tableCell.Top * context.Bounds.Height,
+                                                                                (float)(tableCell.Right - tableCell.Left) * context.Bounds.Width,
+                                                                                (float)(tableCell.Bottom - tableCell.Top) * context.Bounds.Height);
 
                                                                 Range targetCell = cell.Offset[row, column];
                                                                 // Each table cell gets its own type from its text,
                                                                 // but SourceType is set to Table so that the snip is
                                                                 // still recognised as part of a table capture.
                                                                 SnipType cellType = ParseSnipType(text);
-                                                                PendingSnip write = CreateSnip(targetCell, document, context.Page, region, cellType, text);
-                                                                write.CellSnip.SourceType = SnipType.Table;
+                                                                PendingSnip snip = CreateSnip(targetCell, document, context.Page, region, cellType, text);
+                                                                snip.CellSnip.SourceType = SnipType.Table;
                                                                 // If the cell text was edited in the dialog, the
                                                                 // original label is preserved in the comment.
-                                                                if (iconRow != null && iconRow.Text != text)
-                                                                        write.CellSnip.Comment = StringTable.LookupString752() + iconRow.Text;
-                                                                snips.Add(write);
+                                                                if (tableCell != null && tableCell.Text != text)
+                                                                        snip.CellSnip.Comment = StringTable.LookupString752() + tableCell.Text;
+                                                                snips.Add(snip);
                                                         }
                                                 }
                                         }
@@ -213,7 +213,7 @@ namespace ZendaBex.Excel
                                 if (snips.Count == 0)
                                         throw new InvalidOperationException(StringTable.LookupString753());
 
-                                var isMultiselectWrite = false;
+                                var mergeIntoSum = false;
                                 // Adding a number to a cell that already holds only number snips
                                 // turns the cell into a sum of all of them instead of replacing
                                 // it.
@@ -256,16 +256,16 @@ namespace ZendaBex.Excel
                                                         // new one, so its result becomes old sum + new
                                                         // value.
                                                         snips[0].CellText = Licensing.DateParser.BuildFormula(oldNumberSnips.Concat(new SnipRecord[] { snips[0].CellSnip }));
-                                                        isMultiselectWrite = true;
+                                                        mergeIntoSum = true;
                                                 }
                                         }
                                 }
 
-                                if (!ConfirmOverwrite(snips, isMultiselectWrite, missingPositionWorksheets))
+                                if (!ConfirmOverwrite(snips, mergeIntoSum, blankCells))
                                         return;
 
                                 ErrorLogger.Log(StringTable.LookupString756() + snips.Count, null);
-                                WriteSnips(snips, isMultiselectWrite, missingPositionWorksheets);
+                                WriteSnips(snips, mergeIntoSum, blankCells);
 
                                 ErrorLogger.Log(StringTable.LookupString757(), null);
                                 // The selection is cleared only after a successful write. Early

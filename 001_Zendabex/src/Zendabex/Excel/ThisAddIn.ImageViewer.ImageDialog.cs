@@ -234,12 +234,12 @@ namespace ZendaBex.Excel
             }
         }
 
-        private sealed class PageTextLoader2
+        private sealed class RegionTextLookup
         {
             public string DocumentId;
             public ExportPanel.SnipContext Region;
 
-            public PageTextLoader2()
+            public RegionTextLookup()
             {
             }
 
