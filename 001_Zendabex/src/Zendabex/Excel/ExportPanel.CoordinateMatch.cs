@@ -41,22 +41,22 @@ namespace ZendaBex.Excel
                 }
 
                 Range valueRange = GetCell(e.SourceSheet, e.SourceRange);
-                Range fieldRange = GetCell(e.TargetSheet, e.TargetRange);
+                Range targetRange = GetCell(e.TargetSheet, e.TargetRange);
                 ValidateSelection(valueRange, StringTable.LookupString819());
-                ValidateSelection(fieldRange, StringTable.LookupString820());
+                ValidateSelection(targetRange, StringTable.LookupString820());
 
                 int rowCount = GetRowCount(valueRange);
-                int fieldRowCount = GetRowCount(fieldRange);
+                int targetRowCount = GetRowCount(targetRange);
                 int columnCount = GetColumnCount(valueRange);
-                int fieldColumnCount = GetColumnCount(fieldRange);
+                int targetColumnCount = GetColumnCount(targetRange);
                 // Value and target areas must match in both height and width. Each value column
                 // maps by position to the target column at the same index.
-                if (rowCount != fieldRowCount)
+                if (rowCount != targetRowCount)
                 {
                     throw new InvalidOperationException(StringTable.LookupString821());
                 }
 
-                if (columnCount != fieldColumnCount)
+                if (columnCount != targetColumnCount)
                 {
                     throw new InvalidOperationException(StringTable.LookupString822());
                 }
@@ -73,16 +73,16 @@ namespace ZendaBex.Excel
 
                 // Both areas are split with the same header and record counts, so column i of the
                 // values lines up with column i of the targets, row for row.
-                List<Range> fieldColumns = SplitIntoColumns(valueRange, headerRows, recordRows);
-                batch.Ranges = SplitIntoColumns(fieldRange, headerRows, recordRows);
-                foreach (Range targetColumn in batch.Ranges)
+                List<Range> valueColumns = SplitIntoColumns(valueRange, headerRows, recordRows);
+                batch.TargetColumns = SplitIntoColumns(targetRange, headerRows, recordRows);
+                foreach (Range targetColumn in batch.TargetColumns)
                 {
                     SnipCellWriter.ValidateWritable(targetColumn);
                 }
 
                 // A value column may not overlap any target column. Writing links there would
                 // replace the search keys being matched.
-                if (fieldColumns.Any(batch.OverlapsAnyRange))
+                if (valueColumns.Any(batch.OverlapsAnyRange))
                 {
                     throw new InvalidOperationException(StringTable.LookupString824());
                 }
@@ -93,10 +93,10 @@ namespace ZendaBex.Excel
                 var rows = new List<string[]>();
                 for (int row = 1; row <= recordRows; row++)
                 {
-                    string[] searchKeys = new string[fieldColumns.Count];
-                    for (int column = 0; column < fieldColumns.Count; column++)
+                    string[] searchKeys = new string[valueColumns.Count];
+                    for (int column = 0; column < valueColumns.Count; column++)
                     {
-                        searchKeys[column] = SnipCellWriter.GetDisplayText((Range)fieldColumns[column].Cells[row, 1]);
+                        searchKeys[column] = SnipCellWriter.GetDisplayText((Range)valueColumns[column].Cells[row, 1]);
                     }
 
                     rows.Add(searchKeys);
@@ -112,13 +112,13 @@ namespace ZendaBex.Excel
                     .ToList();
                 batch.Ids = rows.Select(DelegateCache.DelegateSource.AsReadOnlyList).ToList();
 
-                List<DocumentRecord> records = await ControlAwaitExtensions.AwaitOnForm(
-                    Task.Run(() => batch.GetUnmatchedDocuments()),
+                List<DocumentRecord> indexedDocuments = await ControlAwaitExtensions.AwaitOnForm(
+                    Task.Run(() => batch.GetIndexedDocuments()),
                     this);
-                SetStatus(StringTable.LookupString825() + records.Count + StringTable.LookupString826());
-                batch.State = new ProjectState { Documents = records };
+                SetStatus(StringTable.LookupString825() + indexedDocuments.Count + StringTable.LookupString826());
+                batch.State = new ProjectState { Documents = indexedDocuments };
                 IReadOnlyList<MatchCandidate>[] candidates = await ControlAwaitExtensions.AwaitOnForm(
-                    Task.Run(() => batch.GetCandidatesWithIds()),
+                    Task.Run(() => batch.FindCandidates()),
                     this);
                 // Cancellation is checked after each background pass, before any dialog is shown
                 // for stale results.
@@ -126,13 +126,13 @@ namespace ZendaBex.Excel
 
                 // These are the selected documents that the first pass did not return. The user is
                 // only asked about them if at least one exists.
-                List<DocumentRecord> extraDocuments = batch.Documents.Except(records).ToList();
+                List<DocumentRecord> extraDocuments = batch.Documents.Except(indexedDocuments).ToList();
                 if (extraDocuments.Count > 0)
                 {
                     int matchedCount = candidates.Count(DelegateCache.DelegateSource.IsSingleMatch);
                     DialogResult answer = MessageBoxHelper.ShowMessage(
                         this,
-                        matchedCount + StringTable.LookupString827() + records.Count + StringTable.LookupString828() +
+                        matchedCount + StringTable.LookupString827() + indexedDocuments.Count + StringTable.LookupString828() +
                         extraDocuments.Count + StringTable.LookupString829(),
                         StringTable.LookupString830(),
                         MessageBoxButtons.YesNoCancel,
@@ -173,13 +173,13 @@ namespace ZendaBex.Excel
 
                         // After the extra scan, the document list and candidates are computed
                         // again, so rows can now match against newly scanned text.
-                        records = await ControlAwaitExtensions.AwaitOnForm(
-                            Task.Run(() => batch.GetMatchedDocuments()),
+                        indexedDocuments = await ControlAwaitExtensions.AwaitOnForm(
+                            Task.Run(() => batch.GetIndexedDocumentsAfterScan()),
                             this);
-                        batch.State = new ProjectState { Documents = records };
-                        SetStatus(StringTable.LookupString825() + records.Count + StringTable.LookupString792());
+                        batch.State = new ProjectState { Documents = indexedDocuments };
+                        SetStatus(StringTable.LookupString825() + indexedDocuments.Count + StringTable.LookupString792());
                         candidates = await ControlAwaitExtensions.AwaitOnForm(
-                            Task.Run(() => batch.GetCandidatesForMatched()),
+                            Task.Run(() => batch.FindCandidatesAfterScan()),
                             this);
                     }
                 }
@@ -187,8 +187,8 @@ namespace ZendaBex.Excel
                 cancellationSource.Token.ThrowIfCancellationRequested();
                 EnsureActiveWorkbook();
 
-                var workingTargets = new List<PendingSnip>();
-                var outputRanges = new List<Range>();
+                var snips = new List<PendingSnip>();
+                var unmatchedTargetCells = new List<Range>();
                 int missingValueRows = 0;
                 // Here row is 0-based, but Cells is 1-based, hence row + 1.
                 for (int row = 0; row < recordRows; row++)
@@ -203,7 +203,7 @@ namespace ZendaBex.Excel
                     // A candidate is also rejected when its field count differs from the column
                     // count or any field is null. Per-index access below relies on both.
                     if (!hasSearchKeys || filter.Candidate is null || filter.Candidate.Fields == null ||
-                        filter.Candidate.Fields.Count != fieldColumns.Count ||
+                        filter.Candidate.Fields.Count != valueColumns.Count ||
                         filter.Candidate.Fields.Any(DelegateCache.DelegateSource.IsNullMatch))
                     {
                         // Rows with a blank key are not counted as missing, but their target cells
@@ -213,11 +213,11 @@ namespace ZendaBex.Excel
                             missingValueRows++;
                         }
 
-                        // The target cells of unmatched rows are collected into outputRanges and
+                        // The target cells of unmatched rows are collected into unmatchedTargetCells and
                         // passed to WriteSnips together with the new snips.
-                        foreach (Range outputColumn in batch.Ranges)
+                        foreach (Range targetColumn in batch.TargetColumns)
                         {
-                            outputRanges.Add((Range)outputColumn.Cells[row + 1, 1]);
+                            unmatchedTargetCells.Add((Range)targetColumn.Cells[row + 1, 1]);
                         }
 
                         continue;
@@ -226,10 +226,10 @@ namespace ZendaBex.Excel
                     // First throws if no session document satisfies the filter. The general
                     // handler then reports that as an error.
                     DocumentRecord document = documentSession.State().Documents.First(filter.MatchesDocument);
-                    for (int index = 0; index < fieldColumns.Count; index++)
+                    for (int index = 0; index < valueColumns.Count; index++)
                     {
                         MatchCandidate match = filter.Candidate.Fields[index];
-                        Range labelColumn = (Range)batch.Ranges[index].Cells[row + 1, 1];
+                        Range targetCell = (Range)batch.TargetColumns[index].Cells[row + 1, 1];
                         // Width and height are kept at 0.0001 or more, so a zero-size match still
                         // gives a positive rectangle.
                         RectangleF rect = new RectangleF(
@@ -239,23 +239,23 @@ namespace ZendaBex.Excel
                             (float)Math.Max(0.0001, match.Height));
                         SnipType snipType = ParseSnipType(match.Evidence);
                         PendingSnip snip = CreateSnip(
-                            labelColumn,
+                            targetCell,
                             document,
                             match.PageNumber,
                             rect,
                             snipType,
                             match.Evidence);
-                        snip.CellSnip.Comment = StringTable.LookupString833() + fieldColumns.Count + StringTable.LookupString834() +
+                        snip.CellSnip.Comment = StringTable.LookupString833() + valueColumns.Count + StringTable.LookupString834() +
                                                   (match.HasLocation ? StringTable.LookupString74() : StringTable.LookupString835());
-                        workingTargets.Add(snip);
+                        snips.Add(snip);
                     }
                 }
 
                 // Confirmation is asked only when an existing export cell or snip content would be
                 // touched. Answering No returns without writing, and finally still ends the
                 // operation.
-                if ((workingTargets.Any(DelegateCache.DelegateSource.IsCellInExport) ||
-                     outputRanges.Any(SnipCellWriter.HasSnipContent)) &&
+                if ((snips.Any(DelegateCache.DelegateSource.IsCellInExport) ||
+                     unmatchedTargetCells.Any(SnipCellWriter.HasSnipContent)) &&
                     MessageBoxHelper.ShowMessage(
                         this,
                         StringTable.LookupString836(),
@@ -266,12 +266,12 @@ namespace ZendaBex.Excel
                     return;
                 }
 
-                WriteSnips(workingTargets, false, outputRanges);
+                WriteSnips(snips, false, unmatchedTargetCells);
                 // Each matched row adds exactly one snip per column, so this division gives whole
                 // rows. For example, 12 snips over 3 columns is 4 rows.
-                int createdRows = workingTargets.Count / fieldColumns.Count;
+                int createdRows = snips.Count / valueColumns.Count;
                 // Documents that were selected but never matched are reported as skipped.
-                int skippedDocuments = batch.Documents.Count - records.Count;
+                int skippedDocuments = batch.Documents.Count - indexedDocuments.Count;
                 SetStatus(
                     createdRows + StringTable.LookupString837() + missingValueRows + StringTable.LookupString838() +
                     (e.Overwrite ? StringTable.LookupString839() : StringTable.LookupString74()) +
@@ -282,7 +282,7 @@ namespace ZendaBex.Excel
                 {
                     MessageBoxHelper.ShowMessage(
                         this,
-                        missingValueRows + StringTable.LookupString842() + fieldColumns.Count + StringTable.LookupString843(),
+                        missingValueRows + StringTable.LookupString842() + valueColumns.Count + StringTable.LookupString843(),
                         StringTable.LookupString844(),
                         MessageBoxButtons.OK,
                         MessageBoxIcon.Exclamation);

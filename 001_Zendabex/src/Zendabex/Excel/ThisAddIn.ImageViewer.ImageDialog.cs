@@ -354,7 +354,7 @@ namespace ZendaBex.Excel
 
         private sealed class ExportBatch
         {
-            public System.Collections.Generic.List<Microsoft.Office.Interop.Excel.Range> Ranges;
+            public System.Collections.Generic.List<Microsoft.Office.Interop.Excel.Range> TargetColumns;
             public System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> Documents;
             public Zendabex.Core.Models.ProjectState State;
             public System.Collections.Generic.List<System.Collections.Generic.IReadOnlyList<string>> Ids;
@@ -372,25 +372,25 @@ namespace ZendaBex.Excel
                 ExportPanel.RangeIntersectFilter filter = new ExportPanel.RangeIntersectFilter();
                 filter.Batch = this;
                 filter.Range = range;
-                return System.Linq.Enumerable.Any<Microsoft.Office.Interop.Excel.Range>(this.Ranges, new System.Func<Microsoft.Office.Interop.Excel.Range, bool>(filter.IntersectsRange));
+                return System.Linq.Enumerable.Any<Microsoft.Office.Interop.Excel.Range>(this.TargetColumns, new System.Func<Microsoft.Office.Interop.Excel.Range, bool>(filter.IntersectsRange));
             }
 
-            internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetUnmatchedDocuments()
+            internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetIndexedDocuments()
             {
                 return System.Linq.Enumerable.ToList<Zendabex.Core.Models.DocumentRecord>(System.Linq.Enumerable.Where<Zendabex.Core.Models.DocumentRecord>(this.Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(ExportPanel.DelegateCache.DelegateSource.IsIndexCompleteNoError)));
             }
 
-            internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] GetCandidatesWithIds()
+            internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] FindCandidates()
             {
                 return this.Owner.documentSession.Index().FindBestCombinations(this.State, this.Ids, this.Owner.cancellationSource.Token);
             }
 
-            internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetMatchedDocuments()
+            internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetIndexedDocumentsAfterScan()
             {
                 return System.Linq.Enumerable.ToList<Zendabex.Core.Models.DocumentRecord>(System.Linq.Enumerable.Where<Zendabex.Core.Models.DocumentRecord>(this.Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(ExportPanel.DelegateCache.DelegateSource.IsIndexCompleteNoError)));
             }
 
-            internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] GetCandidatesForMatched()
+            internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] FindCandidatesAfterScan()
             {
                 return this.Owner.documentSession.Index().FindBestCombinations(this.State, this.Ids, this.Owner.cancellationSource.Token);
             }
