@@ -34,11 +34,11 @@ namespace ZendaBex.Excel
             }
         }
 
-        private sealed class SnipIdMatcher2
+        private sealed class SnipIdPredicate
         {
             public string SnipId;
 
-            public SnipIdMatcher2()
+            public SnipIdPredicate()
             {
             }
 
@@ -76,11 +76,11 @@ namespace ZendaBex.Excel
             }
         }
 
-        private sealed class KeyCapture
+        private sealed class SnipIdCheck
         {
             public string SnipId;
 
-            public KeyCapture()
+            public SnipIdCheck()
             {
             }
 
@@ -128,11 +128,11 @@ namespace ZendaBex.Excel
             }
         }
 
-        private sealed class SnipDocumentFilter2
+        private sealed class SnipOfDocumentFilter
         {
             public Zendabex.Core.Models.DocumentRecord Document;
 
-            public SnipDocumentFilter2()
+            public SnipOfDocumentFilter()
             {
             }
 
@@ -182,7 +182,7 @@ namespace ZendaBex.Excel
         {
             public System.Threading.CancellationToken Token;
             public ExportPanel.DocumentExportState State;
-            public System.Func<string, Zendabex.Core.Models.DocumentRecord> Loader;
+            public System.Func<string, Zendabex.Core.Models.DocumentRecord> FileImporter;
 
             public DocumentLookup()
             {
@@ -192,14 +192,14 @@ namespace ZendaBex.Excel
             {
                 // The loader and progress delegates are created on first use and cached in their
                 // fields, so later calls pass the same instances.
-                return Licensing.DocumentImporter.ImportDocuments(this.State.Owner.documentSession.Archive(), this.State.Owner.documentSession.State(), this.State.DocumentIds, this.Loader ?? (this.Loader = new System.Func<string, Zendabex.Core.Models.DocumentRecord>(this.LoadDocumentById)), this.State.Progress ?? (this.State.Progress = new System.Action<int, string>(this.State.LogProgress)), this.Token);
+                return Licensing.DocumentImporter.ImportDocuments(this.State.Owner.documentSession.Archive(), this.State.Owner.documentSession.State(), this.State.DocumentIds, this.FileImporter ?? (this.FileImporter = new System.Func<string, Zendabex.Core.Models.DocumentRecord>(this.ImportFile)), this.State.Progress ?? (this.State.Progress = new System.Action<int, string>(this.State.LogProgress)), this.Token);
             }
 
-            internal Zendabex.Core.Models.DocumentRecord LoadDocumentById(string documentId)
+            internal Zendabex.Core.Models.DocumentRecord ImportFile(string filePath)
             {
                 // Without an IdSelector every document gets the same FallbackId; with one, the id
                 // comes from the selector for that document.
-                return App.Dialogs.DocumentRecordResolver.SubmitDocument(this.State.Owner.documentSession, documentId, this.State.IdSelector == null ? this.State.FallbackId : this.State.IdSelector.Invoke(documentId), false, this.Token);
+                return App.Dialogs.DocumentRecordResolver.SubmitDocument(this.State.Owner.documentSession, filePath, this.State.IdSelector == null ? this.State.FallbackId : this.State.IdSelector.Invoke(filePath), false, this.Token);
             }
         }
 
@@ -535,7 +535,7 @@ namespace ZendaBex.Excel
             internal void WriteSnip(Zendabex.Core.Models.SnipRecord snip)
             {
                 // Writes the link for one snip into the shared target range, passing true for the
-                // last argument of cdc.
+                // last argument of ApplySnipTag.
                 this.Context.Owner.cellLinker.ApplySnipTag(this.Context.Range, snip, this.Document, true);
             }
         }
@@ -614,7 +614,7 @@ namespace ZendaBex.Excel
             public int State;
             public System.Runtime.CompilerServices.AsyncVoidMethodBuilder Builder;
             public ExportPanel Owner;
-            private ExportPanel.ReportSaveRunner context;
+            private ExportPanel.ReportSaveRunner saveRunner;
             private App.Dialogs.ControlAwaitExtensions.ControlTaskAwaiter awaiter;
 
             void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
@@ -628,9 +628,9 @@ namespace ZendaBex.Excel
                     // pass must keep the same save dialog and save task it started.
                     if (state != 0)
                     {
-                        this.context = new ExportPanel.ReportSaveRunner();
-                        this.context.panel = this.Owner;
-                        // When bkb() reports true the whole body is skipped, so no dialog is
+                        this.saveRunner = new ExportPanel.ReportSaveRunner();
+                        this.saveRunner.panel = this.Owner;
+                        // When IsLocked() reports true the whole body is skipped, so no dialog is
                         // shown, no operation is started and EndOperation is never reached.
                         skip = owner.documentSession.IsLocked();
                     }
@@ -647,14 +647,14 @@ namespace ZendaBex.Excel
                                     // first await; on resumption the dialog from the first pass is
                                     // reused as is.
                                     owner.PrepareContext(true);
-                                    this.context.saveDialog = new System.Windows.Forms.SaveFileDialog();
-                                    this.context.saveDialog.Filter = App.Strings.StringTable.djy();
-                                    this.context.saveDialog.DefaultExt = App.Strings.StringTable.djz();
-                                    this.context.saveDialog.AddExtension = true;
+                                    this.saveRunner.saveDialog = new System.Windows.Forms.SaveFileDialog();
+                                    this.saveRunner.saveDialog.Filter = App.Strings.StringTable.djy();
+                                    this.saveRunner.saveDialog.DefaultExt = App.Strings.StringTable.djz();
+                                    this.saveRunner.saveDialog.AddExtension = true;
                                     // The default file name is the prefix, today's date in the
                                     // format from dcq(), then the suffix, so a save made on a
                                     // different day gets a different name.
-                                    this.context.saveDialog.FileName = string.Concat(App.Strings.StringTable.dka(), System.DateTime.Today.ToString(App.Strings.StringTable.dcq()), App.Strings.StringTable.dkb());
+                                    this.saveRunner.saveDialog.FileName = string.Concat(App.Strings.StringTable.dka(), System.DateTime.Today.ToString(App.Strings.StringTable.dcq()), App.Strings.StringTable.dkb());
                                 }
 
                                 try
@@ -666,7 +666,7 @@ namespace ZendaBex.Excel
                                         // Cancelling the dialog sets proceed to false, so
                                         // GetResult and the success status are skipped, yet the
                                         // dialog is still disposed and EndOperation still runs.
-                                        if (this.context.saveDialog.ShowDialog(owner) != System.Windows.Forms.DialogResult.OK)
+                                        if (this.saveRunner.saveDialog.ShowDialog(owner) != System.Windows.Forms.DialogResult.OK)
                                         {
                                             proceed = false;
                                         }
@@ -678,7 +678,7 @@ namespace ZendaBex.Excel
                                             // through AwaitOnForm, so the code after the await
                                             // resumes with the panel as its target rather than on
                                             // the pool thread.
-                                            taskAwaiter = App.Dialogs.ControlAwaitExtensions.AwaitOnForm(System.Threading.Tasks.Task.Run(new System.Action(this.context.Save)), owner).GetAwaiter();
+                                            taskAwaiter = App.Dialogs.ControlAwaitExtensions.AwaitOnForm(System.Threading.Tasks.Task.Run(new System.Action(this.saveRunner.Save)), owner).GetAwaiter();
                                             // If the task is still running, the state becomes 0
                                             // and the awaiter is stored in a field before
                                             // returning, so the next MoveNext can pick up the same
@@ -721,9 +721,9 @@ namespace ZendaBex.Excel
                                     // survives the return at suspension, when state is 0, and is
                                     // released after the dialog was cancelled or the await
                                     // finished.
-                                    if (state < 0 && this.context.saveDialog != null)
+                                    if (state < 0 && this.saveRunner.saveDialog != null)
                                     {
-                                        this.context.saveDialog.Dispose();
+                                        this.saveRunner.saveDialog.Dispose();
                                     }
                                 }
                             }
@@ -755,7 +755,7 @@ namespace ZendaBex.Excel
                     // Only exceptions that escape the inner catches end up here; with an async
                     // void builder, SetException raises them on the captured context.
                     this.State = -2;
-                    this.context = null;
+                    this.saveRunner = null;
                     this.Builder.SetException(error);
                     return;
                 }
@@ -763,7 +763,7 @@ namespace ZendaBex.Excel
                 this.State = -2;
                 // The context is dropped on both completion paths so the finished state machine
                 // does not keep the dialog or the panel alive.
-                this.context = null;
+                this.saveRunner = null;
                 this.Builder.SetResult();
             }
 
@@ -794,7 +794,7 @@ namespace ZendaBex.Excel
                         bool proceed = true;
                         if (state != 0)
                         {
-                            // No refresh happens while bkb() is true or once the panel is
+                            // No refresh happens while IsLocked() is true or once the panel is
                             // disposed, because the awaited work would touch controls that may
                             // already be gone.
                             if (owner.documentSession.IsLocked() || owner.IsDisposed)
