@@ -410,7 +410,7 @@ namespace ZendaBex.Excel
                 // Ranges on different worksheets are never compared, because Excel's Intersect
                 // only accepts ranges on one sheet; the name test runs first so Intersect is not
                 // reached for them.
-                return this.Range.Worksheet.Name == other.Worksheet.Name && ((Microsoft.Office.Interop.Excel._Application)this.Batch.Owner.excelApp).Intersect(this.Range, other,
+                return this.Range.Worksheet.Name == other.Worksheet.Name && this.Batch.Owner.excelApp.Intersect(this.Range, other,
                     System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing,
                     System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing,
                     System.Type.Missing, System.Type.Missing, System.Type.Missing, System.Type.Missing,
