@@ -270,7 +270,7 @@ namespace Zendabex.Tests
             object context = New("FolderImportContext", ("rootFolder", root), ("outputFolder", "Import"));
             var category = (Func<string, string>)context.GetType().GetMethod("ToOutputFolder", Private).CreateDelegate(typeof(Func<string, string>), context);
 
-            Await<object>(Call("ProcessNamesAsync", Call("EnumerateMatches", root, errors), category));
+            Await<object>(Call("ImportDocumentsAsync", Call("EnumerateSupportedFiles", root, errors), category));
 
             Assert.Empty(errors);
             Assert.Equal(new[] { "a.pdf:Import", "b.pdf:Import/Bank", "c.pdf:Import/Bank/2024" },
@@ -287,7 +287,7 @@ namespace Zendabex.Tests
             DocumentRecord document = Open();
 
             Index(document);
-            Await<object>(Call("OnNameChangedAsync", "4711"));
+            Await<object>(Call("SearchDocumentsAsync", "4711"));
 
             Assert.True(document.IndexComplete);
             object row = ((IList)Field<ListBox>("messageListBox").DataSource).Cast<object>().Single();

@@ -128,7 +128,7 @@ namespace ZendaBex.Excel
             public static Func<Zendabex.Core.Models.SnipRecord, bool> HasSnip;
             public static readonly DelegateCache DelegateSource = new DelegateCache();
 
-            internal bool IsIndexedDocument2(Zendabex.Core.Models.DocumentRecord e)
+            internal bool IsIndexedWithoutError(Zendabex.Core.Models.DocumentRecord e)
             {
                 // A document counts as indexed only when indexing finished with no error recorded.
                 return e.IndexComplete && string.IsNullOrEmpty(e.IndexError);
@@ -167,11 +167,11 @@ namespace ZendaBex.Excel
             {
                 return e.Id;
             }
-            internal ExportPanel.DocumentRow DocumentRow(Zendabex.Core.Models.DocumentRecord e)
+            internal ExportPanel.DocumentRow SelectedDocumentRow(Zendabex.Core.Models.DocumentRecord e)
             {
                 return new ExportPanel.DocumentRow { Document = e };
             }
-            internal ExportPanel.DocumentRow DocumentRowAlt(Zendabex.Core.Models.DocumentRecord e)
+            internal ExportPanel.DocumentRow PickedDocumentRow(Zendabex.Core.Models.DocumentRecord e)
             {
                 return new ExportPanel.DocumentRow { Document = e };
             }
@@ -179,7 +179,7 @@ namespace ZendaBex.Excel
             {
                 return e.DocumentId;
             }
-            internal string CellLinkFromGroup(IGrouping<string, Zendabex.Core.Models.SnipRecord> e)
+            internal string KeyOfDocumentGroup(IGrouping<string, Zendabex.Core.Models.SnipRecord> e)
             {
                 return e.Key;
             }
@@ -195,7 +195,7 @@ namespace ZendaBex.Excel
             {
                 return !string.IsNullOrWhiteSpace(e);
             }
-            internal bool HasNonBlankTextAlt(string e)
+            internal bool IsNotBlank(string e)
             {
                 return !string.IsNullOrWhiteSpace(e);
             }
@@ -209,16 +209,16 @@ namespace ZendaBex.Excel
             {
                 return e != null;
             }
-            internal bool IsSnipTypeThreeCheck(Zendabex.Core.Models.SnipRecord e)
+            internal bool IsSumSnip(Zendabex.Core.Models.SnipRecord e)
             {
                 return e.Type == Zendabex.Core.Models.SnipType.Sum;
             }
-            internal bool IsNotSnipTypeThree(Zendabex.Core.Models.SnipRecord e)
+            internal bool IsNotSumSnip(Zendabex.Core.Models.SnipRecord e)
             {
-                // A null snip counts as not Sum here, while IsSnipTypeThreeCheck throws on null.
+                // A null snip counts as not Sum here, while IsSumSnip throws on null.
                 return e == null || e.Type != Zendabex.Core.Models.SnipType.Sum;
             }
-            internal bool IsNotSnipTypeThreeAlt(Zendabex.Core.Models.SnipRecord e)
+            internal bool IsNullOrNotSumSnip(Zendabex.Core.Models.SnipRecord e)
             {
                 return e == null || e.Type != Zendabex.Core.Models.SnipType.Sum;
             }
@@ -228,28 +228,28 @@ namespace ZendaBex.Excel
                 // decimal point whatever the user's locale. A null or non-numeric value throws.
                 return decimal.Parse(e.ExtractedValue, CultureInfo.InvariantCulture);
             }
-            internal string DocumentIdCheck(Zendabex.Core.Models.DocumentRecord e)
+            internal string IdOfDocument(Zendabex.Core.Models.DocumentRecord e)
             {
                 return e.Id;
             }
-            internal string PrefixedName(string e)
+            internal string PrefixWithLineBreak(string e)
             {
                 return
                     "\n" + e;
             }
-            internal bool IsSnipTypeThreeNonNull(Zendabex.Core.Models.SnipRecord e)
+            internal bool IsNonNullSumSnip(Zendabex.Core.Models.SnipRecord e)
             {
                 return e != null && e.Type == Zendabex.Core.Models.SnipType.Sum;
             }
-            internal decimal ParseExtractedValueAlt(Zendabex.Core.Models.SnipRecord e)
+            internal decimal ExtractedValueAsDecimal(Zendabex.Core.Models.SnipRecord e)
             {
                 return decimal.Parse(e.ExtractedValue, CultureInfo.InvariantCulture);
             }
-            internal int RowOfExportRow(PendingSnip e)
+            internal int RowOfPendingSnip(PendingSnip e)
             {
                 return e.CellRange.Row;
             }
-            internal int RowOfExportRowAlt(PendingSnip e)
+            internal int CellRowOfPendingSnip(PendingSnip e)
             {
                 return e.CellRange.Row;
             }
@@ -289,27 +289,27 @@ namespace ZendaBex.Excel
             {
                 return SnipCellWriter.HasSnipContent(e.CellRange);
             }
-            internal DateTime AddedAtOfRecordAlt(Zendabex.Core.Models.DocumentRecord e)
+            internal DateTime AddedAtUtcOfRecord(Zendabex.Core.Models.DocumentRecord e)
             {
                 return e.AddedAtUtc;
             }
-            internal string DocumentIdOfRecordThird(Zendabex.Core.Models.DocumentRecord e)
+            internal string IdOfRecord(Zendabex.Core.Models.DocumentRecord e)
             {
                 return e.Id;
             }
-            internal IReadOnlyList<string> AsReadOnlyListAlt(string[] e)
+            internal IReadOnlyList<string> RowAsReadOnlyList(string[] e)
             {
                 return e;
             }
-            internal bool IsSingleMatchAlt(IReadOnlyList<Zendabex.Core.Models.MatchCandidate> e)
+            internal bool HasSingleCandidate(IReadOnlyList<Zendabex.Core.Models.MatchCandidate> e)
             {
                 return e.Count == 1;
             }
-            internal string DocumentIdOfRecordFourth(Zendabex.Core.Models.DocumentRecord e)
+            internal string RecordId(Zendabex.Core.Models.DocumentRecord e)
             {
                 return e.Id;
             }
-            internal bool IsCellInExportAlt(PendingSnip e)
+            internal bool TargetCellHasContent(PendingSnip e)
             {
                 return SnipCellWriter.HasSnipContent(e.CellRange);
             }
@@ -321,11 +321,11 @@ namespace ZendaBex.Excel
                     ? e.AddedAtUtc
                     : e.LastImportedAtUtc;
             }
-            internal bool IsIndexComplete2(Zendabex.Core.Models.DocumentRecord e)
+            internal bool IsIndexFinished(Zendabex.Core.Models.DocumentRecord e)
             {
                 return e.IndexComplete;
             }
-            internal int ColumnOfRange2(ExcelInterop.Range e)
+            internal int ColumnOf(ExcelInterop.Range e)
             {
                 return e.Column;
             }
@@ -335,11 +335,11 @@ namespace ZendaBex.Excel
                 // they are not picked up again as pending.
                 return !e.IndexComplete && string.IsNullOrEmpty(e.IndexError);
             }
-            internal ExcelInterop.Range RangeOfExportRow(PendingSnip e)
+            internal ExcelInterop.Range RangeOfPendingSnip(PendingSnip e)
             {
                 return e.CellRange;
             }
-            internal ExcelInterop.Range RangeOfExportRowAlt(PendingSnip e)
+            internal ExcelInterop.Range CellRangeOfPendingSnip(PendingSnip e)
             {
                 return e.CellRange;
             }
@@ -347,7 +347,7 @@ namespace ZendaBex.Excel
             {
                 return e.CellSnip;
             }
-            internal string ValueOfGeneratedItem(CellInfo e)
+            internal string TextOfCellInfo(CellInfo e)
             {
                 return e.Text;
             }
@@ -373,29 +373,29 @@ namespace ZendaBex.Excel
                 return e != null;
             }
         }
-        sealed class DocumentTitleFilter
+        sealed class DocumentListFilter
         {
-            public string title;
+            public string documentId;
             public List<Zendabex.Core.Models.DocumentRecord> documents;
-            internal bool MatchesTitle(Zendabex.Core.Models.DocumentRecord e)
+            internal bool MatchesDocumentId(Zendabex.Core.Models.DocumentRecord e)
             {
-                return e.Id == title;
+                return e.Id == documentId;
             }
-            internal bool IsOtherDocument(Zendabex.Core.Models.DocumentRecord e, int @as)
+            internal bool IsOtherDocument(Zendabex.Core.Models.DocumentRecord document, int index)
             {
                 // Compares by reference, so an equal but separate record at that index still
                 // counts as another document.
-                return !ReferenceEquals(e, documents[@as]);
+                return !ReferenceEquals(document, documents[index]);
             }
         }
-        sealed class DocumentIdFilter2
+        sealed class DocumentIdMatcher
         {
             public string documentId;
             internal bool MatchesDocumentId(Zendabex.Core.Models.DocumentRecord e)
             {
                 return e.Id == documentId;
             }
-            internal bool MatchesDocumentIdAlt(Zendabex.Core.Models.DocumentRecord e)
+            internal bool HasDocumentId(Zendabex.Core.Models.DocumentRecord e)
             {
                 return e.Id == documentId;
             }
@@ -428,7 +428,7 @@ namespace ZendaBex.Excel
                 var pending =
                     useAllDocuments
                     ? documents
-                    : documents.Where(documentFilter ?? (documentFilter = IsIndexedForJob))
+                    : documents.Where(documentFilter ?? (documentFilter = NeedsIndexing))
                         .ToList();
                 ErrorLogger.Log(
                     "\n"
@@ -457,15 +457,15 @@ namespace ZendaBex.Excel
                         null);
                 }
             }
-            internal bool IsIndexedForJob(Zendabex.Core.Models.DocumentRecord e)
+            internal bool NeedsIndexing(Zendabex.Core.Models.DocumentRecord e)
             {
                 return !panel.documentSession.Archive().IsIndexValid(e);
             }
-            internal void ReportProgress(string e, int @as, int by)
+            internal void ReportProgress(string documentName, int done, int total)
             {
                 panel.PostStatus(
                     (isSnippetRun == true ? App.Strings.StringTable.IndexingProgressPrefix() : App.Strings.StringTable.ReadingProgressPrefix())
-                    + e + " " + @as + "/" + by
+                    + documentName + " " + done + "/" + total
                     + App.Strings.StringTable.ThreadCountPrefix() + extractor.GetMaxDegree() + App.Strings.StringTable.LookupString262());
             }
         }
@@ -542,14 +542,14 @@ namespace ZendaBex.Excel
                 // Takes the part of the file's folder below the root folder. This assumes the file
                 // lies under rootFolder; a path shorter than the trimmed root makes Substring
                 // throw.
-                var nu = Path.GetDirectoryName(e)
+                var subPath = Path.GetDirectoryName(e)
                     .Substring(rootFolder.TrimEnd(Path.DirectorySeparatorChar).Length)
                     .Trim(Path.DirectorySeparatorChar);
                 // A file directly in the root goes to outputFolder. For a deeper file each folder
                 // level below the root becomes a subcategory of outputFolder.
                 return
-                    string.IsNullOrWhiteSpace(nu) == false
-                    ? outputFolder + App.Strings.StringTable.CategorySeparator() + nu.Replace(Path.DirectorySeparatorChar.ToString(), App.Strings.StringTable.CategorySeparator())
+                    string.IsNullOrWhiteSpace(subPath) == false
+                    ? outputFolder + App.Strings.StringTable.CategorySeparator() + subPath.Replace(Path.DirectorySeparatorChar.ToString(), App.Strings.StringTable.CategorySeparator())
                     : outputFolder;
             }
         }
@@ -657,11 +657,11 @@ namespace ZendaBex.Excel
         }
         sealed class CategoryMatch
         {
-            public string worksheetName;
-            internal bool MatchesWorksheet(string e)
+            public string documentCategory;
+            internal bool CoversDocumentCategory(string e)
             {
                 return e.Length > 0
-                    && Licensing.CategoryLookup.IsInCategory(worksheetName, e);
+                    && Licensing.CategoryLookup.IsInCategory(documentCategory, e);
             }
         }
         sealed class ExportContext
@@ -685,7 +685,7 @@ namespace ZendaBex.Excel
         sealed class SnipIdMatcher
         {
             public string snipId;
-            internal bool MatchesSnipIdValue(Zendabex.Core.Models.SnipRecord e)
+            internal bool MatchesSnipId(Zendabex.Core.Models.SnipRecord e)
             {
                 return e.Id == snipId;
             }
@@ -717,7 +717,7 @@ namespace ZendaBex.Excel
             public System.Windows.Forms.NumericUpDown heightInput;
             internal void UpdatePreviewFont()
             {
-                System.Drawing.Font e = previewFont;
+                System.Drawing.Font oldFont = previewFont;
                 // A new preview font is made before the old one is disposed, so the text box never
                 // points at a disposed font. On the first call there is no old font to dispose.
                 previewFont =
@@ -725,21 +725,21 @@ namespace ZendaBex.Excel
                         "Segoe UI",
                         (float)sizeInput.Value);
                 textBox.Font = previewFont;
-                if (e == null)
+                if (oldFont == null)
                 {
                     return;
                 }
-                e.Dispose();
+                oldFont.Dispose();
             }
-            internal void ApplyClicked(object e, System.EventArgs @as)
+            internal void ApplyClicked(object sender, System.EventArgs e)
             {
                 onApply();
             }
-            internal void DialogShown(object e, System.EventArgs @as)
+            internal void DialogShown(object sender, System.EventArgs e)
             {
                 textBox.Focus();
             }
-            internal void ValidateOnClose(object e, System.Windows.Forms.FormClosingEventArgs @as)
+            internal void ValidateOnClose(object sender, System.Windows.Forms.FormClosingEventArgs e)
             {
                 // Checks run only when the dialog is closing with OK; cancelling closes with no
                 // checks.
@@ -778,7 +778,7 @@ namespace ZendaBex.Excel
                 {
                     // Setting Cancel keeps the dialog open so the user can correct the input after
                     // seeing the message.
-                    @as.Cancel = true;
+                    e.Cancel = true;
                     MessageBoxHelper.ShowMessage(
                         dialog,
                         ex.Message,
@@ -825,7 +825,7 @@ namespace ZendaBex.Excel
             {
                 return panel.cellLinker.GetTags(e).Contains(snipId);
             }
-            internal bool RangeMatchesSnip(ExcelInterop.Range e)
+            internal bool RangeDiffersFromSnip(ExcelInterop.Range e)
             {
                 return panel.MatchesSnip(e, snip);
             }

@@ -12,7 +12,7 @@ namespace ZendaBex.Excel
 {
     internal sealed partial class ExportPanel : UserControl
     {
-        private static IEnumerable<string> EnumerateMatches(string searchRoot, List<string> errors)
+        private static IEnumerable<string> EnumerateSupportedFiles(string searchRoot, List<string> errors)
         {
             // Iterative depth-first walk with an explicit stack, so deep folder trees cannot
             // overflow the call stack. Results are lazy: nothing is read until the caller
@@ -72,7 +72,7 @@ namespace ZendaBex.Excel
                 switch (mode)
                 {
                     case ExportStatus.Selection:
-                        writer.rows = GetDocumentsForSelection().Select(DelegateCache.DelegateSource.DocumentRow).ToList();
+                        writer.rows = GetDocumentsForSelection().Select(DelegateCache.DelegateSource.SelectedDocumentRow).ToList();
                         folderDescription = StringTable.LookupString761();
                         break;
                     case ExportStatus.All:
@@ -86,7 +86,7 @@ namespace ZendaBex.Excel
                             {
                                 return;
                             }
-                            writer.rows = ((IEnumerable<DocumentRecord>)documentDialog.GetMatchingDocuments()).Select(DelegateCache.DelegateSource.DocumentRowAlt).ToList();
+                            writer.rows = ((IEnumerable<DocumentRecord>)documentDialog.GetMatchingDocuments()).Select(DelegateCache.DelegateSource.PickedDocumentRow).ToList();
                         }
                         folderDescription = StringTable.LookupString763();
                         break;
@@ -130,7 +130,7 @@ namespace ZendaBex.Excel
                     // so the background writer never touches the project collections directly.
                     writer.snipsByDocument = documentSession.State().Snips
                         .GroupBy(DelegateCache.DelegateSource.SnipDocumentId)
-                        .ToDictionary(DelegateCache.DelegateSource.CellLinkFromGroup, DelegateCache.DelegateSource.GroupSnips);
+                        .ToDictionary(DelegateCache.DelegateSource.KeyOfDocumentGroup, DelegateCache.DelegateSource.GroupSnips);
                     List<string> errors = await ControlAwaitExtensions.AwaitOnForm(Task.Run(() => writer.WriteFolders()), this);
                     // Assumes each error stands for one row that failed; with more errors than
                     // rows this count would go negative.
@@ -184,7 +184,7 @@ namespace ZendaBex.Excel
                     {
                         return;
                     }
-                    await ControlAwaitExtensions.AwaitOnForm(ProcessNamesAsync(openDialog.FileNames, null), this);
+                    await ControlAwaitExtensions.AwaitOnForm(ImportDocumentsAsync(openDialog.FileNames, null), this);
                 }
             }
             catch (Exception ex)
@@ -218,9 +218,9 @@ namespace ZendaBex.Excel
                     }
                     context.rootFolder = folderDialog.SelectedPath;
                     List<string> errors = new List<string>();
-                    // errors is filled lazily while ProcessNamesAsync enumerates the walk, so it
+                    // errors is filled lazily while ImportDocumentsAsync enumerates the walk, so it
                     // is only read after that await has finished.
-                    await ControlAwaitExtensions.AwaitOnForm(ProcessNamesAsync(EnumerateMatches(context.rootFolder, errors), context.ToOutputFolder), this);
+                    await ControlAwaitExtensions.AwaitOnForm(ImportDocumentsAsync(EnumerateSupportedFiles(context.rootFolder, errors), context.ToOutputFolder), this);
                     if (errors.Count > 0)
                     {
                         // The list is capped at 30 entries, matching the import summary below.
@@ -238,7 +238,7 @@ namespace ZendaBex.Excel
         /// pathSelector is null for a plain file import; for a folder import it maps each path to
         /// its output folder.
         /// </summary>
-        private async Task ProcessNamesAsync(IEnumerable<string> documentPaths, Func<string, string> pathSelector)
+        private async Task ImportDocumentsAsync(IEnumerable<string> documentPaths, Func<string, string> pathSelector)
         {
             DocumentExportState state = new DocumentExportState();
             state.Owner = this;
@@ -247,7 +247,7 @@ namespace ZendaBex.Excel
             state.FallbackId = (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey();
             // Ids present before the import are captured now, so the documents added by this run
             // can later be found as those not in this set.
-            state.ExcludedIds = new HashSet<string>(documentSession.State().Documents.Select(DelegateCache.DelegateSource.DocumentIdCheck));
+            state.ExcludedIds = new HashSet<string>(documentSession.State().Documents.Select(DelegateCache.DelegateSource.IdOfDocument));
             StartOperation();
             state.ImportResult = null;
             try
@@ -302,7 +302,7 @@ namespace ZendaBex.Excel
                     {
                         SetStatus(StringTable.LookupString776() + newDocuments.Count.ToString() + StringTable.LookupString777());
                         List<string> scanErrors = await ControlAwaitExtensions.AwaitOnForm(ScanDocumentsAsync(newDocuments, true, false, true), this);
-                        state.ImportResult.GetErrors().AddRange(scanErrors.Select(DelegateCache.DelegateSource.PrefixedName));
+                        state.ImportResult.GetErrors().AddRange(scanErrors.Select(DelegateCache.DelegateSource.PrefixWithLineBreak));
                     }
                     catch (OperationCanceledException)
                     {

@@ -14,17 +14,17 @@ namespace ZendaBex.Excel
   internal sealed partial class ExportPanel : UserControl
   {
     /// <summary>
-    /// A null sheetNames opens the selection dialog; otherwise documents are chosen from the named
-    /// sheets. Nothing happens while the session is busy or when the selection is empty.
+    /// A null documentIds opens the selection dialog; otherwise the documents with those ids are
+    /// indexed. Nothing happens while the session is busy or when the selection is empty.
     /// </summary>
-    private async void SyncLinksAsync(string[] sheetNames)
+    private async void SyncLinksAsync(string[] documentIds)
     {
       if (documentSession.IsLocked())
         return;
       try
       {
         PrepareContext(true);
-        List<DocumentRecord> selectedDocuments = sheetNames == null ? null : Licensing.DocumentFilter.FilterDocuments(documentSession.State(), (string) null, (IEnumerable<string>) sheetNames);
+        List<DocumentRecord> selectedDocuments = documentIds == null ? null : Licensing.DocumentFilter.FilterDocuments(documentSession.State(), (string) null, (IEnumerable<string>) documentIds);
         if (selectedDocuments == null)
         {
           using (DocumentSelectionDialog documentSelectionDialog = new DocumentSelectionDialog(documentSession.State(), (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey(), null))
@@ -54,7 +54,7 @@ namespace ZendaBex.Excel
         RefreshDocuments((string) null);
         // The status line shows how many of the selected documents are now indexed out of the
         // total selected.
-        SetStatus(StringTable.LookupString797() + selectedDocuments.Count(DelegateCache.DelegateSource.IsIndexedDocument2).ToString() + StringTable.CountSeparator() + selectedDocuments.Count.ToString() + StringTable.LookupString798());
+        SetStatus(StringTable.LookupString797() + selectedDocuments.Count(DelegateCache.DelegateSource.IsIndexedWithoutError).ToString() + StringTable.CountSeparator() + selectedDocuments.Count.ToString() + StringTable.LookupString798());
         // Warnings from the scan are listed one per line in a single message, and only when at
         // least one warning was returned.
         if (result.Count > 0)
@@ -211,7 +211,7 @@ namespace ZendaBex.Excel
           SnipCellWriter.ValidateWritable(range);
         // When a tagged range already matches this snip, nothing is overwritten unless the user
         // answers Yes.
-        if (exportContext.ranges.Any<Range>(exportContext.resolver.RangeMatchesSnip) && MessageBoxHelper.ShowMessage((IWin32Window) this, StringTable.LookupString811(), StringTable.LookupString812(), MessageBoxButtons.YesNo, MessageBoxIcon.None) != DialogResult.Yes)
+        if (exportContext.ranges.Any<Range>(exportContext.resolver.RangeDiffersFromSnip) && MessageBoxHelper.ShowMessage((IWin32Window) this, StringTable.LookupString811(), StringTable.LookupString812(), MessageBoxButtons.YesNo, MessageBoxIcon.None) != DialogResult.Yes)
           return;
         StartOperation();
         SetStatus(StringTable.LookupString813());

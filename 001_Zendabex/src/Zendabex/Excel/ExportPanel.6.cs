@@ -224,7 +224,7 @@ namespace ZendaBex.Excel
 				}
 				// Existing content in target cells needs consent before it is overwritten;
 				// answering No leaves the sheet untouched.
-				bool flag16 = table34Placements.Any(DelegateCache.DelegateSource.IsCellInExportAlt) || rowsNeedingConfirmation.Any(SnipCellWriter.HasSnipContent);
+				bool flag16 = table34Placements.Any(DelegateCache.DelegateSource.TargetCellHasContent) || rowsNeedingConfirmation.Any(SnipCellWriter.HasSnipContent);
 				if (flag16 && MessageBoxHelper.ShowMessage(this, StringTable.LookupString849(), StringTable.LookupString202(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
 				{
 					return;
@@ -271,7 +271,7 @@ namespace ZendaBex.Excel
 		/// read before the work starts; if it changed by the time results arrive, the results are
 		/// dropped as outdated.
 		/// </summary>
-		private async Task OnNameChangedAsync(string searchText)
+		private async Task SearchDocumentsAsync(string searchText)
 		{
 			CandidateMapper mapping = new CandidateMapper();
 			mapping.Key = searchText;
@@ -354,7 +354,7 @@ namespace ZendaBex.Excel
 			}
 		}
 
-		private async void OnRefreshClicked(object Sender, EventArgs E)
+		private async void OnRefreshClicked(object sender, EventArgs e)
 		{
 			this.ReadActiveSelection();
 			bool flag2 = string.IsNullOrWhiteSpace(this.searchTextBox.Text);
@@ -364,8 +364,8 @@ namespace ZendaBex.Excel
 			}
 			else
 			{
-				// OnNameChangedAsync handles its own errors, so this handler needs no try block.
-				await ControlAwaitExtensions.AwaitOnForm(this.OnNameChangedAsync(this.searchTextBox.Text), this);
+				// SearchDocumentsAsync handles its own errors, so this handler needs no try block.
+				await ControlAwaitExtensions.AwaitOnForm(this.SearchDocumentsAsync(this.searchTextBox.Text), this);
 			}
 		}
 
@@ -384,7 +384,7 @@ namespace ZendaBex.Excel
 					throw new InvalidOperationException(StringTable.LookupString863());
 				}
 				this.searchTextBox.Text = value;
-				await ControlAwaitExtensions.AwaitOnForm(this.OnNameChangedAsync(value), this);
+				await ControlAwaitExtensions.AwaitOnForm(this.SearchDocumentsAsync(value), this);
 			}
 			catch (Exception error)
 			{
