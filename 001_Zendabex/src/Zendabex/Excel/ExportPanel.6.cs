@@ -4,7 +4,6 @@ namespace ZendaBex.Excel
 	using System.Collections.Generic;
 	using System.Drawing;
 	using System.Linq;
-	using System.Threading;
 	using System.Threading.Tasks;
 	using System.Windows.Forms;
 	using App.Dialogs;
@@ -39,40 +38,37 @@ namespace ZendaBex.Excel
 				{
 					throw new InvalidOperationException(StringTable.LookupString156());
 				}
-				Range range = this.GetCell(selection.FirstSheet, selection.FirstRange);
-				Range range2 = this.GetCell(selection.SecondSheet, selection.SecondRange);
-				ExportPanel.ValidateRange(range, StringTable.LookupString819());
-				ExportPanel.ValidateRange(range2, StringTable.LookupString820());
-				bool flag = range.Rows.Count != range2.Rows.Count;
-				if (flag)
+				Range identifierRange = this.GetCell(selection.FirstSheet, selection.FirstRange);
+				Range linkRange = this.GetCell(selection.SecondSheet, selection.SecondRange);
+				ExportPanel.ValidateRange(identifierRange, StringTable.LookupString819());
+				ExportPanel.ValidateRange(linkRange, StringTable.LookupString820());
+				if (identifierRange.Rows.Count != linkRange.Rows.Count)
 				{
 					throw new InvalidOperationException(StringTable.LookupString821());
 				}
 				int rowOffset = selection.IncludeHeaders ? 1 : 0;
-				int value = (int)range.Rows.Count - rowOffset;
-				bool flag2 = value <= 0;
-				if (flag2)
+				int dataRowCount = (int)identifierRange.Rows.Count - rowOffset;
+				if (dataRowCount <= 0)
 				{
 					throw new InvalidOperationException(StringTable.LookupString823());
 				}
 				// With headers, the first row is skipped and the range shrunk to the data rows;
 				// e.g. 11 rows with a header become 10 rows starting one row down. Both ranges get
 				// the same shape, so row i in one lines up with row i in the other.
-				plan.FirstRange = rowOffset == 0 ? range : range.get_Offset(1, 0).get_Resize(value, 1);
-				Range range4 = rowOffset == 0 ? range2 : range2.get_Offset(1, 0).get_Resize(value, 1);
-				SnipCellWriter.ValidateWritable(range4);
+				plan.FirstRange = rowOffset == 0 ? identifierRange : identifierRange.get_Offset(1, 0).get_Resize(dataRowCount, 1);
+				Range linkDataRange = rowOffset == 0 ? linkRange : linkRange.get_Offset(1, 0).get_Resize(dataRowCount, 1);
+				SnipCellWriter.ValidateWritable(linkDataRange);
 				// Writing links into cells that are also being read as identifiers would overwrite
 				// the input, so overlapping ranges on the same sheet are rejected. The sheet-name
 				// check comes first so Intersect is only asked about ranges on one sheet.
-				bool flag3 = plan.FirstRange.Worksheet.Name == range4.Worksheet.Name && this.excelApp.Intersect(plan.FirstRange, range4, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing) != null;
-				if (flag3)
+				if (plan.FirstRange.Worksheet.Name == linkDataRange.Worksheet.Name && this.excelApp.Intersect(plan.FirstRange, linkDataRange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing) != null)
 				{
 					throw new InvalidOperationException(StringTable.LookupString824());
 				}
 				plan.Rows = new List<string[]>();
-				// Excel cell indexes start at 1, so rows 1..value are read, while plan.Rows itself
+				// Excel cell indexes start at 1, so rows 1..dataRowCount are read, while plan.Rows itself
 				// is indexed from 0.
-				for (int i = 1; i <= value; i = checked(i + 1))
+				for (int i = 1; i <= dataRowCount; i++)
 				{
 					plan.Rows.Add(new string[]
 					{
@@ -81,11 +77,7 @@ namespace ZendaBex.Excel
 				}
 				this.StartOperation();
 				started = true;
-				plan.Documents = this.GetDocumentsForSelection().OrderBy(delegate(DocumentRecord record)
-				{
-					DateTime uploadedUtc = record.AddedAtUtc;
-					return uploadedUtc;
-				}).ThenBy((DocumentRecord record) => record.Id, StringComparer.Ordinal).ToList<DocumentRecord>();
+				plan.Documents = this.GetDocumentsForSelection().OrderBy((DocumentRecord record) => record.AddedAtUtc).ThenBy((DocumentRecord record) => record.Id, StringComparer.Ordinal).ToList<DocumentRecord>();
 				plan.Ids = plan.Rows.Select((string[] row) => (IReadOnlyList<string>)row).ToList<IReadOnlyList<string>>();
 				List<DocumentRecord> filteredEntries = await ControlAwaitExtensions.AwaitOnForm(Task.Run<List<DocumentRecord>>(plan.GetPendingDocuments), this);
 				this.SetStatus(string.Concat(new string[]
@@ -101,18 +93,16 @@ namespace ZendaBex.Excel
 				plan.Candidates = await ControlAwaitExtensions.AwaitOnForm(Task.Run<IReadOnlyList<MatchCandidate>[]>(plan.GetCandidateRows), this);
 				// Cancellation is checked after each background step so a cancel during the await
 				// stops before any dialog or write.
-				CancellationToken token = this.cancellationSource.Token;
-				token.ThrowIfCancellationRequested();
+				this.cancellationSource.Token.ThrowIfCancellationRequested();
 				// Documents in the plan but not returned as pending are the ones offered for
 				// scanning; this relies on Except comparing the same record instances.
 				List<DocumentRecord> bridgedRecords = plan.Documents.Except(filteredEntries).ToList<DocumentRecord>();
-				bool flag4 = bridgedRecords.Count > 0;
-				if (flag4)
+				if (bridgedRecords.Count > 0)
 				{
-					int selectedCount = plan.Candidates.Count((IReadOnlyList<MatchCandidate> candidates) => candidates.Count > 0);
+					int matchedRowCount = plan.Candidates.Count((IReadOnlyList<MatchCandidate> candidates) => candidates.Count > 0);
 					DialogResult bridgeResult = MessageBoxHelper.ShowMessage(this, string.Concat(new string[]
 					{
-						selectedCount.ToString(),
+						matchedRowCount.ToString(),
 						StringTable.LookupString827(),
 						filteredEntries.Count.ToString(),
 						StringTable.LookupString828(),
@@ -121,32 +111,27 @@ namespace ZendaBex.Excel
 					}), StringTable.LookupString847(), MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
 					// Cancel aborts the whole import; No continues with the current matches
 					// without scanning.
-					bool flag5 = bridgeResult == DialogResult.Cancel;
-					if (flag5)
+					if (bridgeResult == DialogResult.Cancel)
 					{
 						throw new OperationCanceledException();
 					}
-					bool flag6 = bridgeResult == DialogResult.Yes;
-					if (flag6)
+					if (bridgeResult == DialogResult.Yes)
 					{
-						using (DocumentSelectionDialog dk = new DocumentSelectionDialog(new ProjectState
+						using (DocumentSelectionDialog scanDialog = new DocumentSelectionDialog(new ProjectState
 						{
 							Documents = bridgedRecords
 						}, null, from record in bridgedRecords
 						select record.Id))
 						{
-							bool flag7 = dk.ShowDialog(this) != DialogResult.OK;
-							if (flag7)
+							if (scanDialog.ShowDialog(this) != DialogResult.OK)
 							{
 								throw new OperationCanceledException();
 							}
-							List<string> bridgeValidationErrors = await ControlAwaitExtensions.AwaitOnForm(this.ScanDocumentsAsync(dk.GetCheckedDocuments(), true, false, true), this);
+							List<string> bridgeValidationErrors = await ControlAwaitExtensions.AwaitOnForm(this.ScanDocumentsAsync(scanDialog.GetCheckedDocuments(), true, false, true), this);
 							// The token is read again because the scan may run long and
 							// cancellation has to be seen before matching restarts.
-							token = this.cancellationSource.Token;
-							token.ThrowIfCancellationRequested();
-							bool flag8 = bridgeValidationErrors.Count > 0;
-							if (flag8)
+							this.cancellationSource.Token.ThrowIfCancellationRequested();
+							if (bridgeValidationErrors.Count > 0)
 							{
 								MessageBoxHelper.ShowMessage(this, string.Concat(
 									StringTable.LookupString831(),
@@ -168,83 +153,76 @@ namespace ZendaBex.Excel
 				// Counts documents still left out after the optional scan; e.g. 12 documents with
 				// 9 pending gives 3, reported in the final status only when above zero.
 				int bridgedCount = plan.Documents.Count - filteredEntries.Count;
-				token = this.cancellationSource.Token;
-				token.ThrowIfCancellationRequested();
+				this.cancellationSource.Token.ThrowIfCancellationRequested();
 				this.EnsureActiveWorkbook();
-				Range range5 = (Range)range4.Cells[1, 1];
-				List<PendingSnip> table34Placements = new List<PendingSnip>();
-				int num = 0;
-				for (int i = 0; i < value; i = checked(i + 1))
+				Range firstLinkCell = (Range)linkDataRange.Cells[1, 1];
+				List<PendingSnip> placedSnips = new List<PendingSnip>();
+				int unmatchedCount = 0;
+				for (int i = 0; i < dataRowCount; i++)
 				{
 					// Blank identifier rows are skipped and not counted as unmatched.
-					bool flag9 = string.IsNullOrWhiteSpace(plan.Rows[i][0]);
-					if (!flag9)
+					if (!string.IsNullOrWhiteSpace(plan.Rows[i][0]))
 					{
-						IReadOnlyList<MatchCandidate> candidates2 = plan.Candidates[i];
-						bool flag10 = candidates2.Count == 0;
-						if (flag10)
+						IReadOnlyList<MatchCandidate> rowCandidates = plan.Candidates[i];
+						if (rowCandidates.Count == 0)
 						{
-							num++;
+							unmatchedCount++;
 						}
 						else
 						{
 							// Only the first candidate and its first field are used; a null field
 							// is counted as unmatched like an empty candidate list.
-							MatchCandidate match = candidates2[0];
-							MatchCandidate candidate = match.Fields[0];
-							bool flag11 = candidate == null;
-							if (flag11)
+							MatchCandidate match = rowCandidates[0];
+							MatchCandidate field = match.Fields[0];
+							if (field == null)
 							{
-								num++;
+								unmatchedCount++;
 							}
 							else
 							{
 								// First throws if the session no longer holds a document with that
 								// path, which ends in the error box.
-								DocumentRecord record2 = this.documentSession.State().Documents.First((DocumentRecord x) => StringComparer.OrdinalIgnoreCase.Equals(x.Id, match.DocumentId));
-								Range range6 = range5.get_Offset(i, 0);
-								RectangleF crop = new RectangleF((float)candidate.X, (float)candidate.Y, (float)Math.Max(0.0001, candidate.Width), (float)Math.Max(0.0001, candidate.Height));
-								PendingSnip snip = this.CreateSnip(range6, record2, match.PageNumber, crop, default(SnipType), candidate.Evidence);
-								snip.CellSnip.Comment = StringTable.LookupString848() + (candidate.HasLocation ? StringTable.LookupString74() : StringTable.LookupString835());
-								table34Placements.Add(snip);
+								DocumentRecord matchedDocument = this.documentSession.State().Documents.First((DocumentRecord x) => StringComparer.OrdinalIgnoreCase.Equals(x.Id, match.DocumentId));
+								Range linkCell = firstLinkCell.get_Offset(i, 0);
+								RectangleF crop = new RectangleF((float)field.X, (float)field.Y, (float)Math.Max(0.0001, field.Width), (float)Math.Max(0.0001, field.Height));
+								PendingSnip snip = this.CreateSnip(linkCell, matchedDocument, match.PageNumber, crop, default(SnipType), field.Evidence);
+								snip.CellSnip.Comment = StringTable.LookupString848() + (field.HasLocation ? StringTable.LookupString74() : StringTable.LookupString835());
+								placedSnips.Add(snip);
 							}
 						}
 					}
 				}
-				List<Range> rowsNeedingConfirmation = new List<Range>();
-				for (int i = 0; i < value; i = checked(i + 1))
+				List<Range> cellsToClear = new List<Range>();
+				for (int i = 0; i < dataRowCount; i++)
 				{
 					// Rows with no match, several matches or a blank identifier are passed on
 					// separately so their target cells are handled apart from the placed snips.
-					bool flag15 = plan.Candidates[i].Count != 1 || string.IsNullOrWhiteSpace(plan.Rows[i][0]);
-					if (flag15)
+					if (plan.Candidates[i].Count != 1 || string.IsNullOrWhiteSpace(plan.Rows[i][0]))
 					{
-						rowsNeedingConfirmation.Add(range5.get_Offset(i, 0));
+						cellsToClear.Add(firstLinkCell.get_Offset(i, 0));
 					}
 				}
 				// Existing content in target cells needs consent before it is overwritten;
 				// answering No leaves the sheet untouched.
-				bool flag16 = table34Placements.Any(DelegateCache.DelegateSource.TargetCellHasContent) || rowsNeedingConfirmation.Any(SnipCellWriter.HasSnipContent);
-				if (flag16 && MessageBoxHelper.ShowMessage(this, StringTable.LookupString849(), StringTable.LookupString202(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+				if ((placedSnips.Any(DelegateCache.DelegateSource.TargetCellHasContent) || cellsToClear.Any(SnipCellWriter.HasSnipContent)) && MessageBoxHelper.ShowMessage(this, StringTable.LookupString849(), StringTable.LookupString202(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
 				{
 					return;
 				}
-				this.WriteSnips(table34Placements, false, rowsNeedingConfirmation);
+				this.WriteSnips(placedSnips, false, cellsToClear);
 				this.SetStatus(string.Concat(new string[]
 				{
-					table34Placements.Count.ToString(),
+					placedSnips.Count.ToString(),
 					StringTable.LookupString850(),
-					num.ToString(),
+					unmatchedCount.ToString(),
 					StringTable.LookupString851(),
 					selection.IncludeHeaders ? StringTable.LookupString839() : StringTable.LookupString74(),
 					((bridgedCount > 0) ? (StringTable.LookupString840() + bridgedCount.ToString() + StringTable.LookupString841()) : StringTable.LookupString74())
 				}));
-				bool flag17 = num > 0;
-				if (flag17)
+				if (unmatchedCount > 0)
 				{
 					// Blank identifier rows are left out, as in the count; the numbers shown are
 					// worksheet row numbers.
-					MessageBoxHelper.ShowMessage(this, StringTable.LookupString852() + string.Join<int>(StringTable.LookupString96(), from x in Enumerable.Range(0, value)
+					MessageBoxHelper.ShowMessage(this, StringTable.LookupString852() + string.Join<int>(StringTable.LookupString96(), from x in Enumerable.Range(0, dataRowCount)
 					where plan.IsUnmatchedRow(x)
 					select plan.GetRowNumber(x)), StringTable.LookupString853(), MessageBoxButtons.OK, MessageBoxIcon.None);
 				}
@@ -288,27 +266,23 @@ namespace ZendaBex.Excel
 				CandidateListBuilder builder = new CandidateListBuilder();
 				builder.Mapping = mapping;
 				this.PrepareContext(true);
-				bool flag = string.IsNullOrWhiteSpace(builder.Mapping.Key);
-				if (flag)
+				if (string.IsNullOrWhiteSpace(builder.Mapping.Key))
 				{
 					throw new InvalidOperationException(StringTable.LookupString855());
 				}
-				long token = this.versionCounter.Current();
+				long startVersion = this.versionCounter.Current();
 				this.StartOperation();
 				this.messageListBox.DataSource = null;
 				this.documentPicker.CancelSelection();
 				builder.State = this.BuildProjectState();
-				List<string> list = await ControlAwaitExtensions.AwaitOnForm(this.CollectDocumentTextAsync(builder.State.Documents), this);
-				List<string> preselectionErrors = list;
+				List<string> preselectionErrors = await ControlAwaitExtensions.AwaitOnForm(this.CollectDocumentTextAsync(builder.State.Documents), this);
 				// Only documents marked complete take part in matching, after their text has been
 				// collected.
 				builder.State.Documents = builder.State.Documents.Where((DocumentRecord record) => record.IndexComplete).ToList<DocumentRecord>();
-				List<CandidateRow> list2 = await ControlAwaitExtensions.AwaitOnForm(Task.Run<List<CandidateRow>>(builder.BuildCandidates), this);
-				List<CandidateRow> rows = list2;
+				List<CandidateRow> rows = await ControlAwaitExtensions.AwaitOnForm(Task.Run<List<CandidateRow>>(builder.BuildCandidates), this);
 				this.cancellationSource.Token.ThrowIfCancellationRequested();
 				this.ReadActiveSelection();
-				bool flag2 = this.versionCounter.Current() != token;
-				if (flag2)
+				if (this.versionCounter.Current() != startVersion)
 				{
 					this.SetStatus(StringTable.LookupString856());
 				}
@@ -316,8 +290,8 @@ namespace ZendaBex.Excel
 				{
 					// The list shows at most 200 rows, and the status notes when results were cut
 					// off.
-					bool flag3 = rows.Count > 200;
-					if (flag3)
+					bool truncated = rows.Count > 200;
+					if (truncated)
 					{
 						rows = rows.Take(200).ToList<CandidateRow>();
 					}
@@ -329,7 +303,7 @@ namespace ZendaBex.Excel
 						{
 							rows.Count.ToString(),
 							StringTable.LookupString857(),
-							flag3 ? StringTable.LookupString858() : StringTable.LookupString74()
+							truncated ? StringTable.LookupString858() : StringTable.LookupString74()
 						}),
 						(preselectionErrors.Count > 0) ? string.Concat(new string[]
 						{
@@ -357,8 +331,7 @@ namespace ZendaBex.Excel
 		private async void OnRefreshClicked(object sender, EventArgs e)
 		{
 			this.ReadActiveSelection();
-			bool flag2 = string.IsNullOrWhiteSpace(this.searchTextBox.Text);
-			if (flag2)
+			if (string.IsNullOrWhiteSpace(this.searchTextBox.Text))
 			{
 				this.ClearResults();
 			}
@@ -377,14 +350,13 @@ namespace ZendaBex.Excel
 				this.OnRangeSelected(range);
 				// An empty selected cell throws and is reported through the error box rather than
 				// starting a search.
-				string value = SnipCellWriter.GetCellText(range, true);
-				bool flag = string.IsNullOrWhiteSpace(value);
-				if (flag)
+				string cellText = SnipCellWriter.GetCellText(range, true);
+				if (string.IsNullOrWhiteSpace(cellText))
 				{
 					throw new InvalidOperationException(StringTable.LookupString863());
 				}
-				this.searchTextBox.Text = value;
-				await ControlAwaitExtensions.AwaitOnForm(this.SearchDocumentsAsync(value), this);
+				this.searchTextBox.Text = cellText;
+				await ControlAwaitExtensions.AwaitOnForm(this.SearchDocumentsAsync(cellText), this);
 			}
 			catch (Exception error)
 			{
