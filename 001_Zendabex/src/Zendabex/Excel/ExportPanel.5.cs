@@ -38,27 +38,24 @@ namespace ZendaBex.Excel
         if (selectedDocuments.Count == 0)
           return;
         StartOperation();
-        string text = AppSettings.Load().GetIndexFolder();
-        if (text == null)
-          text = StringTable.DefaultIndexFolder();
-        string targetFolder = text.Trim();
-        // A custom index folder without the OCR runtime is reported in the status bar, and the
-        // method then waits on cancellation work before scanning goes ahead.
-        if (!targetFolder.Equals(StringTable.DefaultIndexFolder(), StringComparison.OrdinalIgnoreCase) && !OcrRuntime.IsInstalled())
+        string ocrEngine = (AppSettings.Load().GetIndexFolder() ?? StringTable.DefaultIndexFolder()).Trim();
+        // An OCR engine other than the default, without the OCR runtime, is reported in the
+        // status bar, and the runtime is installed before scanning goes ahead.
+        if (!ocrEngine.Equals(StringTable.DefaultIndexFolder(), StringComparison.OrdinalIgnoreCase) && !OcrRuntime.IsInstalled())
         {
-          SetStatus(StringTable.LookupString793() + targetFolder + StringTable.LookupString794());
+          SetStatus(StringTable.LookupString793() + ocrEngine + StringTable.LookupString794());
           await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(ObserveCancellation)), (Control) this);
         }
-        SetStatus(StringTable.LookupString795() + targetFolder + StringTable.LookupString796());
-        List<string> result = await ControlAwaitExtensions.AwaitOnForm<List<string>>(ScanDocumentsAsync((IEnumerable<DocumentRecord>) selectedDocuments, true, false, true), (Control) this);
+        SetStatus(StringTable.LookupString795() + ocrEngine + StringTable.LookupString796());
+        List<string> scanErrors = await ControlAwaitExtensions.AwaitOnForm<List<string>>(ScanDocumentsAsync((IEnumerable<DocumentRecord>) selectedDocuments, true, false, true), (Control) this);
         RefreshDocuments((string) null);
         // The status line shows how many of the selected documents are now indexed out of the
         // total selected.
         SetStatus(StringTable.LookupString797() + selectedDocuments.Count(DelegateCache.DelegateSource.IsIndexedWithoutError).ToString() + StringTable.CountSeparator() + selectedDocuments.Count.ToString() + StringTable.LookupString798());
         // Warnings from the scan are listed one per line in a single message, and only when at
         // least one warning was returned.
-        if (result.Count > 0)
-          MessageBoxHelper.ShowMessage((IWin32Window) this, string.Join(StringTable.LineBreak(), (IEnumerable<string>) result), StringTable.LookupString799(), MessageBoxButtons.OK, MessageBoxIcon.None);
+        if (scanErrors.Count > 0)
+          MessageBoxHelper.ShowMessage((IWin32Window) this, string.Join(StringTable.LineBreak(), (IEnumerable<string>) scanErrors), StringTable.LookupString799(), MessageBoxButtons.OK, MessageBoxIcon.None);
       }
       catch (OperationCanceledException)
       {
@@ -82,11 +79,11 @@ namespace ZendaBex.Excel
       {
         PrepareContext(true);
         StartOperation();
-        List<string> result = await ControlAwaitExtensions.AwaitOnForm<List<string>>(ScanDocumentsAsync((IEnumerable<DocumentRecord>) GetDocumentsForSelection().ToList<DocumentRecord>(), true, false, true), (Control) this);
+        List<string> scanErrors = await ControlAwaitExtensions.AwaitOnForm<List<string>>(ScanDocumentsAsync((IEnumerable<DocumentRecord>) GetDocumentsForSelection().ToList<DocumentRecord>(), true, false, true), (Control) this);
         RefreshDocuments((string) null);
-        SetStatus(result.Count == 0 ? StringTable.LookupString802() : result.Count.ToString() + StringTable.LookupString801());
-        if (result.Count > 0)
-          MessageBoxHelper.ShowMessage((IWin32Window) this, string.Join(StringTable.LineBreak(), (IEnumerable<string>) result), StringTable.LookupString803(), MessageBoxButtons.OK, MessageBoxIcon.None);
+        SetStatus(scanErrors.Count == 0 ? StringTable.LookupString802() : scanErrors.Count.ToString() + StringTable.LookupString801());
+        if (scanErrors.Count > 0)
+          MessageBoxHelper.ShowMessage((IWin32Window) this, string.Join(StringTable.LineBreak(), (IEnumerable<string>) scanErrors), StringTable.LookupString803(), MessageBoxButtons.OK, MessageBoxIcon.None);
       }
       catch (OperationCanceledException)
       {
@@ -144,16 +141,13 @@ namespace ZendaBex.Excel
         }
         StartOperation();
         indexStarted = true;
-        string text = AppSettings.Load().GetIndexFolder();
-        if (text == null)
-          text = StringTable.DefaultIndexFolder();
-        string sourceName = text.Trim();
-        if (!sourceName.Equals(StringTable.DefaultIndexFolder(), StringComparison.OrdinalIgnoreCase) && !OcrRuntime.IsInstalled())
+        string ocrEngine = (AppSettings.Load().GetIndexFolder() ?? StringTable.DefaultIndexFolder()).Trim();
+        if (!ocrEngine.Equals(StringTable.DefaultIndexFolder(), StringComparison.OrdinalIgnoreCase) && !OcrRuntime.IsInstalled())
         {
-          SetStatus(StringTable.LookupString793() + sourceName + StringTable.LookupString794());
+          SetStatus(StringTable.LookupString793() + ocrEngine + StringTable.LookupString794());
           await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(ObserveCancellation)), (Control) this);
         }
-        SetStatus(StringTable.LookupString795() + sourceName + StringTable.LookupString807());
+        SetStatus(StringTable.LookupString795() + ocrEngine + StringTable.LookupString807());
         await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(scanRunner.RunScan)), (Control) this);
         RefreshDocuments((string) null);
         documentSession.Archive().SaveProject(documentSession.State(), true);
@@ -187,41 +181,41 @@ namespace ZendaBex.Excel
       resolver.bounds = bounds;
       if (documentSession.IsLocked())
         return;
-      List<SnipCellWriter.RangeSnapshot> exports = new List<SnipCellWriter.RangeSnapshot>();
+      List<SnipCellWriter.RangeSnapshot> snapshots = new List<SnipCellWriter.RangeSnapshot>();
       bool priorEventsEnabled = true;
       resolver.snip = null;
       resolver.document = null;
       try
       {
-        PageContext exportContext = new PageContext();
-        exportContext.resolver = resolver;
+        PageContext context = new PageContext();
+        context.resolver = resolver;
         ErrorLogger.Log(StringTable.LookupString810(), (Exception) null);
         // The earlier event setting is read before anything else can fail, so the finally block
         // restores the same value it found.
         priorEventsEnabled = excelApp.EnableEvents;
         PrepareContext(true);
-        exportContext.resolver.snip = ((IEnumerable<SnipRecord>) documentSession.State().Snips).FirstOrDefault<SnipRecord>(exportContext.resolver.MatchesSnipId);
-        exportContext.resolver.document = exportContext.resolver.snip == null ? null : ((IEnumerable<DocumentRecord>) documentSession.State().Documents).FirstOrDefault<DocumentRecord>(exportContext.resolver.MatchesSnipDocument);
-        if (exportContext.resolver.document == null)
+        context.resolver.snip = ((IEnumerable<SnipRecord>) documentSession.State().Snips).FirstOrDefault<SnipRecord>(context.resolver.MatchesSnipId);
+        context.resolver.document = context.resolver.snip == null ? null : ((IEnumerable<DocumentRecord>) documentSession.State().Documents).FirstOrDefault<DocumentRecord>(context.resolver.MatchesSnipDocument);
+        if (context.resolver.document == null)
           return;
-        exportContext.ranges = ((IEnumerable<Range>) cellLinker.GetTaggedRanges(workbook)).Where<Range>(exportContext.resolver.RangeHasSnipId).ToList<Range>();
+        context.ranges = ((IEnumerable<Range>) cellLinker.GetTaggedRanges(workbook)).Where<Range>(context.resolver.RangeHasSnipId).ToList<Range>();
         // Each range is checked before any text is loaded or any cell is changed, so a range that
         // cannot be written stops the update early.
-        foreach (Range range in exportContext.ranges)
+        foreach (Range range in context.ranges)
           SnipCellWriter.ValidateWritable(range);
-        // When a tagged range already matches this snip, nothing is overwritten unless the user
-        // answers Yes.
-        if (exportContext.ranges.Any<Range>(exportContext.resolver.RangeDiffersFromSnip) && MessageBoxHelper.ShowMessage((IWin32Window) this, StringTable.LookupString811(), StringTable.LookupString812(), MessageBoxButtons.YesNo, MessageBoxIcon.None) != DialogResult.Yes)
+        // When a tagged range no longer shows this snip's value, nothing is overwritten unless the
+        // user answers Yes.
+        if (context.ranges.Any<Range>(context.resolver.RangeDiffersFromSnip) && MessageBoxHelper.ShowMessage((IWin32Window) this, StringTable.LookupString811(), StringTable.LookupString812(), MessageBoxButtons.YesNo, MessageBoxIcon.None) != DialogResult.Yes)
           return;
         StartOperation();
         SetStatus(StringTable.LookupString813());
-        PageTextRecord pageText = FindPageText(exportContext.resolver.document, exportContext.resolver.snip.PageNumber, exportContext.resolver.bounds);
+        PageTextRecord pageText = FindPageText(context.resolver.document, context.resolver.snip.PageNumber, context.resolver.bounds);
         // When no text is held for the page, the page text is loaded and cropped to the bounds; if
         // that still yields nothing, the page is loaded in batch mode as a last attempt.
         if (pageText == null)
         {
           PageTextLookup pageTextLookup = new PageTextLookup();
-          pageTextLookup.Context = exportContext;
+          pageTextLookup.Context = context;
           pageTextLookup.DocumentId = candidateList.CurrentDocumentId();
           PageTextRecord loadedText = await ControlAwaitExtensions.AwaitOnForm<PageTextRecord>(Task.Run<PageTextRecord>(new Func<PageTextRecord>(pageTextLookup.LoadPageText)), (Control) this);
           // Checked after the background load, because that load receives no token and cannot stop
@@ -231,7 +225,7 @@ namespace ZendaBex.Excel
         }
         if (pageText == null)
         {
-          PageTextLoader pageTextLoader = new PageTextLoader() { Context = exportContext };
+          PageTextLoader pageTextLoader = new PageTextLoader() { Context = context };
           SetStatus(StringTable.LookupString814());
           pageTextLoader.DocumentId = candidateList.CurrentDocumentId();
           pageTextLoader.Token = cancellationSource.Token;
@@ -240,22 +234,22 @@ namespace ZendaBex.Excel
         }
         // Table snips take their text from GetPageText; all other types use the record's Text as
         // it is.
-        string snipText = exportContext.resolver.snip.Type == SnipType.Table ? GetPageText(pageText) : pageText.Text;
+        string snipText = context.resolver.snip.Type == SnipType.Table ? GetPageText(pageText) : pageText.Text;
         cancellationSource.Token.ThrowIfCancellationRequested();
         EnsureActiveWorkbook();
         // Snapshots are taken immediately before the write, after every await, so a restore puts
         // back what the cells held at that moment.
-        foreach (Range range in exportContext.ranges)
-          exports.Add(cellLinker.CaptureSnapshot(range));
+        foreach (Range range in context.ranges)
+          snapshots.Add(cellLinker.CaptureSnapshot(range));
         // Workbook events are switched off for the write and put back to the earlier value in the
         // finally block, even when the update throws.
         excelApp.EnableEvents = false;
-        documentSession.Writer().UpdateSnip(documentSession.State(), exportContext.resolver.snipId, new Licensing.NormalizedRect((double) exportContext.resolver.bounds.X, (double) exportContext.resolver.bounds.Y, (double) exportContext.resolver.bounds.Width, (double) exportContext.resolver.bounds.Height), snipText, Environment.UserName, new Action<SnipRecord>(exportContext.WriteSnipToCells));
+        documentSession.Writer().UpdateSnip(documentSession.State(), context.resolver.snipId, new Licensing.NormalizedRect((double) context.resolver.bounds.X, (double) context.resolver.bounds.Y, (double) context.resolver.bounds.Width, (double) context.resolver.bounds.Height), snipText, Environment.UserName, new Action<SnipRecord>(context.WriteSnipToCells));
         ErrorLogger.Log(StringTable.LookupString815(), (Exception) null);
         // The snapshots are cleared once the update succeeds, so a later exception cannot roll
         // back cells that were written correctly.
-        exports.Clear();
-        SetStatus(StringTable.LookupString816() + exportContext.ranges.Count.ToString() + StringTable.LookupString817());
+        snapshots.Clear();
+        SetStatus(StringTable.LookupString816() + context.ranges.Count.ToString() + StringTable.LookupString817());
       }
       catch (OperationCanceledException)
       {
@@ -264,7 +258,7 @@ namespace ZendaBex.Excel
       catch (Exception ex)
       {
         List<string> restoreErrors = new List<string>();
-        foreach (SnipCellWriter.RangeSnapshot snapshot in exports)
+        foreach (SnipCellWriter.RangeSnapshot snapshot in snapshots)
         {
           try
           {
