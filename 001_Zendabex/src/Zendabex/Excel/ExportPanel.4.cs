@@ -86,7 +86,7 @@ namespace ZendaBex.Excel
                             {
                                 return;
                             }
-                            writer.rows = ((IEnumerable<DocumentRecord>)documentDialog.GetMatchingDocuments()).Select(DelegateCache.DelegateSource.PickedDocumentRow).ToList();
+                            writer.rows = documentDialog.GetMatchingDocuments().Select(DelegateCache.DelegateSource.PickedDocumentRow).ToList();
                         }
                         folderDescription = StringTable.LookupString763();
                         break;

@@ -24,12 +24,12 @@ namespace ZendaBex.Excel
       try
       {
         PrepareContext(true);
-        List<DocumentRecord> selectedDocuments = documentIds == null ? null : Licensing.DocumentFilter.FilterDocuments(documentSession.State(), (string) null, (IEnumerable<string>) documentIds);
+        List<DocumentRecord> selectedDocuments = documentIds == null ? null : Licensing.DocumentFilter.FilterDocuments(documentSession.State(), null, documentIds);
         if (selectedDocuments == null)
         {
           using (DocumentSelectionDialog documentSelectionDialog = new DocumentSelectionDialog(documentSession.State(), (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey(), null))
           {
-            if (documentSelectionDialog.ShowDialog((IWin32Window) this) != DialogResult.OK)
+            if (documentSelectionDialog.ShowDialog(this) != DialogResult.OK)
               return;
             selectedDocuments = documentSelectionDialog.GetCheckedDocuments();
           }
@@ -44,18 +44,18 @@ namespace ZendaBex.Excel
         if (!ocrEngine.Equals(StringTable.DefaultIndexFolder(), StringComparison.OrdinalIgnoreCase) && !OcrRuntime.IsInstalled())
         {
           SetStatus(StringTable.LookupString793() + ocrEngine + StringTable.LookupString794());
-          await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(ObserveCancellation)), (Control) this);
+          await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(ObserveCancellation)), this);
         }
         SetStatus(StringTable.LookupString795() + ocrEngine + StringTable.LookupString796());
-        List<string> scanErrors = await ControlAwaitExtensions.AwaitOnForm<List<string>>(ScanDocumentsAsync((IEnumerable<DocumentRecord>) selectedDocuments, true, false, true), (Control) this);
-        RefreshDocuments((string) null);
+        List<string> scanErrors = await ControlAwaitExtensions.AwaitOnForm<List<string>>(ScanDocumentsAsync(selectedDocuments, true, false, true), this);
+        RefreshDocuments(null);
         // The status line shows how many of the selected documents are now indexed out of the
         // total selected.
         SetStatus(StringTable.LookupString797() + selectedDocuments.Count(DelegateCache.DelegateSource.IsIndexedWithoutError).ToString() + StringTable.CountSeparator() + selectedDocuments.Count.ToString() + StringTable.LookupString798());
         // Warnings from the scan are listed one per line in a single message, and only when at
         // least one warning was returned.
         if (scanErrors.Count > 0)
-          MessageBoxHelper.ShowMessage((IWin32Window) this, string.Join(StringTable.LineBreak(), (IEnumerable<string>) scanErrors), StringTable.LookupString799(), MessageBoxButtons.OK, MessageBoxIcon.None);
+          MessageBoxHelper.ShowMessage(this, string.Join(StringTable.LineBreak(), scanErrors), StringTable.LookupString799(), MessageBoxButtons.OK, MessageBoxIcon.None);
       }
       catch (OperationCanceledException)
       {
@@ -79,11 +79,11 @@ namespace ZendaBex.Excel
       {
         PrepareContext(true);
         StartOperation();
-        List<string> scanErrors = await ControlAwaitExtensions.AwaitOnForm<List<string>>(ScanDocumentsAsync((IEnumerable<DocumentRecord>) GetDocumentsForSelection().ToList<DocumentRecord>(), true, false, true), (Control) this);
-        RefreshDocuments((string) null);
+        List<string> scanErrors = await ControlAwaitExtensions.AwaitOnForm<List<string>>(ScanDocumentsAsync(GetDocumentsForSelection().ToList<DocumentRecord>(), true, false, true), this);
+        RefreshDocuments(null);
         SetStatus(scanErrors.Count == 0 ? StringTable.LookupString802() : scanErrors.Count.ToString() + StringTable.LookupString801());
         if (scanErrors.Count > 0)
-          MessageBoxHelper.ShowMessage((IWin32Window) this, string.Join(StringTable.LineBreak(), (IEnumerable<string>) scanErrors), StringTable.LookupString803(), MessageBoxButtons.OK, MessageBoxIcon.None);
+          MessageBoxHelper.ShowMessage(this, string.Join(StringTable.LineBreak(), scanErrors), StringTable.LookupString803(), MessageBoxButtons.OK, MessageBoxIcon.None);
       }
       catch (OperationCanceledException)
       {
@@ -126,7 +126,7 @@ namespace ZendaBex.Excel
           bool hasText = false;
           try
           {
-            hasText = ((IEnumerable<PageTextRecord>) scanRunner.Document.IndexedPages).Any<PageTextRecord>(DelegateCache.DelegateSource.HasText);
+            hasText = scanRunner.Document.IndexedPages.Any<PageTextRecord>(DelegateCache.DelegateSource.HasText);
           }
           finally
           {
@@ -145,11 +145,11 @@ namespace ZendaBex.Excel
         if (!ocrEngine.Equals(StringTable.DefaultIndexFolder(), StringComparison.OrdinalIgnoreCase) && !OcrRuntime.IsInstalled())
         {
           SetStatus(StringTable.LookupString793() + ocrEngine + StringTable.LookupString794());
-          await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(ObserveCancellation)), (Control) this);
+          await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(ObserveCancellation)), this);
         }
         SetStatus(StringTable.LookupString795() + ocrEngine + StringTable.LookupString807());
-        await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(scanRunner.RunScan)), (Control) this);
-        RefreshDocuments((string) null);
+        await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(scanRunner.RunScan)), this);
+        RefreshDocuments(null);
         documentSession.Archive().SaveProject(documentSession.State(), true);
         SetStatus(StringTable.LookupString808());
       }
@@ -189,23 +189,23 @@ namespace ZendaBex.Excel
       {
         PageContext context = new PageContext();
         context.resolver = resolver;
-        ErrorLogger.Log(StringTable.LookupString810(), (Exception) null);
+        ErrorLogger.Log(StringTable.LookupString810(), null);
         // The earlier event setting is read before anything else can fail, so the finally block
         // restores the same value it found.
         priorEventsEnabled = excelApp.EnableEvents;
         PrepareContext(true);
-        context.resolver.snip = ((IEnumerable<SnipRecord>) documentSession.State().Snips).FirstOrDefault<SnipRecord>(context.resolver.MatchesSnipId);
-        context.resolver.document = context.resolver.snip == null ? null : ((IEnumerable<DocumentRecord>) documentSession.State().Documents).FirstOrDefault<DocumentRecord>(context.resolver.MatchesSnipDocument);
+        context.resolver.snip = documentSession.State().Snips.FirstOrDefault<SnipRecord>(context.resolver.MatchesSnipId);
+        context.resolver.document = context.resolver.snip == null ? null : documentSession.State().Documents.FirstOrDefault<DocumentRecord>(context.resolver.MatchesSnipDocument);
         if (context.resolver.document == null)
           return;
-        context.ranges = ((IEnumerable<Range>) cellLinker.GetTaggedRanges(workbook)).Where<Range>(context.resolver.RangeHasSnipId).ToList<Range>();
+        context.ranges = cellLinker.GetTaggedRanges(workbook).Where<Range>(context.resolver.RangeHasSnipId).ToList<Range>();
         // Each range is checked before any text is loaded or any cell is changed, so a range that
         // cannot be written stops the update early.
         foreach (Range range in context.ranges)
           SnipCellWriter.ValidateWritable(range);
         // When a tagged range no longer shows this snip's value, nothing is overwritten unless the
         // user answers Yes.
-        if (context.ranges.Any<Range>(context.resolver.RangeDiffersFromSnip) && MessageBoxHelper.ShowMessage((IWin32Window) this, StringTable.LookupString811(), StringTable.LookupString812(), MessageBoxButtons.YesNo, MessageBoxIcon.None) != DialogResult.Yes)
+        if (context.ranges.Any<Range>(context.resolver.RangeDiffersFromSnip) && MessageBoxHelper.ShowMessage(this, StringTable.LookupString811(), StringTable.LookupString812(), MessageBoxButtons.YesNo, MessageBoxIcon.None) != DialogResult.Yes)
           return;
         StartOperation();
         SetStatus(StringTable.LookupString813());
@@ -217,7 +217,7 @@ namespace ZendaBex.Excel
           PageTextLookup pageTextLookup = new PageTextLookup();
           pageTextLookup.Context = context;
           pageTextLookup.DocumentId = candidateList.CurrentDocumentId();
-          PageTextRecord loadedText = await ControlAwaitExtensions.AwaitOnForm<PageTextRecord>(Task.Run<PageTextRecord>(new Func<PageTextRecord>(pageTextLookup.LoadPageText)), (Control) this);
+          PageTextRecord loadedText = await ControlAwaitExtensions.AwaitOnForm<PageTextRecord>(Task.Run<PageTextRecord>(new Func<PageTextRecord>(pageTextLookup.LoadPageText)), this);
           // Checked after the background load, because that load receives no token and cannot stop
           // itself.
           cancellationSource.Token.ThrowIfCancellationRequested();
@@ -230,7 +230,7 @@ namespace ZendaBex.Excel
           pageTextLoader.DocumentId = candidateList.CurrentDocumentId();
           pageTextLoader.Token = cancellationSource.Token;
           pageTextLoader.PageNumber = pageTextLoader.Context.resolver.snip.PageNumber;
-          pageText = await ControlAwaitExtensions.AwaitOnForm<PageTextRecord>(Task.Run<PageTextRecord>(new Func<PageTextRecord>(pageTextLoader.LoadPageTextBatch)), (Control) this);
+          pageText = await ControlAwaitExtensions.AwaitOnForm<PageTextRecord>(Task.Run<PageTextRecord>(new Func<PageTextRecord>(pageTextLoader.LoadPageTextBatch)), this);
         }
         // Table snips take their text from GetPageText; all other types use the record's Text as
         // it is.
@@ -245,7 +245,7 @@ namespace ZendaBex.Excel
         // finally block, even when the update throws.
         excelApp.EnableEvents = false;
         documentSession.Writer().UpdateSnip(documentSession.State(), context.resolver.snipId, new Licensing.NormalizedRect((double) context.resolver.bounds.X, (double) context.resolver.bounds.Y, (double) context.resolver.bounds.Width, (double) context.resolver.bounds.Height), snipText, Environment.UserName, new Action<SnipRecord>(context.WriteSnipToCells));
-        ErrorLogger.Log(StringTable.LookupString815(), (Exception) null);
+        ErrorLogger.Log(StringTable.LookupString815(), null);
         // The snapshots are cleared once the update succeeds, so a later exception cannot roll
         // back cells that were written correctly.
         snapshots.Clear();
@@ -271,7 +271,7 @@ namespace ZendaBex.Excel
         }
         // Restore failures are added to the original message rather than replacing it, so the
         // first cause stays visible.
-        ShowError(restoreErrors.Count == 0 ? ex : new InvalidOperationException(ex.Message + StringTable.ErrorDetailSeparator() + string.Join(StringTable.ErrorListSeparator(), (IEnumerable<string>) restoreErrors)));
+        ShowError(restoreErrors.Count == 0 ? ex : new InvalidOperationException(ex.Message + StringTable.ErrorDetailSeparator() + string.Join(StringTable.ErrorListSeparator(), restoreErrors)));
       }
       finally
       {

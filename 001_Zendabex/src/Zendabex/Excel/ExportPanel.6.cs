@@ -47,7 +47,7 @@ namespace ZendaBex.Excel
 					throw new InvalidOperationException(StringTable.LookupString821());
 				}
 				int rowOffset = selection.IncludeHeaders ? 1 : 0;
-				int dataRowCount = (int)identifierRange.Rows.Count - rowOffset;
+				int dataRowCount = identifierRange.Rows.Count - rowOffset;
 				if (dataRowCount <= 0)
 				{
 					throw new InvalidOperationException(StringTable.LookupString823());
