@@ -73,59 +73,6 @@ namespace ZendaBex.Excel
         [System.Serializable]
         sealed class DelegateCache
         {
-            public static Func<Zendabex.Core.Models.DocumentRecord, bool> IsIndexComplete;
-            public static Func<Zendabex.Core.Models.PageTextRecord, bool> HasPageText;
-            public static Func<string, VaultItem> ToDatabase;
-            public static Func<Zendabex.Core.Models.CellLinkRecord, IEnumerable<string>> SnipIdsOfLink;
-            public static Func<Zendabex.Core.Models.SnipRecord, KeyPair<string, string>> CellKeyOfSnip;
-            public static Func<Zendabex.Core.Models.SnipRecord, string> SnipIdOf;
-            public static Func<IGrouping<KeyPair<string, string>, Zendabex.Core.Models.SnipRecord>, Zendabex.Core.Models.CellLinkRecord> ToCellLink;
-            public static Func<Zendabex.Core.Models.DocumentRecord, ExportPanel.DocumentRow> ToDocumentRow;
-            public static Func<Zendabex.Core.Models.DocumentRecord, ExportPanel.DocumentRow> ToDocumentRowAlt;
-            public static Func<Zendabex.Core.Models.SnipRecord, string> DocumentIdOfSnip;
-            public static Func<IGrouping<string, Zendabex.Core.Models.SnipRecord>, string> CellKeyName;
-            public static Func<IGrouping<string, Zendabex.Core.Models.SnipRecord>, Zendabex.Core.Models.SnipRecord[]> SnipsOfGroup;
-            public static Func<ExportPanel.DocumentRow, string> RowDocumentName;
-            public static Func<string, bool> IsNotBlankName;
-            public static Func<string, bool> IsNotBlankSheet;
-            public static Func<string, bool> IsNotBlankAddress;
-            public static Func<Zendabex.Core.Models.SnipRecord, bool> IsSnipPresent;
-            public static Func<Zendabex.Core.Models.SnipRecord, bool> IsNotTypeThree;
-            public static Func<Zendabex.Core.Models.SnipRecord, bool> IsSnipTypeThree;
-            public static Func<Zendabex.Core.Models.SnipRecord, bool> IsNotNullSnip;
-            public static Func<Zendabex.Core.Models.SnipRecord, decimal> ExtractedDecimal;
-            public static Func<Zendabex.Core.Models.DocumentRecord, string> DocumentDisplayName;
-            public static Func<string, string> QuoteName;
-            public static Func<Zendabex.Core.Models.SnipRecord, bool> IsNotNullOrEmptySnip;
-            public static Func<Zendabex.Core.Models.SnipRecord, decimal> ExtractedDecimalAlt;
-            public static Func<PendingSnip, int> RowOfCell;
-            public static Func<PendingSnip, int> RowOfCellAlt;
-            public static Func<Zendabex.Core.Models.DocumentRecord, bool> IsIndexedDocument;
-            public static Func<Zendabex.Core.Models.DocumentRecord, DateTime> AddedAtOfDocument;
-            public static Func<Zendabex.Core.Models.DocumentRecord, string> DocumentTitle;
-            public static Func<string[], IReadOnlyList<string>> ToReadOnlyList;
-            public static Func<IReadOnlyList<Zendabex.Core.Models.MatchCandidate>, bool> IsSingleCandidate;
-            public static Func<Zendabex.Core.Models.DocumentRecord, string> DocumentIdName;
-            public static Func<string, bool> IsNotBlankKey;
-            public static Func<Zendabex.Core.Models.MatchCandidate, bool> IsNoCandidate;
-            public static Func<PendingSnip, bool> IsRowWithSnip;
-            public static Func<Zendabex.Core.Models.DocumentRecord, DateTime> AddedAtOfDocumentAlt;
-            public static Func<Zendabex.Core.Models.DocumentRecord, string> DocumentIdAlt;
-            public static Func<string[], IReadOnlyList<string>> ToReadOnlyListAlt;
-            public static Func<IReadOnlyList<Zendabex.Core.Models.MatchCandidate>, bool> IsSingleCandidateAlt;
-            public static Func<Zendabex.Core.Models.DocumentRecord, string> DocumentTitleAlt;
-            public static Func<PendingSnip, bool> IsRowWithSnipAlt;
-            public static Func<Zendabex.Core.Models.DocumentRecord, DateTime> ImportedOrAddedAt;
-            public static Func<Zendabex.Core.Models.DocumentRecord, bool> IsIndexedFlag;
-            public static Func<ExcelInterop.Range, int> ColumnOfRange;
-            public static Func<Zendabex.Core.Models.DocumentRecord, bool> IsPendingIndex;
-            public static Func<PendingSnip, ExcelInterop.Range> RangeOfRow;
-            public static Func<PendingSnip, ExcelInterop.Range> RangeOfRowAlt;
-            public static Func<PendingSnip, Zendabex.Core.Models.SnipRecord> SnipOfRow;
-            public static Func<Zendabex.Core.Models.WordRecord, int> LineOfWord;
-            public static Func<Zendabex.Core.Models.WordRecord, string> TextOfWord;
-            public static Func<IGrouping<int, Zendabex.Core.Models.WordRecord>, string> JoinedLineText;
-            public static Func<Zendabex.Core.Models.SnipRecord, bool> HasSnip;
             public static readonly DelegateCache DelegateSource = new DelegateCache();
 
             internal bool IsIndexedWithoutError(Zendabex.Core.Models.DocumentRecord e)
