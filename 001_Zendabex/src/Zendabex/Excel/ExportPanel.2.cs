@@ -133,8 +133,8 @@ namespace ZendaBex.Excel
 
         private void BindEvents()
         {
-            documentPicker.browseButton.Click += OnSelectionChanged;
-            documentPicker.Completed += OnToolbarStateChanged;
+            documentPicker.browseButton.Click += OnBrowseClicked;
+            documentPicker.Completed += OnReindexRequested;
             candidateList.AddLinkRequestedHandler(LinkByKey);
             candidateList.AddCommentEditHandler(EditCommentText);
             candidateList.AddCommentResizeHandler(ResizeComment);

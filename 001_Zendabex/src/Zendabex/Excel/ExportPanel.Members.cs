@@ -49,7 +49,7 @@ namespace ZendaBex.Excel
             Dock = DockStyle.Fill;
             Controls.Add(documentPicker);
             BindEvents();
-            BindSelectionChanged();
+            BindCategoryChanged();
 
             documentPicker.ToggleRequested += _ => RefreshSnipState();
             documentPicker.clearButton.Click += (_, _) => { searchTextBox.Text = string.Empty; ClearResults(); };
@@ -147,14 +147,14 @@ namespace ZendaBex.Excel
         /// <summary>Opens the multi-column matching picker.</summary>
         public void ShowMatches()
         {
-            if (editorForm == null || editorForm.IsDisposed)
+            if (rangeSelectionForm == null || rangeSelectionForm.IsDisposed)
             {
-                editorForm = new RangeSelectionForm(excelApp, workbook);
-                editorForm.RangeSelected += (_, args) => HandleSnipPickedAsync(args);
+                rangeSelectionForm = new RangeSelectionForm(excelApp, workbook);
+                rangeSelectionForm.RangeSelected += (_, args) => HandleSnipPickedAsync(args);
             }
 
-            editorForm.Show(this);
-            editorForm.Activate();
+            rangeSelectionForm.Show(this);
+            rangeSelectionForm.Activate();
         }
 
         public void ReloadDocuments()
@@ -173,14 +173,14 @@ namespace ZendaBex.Excel
         /// <summary>Opens the single-column matching picker.</summary>
         public void LinkSelectedRangeCommand()
         {
-            if (exportWriter == null || exportWriter.IsDisposed)
+            if (rangePickerForm == null || rangePickerForm.IsDisposed)
             {
-                exportWriter = new RangePickerForm(excelApp, workbook);
-                exportWriter.AddConfirmedHandler((_, args) => HandleFormPickedAsync(args));
+                rangePickerForm = new RangePickerForm(excelApp, workbook);
+                rangePickerForm.AddConfirmedHandler((_, args) => HandleFormPickedAsync(args));
             }
 
-            exportWriter.Show(this);
-            exportWriter.Activate();
+            rangePickerForm.Show(this);
+            rangePickerForm.Activate();
         }
 
         /// <summary>Reviews the snip linked to the selected cell.</summary>
@@ -564,16 +564,16 @@ namespace ZendaBex.Excel
         // ---- Handlers and commands -------------------------------------------------------------
 
         /// <summary>A new folder chosen: its documents are listed.</summary>
-        private void OnSearchChanged(object sender, EventArgs e)
+        private void OnCategoryChanged(object sender, EventArgs e)
         {
             if (!suppressAutoSearch) RefreshDocuments(null);
         }
 
         /// <summary>The browse button imports documents.</summary>
-        private void OnSelectionChanged(object sender, EventArgs e) => ImportFiles();
+        private void OnBrowseClicked(object sender, EventArgs e) => ImportFiles();
 
         /// <summary>The document list's menu re-indexes the chosen document.</summary>
-        private void OnToolbarStateChanged() => RenewAndReindexCurrentSnipAsync();
+        private void OnReindexRequested() => RenewAndReindexCurrentSnipAsync();
 
         /// <summary>A snip clicked in the viewer: its cell is shown, or its link restored.</summary>
         private void SelectSnipById(string snipId)
@@ -673,7 +673,7 @@ namespace ZendaBex.Excel
         }
 
         /// <summary>Saves the project as an archive file (the body is ImportProjectState).</summary>
-        private void ImportProjectAsync()
+        private void SaveProjectArchiveAsync()
         {
             var machine = new ImportProjectState { Owner = this, State = -1, Builder = AsyncVoidMethodBuilder.Create() };
             machine.Builder.Start(ref machine);
@@ -690,8 +690,8 @@ namespace ZendaBex.Excel
         {
             if (disposing)
             {
-                exportWriter?.Dispose();
-                editorForm?.Dispose();
+                rangePickerForm?.Dispose();
+                rangeSelectionForm?.Dispose();
                 backgroundRunner.Dispose();
                 cancellationSource.Dispose();
             }

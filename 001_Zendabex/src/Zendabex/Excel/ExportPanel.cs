@@ -37,8 +37,8 @@ namespace ZendaBex.Excel
         private ProjectState lastProjectState;
         private string lastRevision;
         private readonly Button actionButton;
-        private RangePickerForm exportWriter;
-        private RangeSelectionForm editorForm;
+        private RangePickerForm rangePickerForm;
+        private RangeSelectionForm rangeSelectionForm;
 
         public bool CanRunCommand(string command)
         {
@@ -126,7 +126,7 @@ namespace ZendaBex.Excel
                 }
                 else if (command == StringTable.CommandImportProject())
                 {
-                    ImportProjectAsync();
+                    SaveProjectArchiveAsync();
                 }
                 else if (command == StringTable.CommandOpenProject())
                 {
@@ -266,9 +266,9 @@ namespace ZendaBex.Excel
             }
         }
 
-        private void BindSelectionChanged()
+        private void BindCategoryChanged()
         {
-            documentPicker.sourceCombo.SelectedIndexChanged += OnSearchChanged;
+            documentPicker.sourceCombo.SelectedIndexChanged += OnCategoryChanged;
         }
 
         private static string PromptForText(IWin32Window owner, string title, string prompt, string defaultText = "")
@@ -308,9 +308,9 @@ namespace ZendaBex.Excel
         {
             // The current key is read before the data source is replaced, so the same category can
             // be selected again afterwards.
-            string databaseName = (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey();
+            string categoryKey = (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey();
             // The flag stays true while the combo's data source and selection are replaced,
-            // because both changes raise SelectedIndexChanged, which is wired to OnSearchChanged.
+            // because both changes raise SelectedIndexChanged, which is wired to OnCategoryChanged.
             // The finally block clears it even when loading categories throws.
             suppressAutoSearch = true;
             try
@@ -332,7 +332,7 @@ namespace ZendaBex.Excel
                 documentPicker.sourceCombo.DataSource = choices;
                 // If the previous category no longer exists, selection falls back to the first
                 // entry, which is the "all" item.
-                documentPicker.sourceCombo.SelectedItem = choices.FirstOrDefault(new DatabaseNameFilter { databaseName = databaseName }.MatchesDatabaseName) ?? choices[0];
+                documentPicker.sourceCombo.SelectedItem = choices.FirstOrDefault(new DatabaseNameFilter { databaseName = categoryKey }.MatchesDatabaseName) ?? choices[0];
             }
             finally
             {
@@ -342,8 +342,8 @@ namespace ZendaBex.Excel
 
         private IEnumerable<DocumentRecord> GetDocumentsForSelection()
         {
-            string databaseName = (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey();
-            return Licensing.DocumentFilter.FilterDocuments(documentSession.State(), databaseName, null);
+            string categoryKey = (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey();
+            return Licensing.DocumentFilter.FilterDocuments(documentSession.State(), categoryKey, null);
         }
 
         private ProjectState BuildProjectState()
@@ -615,18 +615,18 @@ namespace ZendaBex.Excel
                 List<string> missingSheets = new List<string>();
                 // Ids already tagged on some range in the workbook. New links are never built for
                 // these.
-                HashSet<string> excludedKeys = new HashSet<string>(cellLinker.GetTaggedRanges(workbook).SelectMany(range => cellLinker.GetTags(range)));
+                HashSet<string> taggedIds = new HashSet<string>(cellLinker.GetTaggedRanges(workbook).SelectMany(range => cellLinker.GetTags(range)));
                 HashSet<string> orphanedNames = ProofTracker.FindOrphanedNames(workbook);
                 HashSet<string> skippedIds = new HashSet<string>();
                 List<CellLinkRecord> links = documentSession.State().CellLinks.ToList();
                 // Ids already named by a stored cell link. Together with the set above, these keep
                 // the AddRange below from creating a second link for a snip that is already
                 // placed.
-                HashSet<string> excludedIds = new HashSet<string>(links.SelectMany(DelegateCache.DelegateSource.SnipIdsOfCell));
+                HashSet<string> linkedIds = new HashSet<string>(links.SelectMany(DelegateCache.DelegateSource.SnipIdsOfCell));
                 // Unplaced snips are grouped by their cell key, so snips that share a cell become
                 // one link rather than one link per snip.
                 links.AddRange(documentSession.State().Snips
-                    .Where(new LinkCollector { excludedIds = excludedIds, excludedKeys = excludedKeys }.IsNotExcludedSnip)
+                    .Where(new LinkCollector { excludedIds = linkedIds, excludedKeys = taggedIds }.IsNotExcludedSnip)
                     .GroupBy(DelegateCache.DelegateSource.CellKeyOfSnip2)
                     .Select(DelegateCache.DelegateSource.CellLinkFromGroup));
 
@@ -635,7 +635,7 @@ namespace ZendaBex.Excel
                     RequireLicense();
                     // A link left with no ids after filtering is skipped, and it is not counted as
                     // linked or skipped.
-                    List<string> snipIds = link.SnipIds.Where(new LinkCollector { excludedIds = excludedIds, excludedKeys = excludedKeys }.IsNotExcludedKey).ToList();
+                    List<string> snipIds = link.SnipIds.Where(new LinkCollector { excludedIds = linkedIds, excludedKeys = taggedIds }.IsNotExcludedKey).ToList();
                     if (snipIds.Count == 0)
                     {
                         continue;
