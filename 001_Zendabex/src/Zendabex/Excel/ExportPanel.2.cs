@@ -56,13 +56,12 @@ namespace ZendaBex.Excel
 
                 foreach (string category in document.Categories.Where(value => string.IsNullOrWhiteSpace(value) == false).Distinct(StringComparer.OrdinalIgnoreCase))
                 {
-                    string normalizedCategory = category;
                     // A key matches its own category and any subcategory under it. With key "A",
                     // "A" plus the separator plus "B" matches, but "AB" does not, because the
                     // separator must follow the key.
-                    if (normalizedKeys.Any(key => normalizedCategory.Equals(key, StringComparison.OrdinalIgnoreCase) || normalizedCategory.StartsWith(key + StringTable.CategorySeparator(), StringComparison.OrdinalIgnoreCase)))
+                    if (normalizedKeys.Any(key => category.Equals(key, StringComparison.OrdinalIgnoreCase) || category.StartsWith(key + StringTable.CategorySeparator(), StringComparison.OrdinalIgnoreCase)))
                     {
-                        result.Add(new DocumentRow { Document = document, Note = BuildCategoryPath(normalizedCategory) });
+                        result.Add(new DocumentRow { Document = document, Note = BuildCategoryPath(category) });
                     }
                 }
             }
@@ -151,7 +150,7 @@ namespace ZendaBex.Excel
             SnipType snipType = AppSettings.Load().SnipType;
             // The snip type is remembered only while the list is suspended. It is cleared when
             // snips are active again.
-            lastSnipType = enabled ? (SnipType?)null : snipType;
+            lastSnipType = enabled ? null : snipType;
             documentPicker.SetSnipsActive(enabled);
             if (!enabled) documentPicker.SetSnipType(snipType);
             Zendabex.AddIn.Ribbon.ZendabexRibbon.Current?.RefreshUi();
@@ -267,7 +266,7 @@ namespace ZendaBex.Excel
                 };
 
                 FlowLayoutPanel metrics = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true, Padding = new Padding(0, 0, 0, 8) };
-                // The font size is clamped to 6–72 for the same reason.
+                // The font size is clamped to 6–72, the range of its spinner.
                 editor.sizeInput = new NumericUpDown { Minimum = 6, Maximum = 72, Value = (decimal)Math.Max(6, Math.Min(72, editor.comment.FontSize)), Width = 64 };
                 // The width limit keeps the box inside the page from its left edge. At X = 0.25
                 // the maximum is floor(0.75 × 100) = 75 percent, and it is never below 1.
@@ -344,14 +343,14 @@ namespace ZendaBex.Excel
                 DocumentRecord document = SelectedDocument;
                 if (document == null || candidateList.HasSelection() == false) return;
 
-                System.Drawing.RectangleF normalized = candidateList.GetSelection();
+                RectangleF normalized = candidateList.GetSelection();
                 DocumentComment input = EditComment(new DocumentComment { X = normalized.X, Y = normalized.Y, Width = normalized.Width, Height = normalized.Height });
                 if (input == null) return;
 
                 RequireLicense();
                 // The box is recomputed to fit the text at the chosen font size before saving. The
                 // user's size may therefore differ from what is stored.
-                System.Drawing.RectangleF persisted = candidateList.DocumentTextBoxRectangle(new System.Drawing.RectangleF((float)input.X, (float)input.Y, (float)input.Width, (float)input.Height), input.Text, input.FontSize);
+                RectangleF persisted = candidateList.DocumentTextBoxRectangle(new RectangleF((float)input.X, (float)input.Y, (float)input.Width, (float)input.Height), input.Text, input.FontSize);
                 // A null id creates a new comment on the page currently shown.
                 new CommentService(documentSession.Archive()).AddComment(documentSession.State(), document.Id, candidateList.CurrentPage(), new NormalizedRect(persisted.X, persisted.Y, persisted.Width, persisted.Height), input.Text, null, input.FontSize);
                 candidateList.ClearSelection();
@@ -377,7 +376,7 @@ namespace ZendaBex.Excel
                 DocumentComment edited = EditComment(current);
                 if (edited == null) return;
                 RequireLicense();
-                System.Drawing.RectangleF persisted = candidateList.DocumentTextBoxRectangle(new System.Drawing.RectangleF((float)edited.X, (float)edited.Y, (float)edited.Width, (float)edited.Height), edited.Text, edited.FontSize);
+                RectangleF persisted = candidateList.DocumentTextBoxRectangle(new RectangleF((float)edited.X, (float)edited.Y, (float)edited.Width, (float)edited.Height), edited.Text, edited.FontSize);
                 // The comment keeps its original page even if another page is now shown.
                 new CommentService(documentSession.Archive()).AddComment(documentSession.State(), document.Id, current.PageNumber, new NormalizedRect(persisted.X, persisted.Y, persisted.Width, persisted.Height), edited.Text, commentId, edited.FontSize);
                 RefreshSnipFilter();
@@ -390,7 +389,7 @@ namespace ZendaBex.Excel
             }
         }
 
-        private void ResizeComment(string commentId, System.Drawing.RectangleF bounds)
+        private void ResizeComment(string commentId, RectangleF bounds)
         {
             if (documentSession.IsLocked()) return;
             try

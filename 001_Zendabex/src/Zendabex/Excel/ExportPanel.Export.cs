@@ -55,7 +55,7 @@ namespace ZendaBex.Excel
                     SetStatus(StringTable.LookupString865());
                     // The save runs off the UI thread, and the continuation resumes on this form
                     // so the status and message box calls touch controls safely.
-                    await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(context.SaveWorkbook)), this);
+                    await ControlAwaitExtensions.AwaitOnForm(Task.Run(context.SaveWorkbook), this);
 
                     documentSession.MarkUnsaved();
                     string message = string.IsNullOrEmpty(context.fileName)

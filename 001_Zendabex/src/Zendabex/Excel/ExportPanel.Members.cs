@@ -300,7 +300,7 @@ namespace ZendaBex.Excel
         /// <summary>Selects the document in the list (showing all folders when its folder is not chosen) and opens it.</summary>
         private void SelectDocument(string documentId)
         {
-            if (documentComboBox.Items.Cast<object>().OfType<DocumentRecord>().All(d => d.Id != documentId) && documentPicker.sourceCombo.Items.Count > 0)
+            if (documentComboBox.Items.OfType<DocumentRecord>().All(d => d.Id != documentId) && documentPicker.sourceCombo.Items.Count > 0)
             {
                 suppressAutoSearch = true;
                 try { documentPicker.sourceCombo.SelectedIndex = 0; }
@@ -351,7 +351,7 @@ namespace ZendaBex.Excel
                 extractor = new PageIndexer(documentSession.Archive(), backgroundRunner),
                 cancellation = cancellationSource.Token
             };
-            return Task.Run(new Func<List<string>>(job.Run));
+            return Task.Run(job.Run);
         }
 
         /// <summary>Waits for the OCR runtime's installation, stopping on the pane's cancellation.</summary>
