@@ -6,11 +6,11 @@ using Zendabex.Core.Models;
 using App.Strings;
 
 namespace Licensing {
-    public sealed class DocumentImporter2 {
+    public sealed class DocumentFileImporter {
         private static readonly string[] SupportedExtensions = new[] { StringTable.GetString21(), StringTable.GetString22(), StringTable.GetString23(), StringTable.GetString24(), StringTable.GetString25(), StringTable.GetString26(), StringTable.GetString27() };
         private readonly ProjectFileStore store;
 
-        public DocumentImporter2(ProjectFileStore store) { this.store = store ?? throw new ArgumentNullException(StringTable.GetString13()); }
+        public DocumentFileImporter(ProjectFileStore store) { this.store = store ?? throw new ArgumentNullException(StringTable.GetString13()); }
 
         /// <summary>
         /// When save is false, the changes stay in memory only and the caller must save the

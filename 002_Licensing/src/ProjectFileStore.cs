@@ -285,7 +285,7 @@ namespace Licensing
             return path;
         }
 
-        public static void VerifyChecksum(DocumentRecord document, string path) { if (!string.Equals(document.Sha256, DocumentImporter2.ComputeSha256(path), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(StringTable.GetString103() + document.OriginalName); }
+        public static void VerifyChecksum(DocumentRecord document, string path) { if (!string.Equals(document.Sha256, DocumentFileImporter.ComputeSha256(path), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(StringTable.GetString103() + document.OriginalName); }
         public static void WriteFileAtomically(string path, byte[] data)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));

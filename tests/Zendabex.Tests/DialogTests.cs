@@ -184,7 +184,7 @@ namespace Zendabex.Tests
                 Assert.False(compare.Enabled);
                 Pick(sheet, "E1:F5", picks[1]);
                 compare.PerformClick();
-                Assert.Equal(("A1:A5,C1:C5", "E1:F5", false), (picked.SourceRange, picked.TargetRange, picked.Overwrite));
+                Assert.Equal(("A1:A5,C1:C5", "E1:F5", false), (picked.SourceRange, picked.TargetRange, picked.IncludeHeaders));
             }
         }
     }

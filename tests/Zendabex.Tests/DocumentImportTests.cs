@@ -16,13 +16,13 @@ namespace Zendabex.Tests
         private readonly string temp = Path.Combine(Path.GetTempPath(), "zdx-import-" + Guid.NewGuid().ToString("N"));
         private readonly string root;
         private readonly ProjectFileStore store;
-        private readonly DocumentImporter2 importer;
+        private readonly DocumentFileImporter importer;
 
         public DocumentImportTests()
         {
             root = Path.Combine(temp, "project");
             store = new ProjectFileStore(root);
-            importer = new DocumentImporter2(store);
+            importer = new DocumentFileImporter(store);
             Directory.CreateDirectory(temp);
         }
 

@@ -41,7 +41,7 @@ namespace Zendabex.Tests
         {
             var store = new ProjectFileStore(Path.Combine(temp, "project"));
             var state = new ProjectState();
-            var document = new DocumentImporter2(store).ImportDocument(state, pdf, "alice", save: false);
+            var document = new DocumentFileImporter(store).ImportDocument(state, pdf, "alice", save: false);
             return (store, state, document);
         }
 

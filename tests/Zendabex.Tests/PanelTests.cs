@@ -174,7 +174,7 @@ namespace Zendabex.Tests
 
         private T Field<T>(string name) => (T)typeof(ExportPanel).GetField(name, Private).GetValue(panel);
 
-        private PdfPageViewer Viewer => Field<PdfPageViewer>("candidateList");
+        private PdfPageViewer Viewer => Field<PdfPageViewer>("pageViewer");
 
         private string Status => Field<Label>("statusLabel").Text;
 
@@ -276,7 +276,7 @@ namespace Zendabex.Tests
             Assert.Equal(new[] { "a.pdf:Import", "b.pdf:Import/Bank", "c.pdf:Import/Bank/2024" },
                 session.State().Documents.Select(d => d.DisplayName + ":" + string.Join(",", d.Categories)).OrderBy(s => s));
             Assert.All(session.State().Documents, d => Assert.True(d.IndexComplete));
-            var folders = Field<SnipEditorPanel>("documentPicker").sourceCombo.Items.Cast<VaultItem>().Select(item => item.GetKey()).ToList();
+            var folders = Field<SnipEditorPanel>("editorPanel").sourceCombo.Items.Cast<VaultItem>().Select(item => item.GetKey()).ToList();
             Assert.Equal(new[] { "Import", "Import/Bank", "Import/Bank/2024" }, folders.Skip(2));
             Assert.Empty(dialogs);
         }
@@ -290,7 +290,7 @@ namespace Zendabex.Tests
             Await<object>(Call("SearchDocumentsAsync", "4711"));
 
             Assert.True(document.IndexComplete);
-            object row = ((IList)Field<ListBox>("messageListBox").DataSource).Cast<object>().Single();
+            object row = ((IList)Field<ListBox>("resultListBox").DataSource).Cast<object>().Single();
             var match = (MatchCandidate)row.GetType().GetProperty("Match").GetValue(row);
             Assert.Equal((document.Id, 2), (match.DocumentId, match.PageNumber));
             Assert.Empty(dialogs);
@@ -391,7 +391,7 @@ namespace Zendabex.Tests
             Assert.Equal(new[] { first.Id, second.Id }, Tags.GetTags(Cell("B5")));
 
             // Capturing one of them again keeps the sum, with its new value, and asks nothing.
-            Run("MoveCommentAsync", first.Id, Region(140, 200, 50));
+            Run("MoveSnipAsync", first.Id, Region(140, 200, 50));
             Assert.Equal("=SUM(125,125)", Cell("B5").Formula);
             Assert.Empty(dialogs);
 
@@ -410,7 +410,7 @@ namespace Zendabex.Tests
             Cell("A1").Select();
             SnipRecord snip = Snip(SnipType.Text, Region(20, 200, 170));
 
-            Run("MoveCommentAsync", snip.Id, Region(20, 100, 140));
+            Run("MoveSnipAsync", snip.Id, Region(20, 100, 140));
             snip = session.State().Snips.Single();
 
             Assert.Equal("Total", Cell("A1").Value2);
@@ -422,7 +422,7 @@ namespace Zendabex.Tests
             // A cell edited by hand is overwritten only when the user agrees.
             Cell("A1").Value2 = "typed by hand";
             Reply(DialogResult.No);
-            Run("MoveCommentAsync", snip.Id, Region(20, 200, 170));
+            Run("MoveSnipAsync", snip.Id, Region(20, 200, 170));
             Assert.Equal("typed by hand", Cell("A1").Value2);
             Assert.Equal("Total", session.State().Snips.Single().ExtractedValue);
         }
@@ -534,7 +534,7 @@ namespace Zendabex.Tests
             var scopes = new Dictionary<string, List<ExportPanel.DocumentRow>>
             {
                 ["selection"] = documents.Select(d => new ExportPanel.DocumentRow { Document = d }).ToList(),
-                ["all"] = (List<ExportPanel.DocumentRow>)Call("DistinctPairs", documents),
+                ["all"] = (List<ExportPanel.DocumentRow>)Call("PairRecordsWithCategories", documents),
                 ["picked"] = new List<ExportPanel.DocumentRow> { new ExportPanel.DocumentRow { Document = loose } },
                 ["categories"] = (List<ExportPanel.DocumentRow>)Call("PairRecordsWithFilter", documents, new[] { "bank" }),
             };
@@ -566,7 +566,7 @@ namespace Zendabex.Tests
             var rows = (List<ExportPanel.DocumentRow>)Call("PairRecordsWithFilter", new List<DocumentRecord> { document }, new[] { "A" });
 
             // "AB" is not under "A", the case-blind repeat is dropped, and ".." never climbs out of the export folder.
-            Assert.Equal(new[] { Path.Combine("A", "Document") }, rows.Select(r => r.Note));
+            Assert.Equal(new[] { Path.Combine("A", "Document") }, rows.Select(r => r.FolderPath));
             File.WriteAllText(Path.Combine(temp, "x.pdf"), "");
             Assert.Equal(Path.Combine(temp, "x_2.pdf"), Call("UniqueFilePath", temp, "x.pdf"));
         }
@@ -616,7 +616,7 @@ namespace Zendabex.Tests
 
             Assert.Equal("TR-1", session.State().TestReference);
             var listed = (DocumentRecord)Field<ComboBox>("documentComboBox").SelectedItem;
-            Assert.Equal((document.Id, document.Sha256), (listed.Id, DocumentImporter2.ComputeSha256(session.Archive().EnsureDocumentFile(listed))));
+            Assert.Equal((document.Id, document.Sha256), (listed.Id, DocumentFileImporter.ComputeSha256(session.Archive().EnsureDocumentFile(listed))));
         }
 
         [Fact]

@@ -39,7 +39,7 @@ namespace Zendabex.Tests
         {
             var store = new ProjectFileStore(root);
             var state = new ProjectState();
-            var doc = new DocumentImporter2(store).ImportDocument(state, WriteFile("invoice.pdf", "%PDF fake 1"), "alice", "Invoices", save: false);
+            var doc = new DocumentFileImporter(store).ImportDocument(state, WriteFile("invoice.pdf", "%PDF fake 1"), "alice", "Invoices", save: false);
             doc.IndexedPages = OnePage(); doc.PageCount = 1; doc.IndexComplete = true;
             doc.Comments.Add(new DocumentComment { Id = "c1", PageNumber = 1, X = 0.5, Text = "check", FontSize = 12 });
             state.Snips.Add(new SnipRecord { Id = "s1", DocumentId = doc.Id, PageNumber = 1, X = 0.1, Type = SnipType.Number, ExtractedValue = "42", CellAddress = "B2", Status = ReviewStatus.Reviewed });
@@ -154,7 +154,7 @@ namespace Zendabex.Tests
             var store = new ProjectFileStore(root);
             var state = new ProjectState();
             string source = WriteFile("report.pdf", "%PDF report bytes");
-            var doc = new DocumentImporter2(store).ImportDocument(state, source, "bob", save: false);
+            var doc = new DocumentFileImporter(store).ImportDocument(state, source, "bob", save: false);
             doc.IndexedPages = OnePage(); doc.PageCount = 1; doc.IndexComplete = true;
             state.Snips.Add(new SnipRecord { Id = "s1", DocumentId = doc.Id });
             store.SaveProject(state);

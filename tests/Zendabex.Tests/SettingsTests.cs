@@ -54,7 +54,7 @@ namespace Zendabex.Tests
 
             AppSettings read = AppSettings.Load();
             Assert.Equal(("PaddleOCR", "eng+deu", "Vertical", false, StringTable.SkipIndexedMode(), SnipType.Date),
-                (read.GetIndexFolder(), read.OcrLanguage(), read.Text_Orientation, read.IndexAfterImport(), read.GetIndexMode(), AppSettings.Load().SnipType));
+                (read.GetOcrEngine(), read.OcrLanguage(), read.Text_Orientation, read.IndexAfterImport(), read.GetIndexMode(), AppSettings.Load().SnipType));
             Assert.Equal(3, actionsRun);
 
             // An unreadable file gives the defaults.

@@ -91,12 +91,12 @@ namespace Zendabex.Tests
             answer.Start();
             try
             {
-                sessions[book].IsLocked(true);
+                sessions[book].SetLocked(true);
                 Assert.False(book.Save());
                 Assert.False(book.Close());
                 Assert.Equal(2, messages.Count);
 
-                sessions[book].IsLocked(false);
+                sessions[book].SetLocked(false);
                 Assert.True(book.Close());
             }
             finally

@@ -97,7 +97,7 @@ namespace Zendabex.Tests
             {
                 second.Open(reopened);
                 var loaded = Assert.Single(second.State().Documents);
-                Assert.Equal(doc.Sha256, DocumentImporter2.ComputeSha256(second.Archive().EnsureDocumentFile(loaded)));
+                Assert.Equal(doc.Sha256, DocumentFileImporter.ComputeSha256(second.Archive().EnsureDocumentFile(loaded)));
                 Assert.Equal(("Sheet1", "B2"), (second.State().Snips.Single().WorksheetName, second.State().Snips.Single().CellAddress));
                 Assert.Equal(new[] { snip.Id }, new SnipCellWriter(excel).GetTags(Cell(reopened, "B2")));
                 // Nothing changed since the save, so the reopened workbook stays saved.
@@ -119,9 +119,9 @@ namespace Zendabex.Tests
         public void Save_IsRefusedWhileLocked_AndWhenTheWorkbookIsReadOnly()
         {
             OpenWithSnip();
-            tracker.IsLocked(true);
+            tracker.SetLocked(true);
             Assert.Throws<InvalidOperationException>(() => tracker.Save(false));
-            tracker.IsLocked(false);
+            tracker.SetLocked(false);
             tracker.Save(false);
 
             using (var readOnly = new WorkbookTracker())
@@ -266,7 +266,7 @@ namespace Zendabex.Tests
         {
             var source = new ProjectFileStore(Path.Combine(temp, "shared"));
             var state = new ProjectState();
-            var doc = new DocumentImporter2(source).ImportDocument(state, Pdf("a.pdf"), "alice");
+            var doc = new DocumentFileImporter(source).ImportDocument(state, Pdf("a.pdf"), "alice");
             tracker.Open(NewBook());
             tracker.LoadArchive(source.StateFilePath);
             Assert.Equal(doc.Id, tracker.State().Documents.Single().Id);
@@ -279,7 +279,7 @@ namespace Zendabex.Tests
         {
             var source = new ProjectFileStore(Path.Combine(temp, "src"));
             var state = new ProjectState { SharedVaultPath = Path.Combine(temp, "old-vault") };
-            new DocumentImporter2(source).ImportDocument(state, Pdf("b.pdf"), "alice");
+            new DocumentFileImporter(source).ImportDocument(state, Pdf("b.pdf"), "alice");
             var package = Path.Combine(temp, "project.zip");
             ProjectArchive.SaveArchive(source, state, package, CancellationToken.None);
             var book = NewBook();

@@ -64,9 +64,6 @@ namespace App.Dialogs
 
         public string GetOcrEngine() => Ocr_Engine;
 
-        /// <summary>The engine that indexing runs with, under the name the indexing commands use.</summary>
-        public string GetIndexFolder() => Ocr_Engine;
-
         public string OcrLanguage() => Ocr_Language;
 
         public string GetIndexMode() => Index_Mode;
@@ -76,24 +73,24 @@ namespace App.Dialogs
         public string LastImportFolder() => Last_Import_Folder;
 
         /// <summary>One or more language codes of letters and underscores, joined with '+'.</summary>
-        public static bool Is_Supported_OCR_Language(string language)
+        public static bool IsSupportedOcrLanguage(string language)
             => language != null && Regex.IsMatch(language, @"^[a-z_]+(\+[a-z_]+)*$", RegexOptions.IgnoreCase);
 
         /// <summary>The snip colour palette: these settings' colours.</summary>
-        public static AppSettings bsc() => Load();
+        public static AppSettings Palette() => Load();
 
-        public Color bse() => ColorTranslator.FromHtml(Text_Color);
+        public Color TextColor() => ColorTranslator.FromHtml(Text_Color);
 
-        public Color bsf() => ColorTranslator.FromHtml(Number_Color);
+        public Color NumberColor() => ColorTranslator.FromHtml(Number_Color);
 
-        public Color bsg() => ColorTranslator.FromHtml(Date_Color);
+        public Color DateColor() => ColorTranslator.FromHtml(Date_Color);
 
-        public Color bsh() => ColorTranslator.FromHtml(Sum_Color);
+        public Color SumColor() => ColorTranslator.FromHtml(Sum_Color);
 
-        public Color bsi() => ColorTranslator.FromHtml(Table_Color);
+        public Color TableColor() => ColorTranslator.FromHtml(Table_Color);
 
         /// <summary>The colour of snips whose comment starts with a marker.</summary>
-        public Color bsj() => ColorTranslator.FromHtml(Marked_Comment_Color);
+        public Color MarkedCommentColor() => ColorTranslator.FromHtml(Marked_Comment_Color);
 
         public static string ToHexString(Color color) => "#" + color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2");
     }

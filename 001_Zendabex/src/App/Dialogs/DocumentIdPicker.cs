@@ -32,7 +32,7 @@ namespace App.Dialogs
 
         private void SetSelectedIds(string[] ids) => this.selectedIds = ids;
 
-        public string GetSelectedFolder() => this.openedDocumentId;
+        public string GetOpenedDocumentId() => this.openedDocumentId;
 
         private void SetOpenedDocumentId(string documentId) => this.openedDocumentId = documentId;
 

@@ -112,7 +112,7 @@ namespace App.Dialogs
             _okButton.Enabled = false;
             _okButton.DialogResult = DialogResult.OK;
             buttons.Controls.Add(_okButton);
-            TableLayoutPanel titleRow = IconFactory.WrapComboBox(_categoryCombo);
+            TableLayoutPanel titleRow = IconFactory.WrapCategoryComboBox(_categoryCombo);
             titleRow.Dock = DockStyle.Top;
             this.Controls.Add(_documentList);
             this.Controls.Add(helpers);

@@ -37,7 +37,7 @@ namespace App.Dialogs
         public static Zendabex.Core.Models.DocumentRecord SubmitDocument(ZendaBex.Excel.WorkbookTracker session, string filePath, string category, bool save, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var importer = new Licensing.DocumentImporter2(session.Archive());
+            var importer = new Licensing.DocumentFileImporter(session.Archive());
             if (DocumentFormatDetector.IsPdf(filePath))
             {
                 return importer.ImportDocument(session.State(), filePath, Environment.UserName, category, save);
@@ -49,7 +49,7 @@ namespace App.Dialogs
             try
             {
                 ConvertToPdf(filePath, pdfPath, cancellationToken);
-                return importer.ImportDocument(session.State(), pdfPath, Environment.UserName, category, save, Path.GetFileName(filePath), Licensing.DocumentImporter2.ComputeSha256(filePath));
+                return importer.ImportDocument(session.State(), pdfPath, Environment.UserName, category, save, Path.GetFileName(filePath), Licensing.DocumentFileImporter.ComputeSha256(filePath));
             }
             finally
             {

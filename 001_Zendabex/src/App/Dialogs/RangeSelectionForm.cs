@@ -285,7 +285,7 @@ namespace App.Dialogs
                 SourceRange = valueRange,
                 TargetSheet = linkSheet,
                 TargetRange = linkRange,
-                Overwrite = headerRowCheck.Checked
+                IncludeHeaders = headerRowCheck.Checked
             });
         }
 

@@ -29,7 +29,7 @@ namespace App.Dialogs
             return selected is int number ? number : 0;
         }
 
-        public bool IsOptionChecked()
+        public bool IsProjectDefaultChecked()
         {
             return this.projectDefaultCheckBox.Checked;
         }

@@ -41,7 +41,7 @@ namespace App.Dialogs
             return result;
         }
 
-        public IReadOnlyList<CellInfo> GetWords()
+        public IReadOnlyList<CellInfo> GetCells()
         {
             return cells;
         }

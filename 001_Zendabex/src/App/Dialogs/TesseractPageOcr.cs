@@ -495,7 +495,7 @@ namespace App.Dialogs
             languagePacks = AppSettings.Load().Ocr_Language;
             // An unsupported configured language falls back to English; the choice is fixed once
             // the engine exists.
-            if (!AppSettings.Is_Supported_OCR_Language(languagePacks))
+            if (!AppSettings.IsSupportedOcrLanguage(languagePacks))
             {
                 languagePacks = AppSettings.OCR_LANGUAGE_ENGLISH;
             }

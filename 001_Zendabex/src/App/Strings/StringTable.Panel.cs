@@ -107,7 +107,7 @@ namespace App.Strings
         public static string ArchiveExtension() => ".xml";
         public static string ProjectOpenedStatus() => "Project opened.";
 
-        // Saving the project as a package (ImportProjectAsync).
+        // Saving the project as a package (SaveProjectArchiveAsync).
         public static string djy() => "Zendabex project (*.zdxp)|*.zdxp";
         public static string djz() => "zdxp";
         public static string dka() => "Zendabex project ";
@@ -195,7 +195,7 @@ namespace App.Strings
         public static string LookupString759() => "Snip cancelled.";
         public static string LookupString760() => "Excel window topmost restored: ";
 
-        // Exporting documents with their snips (RunWithModeAsync).
+        // Exporting documents with their snips (ExportToFolderAsync).
         public static string LookupString761() => "Choose the folder for the documents of the selected folder.";
         public static string LookupString762() => "Choose the folder for all documents, sorted into their folders.";
         public static string LookupString763() => "Choose the folder for the chosen documents.";
@@ -252,7 +252,7 @@ namespace App.Strings
         public static string LookupString808() => "The document was indexed again.";
         public static string LookupString809() => "Indexing cancelled.";
 
-        // Moving a snip's region (MoveCommentAsync).
+        // Moving a snip's region (MoveSnipAsync).
         public static string LookupString810() => "Snip move: start";
         public static string LookupString811() => "A cell linked to this snip no longer shows the snip's value; it was changed by hand. Overwrite it?";
         public static string LookupString812() => "Overwrite edited cells";

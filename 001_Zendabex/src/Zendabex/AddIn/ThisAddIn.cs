@@ -309,7 +309,7 @@ namespace Zendabex.AddIn
 
         private void Application_SheetBeforeDoubleClick(object sheet, Range target, ref bool cancel)
         {
-            Controller?.Suspend();
+            Controller?.CancelSelectionUpdate();
         }
 
         /// <summary>

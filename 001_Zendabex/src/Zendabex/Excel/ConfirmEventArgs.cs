@@ -2,7 +2,7 @@ using System;
 
 namespace ZendaBex.Excel {
     /// <summary>
-    /// Same shape as the selection arguments, with Overwrite in place of the header flag.
+    /// Same shape as the selection arguments: two sheet and range picks and the header flag.
     /// </summary>
     internal sealed class ConfirmEventArgs : EventArgs {
         public ConfirmEventArgs() { }
@@ -10,6 +10,6 @@ namespace ZendaBex.Excel {
         public string SourceRange { get; set; }
         public string TargetSheet { get; set; }
         public string TargetRange { get; set; }
-        public bool Overwrite { get; set; }
+        public bool IncludeHeaders { get; set; }
     }
 }

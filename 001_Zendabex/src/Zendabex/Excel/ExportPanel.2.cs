@@ -13,7 +13,7 @@ namespace ZendaBex.Excel
 {
     internal sealed partial class ExportPanel : UserControl
     {
-        private static List<DocumentRow> DistinctPairs(IEnumerable<DocumentRecord> documents)
+        private static List<DocumentRow> PairRecordsWithCategories(IEnumerable<DocumentRecord> documents)
         {
             List<DocumentRow> result = new List<DocumentRow>();
             foreach (DocumentRecord document in documents)
@@ -24,13 +24,13 @@ namespace ZendaBex.Excel
                 List<string> categories = document.Categories.Where(category => string.IsNullOrWhiteSpace(category) == false).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 if (categories.Count == 0)
                 {
-                    result.Add(new DocumentRow { Document = document, Note = StringTable.UnfiledCategory() });
+                    result.Add(new DocumentRow { Document = document, FolderPath = StringTable.UnfiledCategory() });
                     continue;
                 }
 
                 foreach (string category in categories)
                 {
-                    result.Add(new DocumentRow { Document = document, Note = BuildCategoryPath(category) });
+                    result.Add(new DocumentRow { Document = document, FolderPath = BuildCategoryPath(category) });
                 }
             }
             // The list passed here is of DocumentRow, so this resolves to the row overload below,
@@ -50,7 +50,7 @@ namespace ZendaBex.Excel
                 if (document.Categories.All(string.IsNullOrWhiteSpace))
                 {
                     // Unfiled documents are included only when the key set holds the empty string.
-                    if (normalizedKeys.Contains(string.Empty)) result.Add(new DocumentRow { Document = document, Note = StringTable.UnfiledCategory() });
+                    if (normalizedKeys.Contains(string.Empty)) result.Add(new DocumentRow { Document = document, FolderPath = StringTable.UnfiledCategory() });
                     continue;
                 }
 
@@ -61,7 +61,7 @@ namespace ZendaBex.Excel
                     // separator must follow the key.
                     if (normalizedKeys.Any(key => category.Equals(key, StringComparison.OrdinalIgnoreCase) || category.StartsWith(key + StringTable.CategorySeparator(), StringComparison.OrdinalIgnoreCase)))
                     {
-                        result.Add(new DocumentRow { Document = document, Note = BuildCategoryPath(category) });
+                        result.Add(new DocumentRow { Document = document, FolderPath = BuildCategoryPath(category) });
                     }
                 }
             }
@@ -78,7 +78,7 @@ namespace ZendaBex.Excel
             foreach (DocumentRow row in rows)
             {
                 // Input order is kept and the first row for each key wins.
-                string key = row.Document.Id + StringTable.KeySeparator() + row.Note;
+                string key = row.Document.Id + StringTable.KeySeparator() + row.FolderPath;
                 if (seen.Add(key)) result.Add(row);
             }
             return result;
@@ -132,29 +132,29 @@ namespace ZendaBex.Excel
 
         private void BindEvents()
         {
-            documentPicker.browseButton.Click += OnBrowseClicked;
-            documentPicker.Completed += OnReindexRequested;
-            candidateList.AddLinkRequestedHandler(LinkByKey);
-            candidateList.AddCommentEditHandler(EditCommentText);
-            candidateList.AddCommentResizeHandler(ResizeComment);
-            candidateList.AddCommentMoveHandler(MoveCommentAsync);
-            candidateList.AddCommentDeleteHandler(DeleteComment);
-            candidateList.AddSnipClickedHandler(SelectSnipById);
+            editorPanel.browseButton.Click += OnBrowseClicked;
+            editorPanel.ItemMenuClicked += OnReindexRequested;
+            pageViewer.AddLinkRequestedHandler(UnlinkSnip);
+            pageViewer.AddCommentEditHandler(EditCommentText);
+            pageViewer.AddCommentResizeHandler(ResizeComment);
+            pageViewer.AddSnipMoveHandler(MoveSnipAsync);
+            pageViewer.AddCommentDeleteHandler(DeleteComment);
+            pageViewer.AddSnipClickedHandler(SelectSnipById);
         }
 
         private void RefreshSnipState()
         {
             // A locked session leaves the toolbar and status untouched.
             if (documentSession.IsLocked()) return;
-            bool enabled = !candidateList.Suspended;
+            bool enabled = !pageViewer.Suspended;
             SnipType snipType = AppSettings.Load().SnipType;
             // The snip type is remembered only while the list is suspended. It is cleared when
             // snips are active again.
             lastSnipType = enabled ? null : snipType;
-            documentPicker.SetSnipsActive(enabled);
-            if (!enabled) documentPicker.SetSnipType(snipType);
+            editorPanel.SetSuspended(enabled);
+            if (!enabled) editorPanel.SetSnipType(snipType);
             Zendabex.AddIn.Ribbon.ZendabexRibbon.Current?.RefreshUi();
-            SetStatus(candidateList.Suspended ? StringTable.SnipToolSuspendedStatus() : StringTable.SnipToolActiveStatus());
+            SetStatus(pageViewer.Suspended ? StringTable.SnipToolSuspendedStatus() : StringTable.SnipToolActiveStatus());
         }
 
         private void JumpToSnip(SnipRecord snip)
@@ -341,20 +341,20 @@ namespace ZendaBex.Excel
             {
                 PrepareContext(true);
                 DocumentRecord document = SelectedDocument;
-                if (document == null || candidateList.HasSelection() == false) return;
+                if (document == null || pageViewer.HasSelection() == false) return;
 
-                RectangleF normalized = candidateList.GetSelection();
+                RectangleF normalized = pageViewer.GetSelection();
                 DocumentComment input = EditComment(new DocumentComment { X = normalized.X, Y = normalized.Y, Width = normalized.Width, Height = normalized.Height });
                 if (input == null) return;
 
                 RequireLicense();
                 // The box is recomputed to fit the text at the chosen font size before saving. The
                 // user's size may therefore differ from what is stored.
-                RectangleF persisted = candidateList.DocumentTextBoxRectangle(new RectangleF((float)input.X, (float)input.Y, (float)input.Width, (float)input.Height), input.Text, input.FontSize);
+                RectangleF persisted = pageViewer.DocumentTextBoxRectangle(new RectangleF((float)input.X, (float)input.Y, (float)input.Width, (float)input.Height), input.Text, input.FontSize);
                 // A null id creates a new comment on the page currently shown.
-                new CommentService(documentSession.Archive()).AddComment(documentSession.State(), document.Id, candidateList.CurrentPage(), new NormalizedRect(persisted.X, persisted.Y, persisted.Width, persisted.Height), input.Text, null, input.FontSize);
-                candidateList.ClearSelection();
-                RefreshSnipFilter();
+                new CommentService(documentSession.Archive()).AddComment(documentSession.State(), document.Id, pageViewer.CurrentPage(), new NormalizedRect(persisted.X, persisted.Y, persisted.Width, persisted.Height), input.Text, null, input.FontSize);
+                pageViewer.ClearSelection();
+                RedrawPage();
                 documentSession.MarkUnsaved();
                 SetStatus(StringTable.CommentAddedStatus());
             }
@@ -376,10 +376,10 @@ namespace ZendaBex.Excel
                 DocumentComment edited = EditComment(current);
                 if (edited == null) return;
                 RequireLicense();
-                RectangleF persisted = candidateList.DocumentTextBoxRectangle(new RectangleF((float)edited.X, (float)edited.Y, (float)edited.Width, (float)edited.Height), edited.Text, edited.FontSize);
+                RectangleF persisted = pageViewer.DocumentTextBoxRectangle(new RectangleF((float)edited.X, (float)edited.Y, (float)edited.Width, (float)edited.Height), edited.Text, edited.FontSize);
                 // The comment keeps its original page even if another page is now shown.
                 new CommentService(documentSession.Archive()).AddComment(documentSession.State(), document.Id, current.PageNumber, new NormalizedRect(persisted.X, persisted.Y, persisted.Width, persisted.Height), edited.Text, commentId, edited.FontSize);
-                RefreshSnipFilter();
+                RedrawPage();
                 documentSession.MarkUnsaved();
                 SetStatus(StringTable.CommentUpdatedStatus());
             }
@@ -400,9 +400,9 @@ namespace ZendaBex.Excel
                 if (current == null) return;
                 // Resizing never grows the box. If the text needs more height than the new bounds
                 // give, beyond a 0.002 tolerance for rounding, the resize is refused.
-                if (candidateList.DocumentTextBoxRectangle(bounds, current.Text, current.FontSize).Height > bounds.Height + 0.002) throw new InvalidOperationException(StringTable.CommentTooSmall());
+                if (pageViewer.DocumentTextBoxRectangle(bounds, current.Text, current.FontSize).Height > bounds.Height + 0.002) throw new InvalidOperationException(StringTable.CommentTooSmall());
                 new CommentService(documentSession.Archive()).AddComment(documentSession.State(), document.Id, current.PageNumber, new NormalizedRect(bounds.X, bounds.Y, bounds.Width, bounds.Height), current.Text, commentId, current.FontSize);
-                RefreshSnipFilter();
+                RedrawPage();
                 documentSession.MarkUnsaved();
                 SetStatus(StringTable.CommentResizedStatus());
             }
@@ -411,7 +411,7 @@ namespace ZendaBex.Excel
                 ShowError(ex);
                 // After a failed resize, the list redraws so the box snaps back to its stored
                 // bounds.
-                candidateList.Invalidate();
+                pageViewer.Invalidate();
             }
         }
 
@@ -426,7 +426,7 @@ namespace ZendaBex.Excel
                 // in place.
                 if (MessageBoxHelper.ShowMessage(this, StringTable.DeleteCommentPrompt(), StringTable.DeleteCommentTitle(), MessageBoxButtons.YesNo, MessageBoxIcon.None) != DialogResult.Yes) return;
                 new CommentService(documentSession.Archive()).RemoveComment(documentSession.State(), SelectedDocument.Id, commentId);
-                RefreshSnipFilter();
+                RedrawPage();
                 documentSession.MarkUnsaved();
                 SetStatus(StringTable.CommentDeletedStatus());
             }

@@ -84,18 +84,18 @@ namespace ZendaBex.Excel
             {
                 return !string.IsNullOrWhiteSpace(e.Text);
             }
-            internal VaultItem ToDatabase2(string e)
+            internal VaultItem ToVaultItem(string e)
             {
                 var item = new VaultItem();
                 item.SetKey(e);
                 item.SetLabel(e);
                 return item;
             }
-            internal IEnumerable<string> SnipIdsOfCell(Zendabex.Core.Models.CellLinkRecord e)
+            internal IEnumerable<string> SnipIdsOfLink(Zendabex.Core.Models.CellLinkRecord e)
             {
                 return e.SnipIds;
             }
-            internal KeyPair<string, string> CellKeyOfSnip2(Zendabex.Core.Models.SnipRecord e)
+            internal KeyPair<string, string> CellKeyOfSnip(Zendabex.Core.Models.SnipRecord e)
             {
                 return new KeyPair<string, string>(e.WorksheetName, e.CellAddress);
             }
@@ -220,11 +220,11 @@ namespace ZendaBex.Excel
             {
                 return e.Count == 1;
             }
-            internal string DocumentIdOfRecordAlt(Zendabex.Core.Models.DocumentRecord e)
+            internal string IdOfUnindexedDocument(Zendabex.Core.Models.DocumentRecord e)
             {
                 return e.Id;
             }
-            internal bool HasNonBlankTextThird(string e)
+            internal bool IsNotBlankKey(string e)
             {
                 return !string.IsNullOrWhiteSpace(e);
             }
@@ -232,7 +232,7 @@ namespace ZendaBex.Excel
             {
                 return e == null;
             }
-            internal bool IsCellInExport(PendingSnip e)
+            internal bool SnipCellHasContent(PendingSnip e)
             {
                 return SnipCellWriter.HasSnipContent(e.CellRange);
             }
@@ -290,7 +290,7 @@ namespace ZendaBex.Excel
             {
                 return e.CellRange;
             }
-            internal Zendabex.Core.Models.SnipRecord SnipOfExportRow(PendingSnip e)
+            internal Zendabex.Core.Models.SnipRecord SnipOfPendingSnip(PendingSnip e)
             {
                 return e.CellSnip;
             }
@@ -302,7 +302,7 @@ namespace ZendaBex.Excel
             {
                 return e.Line;
             }
-            internal string CellLinkFromGroup(IGrouping<int, Zendabex.Core.Models.WordRecord> e)
+            internal string JoinedLineText(IGrouping<int, Zendabex.Core.Models.WordRecord> e)
             {
                 // Joins the words of one line with single spaces, in the order the group yields
                 // them.
@@ -320,7 +320,7 @@ namespace ZendaBex.Excel
                 return e != null;
             }
         }
-        sealed class DocumentListFilter
+        sealed class DocumentTitleFilter
         {
             public string documentId;
             public List<Zendabex.Core.Models.DocumentRecord> documents;
@@ -349,10 +349,10 @@ namespace ZendaBex.Excel
         }
         sealed class DatabaseNameFilter
         {
-            public string databaseName;
-            internal bool MatchesDatabaseName(VaultItem e)
+            public string categoryKey;
+            internal bool MatchesCategoryKey(VaultItem e)
             {
-                return e.GetKey() == databaseName;
+                return e.GetKey() == categoryKey;
             }
         }
         sealed class ExtractionJob
@@ -360,7 +360,7 @@ namespace ZendaBex.Excel
             public bool useAllDocuments;
             public List<Zendabex.Core.Models.DocumentRecord> documents;
             public ExportPanel panel;
-            public bool isSnippetRun;
+            public bool allowOcr;
             public PageIndexer extractor;
             public CancellationToken cancellation;
             public bool forceRefresh;
@@ -381,7 +381,7 @@ namespace ZendaBex.Excel
                     "\n"
                     + documents.Count
                     + "\n"
-                    + isSnippetRun,
+                    + allowOcr,
                     null);
                 // The finally block logs the elapsed time even when indexing throws or is
                 // cancelled.
@@ -394,7 +394,7 @@ namespace ZendaBex.Excel
                         pending,
                         forceRefresh,
                         useAllDocuments,
-                        isSnippetRun);
+                        allowOcr);
                 }
                 finally
                 {
@@ -411,7 +411,7 @@ namespace ZendaBex.Excel
             internal void ReportProgress(string documentName, int done, int total)
             {
                 panel.PostStatus(
-                    (isSnippetRun == true ? App.Strings.StringTable.IndexingProgressPrefix() : App.Strings.StringTable.ReadingProgressPrefix())
+                    (allowOcr == true ? App.Strings.StringTable.IndexingProgressPrefix() : App.Strings.StringTable.ReadingProgressPrefix())
                     + documentName + " " + done + "/" + total
                     + App.Strings.StringTable.ThreadCountPrefix() + extractor.GetMaxDegree() + App.Strings.StringTable.LookupString262());
             }
@@ -474,10 +474,10 @@ namespace ZendaBex.Excel
         }
         sealed class DbKeyFilter
         {
-            public DocumentIdPicker options;
-            internal bool MatchesDbKey(VaultItem e)
+            public DocumentIdPicker picker;
+            internal bool MatchesCurrentNode(VaultItem e)
             {
-                return e.GetKey() == options.GetCurrentNodeKey();
+                return e.GetKey() == picker.GetCurrentNodeKey();
             }
         }
         sealed class FolderImportContext
@@ -558,11 +558,11 @@ namespace ZendaBex.Excel
                     // loop between files.
                     cancellation.ThrowIfCancellationRequested();
                     var document = item.Document;
-                    // A row's Note, when present, names the subfolder under baseFolder; an empty
-                    // Note writes into baseFolder itself.
-                    var outputFolder = string.IsNullOrEmpty(item.Note)
+                    // A row's FolderPath, when present, names the subfolder under baseFolder; an empty
+                    // FolderPath writes into baseFolder itself.
+                    var outputFolder = string.IsNullOrEmpty(item.FolderPath)
                         ? baseFolder
-                        : Path.Combine(baseFolder, item.Note);
+                        : Path.Combine(baseFolder, item.FolderPath);
                     try
                     {
                         Directory.CreateDirectory(outputFolder);
@@ -590,9 +590,9 @@ namespace ZendaBex.Excel
                     {
                         // The error names the document by the same relative path it would have had
                         // in the output, so the message matches the folder layout.
-                        var relativePath = string.IsNullOrEmpty(item.Note)
+                        var relativePath = string.IsNullOrEmpty(item.FolderPath)
                             ? document.DisplayName
-                            : item.Note + Path.DirectorySeparatorChar + document.DisplayName;
+                            : item.FolderPath + Path.DirectorySeparatorChar + document.DisplayName;
                         errors.Add(relativePath + ": " + ex.Message);
                     }
 
@@ -614,18 +614,18 @@ namespace ZendaBex.Excel
         sealed class ExportContext
         {
             public ExportPanel panel;
-            public string fileName;
+            public string vaultFolder;
             /// <summary>
             /// Publishes the project to the shared vault folder: the folder is kept as the
             /// project's vault and the documents are copied into it; an empty name keeps the
             /// project in the workbook only.
             /// </summary>
-            internal void SaveWorkbook()
+            internal void PublishToVault()
             {
                 var state = panel.documentSession.State();
-                state.SharedVaultPath = string.IsNullOrEmpty(fileName) ? null : fileName;
-                if (!string.IsNullOrEmpty(fileName))
-                    Licensing.DocumentStore.CopyDocumentsToStore(fileName, panel.documentSession.Archive(), state, panel.cancellationSource.Token);
+                state.SharedVaultPath = string.IsNullOrEmpty(vaultFolder) ? null : vaultFolder;
+                if (!string.IsNullOrEmpty(vaultFolder))
+                    Licensing.DocumentStore.CopyDocumentsToStore(vaultFolder, panel.documentSession.Archive(), state, panel.cancellationSource.Token);
                 panel.documentSession.Archive().SaveProject(state, true);
             }
         }
@@ -706,7 +706,7 @@ namespace ZendaBex.Excel
                     // Width and height are entered as percentages and passed as fractions; 50
                     // becomes 0.5.
                     var suggestedBounds =
-                        panel.candidateList.DocumentTextBoxRectangle(
+                        panel.pageViewer.DocumentTextBoxRectangle(
                             new System.Drawing.RectangleF(
                                 (float)comment.X,
                                 (float)comment.Y,
@@ -774,7 +774,7 @@ namespace ZendaBex.Excel
             }
             internal bool RangeDiffersFromSnip(ExcelInterop.Range e)
             {
-                return panel.MatchesSnip(e, snip);
+                return panel.DiffersFromSnip(e, snip);
             }
             internal Zendabex.Core.Models.SnipRecord FindSnipById(string e)
             {

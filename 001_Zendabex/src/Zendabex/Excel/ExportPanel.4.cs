@@ -55,7 +55,7 @@ namespace ZendaBex.Excel
             }
         }
 
-        private async void RunWithModeAsync(ExportStatus mode)
+        private async void ExportToFolderAsync(ExportStatus mode)
         {
             ExportFolderWriter writer = new ExportFolderWriter();
             writer.panel = this;
@@ -76,7 +76,7 @@ namespace ZendaBex.Excel
                         folderDescription = StringTable.LookupString761();
                         break;
                     case ExportStatus.All:
-                        writer.rows = DistinctPairs(documentSession.State().Documents);
+                        writer.rows = PairRecordsWithCategories(documentSession.State().Documents);
                         folderDescription = StringTable.LookupString762();
                         break;
                     case ExportStatus.PickedDocuments:
@@ -242,9 +242,9 @@ namespace ZendaBex.Excel
         {
             DocumentExportState state = new DocumentExportState();
             state.Owner = this;
-            state.DocumentIds = documentPaths;
-            state.IdSelector = pathSelector;
-            state.FallbackId = (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey();
+            state.FilePaths = documentPaths;
+            state.CategorySelector = pathSelector;
+            state.FallbackCategory = (editorPanel.sourceCombo.SelectedItem as VaultItem)?.GetKey();
             // Ids present before the import are captured now, so the documents added by this run
             // can later be found as those not in this set.
             state.ExcludedIds = new HashSet<string>(documentSession.State().Documents.Select(DelegateCache.DelegateSource.IdOfDocument));
@@ -256,7 +256,7 @@ namespace ZendaBex.Excel
                 lookup.State = state;
                 lookup.Token = cancellationSource.Token;
                 // The lookup runs on a worker thread and observes the shared cancellation token.
-                state.ImportResult = await ControlAwaitExtensions.AwaitOnForm(Task.Run(() => lookup.BuildQuery()), this);
+                state.ImportResult = await ControlAwaitExtensions.AwaitOnForm(Task.Run(() => lookup.ImportDocuments()), this);
             }
             finally
             {
@@ -271,14 +271,14 @@ namespace ZendaBex.Excel
                         // Suppresses the automatic search that a programmatic selection change
                         // would otherwise set off, and the finally block restores it even if
                         // setting the index throws.
-                        suppressAutoSearch = true;
+                        suppressCategoryRefresh = true;
                         try
                         {
-                            documentPicker.sourceCombo.SelectedIndex = 0;
+                            editorPanel.sourceCombo.SelectedIndex = 0;
                         }
                         finally
                         {
-                            suppressAutoSearch = false;
+                            suppressCategoryRefresh = false;
                         }
                     }
                     RefreshDocuments(state.ImportResult?.GetLastDocumentId());

@@ -17,7 +17,7 @@ namespace ZendaBex.Excel
     /// A null documentIds opens the selection dialog; otherwise the documents with those ids are
     /// indexed. Nothing happens while the session is busy or when the selection is empty.
     /// </summary>
-    private async void SyncLinksAsync(string[] documentIds)
+    private async void IndexDocumentsAsync(string[] documentIds)
     {
       if (documentSession.IsLocked())
         return;
@@ -27,7 +27,7 @@ namespace ZendaBex.Excel
         List<DocumentRecord> selectedDocuments = documentIds == null ? null : Licensing.DocumentFilter.FilterDocuments(documentSession.State(), null, documentIds);
         if (selectedDocuments == null)
         {
-          using (DocumentSelectionDialog documentSelectionDialog = new DocumentSelectionDialog(documentSession.State(), (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey(), null))
+          using (DocumentSelectionDialog documentSelectionDialog = new DocumentSelectionDialog(documentSession.State(), (editorPanel.sourceCombo.SelectedItem as VaultItem)?.GetKey(), null))
           {
             if (documentSelectionDialog.ShowDialog(this) != DialogResult.OK)
               return;
@@ -38,13 +38,13 @@ namespace ZendaBex.Excel
         if (selectedDocuments.Count == 0)
           return;
         StartOperation();
-        string ocrEngine = (AppSettings.Load().GetIndexFolder() ?? StringTable.DefaultIndexFolder()).Trim();
+        string ocrEngine = (AppSettings.Load().GetOcrEngine() ?? StringTable.DefaultIndexFolder()).Trim();
         // An OCR engine other than the default, without the OCR runtime, is reported in the
         // status bar, and the runtime is installed before scanning goes ahead.
         if (!ocrEngine.Equals(StringTable.DefaultIndexFolder(), StringComparison.OrdinalIgnoreCase) && !OcrRuntime.IsInstalled())
         {
           SetStatus(StringTable.LookupString793() + ocrEngine + StringTable.LookupString794());
-          await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(ObserveCancellation)), this);
+          await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(EnsureOcrRuntimeInstalled)), this);
         }
         SetStatus(StringTable.LookupString795() + ocrEngine + StringTable.LookupString796());
         List<string> scanErrors = await ControlAwaitExtensions.AwaitOnForm<List<string>>(ScanDocumentsAsync(selectedDocuments, true, false, true), this);
@@ -71,7 +71,7 @@ namespace ZendaBex.Excel
       }
     }
 
-    private async void IndexConfiguredFolderAsync()
+    private async void IndexSelectedCategoryAsync()
     {
       if (documentSession.IsLocked())
         return;
@@ -99,7 +99,7 @@ namespace ZendaBex.Excel
       }
     }
 
-    private async void RenewAndReindexCurrentSnipAsync()
+    private async void ReindexSelectedDocumentAsync()
     {
       // EndOperation is called only after StartOperation has run; the early returns for a missing
       // or already indexed document skip both.
@@ -141,11 +141,11 @@ namespace ZendaBex.Excel
         }
         StartOperation();
         indexStarted = true;
-        string ocrEngine = (AppSettings.Load().GetIndexFolder() ?? StringTable.DefaultIndexFolder()).Trim();
+        string ocrEngine = (AppSettings.Load().GetOcrEngine() ?? StringTable.DefaultIndexFolder()).Trim();
         if (!ocrEngine.Equals(StringTable.DefaultIndexFolder(), StringComparison.OrdinalIgnoreCase) && !OcrRuntime.IsInstalled())
         {
           SetStatus(StringTable.LookupString793() + ocrEngine + StringTable.LookupString794());
-          await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(ObserveCancellation)), this);
+          await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(EnsureOcrRuntimeInstalled)), this);
         }
         SetStatus(StringTable.LookupString795() + ocrEngine + StringTable.LookupString807());
         await ControlAwaitExtensions.AwaitOnForm(Task.Run(new Action(scanRunner.RunScan)), this);
@@ -173,7 +173,7 @@ namespace ZendaBex.Excel
     /// id; if anything fails after the cells have been captured, the captured snapshots are
     /// restored.
     /// </summary>
-    private async void MoveCommentAsync(string snipId, RectangleF bounds)
+    private async void MoveSnipAsync(string snipId, RectangleF bounds)
     {
       SnipRangeResolver resolver = new SnipRangeResolver();
       resolver.snipId = snipId;
@@ -216,7 +216,7 @@ namespace ZendaBex.Excel
         {
           PageTextLookup pageTextLookup = new PageTextLookup();
           pageTextLookup.Context = context;
-          pageTextLookup.DocumentId = candidateList.CurrentDocumentId();
+          pageTextLookup.DocumentId = pageViewer.CurrentDocumentId();
           PageTextRecord loadedText = await ControlAwaitExtensions.AwaitOnForm<PageTextRecord>(Task.Run<PageTextRecord>(new Func<PageTextRecord>(pageTextLookup.LoadPageText)), this);
           // Checked after the background load, because that load receives no token and cannot stop
           // itself.
@@ -227,7 +227,7 @@ namespace ZendaBex.Excel
         {
           PageTextLoader pageTextLoader = new PageTextLoader() { Context = context };
           SetStatus(StringTable.LookupString814());
-          pageTextLoader.DocumentId = candidateList.CurrentDocumentId();
+          pageTextLoader.DocumentId = pageViewer.CurrentDocumentId();
           pageTextLoader.Token = cancellationSource.Token;
           pageTextLoader.PageNumber = pageTextLoader.Context.resolver.snip.PageNumber;
           pageText = await ControlAwaitExtensions.AwaitOnForm<PageTextRecord>(Task.Run<PageTextRecord>(new Func<PageTextRecord>(pageTextLoader.LoadPageTextBatch)), this);
@@ -282,11 +282,11 @@ namespace ZendaBex.Excel
           // while it still exists.
           if (!IsDisposed)
           {
-            RefreshSnipFilter();
+            RedrawPage();
             // The resolver itself is used here because its fields stay null when the method
             // returns before the lookups run.
-            if (resolver.snip != null && resolver.document != null && candidateList.CurrentDocumentId() != null)
-              candidateList.SelectSnip(candidateList.CurrentDocumentId(), resolver.snip);
+            if (resolver.snip != null && resolver.document != null && pageViewer.CurrentDocumentId() != null)
+              pageViewer.SelectSnip(pageViewer.CurrentDocumentId(), resolver.snip);
           }
         }
         catch (Exception ex)

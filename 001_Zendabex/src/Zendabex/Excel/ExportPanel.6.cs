@@ -79,7 +79,7 @@ namespace ZendaBex.Excel
 				started = true;
 				plan.Documents = this.GetDocumentsForSelection().OrderBy((DocumentRecord record) => record.AddedAtUtc).ThenBy((DocumentRecord record) => record.Id, StringComparer.Ordinal).ToList<DocumentRecord>();
 				plan.Ids = plan.Rows.Select((string[] row) => (IReadOnlyList<string>)row).ToList<IReadOnlyList<string>>();
-				List<DocumentRecord> filteredEntries = await ControlAwaitExtensions.AwaitOnForm(Task.Run<List<DocumentRecord>>(plan.GetPendingDocuments), this);
+				List<DocumentRecord> filteredEntries = await ControlAwaitExtensions.AwaitOnForm(Task.Run<List<DocumentRecord>>(plan.GetIndexedDocuments), this);
 				this.SetStatus(string.Concat(new string[]
 				{
 					StringTable.LookupString846(),
@@ -90,7 +90,7 @@ namespace ZendaBex.Excel
 				{
 					Documents = filteredEntries
 				};
-				plan.Candidates = await ControlAwaitExtensions.AwaitOnForm(Task.Run<IReadOnlyList<MatchCandidate>[]>(plan.GetCandidateRows), this);
+				plan.Candidates = await ControlAwaitExtensions.AwaitOnForm(Task.Run<IReadOnlyList<MatchCandidate>[]>(plan.FindCandidates), this);
 				// Cancellation is checked after each background step so a cancel during the await
 				// stops before any dialog or write.
 				this.cancellationSource.Token.ThrowIfCancellationRequested();
@@ -141,13 +141,13 @@ namespace ZendaBex.Excel
 						}
 						// After scanning, documents and candidates are recomputed so rows can
 						// match the newly scanned documents.
-						filteredEntries = await ControlAwaitExtensions.AwaitOnForm(Task.Run<List<DocumentRecord>>(plan.GetSkippedDocuments), this);
+						filteredEntries = await ControlAwaitExtensions.AwaitOnForm(Task.Run<List<DocumentRecord>>(plan.GetIndexedDocumentsAfterScan), this);
 						plan.State = new ProjectState
 						{
 							Documents = filteredEntries
 						};
 						this.SetStatus(StringTable.LookupString846() + filteredEntries.Count.ToString() + StringTable.LookupString792());
-						plan.Candidates = await ControlAwaitExtensions.AwaitOnForm(Task.Run<IReadOnlyList<MatchCandidate>[]>(plan.GetSkippedCandidates), this);
+						plan.Candidates = await ControlAwaitExtensions.AwaitOnForm(Task.Run<IReadOnlyList<MatchCandidate>[]>(plan.FindCandidatesAfterScan), this);
 					}
 				}
 				// Counts documents still left out after the optional scan; e.g. 12 documents with
@@ -272,8 +272,8 @@ namespace ZendaBex.Excel
 				}
 				long startVersion = this.versionCounter.Current();
 				this.StartOperation();
-				this.messageListBox.DataSource = null;
-				this.documentPicker.CancelSelection();
+				this.resultListBox.DataSource = null;
+				this.editorPanel.CancelSelection();
 				builder.State = this.BuildProjectState();
 				List<string> preselectionErrors = await ControlAwaitExtensions.AwaitOnForm(this.CollectDocumentTextAsync(builder.State.Documents), this);
 				// Only documents marked complete take part in matching, after their text has been
@@ -295,8 +295,8 @@ namespace ZendaBex.Excel
 					{
 						rows = rows.Take(200).ToList<CandidateRow>();
 					}
-					this.messageListBox.DataSource = rows;
-					this.documentPicker.SetSelectedCount(rows.Count);
+					this.resultListBox.DataSource = rows;
+					this.editorPanel.SetSelectedCount(rows.Count);
 					this.SetStatus(string.Concat(new string[]
 					{
 						(rows.Count == 0) ? StringTable.LookupString859() : string.Concat(new string[]

@@ -61,10 +61,10 @@ namespace ZendaBex.Excel
                     throw new InvalidOperationException(StringTable.LookupString822());
                 }
 
-                // When Overwrite is set, the first row is treated as a header and skipped. For
-                // example, 5 selected rows with Overwrite set give 4 record rows. With only 1
+                // When IncludeHeaders is set, the first row is treated as a header and skipped. For
+                // example, 5 selected rows with IncludeHeaders set give 4 record rows. With only 1
                 // selected row, recordRows is 0 and the step is rejected.
-                int headerRows = e.Overwrite ? 1 : 0;
+                int headerRows = e.IncludeHeaders ? 1 : 0;
                 int recordRows = rowCount - headerRows;
                 if (recordRows <= 0)
                 {
@@ -149,7 +149,7 @@ namespace ZendaBex.Excel
                         using (var dialog = new DocumentSelectionDialog(
                                    new ProjectState { Documents = extraDocuments },
                                    null,
-                                   extraDocuments.Select(DelegateCache.DelegateSource.DocumentIdOfRecordAlt)))
+                                   extraDocuments.Select(DelegateCache.DelegateSource.IdOfUnindexedDocument)))
                         {
                             if (dialog.ShowDialog(this) != DialogResult.OK)
                             {
@@ -194,7 +194,7 @@ namespace ZendaBex.Excel
                 for (int row = 0; row < recordRows; row++)
                 {
                     var filter = new CandidateDocFilter();
-                    bool hasSearchKeys = rows[row].All(DelegateCache.DelegateSource.HasNonBlankTextThird);
+                    bool hasSearchKeys = rows[row].All(DelegateCache.DelegateSource.IsNotBlankKey);
                     // Only a single unambiguous candidate is used. No candidate, or more than one,
                     // counts as unmatched.
                     filter.Candidate = candidates[row].Count == 1
@@ -254,7 +254,7 @@ namespace ZendaBex.Excel
                 // Confirmation is asked only when an existing export cell or snip content would be
                 // touched. Answering No returns without writing, and finally still ends the
                 // operation.
-                if ((snips.Any(DelegateCache.DelegateSource.IsCellInExport) ||
+                if ((snips.Any(DelegateCache.DelegateSource.SnipCellHasContent) ||
                      unmatchedTargetCells.Any(SnipCellWriter.HasSnipContent)) &&
                     MessageBoxHelper.ShowMessage(
                         this,
@@ -274,7 +274,7 @@ namespace ZendaBex.Excel
                 int skippedDocuments = batch.Documents.Count - indexedDocuments.Count;
                 SetStatus(
                     createdRows + StringTable.LookupString837() + missingValueRows + StringTable.LookupString838() +
-                    (e.Overwrite ? StringTable.LookupString839() : StringTable.LookupString74()) +
+                    (e.IncludeHeaders ? StringTable.LookupString839() : StringTable.LookupString74()) +
                     (skippedDocuments > 0
                         ? StringTable.LookupString840() + skippedDocuments + StringTable.LookupString841()
                         : StringTable.LookupString74()));

@@ -33,14 +33,14 @@ namespace ZendaBex.Excel
                     if (dialog.ShowDialog((IWin32Window)Form.ActiveForm ?? this) != DialogResult.OK)
                         return;
 
-                    context.fileName = dialog.SelectedPath;
+                    context.vaultFolder = dialog.SelectedPath;
                     // An empty selection skips the folder check and still saves, reporting the
                     // no-name message instead.
-                    if (!string.IsNullOrEmpty(context.fileName))
+                    if (!string.IsNullOrEmpty(context.vaultFolder))
                     {
                         // Both paths are made absolute and stripped of a trailing separator so
                         // "C:\Work\" and "C:\Work" compare equal.
-                        string target = Path.GetFullPath(context.fileName).TrimEnd(Path.DirectorySeparatorChar);
+                        string target = Path.GetFullPath(context.vaultFolder).TrimEnd(Path.DirectorySeparatorChar);
                         string working = Path.GetFullPath(WorkbookTracker.WorkingDirectory()).TrimEnd(Path.DirectorySeparatorChar);
                         // Matching the folder itself or anything below it, with the separator
                         // appended, keeps a sibling like "WorkOld" from being rejected for "Work".
@@ -55,12 +55,12 @@ namespace ZendaBex.Excel
                     SetStatus(StringTable.LookupString865());
                     // The save runs off the UI thread, and the continuation resumes on this form
                     // so the status and message box calls touch controls safely.
-                    await ControlAwaitExtensions.AwaitOnForm(Task.Run(context.SaveWorkbook), this);
+                    await ControlAwaitExtensions.AwaitOnForm(Task.Run(context.PublishToVault), this);
 
                     documentSession.MarkUnsaved();
-                    string message = string.IsNullOrEmpty(context.fileName)
+                    string message = string.IsNullOrEmpty(context.vaultFolder)
                         ? StringTable.LookupString868()
-                        : string.Concat(StringTable.LookupString866(), context.fileName, StringTable.LookupString867());
+                        : string.Concat(StringTable.LookupString866(), context.vaultFolder, StringTable.LookupString867());
                     SetStatus(message);
                     MessageBoxHelper.ShowMessage((IWin32Window)Form.ActiveForm ?? this, message, StringTable.LookupString869(),
                         MessageBoxButtons.OK, MessageBoxIcon.Asterisk);

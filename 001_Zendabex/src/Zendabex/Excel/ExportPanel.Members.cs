@@ -36,33 +36,33 @@ namespace ZendaBex.Excel
             this.workbook = workbook;
             documentSession = session;
             cellLinker = new SnipCellWriter(application);
-            backgroundRunner = new OcrClient();
+            ocrClient = new OcrClient();
             cancellationSource = new CancellationTokenSource();
-            documentPicker = new SnipEditorPanel();
-            candidateList = documentPicker.selection;
-            documentComboBox = documentPicker.itemCombo;
-            searchTextBox = documentPicker.searchBox;
-            messageListBox = documentPicker.resultList;
-            statusLabel = documentPicker.statusLabel;
-            actionButton = documentPicker.primaryActionButton;
-            candidateList.Session = session;
+            editorPanel = new SnipEditorPanel();
+            pageViewer = editorPanel.pageViewer;
+            documentComboBox = editorPanel.itemCombo;
+            searchTextBox = editorPanel.searchBox;
+            resultListBox = editorPanel.resultList;
+            statusLabel = editorPanel.statusLabel;
+            actionButton = editorPanel.primaryActionButton;
+            pageViewer.Session = session;
             Dock = DockStyle.Fill;
-            Controls.Add(documentPicker);
+            Controls.Add(editorPanel);
             BindEvents();
             BindCategoryChanged();
 
-            documentPicker.ToggleRequested += _ => RefreshSnipState();
-            documentPicker.clearButton.Click += (_, _) => { searchTextBox.Text = string.Empty; ClearResults(); };
-            documentPicker.cancelButton.Click += (_, _) => cancellationSource.Cancel();
+            editorPanel.ToggleRequested += _ => RefreshSnipState();
+            editorPanel.clearButton.Click += (_, _) => { searchTextBox.Text = string.Empty; ClearResults(); };
+            editorPanel.cancelButton.Click += (_, _) => cancellationSource.Cancel();
             searchTextBox.KeyDown += OnSearchKeyDown;
             documentComboBox.SelectedIndexChanged += (_, _) => { if (!listingDocuments) OpenSelectedDocument(); };
-            messageListBox.SelectedIndexChanged += (_, _) => documentPicker.SetActionButtonsEnabled(messageListBox.SelectedItem != null);
-            messageListBox.DoubleClick += (_, _) => OpenSelectedResult();
+            resultListBox.SelectedIndexChanged += (_, _) => editorPanel.SetActionButtonsEnabled(resultListBox.SelectedItem != null);
+            resultListBox.DoubleClick += (_, _) => OpenSelectedResult();
             actionButton.Click += (_, _) => LinkSelectedResult();
-            documentPicker.copyButton.Click += (_, _) => { if (messageListBox.SelectedItem is CandidateRow row) Clipboard.SetText(row.Match.Evidence ?? string.Empty); };
-            documentPicker.deleteButton.Click += (_, _) => RemoveSelectedResult();
-            candidateList.AddSelectionCompletedHandler(StartCreateSnipAsync);
-            candidateList.AddReviewRequestedHandler(ReviewSnip);
+            editorPanel.copyButton.Click += (_, _) => { if (resultListBox.SelectedItem is CandidateRow row) Clipboard.SetText(row.Match.Evidence ?? string.Empty); };
+            editorPanel.deleteButton.Click += (_, _) => RemoveSelectedResult();
+            pageViewer.AddSelectionCompletedHandler(StartCreateSnipAsync);
+            pageViewer.AddReviewRequestedHandler(ReviewSnip);
         }
 
         /// <summary>Read before and after a search; a change of the selected cell in between makes the results stale.</summary>
@@ -79,7 +79,7 @@ namespace ZendaBex.Excel
         internal sealed class DocumentRow
         {
             public DocumentRecord Document;
-            public string Note;
+            public string FolderPath;
         }
 
         /// <summary>The document chosen in the pane's document list.</summary>
@@ -93,7 +93,7 @@ namespace ZendaBex.Excel
         /// <summary>The licence gate: without a valid session the pane takes no input.</summary>
         public void SetActive(bool active)
         {
-            documentPicker.Enabled = active;
+            editorPanel.Enabled = active;
             if (!active) SetStatus(StringTable.LicenceRequiredStatus());
         }
 
@@ -128,19 +128,19 @@ namespace ZendaBex.Excel
                 AppSettings settings = AppSettings.Load();
                 settings.SnipType = snipType.Value;
                 settings.Save();
-                documentPicker.SetSnipType(snipType);
+                editorPanel.SetSnipType(snipType);
             }
             else
             {
-                documentPicker.SetSnipsActive(true);
+                editorPanel.SetSuspended(true);
             }
         }
 
-        public bool IsSnipType(SnipType snipType) => lastSnipType == snipType && !candidateList.Suspended;
+        public bool IsSnipType(SnipType snipType) => lastSnipType == snipType && !pageViewer.Suspended;
 
         public void ResetSelection()
         {
-            candidateList.ClearSelection();
+            pageViewer.ClearSelection();
             ClearResults();
         }
 
@@ -207,12 +207,12 @@ namespace ZendaBex.Excel
             if (document == null) return;
             lastSnipId = snip.Id;
             SelectDocument(document.Id);
-            candidateList.SelectSnip(documentSession.Archive().GetDocumentPath(document), snip);
+            pageViewer.SelectSnip(documentSession.Archive().GetDocumentPath(document), snip);
             SetStatus(document.DisplayName + StringTable.PageSeparator() + snip.PageNumber);
         }
 
         /// <summary>True when the cell's tags lead to a snip of the project.</summary>
-        public bool TryResolveRange(Excel.Range range)
+        public bool HasLinkedSnip(Excel.Range range)
         {
             return range != null && documentSession.State() != null && cellLinker.GetTags(range).Any(id => FindSnipById(id) != null);
         }
@@ -265,18 +265,18 @@ namespace ZendaBex.Excel
         {
             if (operationDepth++ > 0) return;
             if (cancellationSource.IsCancellationRequested) cancellationSource = new CancellationTokenSource();
-            documentSession.IsLocked(true);
-            documentPicker.SetBusy(true);
+            documentSession.SetLocked(true);
+            editorPanel.SetBusy(true);
         }
 
         /// <summary>Ends an operation; a call without a matching StartOperation does nothing.</summary>
         private void EndOperation()
         {
             if (operationDepth == 0 || --operationDepth > 0) return;
-            documentSession.IsLocked(false);
+            documentSession.SetLocked(false);
             if (IsDisposed) return;
-            documentPicker.SetBusy(false);
-            documentPicker.SetActionButtonsEnabled(messageListBox.SelectedItem != null);
+            editorPanel.SetBusy(false);
+            editorPanel.SetActionButtonsEnabled(resultListBox.SelectedItem != null);
         }
 
         /// <summary>Lists the documents of the chosen folder and selects the given one, else the current one.</summary>
@@ -294,17 +294,17 @@ namespace ZendaBex.Excel
             }
             finally { listingDocuments = false; }
             OpenSelectedDocument();
-            documentPicker.SetTooltipCounts(documents.Count, documentSession.State().Documents.Count);
+            editorPanel.SetTooltipCounts(documents.Count, documentSession.State().Documents.Count);
         }
 
         /// <summary>Selects the document in the list (showing all folders when its folder is not chosen) and opens it.</summary>
         private void SelectDocument(string documentId)
         {
-            if (documentComboBox.Items.OfType<DocumentRecord>().All(d => d.Id != documentId) && documentPicker.sourceCombo.Items.Count > 0)
+            if (documentComboBox.Items.OfType<DocumentRecord>().All(d => d.Id != documentId) && editorPanel.sourceCombo.Items.Count > 0)
             {
-                suppressAutoSearch = true;
-                try { documentPicker.sourceCombo.SelectedIndex = 0; }
-                finally { suppressAutoSearch = false; }
+                suppressCategoryRefresh = true;
+                try { editorPanel.sourceCombo.SelectedIndex = 0; }
+                finally { suppressCategoryRefresh = false; }
             }
 
             RefreshDocuments(documentId);
@@ -317,7 +317,7 @@ namespace ZendaBex.Excel
             try
             {
                 string path = documentSession.Archive().EnsureDocumentFile(document);
-                if (candidateList.CurrentDocumentId() != path) candidateList.OpenAndGoToPage(path, 1);
+                if (pageViewer.CurrentDocumentId() != path) pageViewer.OpenAndGoToPage(path, 1);
             }
             catch (Exception ex)
             {
@@ -326,7 +326,7 @@ namespace ZendaBex.Excel
         }
 
         /// <summary>Redraws the snips and comments of the page shown.</summary>
-        private void RefreshSnipFilter() => candidateList.Invalidate();
+        private void RedrawPage() => pageViewer.Invalidate();
 
         /// <summary>Throws when this pane's workbook is no longer the active one, so nothing is written into another workbook.</summary>
         private void EnsureActiveWorkbook()
@@ -347,15 +347,15 @@ namespace ZendaBex.Excel
                 documents = documents.ToList(),
                 useAllDocuments = useAllDocuments,
                 forceRefresh = forceRefresh,
-                isSnippetRun = allowOcr,
-                extractor = new PageIndexer(documentSession.Archive(), backgroundRunner),
+                allowOcr = allowOcr,
+                extractor = new PageIndexer(documentSession.Archive(), ocrClient),
                 cancellation = cancellationSource.Token
             };
             return Task.Run(job.Run);
         }
 
         /// <summary>Waits for the OCR runtime's installation, stopping on the pane's cancellation.</summary>
-        private void ObserveCancellation() => OcrRuntime.EnsureInstalled(cancellationSource.Token);
+        private void EnsureOcrRuntimeInstalled() => OcrRuntime.EnsureInstalled(cancellationSource.Token);
 
         private void SetProgress(int done, int total) => PostStatus(StringTable.IndexingProgressPrefix() + done + "/" + total);
 
@@ -391,7 +391,7 @@ namespace ZendaBex.Excel
         {
             return string.Join(StringTable.LineBreak(), (page.Words ?? new List<WordRecord>())
                 .GroupBy(DelegateCache.DelegateSource.LineOfWordRecord)
-                .Select(DelegateCache.DelegateSource.CellLinkFromGroup));
+                .Select(DelegateCache.DelegateSource.JoinedLineText));
         }
 
         /// <summary>The range at the address on the named sheet of this pane's workbook.</summary>
@@ -463,7 +463,7 @@ namespace ZendaBex.Excel
         /// <summary>Asks before cells with content would be overwritten; a merge into a sum is expected and not asked.</summary>
         private bool ConfirmOverwrite(List<PendingSnip> snips, bool merge, List<Excel.Range> extraCells)
         {
-            if (merge || !snips.Any(DelegateCache.DelegateSource.IsCellInExport) && !extraCells.Any(SnipCellWriter.HasSnipContent)) return true;
+            if (merge || !snips.Any(DelegateCache.DelegateSource.SnipCellHasContent) && !extraCells.Any(SnipCellWriter.HasSnipContent)) return true;
             return MessageBoxHelper.ShowMessage(this, StringTable.OverwriteCellsPrompt(), StringTable.OverwriteCellsCaption(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
         }
 
@@ -487,7 +487,7 @@ namespace ZendaBex.Excel
                     cell.ClearContents();
                 }
 
-                documentSession.Writer().AddSnips(documentSession.State(), snips.Select(DelegateCache.DelegateSource.SnipOfExportRow).ToList());
+                documentSession.Writer().AddSnips(documentSession.State(), snips.Select(DelegateCache.DelegateSource.SnipOfPendingSnip).ToList());
                 added = true;
                 foreach (PendingSnip snip in snips)
                 {
@@ -537,8 +537,8 @@ namespace ZendaBex.Excel
 
         private void ClearResults()
         {
-            messageListBox.DataSource = null;
-            documentPicker.CancelSelection();
+            resultListBox.DataSource = null;
+            editorPanel.CancelSelection();
         }
 
         private SnipRecord FindSnipById(string snipId) => documentSession.State()?.Snips.FirstOrDefault(new SnipIdFinder { SnipId = snipId }.MatchesSnipIdValue);
@@ -566,14 +566,14 @@ namespace ZendaBex.Excel
         /// <summary>A new folder chosen: its documents are listed.</summary>
         private void OnCategoryChanged(object sender, EventArgs e)
         {
-            if (!suppressAutoSearch) RefreshDocuments(null);
+            if (!suppressCategoryRefresh) RefreshDocuments(null);
         }
 
         /// <summary>The browse button imports documents.</summary>
         private void OnBrowseClicked(object sender, EventArgs e) => ImportFiles();
 
         /// <summary>The document list's menu re-indexes the chosen document.</summary>
-        private void OnReindexRequested() => RenewAndReindexCurrentSnipAsync();
+        private void OnReindexRequested() => ReindexSelectedDocumentAsync();
 
         /// <summary>A snip clicked in the viewer: its cell is shown, or its link restored.</summary>
         private void SelectSnipById(string snipId)
@@ -594,12 +594,12 @@ namespace ZendaBex.Excel
         /// <summary>Opens the page of the chosen search result with its words selected.</summary>
         private void OpenSelectedResult()
         {
-            if (!(messageListBox.SelectedItem is CandidateRow row)) return;
+            if (!(resultListBox.SelectedItem is CandidateRow row)) return;
             try
             {
                 SelectDocument(row.Document.Id);
-                candidateList.OpenAndGoToPage(documentSession.Archive().EnsureDocumentFile(row.Document), row.Match.PageNumber);
-                if (row.Match.HasLocation) candidateList.SetSelection(new RectangleF((float)row.Match.X, (float)row.Match.Y, (float)row.Match.Width, (float)row.Match.Height));
+                pageViewer.OpenAndGoToPage(documentSession.Archive().EnsureDocumentFile(row.Document), row.Match.PageNumber);
+                if (row.Match.HasLocation) pageViewer.SetSelection(new RectangleF((float)row.Match.X, (float)row.Match.Y, (float)row.Match.Width, (float)row.Match.Height));
             }
             catch (Exception ex)
             {
@@ -610,7 +610,7 @@ namespace ZendaBex.Excel
         /// <summary>Writes the chosen search result into the active cell as a snip of its words.</summary>
         private void LinkSelectedResult()
         {
-            if (!(messageListBox.SelectedItem is CandidateRow row) || documentSession.IsLocked()) return;
+            if (!(resultListBox.SelectedItem is CandidateRow row) || documentSession.IsLocked()) return;
             try
             {
                 PrepareContext(true);
@@ -620,7 +620,7 @@ namespace ZendaBex.Excel
                 var snips = new List<PendingSnip> { CreateSnip(cellLinker.GetSelectedRange(), row.Document, match.PageNumber, region, ParseSnipType(match.Evidence), match.Evidence) };
                 if (!ConfirmOverwrite(snips, false, new List<Excel.Range>())) return;
                 WriteSnips(snips, false, new List<Excel.Range>());
-                RefreshSnipFilter();
+                RedrawPage();
                 SetStatus(snips.Count + StringTable.LookupString758());
             }
             catch (Exception ex)
@@ -631,10 +631,10 @@ namespace ZendaBex.Excel
 
         private void RemoveSelectedResult()
         {
-            if (!(messageListBox.DataSource is List<CandidateRow> rows) || !(messageListBox.SelectedItem is CandidateRow row)) return;
+            if (!(resultListBox.DataSource is List<CandidateRow> rows) || !(resultListBox.SelectedItem is CandidateRow row)) return;
             List<CandidateRow> kept = rows.Where(candidate => candidate != row).ToList();
-            messageListBox.DataSource = kept;
-            documentPicker.SetSelectedCount(kept.Count);
+            resultListBox.DataSource = kept;
+            editorPanel.SetSelectedCount(kept.Count);
         }
 
         /// <summary>Sets a snip's review status and comment (ReviewStatusDialog).</summary>
@@ -656,7 +656,7 @@ namespace ZendaBex.Excel
 
         private void ReloadAsync() => Refresh();
 
-        private void RunAnalysisAsync() => IndexConfiguredFolderAsync();
+        private void RunAnalysisAsync() => IndexSelectedCategoryAsync();
 
         private void StartWorkAsync() => ImportFiles();
 
@@ -668,8 +668,8 @@ namespace ZendaBex.Excel
         /// <summary>After a settings change: an active snip tool takes the snip type set.</summary>
         private void ReloadSnips()
         {
-            if (lastSnipType.HasValue && !candidateList.Suspended) SetSnipType(AppSettings.Load().SnipType);
-            RefreshSnipFilter();
+            if (lastSnipType.HasValue && !pageViewer.Suspended) SetSnipType(AppSettings.Load().SnipType);
+            RedrawPage();
         }
 
         /// <summary>Saves the project as an archive file (the body is ImportProjectState).</summary>
@@ -692,7 +692,7 @@ namespace ZendaBex.Excel
             {
                 rangePickerForm?.Dispose();
                 rangeSelectionForm?.Dispose();
-                backgroundRunner.Dispose();
+                ocrClient.Dispose();
                 cancellationSource.Dispose();
             }
 

@@ -17,17 +17,17 @@ namespace ZendaBex.Excel
 
     internal sealed partial class ExportPanel : UserControl
     {
-        private bool suppressAutoSearch;
+        private bool suppressCategoryRefresh;
         private readonly Excel.Application excelApp;
         private readonly WorkbookTracker documentSession;
         private readonly SnipCellWriter cellLinker;
-        private readonly OcrClient backgroundRunner;
-        private readonly SnipEditorPanel documentPicker;
+        private readonly OcrClient ocrClient;
+        private readonly SnipEditorPanel editorPanel;
         private string lastSnipId;
-        private readonly PdfPageViewer candidateList;
+        private readonly PdfPageViewer pageViewer;
         private readonly ComboBox documentComboBox;
         private TextBox searchTextBox;
-        private readonly ListBox messageListBox;
+        private readonly ListBox resultListBox;
         private readonly Label statusLabel;
         private SnipType? lastSnipType;
         private readonly Excel.Workbook workbook;
@@ -42,7 +42,7 @@ namespace ZendaBex.Excel
 
         public bool CanRunCommand(string command)
         {
-            return command == StringTable.CommandRefreshSnips() && candidateList.Suspended;
+            return command == StringTable.CommandRefreshSnips() && pageViewer.Suspended;
         }
 
         public void RunCommand(string command)
@@ -70,7 +70,7 @@ namespace ZendaBex.Excel
                 }
                 else if (command == StringTable.CommandSyncLinks())
                 {
-                    SyncLinksAsync(null);
+                    IndexDocumentsAsync(null);
                 }
                 else if (command == StringTable.CommandThreadCount())
                 {
@@ -86,11 +86,11 @@ namespace ZendaBex.Excel
                 }
                 else if (command == StringTable.CommandSelectionChange())
                 {
-                    HandleSelectionChange();
+                    UnlinkSelection();
                 }
                 else if (command == StringTable.CommandLinkSelectedCells())
                 {
-                    LinkSelectedCells();
+                    UnlinkSelectedCells();
                 }
                 else if (command == StringTable.CommandAnalyze())
                 {
@@ -106,19 +106,19 @@ namespace ZendaBex.Excel
                 }
                 else if (command == StringTable.CommandRunPending())
                 {
-                    RunWithModeAsync(ExportStatus.Selection);
+                    ExportToFolderAsync(ExportStatus.Selection);
                 }
                 else if (command == StringTable.CommandRunPartial() || command == StringTable.CommandRunPartialAlias())
                 {
-                    RunWithModeAsync(ExportStatus.All);
+                    ExportToFolderAsync(ExportStatus.All);
                 }
                 else if (command == StringTable.CommandRunComplete())
                 {
-                    RunWithModeAsync(ExportStatus.PickedDocuments);
+                    ExportToFolderAsync(ExportStatus.PickedDocuments);
                 }
                 else if (command == StringTable.CommandRunStale())
                 {
-                    RunWithModeAsync(ExportStatus.Categories);
+                    ExportToFolderAsync(ExportStatus.Categories);
                 }
                 else if (command == StringTable.CommandStartWork())
                 {
@@ -210,7 +210,7 @@ namespace ZendaBex.Excel
                 }
             }
 
-            candidateList.Invalidate();
+            pageViewer.Invalidate();
         }
 
         private void ShowThreadCountDialog()
@@ -268,7 +268,7 @@ namespace ZendaBex.Excel
 
         private void BindCategoryChanged()
         {
-            documentPicker.sourceCombo.SelectedIndexChanged += OnCategoryChanged;
+            editorPanel.sourceCombo.SelectedIndexChanged += OnCategoryChanged;
         }
 
         private static string PromptForText(IWin32Window owner, string title, string prompt, string defaultText = "")
@@ -308,11 +308,11 @@ namespace ZendaBex.Excel
         {
             // The current key is read before the data source is replaced, so the same category can
             // be selected again afterwards.
-            string categoryKey = (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey();
+            string categoryKey = (editorPanel.sourceCombo.SelectedItem as VaultItem)?.GetKey();
             // The flag stays true while the combo's data source and selection are replaced,
             // because both changes raise SelectedIndexChanged, which is wired to OnCategoryChanged.
             // The finally block clears it even when loading categories throws.
-            suppressAutoSearch = true;
+            suppressCategoryRefresh = true;
             try
             {
                 VaultItem allItem = new VaultItem();
@@ -326,23 +326,23 @@ namespace ZendaBex.Excel
                 // "uncategorized", whose key is the blank text. The categories from the state
                 // follow them.
                 List<VaultItem> choices = new[] { allItem, blankItem }
-                    .Concat(Licensing.CategoryLookup.GetCategories(documentSession.State()).Select(DelegateCache.DelegateSource.ToDatabase2))
+                    .Concat(Licensing.CategoryLookup.GetCategories(documentSession.State()).Select(DelegateCache.DelegateSource.ToVaultItem))
                     .ToList();
-                documentPicker.sourceCombo.DisplayMember = StringTable.CategoryDisplayMember();
-                documentPicker.sourceCombo.DataSource = choices;
+                editorPanel.sourceCombo.DisplayMember = StringTable.CategoryDisplayMember();
+                editorPanel.sourceCombo.DataSource = choices;
                 // If the previous category no longer exists, selection falls back to the first
                 // entry, which is the "all" item.
-                documentPicker.sourceCombo.SelectedItem = choices.FirstOrDefault(new DatabaseNameFilter { databaseName = categoryKey }.MatchesDatabaseName) ?? choices[0];
+                editorPanel.sourceCombo.SelectedItem = choices.FirstOrDefault(new DatabaseNameFilter { categoryKey = categoryKey }.MatchesCategoryKey) ?? choices[0];
             }
             finally
             {
-                suppressAutoSearch = false;
+                suppressCategoryRefresh = false;
             }
         }
 
         private IEnumerable<DocumentRecord> GetDocumentsForSelection()
         {
-            string categoryKey = (documentPicker.sourceCombo.SelectedItem as VaultItem)?.GetKey();
+            string categoryKey = (editorPanel.sourceCombo.SelectedItem as VaultItem)?.GetKey();
             return Licensing.DocumentFilter.FilterDocuments(documentSession.State(), categoryKey, null);
         }
 
@@ -370,21 +370,21 @@ namespace ZendaBex.Excel
                     // As in ReloadDocumentChoices, the flag keeps this reselection from being
                     // treated as a user search change. RefreshDocuments is called explicitly
                     // afterwards.
-                    suppressAutoSearch = true;
+                    suppressCategoryRefresh = true;
                     try
                     {
-                        documentPicker.sourceCombo.SelectedItem = documentPicker.sourceCombo.Items.Cast<VaultItem>()
-                            .FirstOrDefault(new DbKeyFilter { options = picker }.MatchesDbKey) ?? documentPicker.sourceCombo.Items[0];
+                        editorPanel.sourceCombo.SelectedItem = editorPanel.sourceCombo.Items.Cast<VaultItem>()
+                            .FirstOrDefault(new DbKeyFilter { picker = picker }.MatchesCurrentNode) ?? editorPanel.sourceCombo.Items[0];
                     }
                     finally
                     {
-                        suppressAutoSearch = false;
+                        suppressCategoryRefresh = false;
                     }
 
                     RefreshDocuments(null);
-                    if (picker.GetSelectedFolder() != null)
+                    if (picker.GetOpenedDocumentId() != null)
                     {
-                        SelectDocument(picker.GetSelectedFolder());
+                        SelectDocument(picker.GetOpenedDocumentId());
                     }
                 }
 
@@ -394,7 +394,7 @@ namespace ZendaBex.Excel
                 // sync, but the mapping is still marked unsaved.
                 if (selectedIds != null)
                 {
-                    SyncLinksAsync(selectedIds);
+                    IndexDocumentsAsync(selectedIds);
                 }
             }
             catch (Exception ex)
@@ -479,7 +479,7 @@ namespace ZendaBex.Excel
                         try
                         {
                             Licensing.XrefNumbering.ReserveReferenceIfUnused(documentSession.State(), document, dialog.GetReferenceText(), dialog.GetSelectedNumber());
-                            if (dialog.IsOptionChecked())
+                            if (dialog.IsProjectDefaultChecked())
                             {
                                 documentSession.State().TestReference = dialog.GetReferenceText();
                             }
@@ -530,8 +530,8 @@ namespace ZendaBex.Excel
 
                     documentComboBox.Refresh();
                     RefreshDocuments(null);
-                    RefreshSnipFilter();
-                    candidateList.OpenAndGoToPage(documentSession.Archive().GetDocumentPath(document), 1);
+                    RedrawPage();
+                    pageViewer.OpenAndGoToPage(documentSession.Archive().GetDocumentPath(document), 1);
                     documentSession.MarkUnsaved();
                     SetStatus(StringTable.DocumentUpdatedPrefix() + document.DisplayName);
                 }
@@ -579,7 +579,7 @@ namespace ZendaBex.Excel
 
                     // The viewer is reset before the new project's choices and cell links are
                     // rebuilt.
-                    candidateList.Reset();
+                    pageViewer.Reset();
                     ReloadDocumentChoices();
                     RefreshDocuments(null);
                     SyncCellLinks();
@@ -622,12 +622,12 @@ namespace ZendaBex.Excel
                 // Ids already named by a stored cell link. Together with the set above, these keep
                 // the AddRange below from creating a second link for a snip that is already
                 // placed.
-                HashSet<string> linkedIds = new HashSet<string>(links.SelectMany(DelegateCache.DelegateSource.SnipIdsOfCell));
+                HashSet<string> linkedIds = new HashSet<string>(links.SelectMany(DelegateCache.DelegateSource.SnipIdsOfLink));
                 // Unplaced snips are grouped by their cell key, so snips that share a cell become
                 // one link rather than one link per snip.
                 links.AddRange(documentSession.State().Snips
                     .Where(new LinkCollector { excludedIds = linkedIds, excludedKeys = taggedIds }.IsNotExcludedSnip)
-                    .GroupBy(DelegateCache.DelegateSource.CellKeyOfSnip2)
+                    .GroupBy(DelegateCache.DelegateSource.CellKeyOfSnip)
                     .Select(DelegateCache.DelegateSource.CellLinkFromGroup));
 
                 foreach (CellLinkRecord link in links)

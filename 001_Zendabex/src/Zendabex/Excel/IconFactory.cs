@@ -23,7 +23,7 @@ namespace ZendaBex.Excel
         /// <summary>
         /// Pairs the combo box with the icon and text chosen for this look.
         /// </summary>
-        public static TableLayoutPanel WrapComboBox(ComboBox select) => WrapComboBox(select, StringTable.clu(), StringTable.cpl(), StringTable.clu());
+        public static TableLayoutPanel WrapCategoryComboBox(ComboBox select) => WrapComboBox(select, StringTable.clu(), StringTable.cpl(), StringTable.clu());
 
         public static TableLayoutPanel WrapDocumentComboBox(ComboBox select) => WrapComboBox(select, StringTable.clv(), StringTable.cpm(), StringTable.clv());
 
@@ -115,23 +115,23 @@ namespace ZendaBex.Excel
         /// </summary>
         public static Color SnipTypeColor(SnipType type)
         {
-            var palette = AppSettings.bsc();
+            var palette = AppSettings.Palette();
             switch (type)
             {
                 case SnipType.Number:
-                    return palette.bsf();
+                    return palette.NumberColor();
                 case SnipType.Date:
-                    return palette.bsg();
+                    return palette.DateColor();
                 case SnipType.Sum:
-                    return palette.bsh();
+                    return palette.SumColor();
                 case SnipType.Table:
-                    return palette.bsi();
+                    return palette.TableColor();
                 case SnipType.Validation:
                     return SuccessGreen;
                 case SnipType.Exception:
                     return DangerRed;
                 default:
-                    return palette.bse();
+                    return palette.TextColor();
             }
         }
 
@@ -146,7 +146,7 @@ namespace ZendaBex.Excel
             if (!string.IsNullOrWhiteSpace(snip.Comment) &&
                 (snip.Comment.StartsWith(StringTable.cpn(), StringComparison.OrdinalIgnoreCase) ||
                  snip.Comment.StartsWith(StringTable.cpo(), StringComparison.OrdinalIgnoreCase)))
-                return AppSettings.bsc().bsj();
+                return AppSettings.Palette().MarkedCommentColor();
             return SnipTypeColor(snip.SourceType ?? snip.Type);
         }
 

@@ -208,7 +208,7 @@ namespace ZendaBex.Excel
 
         public void AddCommentResizeHandler(Action<string, RectangleF> handler) => commentResizeHandlers.Add(handler);
 
-        public void AddCommentMoveHandler(Action<string, RectangleF> handler) => snipMoveHandlers.Add(handler);
+        public void AddSnipMoveHandler(Action<string, RectangleF> handler) => snipMoveHandlers.Add(handler);
 
         public void AddCommentDeleteHandler(Action<string> handler) => commentDeleteHandlers.Add(handler);
 

@@ -44,7 +44,7 @@ namespace ZendaBex.Excel
                                 context.Finder = finder;
                                 PrepareContext(true);
                                 DocumentRecord document = SelectedDocument;
-                                if (document == null || !candidateList.HasSelection())
+                                if (document == null || !pageViewer.HasSelection())
                                         throw new InvalidOperationException(StringTable.LookupString739());
                                 Range cell = cellLinker.GetSelectedRange();
                                 // The formula is recorded before the awaits so that an edit made
@@ -52,13 +52,13 @@ namespace ZendaBex.Excel
                                 // the write abandoned.
                                 object originalFormula = cell.Formula;
                                 windowHandle = new IntPtr(excelApp.ActiveWindow.Hwnd);
-                                context.Page = candidateList.CurrentPage();
-                                context.Bounds = candidateList.GetSelection();
+                                context.Page = pageViewer.CurrentPage();
+                                context.Bounds = pageViewer.GetSelection();
                                 ErrorLogger.Log(
                                         StringTable.LookupString740() + snipKind + StringTable.LookupString741() + context.Page,
                                         null);
 
-                                ApplicationHost.GetAddIn()?.Controller?.Suspend();
+                                ApplicationHost.GetAddIn()?.Controller?.CancelSelectionUpdate();
                                 // The returned value is the window's previous topmost state, kept
                                 // so the finally block can put it back exactly as it was.
                                 initialTopMost = WindowFocusHelper.SetTopMost(this, windowHandle, false);
@@ -76,7 +76,7 @@ namespace ZendaBex.Excel
                                 {
                                         RegionTextLookup loader = new RegionTextLookup();
                                         loader.Region = context;
-                                        loader.DocumentId = candidateList.CurrentDocumentId();
+                                        loader.DocumentId = pageViewer.CurrentDocumentId();
                                         ErrorLogger.Log(StringTable.LookupString744(), null);
                                         PageTextRecord loadedText = await ControlAwaitExtensions.AwaitOnForm(
                                                 Task.Run(new Func<PageTextRecord>(loader.LoadRegionText)), this);
@@ -96,7 +96,7 @@ namespace ZendaBex.Excel
                                         fetch.Region = context;
                                         SetStatus(StringTable.LookupString745());
                                         ErrorLogger.Log(StringTable.LookupString746(), null);
-                                        fetch.DocumentId = candidateList.CurrentDocumentId();
+                                        fetch.DocumentId = pageViewer.CurrentDocumentId();
                                         fetch.Token = cancellationSource.Token;
                                         documentText = await ControlAwaitExtensions.AwaitOnForm(
                                                 Task.Run(new Func<PageTextRecord>(fetch.FetchRegionText)), this);
@@ -130,7 +130,7 @@ namespace ZendaBex.Excel
                                         if (documentText.Words == null || documentText.Words.Count == 0)
                                                 throw new InvalidOperationException(StringTable.LookupString749());
 
-                                        using (TableViewerForm dialog = new TableViewerForm(candidateList.CurrentDocumentId(), context.Page, context.Bounds, documentText.Words))
+                                        using (TableViewerForm dialog = new TableViewerForm(pageViewer.CurrentDocumentId(), context.Page, context.Bounds, documentText.Words))
                                         {
                                                 if (dialog.ShowDialog(this) != DialogResult.OK)
                                                 {
@@ -141,7 +141,7 @@ namespace ZendaBex.Excel
 
                                                 int rowCount = dialog.RowCount;
                                                 int columnCount = dialog.ColumnCount;
-                                                IReadOnlyList<CellInfo> tableCells = dialog.GetWords();
+                                                IReadOnlyList<CellInfo> tableCells = dialog.GetCells();
                                                 // Both the row and the column limits are checked
                                                 // before any cell is touched, so a table that would
                                                 // run past the sheet edge writes nothing at all. For
@@ -270,9 +270,9 @@ namespace ZendaBex.Excel
                                 ErrorLogger.Log(StringTable.LookupString757(), null);
                                 // The selection is cleared only after a successful write. Early
                                 // returns keep it, so the user can try again.
-                                candidateList.ClearSelection();
+                                pageViewer.ClearSelection();
 
-                                RefreshSnipFilter();
+                                RedrawPage();
                                 SetStatus(snips.Count + StringTable.LookupString758());
 
                                 // The cursor is advanced only when the user has not moved it

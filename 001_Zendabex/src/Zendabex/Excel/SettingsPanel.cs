@@ -98,7 +98,7 @@ namespace ZendaBex.Excel
             language.LostFocus += delegate
             {
                 string value = language.Text.Trim();
-                bool valid = AppSettings.Is_Supported_OCR_Language(value);
+                bool valid = AppSettings.IsSupportedOcrLanguage(value);
                 error.Text = valid ? string.Empty : StringTable.SettingsLanguageInvalid();
                 if (valid && value != AppSettings.Load().Ocr_Language) SettingsEditor.Change(s => s.Ocr_Language = value, afterChange);
             };
@@ -155,7 +155,7 @@ namespace ZendaBex.Excel
         /// <summary>The palette's entries: the snip types IconFactory colours from the settings, and null for the comment-marker colour.</summary>
         public static readonly SnipType?[] PaletteEntries = { SnipType.Text, SnipType.Number, SnipType.Date, SnipType.Sum, SnipType.Table, null };
 
-        public static Drawing.Color PaletteColor(SnipType? entry) => entry.HasValue ? IconFactory.SnipTypeColor(entry.Value) : AppSettings.bsc().bsj();
+        public static Drawing.Color PaletteColor(SnipType? entry) => entry.HasValue ? IconFactory.SnipTypeColor(entry.Value) : AppSettings.Palette().MarkedCommentColor();
 
         /// <summary>Loads the settings, applies the edit, saves them and runs the actions.</summary>
         public static void Change(Action<AppSettings> edit, Action[] afterChange)

@@ -21,7 +21,7 @@ namespace ZendaBex.Excel
 
         public event Action<bool> ToggleRequested;
 
-        public event Action Completed;
+        public event Action ItemMenuClicked;
 
         public readonly ComboBox itemCombo = new OwnerDrawComboBox
         {
@@ -73,7 +73,7 @@ namespace ZendaBex.Excel
 
         public readonly Label statusLabel = CreateLabel(StringTable.StatusReadyText());
 
-        public readonly PdfPageViewer selection = new PdfPageViewer();
+        public readonly PdfPageViewer pageViewer = new PdfPageViewer();
 
         private readonly ProgressBar progressBar = new ProgressBar
         {
@@ -145,7 +145,7 @@ namespace ZendaBex.Excel
             sourceCombo.Margin = new Padding(0, 0, 6, 0);
             itemCombo.Margin = Padding.Empty;
             sourceCombo.Anchor = itemCombo.Anchor = AnchorStyles.Left | AnchorStyles.Right;
-            TableLayoutPanel sourcePanel = IconFactory.WrapComboBox(sourceCombo);
+            TableLayoutPanel sourcePanel = IconFactory.WrapCategoryComboBox(sourceCombo);
             sourcePanel.Margin = new Padding(0, 0, 6, 0);
             TableLayoutPanel itemPanel = IconFactory.WrapDocumentComboBox(itemCombo);
             filterRow.Controls.Add(sourcePanel, 0, 0);
@@ -198,7 +198,7 @@ namespace ZendaBex.Excel
             AddRow(rootLayout, selectionPanel, SizeType.AutoSize, 0f);
             resultList.FontChanged += OnResultListFontChanged;
 
-            AddRow(rootLayout, selection, SizeType.Percent, 100f);
+            AddRow(rootLayout, pageViewer, SizeType.Percent, 100f);
             AddRow(rootLayout, progressBar, SizeType.AutoSize, 0f);
 
             TableLayoutPanel statusRow = CreateTwoColumnPanel();
@@ -237,27 +237,27 @@ namespace ZendaBex.Excel
 
         public void SetSnipType(SnipType? snipType)
         {
-            selection.Suspended = false;
-            selection.SetSnipType(snipType);
+            pageViewer.Suspended = false;
+            pageViewer.SetSnipType(snipType);
             UpdateToggleAppearance();
         }
 
-        public void SetSnipsActive(bool suspended)
+        public void SetSuspended(bool suspended)
         {
             // Passing true suspends the viewer and clears its snip type, so the toggle is shown as
             // pressed.
-            selection.Suspended = suspended;
-            selection.SetSnipType(null);
+            pageViewer.Suspended = suspended;
+            pageViewer.SetSnipType(null);
             UpdateToggleAppearance();
         }
 
         private void UpdateToggleAppearance()
         {
             // The pale green fill and the brand-green border mark the suspended state.
-            toggleButton.BackColor = (selection.Suspended ? Color.FromArgb(206, 232, 215) : Color.White);
+            toggleButton.BackColor = (pageViewer.Suspended ? Color.FromArgb(206, 232, 215) : Color.White);
             toggleButton.ForeColor = Color.Black;
             toggleButton.FlatAppearance.BorderSize = 1;
-            toggleButton.FlatAppearance.BorderColor = (selection.Suspended ? IconFactory.BrandGreen : IconFactory.BorderColor);
+            toggleButton.FlatAppearance.BorderColor = (pageViewer.Suspended ? IconFactory.BrandGreen : IconFactory.BorderColor);
             toggleButton.FlatAppearance.MouseOverBackColor = IconFactory.PressedTint;
             toggleButton.FlatAppearance.MouseDownBackColor = Color.FromArgb(220, 239, 227);
             // Keeps the old image until the new one is set, so the button never holds a disposed
@@ -428,8 +428,8 @@ namespace ZendaBex.Excel
         private void OnToggleClick(object sender, EventArgs e)
         {
             // Asks for the opposite of the current suspended state. The handler is expected to
-            // call SetSnipsActive or SetSnipType to make it take effect.
-            ToggleRequested?.Invoke(!selection.Suspended);
+            // call SetSuspended or SetSnipType to make it take effect.
+            ToggleRequested?.Invoke(!pageViewer.Suspended);
         }
 
         private void OnItemDropDown(object sender, EventArgs e)
@@ -449,7 +449,7 @@ namespace ZendaBex.Excel
 
         private void OnMenuItemClick(object sender, EventArgs e)
         {
-            Completed?.Invoke();
+            ItemMenuClicked?.Invoke();
         }
 
         private void OnCloseSelectionClick(object sender, EventArgs e)

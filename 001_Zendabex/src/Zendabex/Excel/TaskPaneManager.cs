@@ -216,7 +216,7 @@ namespace ZendaBex.Excel
             WithCockpit(delegate(ExportPanel cockpit) { cockpit.EditSnip(); });
         }
 
-        public void Suspend()
+        public void CancelSelectionUpdate()
         {
             cockpitTimer.Stop();
         }
@@ -281,7 +281,7 @@ namespace ZendaBex.Excel
                 focusPanel = current.Panel;
                 current.Panel.OnRangeSelected(range);
                 // The pane is shown only when the range resolves, and it is never hidden here.
-                if (current.Panel.TryResolveRange(range) && !current.TaskPane.Visible) current.TaskPane.Visible = true;
+                if (current.Panel.HasLinkedSnip(range) && !current.TaskPane.Visible) current.TaskPane.Visible = true;
             }
             catch (COMException)
             {

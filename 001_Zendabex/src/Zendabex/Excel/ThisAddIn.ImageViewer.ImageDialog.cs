@@ -30,7 +30,7 @@ namespace ZendaBex.Excel
 
             internal Zendabex.Core.Models.PageTextRecord LoadPageTextBatch()
             {
-                return this.Context.resolver.panel.backgroundRunner.RunOcrOnRegion(this.DocumentId, this.PageNumber, this.Context.resolver.bounds, false, this.Token);
+                return this.Context.resolver.panel.ocrClient.RunOcrOnRegion(this.DocumentId, this.PageNumber, this.Context.resolver.bounds, false, this.Token);
             }
         }
 
@@ -76,11 +76,11 @@ namespace ZendaBex.Excel
             }
         }
 
-        private sealed class SnipIdCheck
+        private sealed class KeyCapture
         {
             public string SnipId;
 
-            public SnipIdCheck()
+            public KeyCapture()
             {
             }
 
@@ -149,9 +149,9 @@ namespace ZendaBex.Excel
         private sealed class DocumentExportState
         {
             public ExportPanel Owner;
-            public System.Collections.Generic.IEnumerable<string> DocumentIds;
-            public System.Func<string, string> IdSelector;
-            public string FallbackId;
+            public System.Collections.Generic.IEnumerable<string> FilePaths;
+            public System.Func<string, string> CategorySelector;
+            public string FallbackCategory;
             public Licensing.ImportResult ImportResult;
             public System.Collections.Generic.HashSet<string> ExcludedIds;
             public System.Action<int, string> Progress;
@@ -188,18 +188,18 @@ namespace ZendaBex.Excel
             {
             }
 
-            internal Licensing.ImportResult BuildQuery()
+            internal Licensing.ImportResult ImportDocuments()
             {
                 // The loader and progress delegates are created on first use and cached in their
                 // fields, so later calls pass the same instances.
-                return Licensing.DocumentImporter.ImportDocuments(this.State.Owner.documentSession.Archive(), this.State.Owner.documentSession.State(), this.State.DocumentIds, this.FileImporter ?? (this.FileImporter = new System.Func<string, Zendabex.Core.Models.DocumentRecord>(this.ImportFile)), this.State.Progress ?? (this.State.Progress = new System.Action<int, string>(this.State.LogProgress)), this.Token);
+                return Licensing.DocumentImporter.ImportDocuments(this.State.Owner.documentSession.Archive(), this.State.Owner.documentSession.State(), this.State.FilePaths, this.FileImporter ?? (this.FileImporter = new System.Func<string, Zendabex.Core.Models.DocumentRecord>(this.ImportFile)), this.State.Progress ?? (this.State.Progress = new System.Action<int, string>(this.State.LogProgress)), this.Token);
             }
 
             internal Zendabex.Core.Models.DocumentRecord ImportFile(string filePath)
             {
-                // Without an IdSelector every document gets the same FallbackId; with one, the id
-                // comes from the selector for that document.
-                return App.Dialogs.DocumentRecordResolver.SubmitDocument(this.State.Owner.documentSession, filePath, this.State.IdSelector == null ? this.State.FallbackId : this.State.IdSelector.Invoke(filePath), false, this.Token);
+                // Without a CategorySelector every document gets the same FallbackCategory; with one, the
+                // category comes from the selector for that document.
+                return App.Dialogs.DocumentRecordResolver.SubmitDocument(this.State.Owner.documentSession, filePath, this.State.CategorySelector == null ? this.State.FallbackCategory : this.State.CategorySelector.Invoke(filePath), false, this.Token);
             }
         }
 
@@ -263,7 +263,7 @@ namespace ZendaBex.Excel
             {
                 // Table snips are read with the table flag set, while PageTextLoader always passes
                 // false for the same call.
-                return this.Region.Finder.Owner.backgroundRunner.RunOcrOnRegion(this.DocumentId, this.Region.Page, this.Region.Bounds, this.Region.Finder.SnipType == Zendabex.Core.Models.SnipType.Table, this.Token);
+                return this.Region.Finder.Owner.ocrClient.RunOcrOnRegion(this.DocumentId, this.Region.Page, this.Region.Bounds, this.Region.Finder.SnipType == Zendabex.Core.Models.SnipType.Table, this.Token);
             }
         }
 
@@ -294,7 +294,7 @@ namespace ZendaBex.Excel
             {
                 // Progress is reported through SetProgress and the scan stops on the panel's
                 // shared cancellation token, so cancelling the panel also stops this scan.
-                new App.Dialogs.PageIndexer(this.Owner.documentSession.Archive(), this.Owner.backgroundRunner).IndexDocument(this.Owner.documentSession.State(), this.Document, new System.Action<int, int>(this.Owner.SetProgress), this.Owner.cancellationSource.Token, true, true);
+                new App.Dialogs.PageIndexer(this.Owner.documentSession.Archive(), this.Owner.ocrClient).IndexDocument(this.Owner.documentSession.State(), this.Document, new System.Action<int, int>(this.Owner.SetProgress), this.Owner.cancellationSource.Token, true, true);
             }
         }
 
@@ -382,7 +382,7 @@ namespace ZendaBex.Excel
 
             internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] FindCandidates()
             {
-                return this.Owner.documentSession.Index().FindBestCombinations(this.State, this.Ids, this.Owner.cancellationSource.Token);
+                return this.Owner.documentSession.Matcher().FindBestCombinations(this.State, this.Ids, this.Owner.cancellationSource.Token);
             }
 
             internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetIndexedDocumentsAfterScan()
@@ -392,7 +392,7 @@ namespace ZendaBex.Excel
 
             internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] FindCandidatesAfterScan()
             {
-                return this.Owner.documentSession.Index().FindBestCombinations(this.State, this.Ids, this.Owner.cancellationSource.Token);
+                return this.Owner.documentSession.Matcher().FindBestCombinations(this.State, this.Ids, this.Owner.cancellationSource.Token);
             }
         }
 
@@ -449,24 +449,24 @@ namespace ZendaBex.Excel
             {
             }
 
-            internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetPendingDocuments()
+            internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetIndexedDocuments()
             {
                 return System.Linq.Enumerable.ToList<Zendabex.Core.Models.DocumentRecord>(System.Linq.Enumerable.Where<Zendabex.Core.Models.DocumentRecord>(this.Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(ExportPanel.DelegateCache.DelegateSource.IsIndexCompleteNoError)));
             }
 
-            internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] GetCandidateRows()
+            internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] FindCandidates()
             {
-                return this.Owner.documentSession.Index().FindFirstMatchPerList(this.State, this.Ids, this.Owner.cancellationSource.Token);
+                return this.Owner.documentSession.Matcher().FindFirstMatchPerList(this.State, this.Ids, this.Owner.cancellationSource.Token);
             }
 
-            internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetSkippedDocuments()
+            internal System.Collections.Generic.List<Zendabex.Core.Models.DocumentRecord> GetIndexedDocumentsAfterScan()
             {
                 return System.Linq.Enumerable.ToList<Zendabex.Core.Models.DocumentRecord>(System.Linq.Enumerable.Where<Zendabex.Core.Models.DocumentRecord>(this.Documents, new System.Func<Zendabex.Core.Models.DocumentRecord, bool>(ExportPanel.DelegateCache.DelegateSource.IsIndexCompleteNoError)));
             }
 
-            internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] GetSkippedCandidates()
+            internal System.Collections.Generic.IReadOnlyList<Zendabex.Core.Models.MatchCandidate>[] FindCandidatesAfterScan()
             {
-                return this.Owner.documentSession.Index().FindFirstMatchPerList(this.State, this.Ids, this.Owner.cancellationSource.Token);
+                return this.Owner.documentSession.Matcher().FindFirstMatchPerList(this.State, this.Ids, this.Owner.cancellationSource.Token);
             }
 
             /// <summary>
@@ -801,7 +801,7 @@ namespace ZendaBex.Excel
                             {
                                 proceed = false;
                             }
-                            else if (owner.candidateList.IsCommentMode())
+                            else if (owner.pageViewer.IsCommentMode())
                             {
                                 owner.AddComment();
                                 proceed = false;

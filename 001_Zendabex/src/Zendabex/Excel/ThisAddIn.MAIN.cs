@@ -30,7 +30,7 @@ namespace ZendaBex.Excel {
         /// <summary>
         /// Handlers fire only on an actual change of value.
         /// </summary>
-        public void IsLocked(bool value) { if (isLocked == value) return; isLocked = value; lockChanged?.Invoke(value); }
+        public void SetLocked(bool value) { if (isLocked == value) return; isLocked = value; lockChanged?.Invoke(value); }
 
         public string WorkbookFullName() { return workbookFullName; }
 
@@ -50,7 +50,7 @@ namespace ZendaBex.Excel {
 
         private void SetWriter(SnipEditor value) => writer = value;
 
-        public DocumentMatcher Index() => matcher;
+        public DocumentMatcher Matcher() => matcher;
 
         private void SetMatcher(DocumentMatcher value) => matcher = value;
 

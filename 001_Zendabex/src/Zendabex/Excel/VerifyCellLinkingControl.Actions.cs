@@ -12,7 +12,7 @@ namespace ZendaBex.Excel
 
     internal sealed partial class ExportPanel : UserControl
     {
-        private bool MatchesSnip(Excel.Range cell, SnipRecord snip)
+        private bool DiffersFromSnip(Excel.Range cell, SnipRecord snip)
         {
             if (cell.HasFormula == true)
             {
@@ -48,7 +48,7 @@ namespace ZendaBex.Excel
             return SnipCellWriter.GetCellText(cell, false) != snip.ExtractedValue;
         }
 
-        private void LinkSelectedCells()
+        private void UnlinkSelectedCells()
         {
             if (documentSession.IsLocked()) return;
             var snapshots = new List<SnipCellWriter.RangeSnapshot>();
@@ -108,8 +108,8 @@ namespace ZendaBex.Excel
                 var removedRows = documentSession.Writer().RemoveCellLinksAndSnips(documentSession.State(), cellLinks, Environment.UserName);
                 snapshots.Clear();
                 lastSnipId = null;
-                candidateList.ClearSelection();
-                RefreshSnipFilter();
+                pageViewer.ClearSelection();
+                RedrawPage();
                 documentSession.MarkUnsaved();
                 SetStatus(linkedCells.Count + " linked cell(s) removed from DB. " + removedRows + " DB row(s) removed. " + (clearContents ? "Data cleared." : "Data kept."));
             }
@@ -130,20 +130,20 @@ namespace ZendaBex.Excel
             finally { excelApp.EnableEvents = eventsEnabled; }
         }
 
-        private void HandleSelectionChange()
+        private void UnlinkSelection()
         {
             try
             {
                 var selection = excelApp.Selection as Excel.Range;
                 // A multi-cell selection removes links by position; a single cell or no range
                 // selection removes them by the remembered snip id.
-                if (selection != null && selection.Cells.CountLarge > 1) LinkSelectedCells();
-                else LinkByKey(lastSnipId);
+                if (selection != null && selection.Cells.CountLarge > 1) UnlinkSelectedCells();
+                else UnlinkSnip(lastSnipId);
             }
             catch (Exception ex) { ShowError(ex); }
         }
 
-        private void LinkByKey(string snipId)
+        private void UnlinkSnip(string snipId)
         {
             if (documentSession.IsLocked()) return;
             var snapshots = new List<SnipCellWriter.RangeSnapshot>();
@@ -186,8 +186,8 @@ namespace ZendaBex.Excel
                 documentSession.Writer().RemoveSnip(documentSession.State(), snipId, Environment.UserName);
                 snapshots.Clear();
                 lastSnipId = null;
-                candidateList.ClearSelection();
-                RefreshSnipFilter();
+                pageViewer.ClearSelection();
+                RedrawPage();
                 documentSession.MarkUnsaved();
                 SetStatus(linkedCells.Count + " linked cell(s) removed from DB. " + (clearContents ? "Data cleared." : "Data kept."));
             }
