@@ -54,8 +54,6 @@ namespace App.Dialogs
             }
         }
 
-        public static void EnsureExtracted() => EnsureInitialized();
-
         private const int RtldNowGlobal = 0x102;
 
         [DllImport("libdl.so.2")]

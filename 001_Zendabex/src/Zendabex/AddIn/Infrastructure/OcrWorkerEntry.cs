@@ -91,7 +91,7 @@ namespace Zendabex.AddIn.Infrastructure
                 bool pdf = Path.GetExtension(request.Source).Equals(".pdf", StringComparison.OrdinalIgnoreCase);
                 if (pdf)
                 {
-                    PdfRuntime.EnsureExtracted();
+                    PdfRuntime.EnsureInitialized();
                     using (var document = PdfiumViewer.PdfDocument.Load(request.Source))
                     {
                         foreach (var page in request.Pages)
@@ -172,7 +172,7 @@ namespace Zendabex.AddIn.Infrastructure
         {
             if (Path.GetExtension(request.Source).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
             {
-                PdfRuntime.EnsureExtracted();
+                PdfRuntime.EnsureInitialized();
                 using (var document = PdfiumViewer.PdfDocument.Load(request.Source))
                 {
                     if (request.PageNumber > document.PageCount) throw new InvalidDataException();
