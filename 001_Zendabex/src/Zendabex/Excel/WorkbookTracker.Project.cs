@@ -1,7 +1,7 @@
 namespace ZendaBex.Excel {
     using Licensing;
 
-    /// <summary>The tracker's parts of the attached project; see ThisAddIn.MAIN.cs.</summary>
+    /// <summary>The tracker's parts of the attached project; see WorkbookTracker.cs.</summary>
     internal sealed partial class WorkbookTracker {
         private ProjectFileStore archive;
         private SnipMapper mapper;
