@@ -18,7 +18,7 @@ namespace ZendaBex.Excel
     /// <summary>
     /// The pane's constructor and wiring, the members that TaskPaneManager and the other partial
     /// files call, and the starts of the commands whose bodies are the state machines in
-    /// ThisAddIn.ImageViewer.ImageDialog.cs.
+    /// ExportPanel.Closures.cs.
     /// </summary>
     internal sealed partial class ExportPanel
     {
