@@ -143,8 +143,8 @@ namespace ZendaBex.Excel
         }
 
         /// <summary>
-        /// Holds the state shared by the lambdas of one document export: the ids to process, how
-        /// each id maps to a record, and the ids to leave out.
+        /// Holds the state shared by the lambdas of one document import: the file paths to import,
+        /// how each path maps to a category, and the ids to leave out.
         /// </summary>
         private sealed class DocumentExportState
         {
@@ -190,7 +190,7 @@ namespace ZendaBex.Excel
 
             internal Licensing.ImportResult ImportDocuments()
             {
-                // The loader and progress delegates are created on first use and cached in their
+                // The file importer and progress delegates are created on first use and cached in their
                 // fields, so later calls pass the same instances.
                 return Licensing.DocumentImporter.ImportDocuments(this.State.Owner.documentSession.Archive(), this.State.Owner.documentSession.State(), this.State.FilePaths, this.FileImporter ?? (this.FileImporter = new System.Func<string, Zendabex.Core.Models.DocumentRecord>(this.ImportFile)), this.State.Progress ?? (this.State.Progress = new System.Action<int, string>(this.State.LogProgress)), this.Token);
             }
@@ -761,7 +761,7 @@ namespace ZendaBex.Excel
                 }
 
                 this.State = -2;
-                // The context is dropped on both completion paths so the finished state machine
+                // The save runner is dropped on both completion paths so the finished state machine
                 // does not keep the dialog or the panel alive.
                 this.saveRunner = null;
                 this.Builder.SetResult();

@@ -94,7 +94,7 @@ namespace ZendaBex.Excel
 				// Cancellation is checked after each background step so a cancel during the await
 				// stops before any dialog or write.
 				this.cancellationSource.Token.ThrowIfCancellationRequested();
-				// Documents in the plan but not returned as pending are the ones offered for
+				// Documents in the plan but not returned as indexed are the ones offered for
 				// scanning; this relies on Except comparing the same record instances.
 				List<DocumentRecord> bridgedRecords = plan.Documents.Except(filteredEntries).ToList<DocumentRecord>();
 				if (bridgedRecords.Count > 0)
@@ -151,7 +151,7 @@ namespace ZendaBex.Excel
 					}
 				}
 				// Counts documents still left out after the optional scan; e.g. 12 documents with
-				// 9 pending gives 3, reported in the final status only when above zero.
+				// 9 indexed gives 3, reported in the final status only when above zero.
 				int bridgedCount = plan.Documents.Count - filteredEntries.Count;
 				this.cancellationSource.Token.ThrowIfCancellationRequested();
 				this.EnsureActiveWorkbook();

@@ -33,9 +33,8 @@ namespace ZendaBex.Excel
                     result.Add(new DocumentRow { Document = document, FolderPath = BuildCategoryPath(category) });
                 }
             }
-            // The list passed here is of DocumentRow, so this resolves to the row overload below,
-            // not back to this method. It drops repeated document and path pairs, such as two
-            // categories that clean to the same folder path.
+            // Drops repeated document and path pairs, such as two categories that clean to the
+            // same folder path.
             return DistinctPairs(result);
         }
 
@@ -134,7 +133,7 @@ namespace ZendaBex.Excel
         {
             editorPanel.browseButton.Click += OnBrowseClicked;
             editorPanel.ItemMenuClicked += OnReindexRequested;
-            pageViewer.AddLinkRequestedHandler(UnlinkSnip);
+            pageViewer.AddUnlinkRequestedHandler(UnlinkSnip);
             pageViewer.AddCommentEditHandler(EditCommentText);
             pageViewer.AddCommentResizeHandler(ResizeComment);
             pageViewer.AddSnipMoveHandler(MoveSnipAsync);
@@ -146,13 +145,13 @@ namespace ZendaBex.Excel
         {
             // A locked session leaves the toolbar and status untouched.
             if (documentSession.IsLocked()) return;
-            bool enabled = !pageViewer.Suspended;
+            bool suspend = !pageViewer.Suspended;
             SnipType snipType = AppSettings.Load().SnipType;
-            // The snip type is remembered only while the list is suspended. It is cleared when
-            // snips are active again.
-            lastSnipType = enabled ? null : snipType;
-            editorPanel.SetSuspended(enabled);
-            if (!enabled) editorPanel.SetSnipType(snipType);
+            // The snip type is remembered only while snips are active. It is cleared when the
+            // tool is suspended.
+            lastSnipType = suspend ? null : snipType;
+            editorPanel.SetSuspended(suspend);
+            if (!suspend) editorPanel.SetSnipType(snipType);
             Zendabex.AddIn.Ribbon.ZendabexRibbon.Current?.RefreshUi();
             SetStatus(pageViewer.Suspended ? StringTable.SnipToolSuspendedStatus() : StringTable.SnipToolActiveStatus());
         }

@@ -268,7 +268,7 @@ namespace ZendaBex.Excel
                     ReloadDocumentChoices();
                     if (state.ImportResult?.GetLastDocumentId() != null && !GetDocumentsForSelection().Any(state.IsSelectedDocument))
                     {
-                        // Suppresses the automatic search that a programmatic selection change
+                        // Suppresses the document-list refresh that a programmatic selection change
                         // would otherwise set off, and the finally block restores it even if
                         // setting the index throws.
                         suppressCategoryRefresh = true;

@@ -368,7 +368,7 @@ namespace ZendaBex.Excel
                     selectedIds = picker.GetSelectedIds();
                     ReloadDocumentChoices();
                     // As in ReloadDocumentChoices, the flag keeps this reselection from being
-                    // treated as a user search change. RefreshDocuments is called explicitly
+                    // treated as a user's change of category. RefreshDocuments is called explicitly
                     // afterwards.
                     suppressCategoryRefresh = true;
                     try
@@ -390,8 +390,8 @@ namespace ZendaBex.Excel
 
                 documentSession.MarkUnsaved();
                 SetStatus(StringTable.MappingSavedStatus());
-                // Links are synced only when the picker returned ids. A null result skips the
-                // sync, but the mapping is still marked unsaved.
+                // The picked documents are indexed only when the picker returned ids. A null result
+                // skips the indexing, but the mapping is still marked unsaved.
                 if (selectedIds != null)
                 {
                     IndexDocumentsAsync(selectedIds);

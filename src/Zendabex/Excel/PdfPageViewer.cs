@@ -32,7 +32,7 @@ namespace ZendaBex.Excel
         private readonly CheckBox commentMode = new CheckBox { Text = "Comment", Appearance = Appearance.Button, AutoSize = true, Dock = DockStyle.Right, FlatStyle = FlatStyle.Flat };
         private readonly List<Action<Exception>> renderFailedHandlers = new List<Action<Exception>>();
         private readonly List<Action> selectionCompletedHandlers = new List<Action>();
-        private readonly List<Action<string>> linkRequestedHandlers = new List<Action<string>>();
+        private readonly List<Action<string>> unlinkRequestedHandlers = new List<Action<string>>();
         private readonly List<Action<string>> commentEditHandlers = new List<Action<string>>();
         private readonly List<Action<string, RectangleF>> commentResizeHandlers = new List<Action<string, RectangleF>>();
         private readonly List<Action<string, RectangleF>> snipMoveHandlers = new List<Action<string, RectangleF>>();
@@ -72,7 +72,7 @@ namespace ZendaBex.Excel
             Controls.Add(toolbar);
             snipMenu.Items.Add(App.Strings.StringTable.GoToCellMenu(), null, (_, _) => Raise(snipClickedHandlers, menuSnipId));
             snipMenu.Items.Add(App.Strings.StringTable.ReviewMenu(), null, (_, _) => Raise(reviewRequestedHandlers, menuSnipId));
-            snipMenu.Items.Add(App.Strings.StringTable.RemoveLinkMenu(), null, (_, _) => Raise(linkRequestedHandlers, menuSnipId));
+            snipMenu.Items.Add(App.Strings.StringTable.RemoveLinkMenu(), null, (_, _) => Raise(unlinkRequestedHandlers, menuSnipId));
             UpdateToolbar();
         }
 
@@ -202,7 +202,7 @@ namespace ZendaBex.Excel
         /// <summary>Called when the mouse is released after selecting a region.</summary>
         public void AddSelectionCompletedHandler(Action handler) => selectionCompletedHandlers.Add(handler);
 
-        public void AddLinkRequestedHandler(Action<string> handler) => linkRequestedHandlers.Add(handler);
+        public void AddUnlinkRequestedHandler(Action<string> handler) => unlinkRequestedHandlers.Add(handler);
 
         public void AddCommentEditHandler(Action<string> handler) => commentEditHandlers.Add(handler);
 

@@ -280,7 +280,7 @@ namespace ZendaBex.Excel
                 PaneEntry current = GetActivePane(false);
                 focusPanel = current.Panel;
                 current.Panel.OnRangeSelected(range);
-                // The pane is shown only when the range resolves, and it is never hidden here.
+                // The pane is shown only when the range holds a linked snip, and it is never hidden here.
                 if (current.Panel.HasLinkedSnip(range) && !current.TaskPane.Visible) current.TaskPane.Visible = true;
             }
             catch (COMException)
