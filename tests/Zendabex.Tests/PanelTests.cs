@@ -288,11 +288,15 @@ namespace Zendabex.Tests
 
             Index(document);
             Await<object>(Call("SearchDocumentsAsync", "4711"));
+            // A later search lists its hits by their summary too.
+            Await<object>(Call("SearchDocumentsAsync", "4711"));
 
             Assert.True(document.IndexComplete);
-            object row = ((IList)Field<ListBox>("resultListBox").DataSource).Cast<object>().Single();
+            ListBox list = Field<ListBox>("resultListBox");
+            object row = ((IList)list.DataSource).Cast<object>().Single();
             var match = (MatchCandidate)row.GetType().GetProperty("Match").GetValue(row);
             Assert.Equal((document.Id, 2), (match.DocumentId, match.PageNumber));
+            Assert.Equal(row.GetType().GetProperty("Summary").GetValue(row), list.GetItemText(row));
             Assert.Empty(dialogs);
         }
 

@@ -295,6 +295,8 @@ namespace ZendaBex.Excel
 					{
 						rows = rows.Take(200).ToList<CandidateRow>();
 					}
+					// Setting DataSource to null above cleared DisplayMember: set it again.
+					this.resultListBox.DisplayMember = StringTable.ResultDisplayMember();
 					this.resultListBox.DataSource = rows;
 					this.editorPanel.SetSelectedCount(rows.Count);
 					this.SetStatus(string.Concat(new string[]
